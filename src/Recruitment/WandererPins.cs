@@ -1,0 +1,99 @@
+using System;
+using UnityEngine;
+using ValheimDynasty.Camps;
+using ValheimDynasty.Quests;
+using ValheimDynasty.Villagers;
+
+namespace ValheimDynasty.Recruitment
+{
+    // Living roads: wandering traders and camps on your map, and a notice when one passes close.
+    internal static class WandererPins
+    {
+        /// <summary>
+        /// Pins are keyed by the character. Notices are keyed by ZDOID and never cleared, so each
+        /// notice shows at most once per wanderer while the game runs.
+        /// </summary>
+        private static readonly System.Collections.Generic.Dictionary<VillagerCharacter, Minimap.PinData> Pins =
+            new System.Collections.Generic.Dictionary<VillagerCharacter, Minimap.PinData>();
+        private static readonly System.Collections.Generic.HashSet<ZDOID> Announced = new System.Collections.Generic.HashSet<ZDOID>();
+        private static readonly System.Collections.Generic.HashSet<ZDOID> Greeted = new System.Collections.Generic.HashSet<ZDOID>();
+
+        private sealed class CampPin { public string Title; public Minimap.PinData Pin; }
+        private static readonly System.Collections.Generic.Dictionary<string, CampPin> CampPins =
+            new System.Collections.Generic.Dictionary<string, CampPin>();
+
+        private static float _next;
+
+        public static void Tick()
+        {
+            // Runs at most every 1.5 seconds.
+            if (Time.time < _next) return;
+            _next = Time.time + 1.5f;
+            Player p = Player.m_localPlayer;
+            Minimap mm = Minimap.instance;
+            if (p == null || mm == null)
+            {
+                // Without a player or map, the stored pin references are dropped, so nothing is
+                // removed later through a stale map.
+                Pins.Clear();
+                CampPins.Clear();
+                return;
+            }
+
+            var live = new System.Collections.Generic.HashSet<VillagerCharacter>();
+            foreach (VillagerCharacter wv in VillagerCharacter.All)
+            {
+                if (wv == null || wv.IsDead() || !wv.IsWanderer) continue;
+                // Wanderers that have a lost-villager quest get no trader pin.
+                if (!string.IsNullOrEmpty(QuestWorld.LostQuest(wv))) continue;
+                float d = Vector3.Distance(wv.transform.position, p.transform.position);
+                if (d > 300f) continue;
+                live.Add(wv);
+
+                Minimap.PinData pin;
+                // The old pin is removed and a new one added each pass, so the pin follows the
+                // wanderer.
+                if (Pins.TryGetValue(wv, out pin)) mm.RemovePin(pin);
+                Pins[wv] = mm.AddPin(wv.transform.position, Minimap.PinType.Icon3, "Wandering trader: " + wv.VillagerName, false, false, 0L, default(Splatform.PlatformUserID));
+
+                ZDOID id = wv.GetComponent<ZNetView>().GetZDO().m_uid;
+                // Announced at 120 m, greeted at 20 m. Both need the wanderer within the 300 m pin
+                // range.
+                if (d < 120f && Announced.Add(id))
+                    p.Message(MessageHud.MessageType.Center, wv.VillagerName + ", a wandering trader, is passing nearby. Look for them on your map.");
+                if (d < 20f && Greeted.Add(id))
+                    p.Message(MessageHud.MessageType.TopLeft, "Walk up to " + wv.VillagerName + " and press E to talk, trade or recruit.");
+            }
+
+            // Camps within reach get a map pin, and a notice the first time they are found.
+            foreach (CampInfo c in CampInfo.All())
+            {
+                Vector3 to = c.Center - p.transform.position; to.y = 0;
+                // Camps beyond 500 m horizontally are skipped until first pinned. After that they
+                // keep their pin at any distance.
+                if (to.magnitude > 500f && !CampPins.ContainsKey(c.Id)) continue;
+                string title = "Camp: " + c.Title;
+                CampPin cur;
+                // A camp's pin is rebuilt only when its title changes. The "found" notice only
+                // comes with the first pin.
+                if (!CampPins.TryGetValue(c.Id, out cur) || cur.Title != title)
+                {
+                    if (cur != null && cur.Pin != null) mm.RemovePin(cur.Pin);
+                    CampPins[c.Id] = new CampPin { Title = title, Pin = mm.AddPin(c.Center, c.Hostile ? Minimap.PinType.Icon2 : Minimap.PinType.Icon1, title, false, false, 0L, default(Splatform.PlatformUserID)) };
+                    if (cur == null) p.Message(MessageHud.MessageType.TopLeft, "You found " + c.Title + ".");
+                }
+            }
+
+            // Keys are gathered first because removing from a dictionary while enumerating it
+            // throws.
+            var gone = new System.Collections.Generic.List<VillagerCharacter>();
+            foreach (var kv in Pins)
+                if (!live.Contains(kv.Key)) gone.Add(kv.Key);
+            foreach (VillagerCharacter v in gone)
+            {
+                if (Pins[v] != null) mm.RemovePin(Pins[v]);
+                Pins.Remove(v);
+            }
+        }
+    }
+}
