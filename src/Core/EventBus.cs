@@ -84,6 +84,11 @@ namespace ValheimDynasty.Core
         public WorldDataLoadedEvent(string world) { World = world; }
     }
 
+    /// <summary>Published when the world's data has been cleared on leaving it.</summary>
+    internal readonly struct WorldDataUnloadedEvent
+    {
+    }
+
     /// <summary>Published when one mod-data entry changes.</summary>
     internal readonly struct ModDataChangedEvent
     {

@@ -70,7 +70,7 @@ namespace ValheimDynasty.Core
             if (Perf.On && t0 != 0) Perf.Add(context, Stopwatch.GetTimestamp() - t0);
         }
 
-        public static T Get<T>(string context, Func<T> func, T fallback)
+        public static T Get<T>(string context, Func<T> func, T fallback = default)
         {
             try { return func(); }
             catch (Exception ex) { Report(context, ex); return fallback; }

@@ -55,6 +55,7 @@ namespace ValheimDynasty.Core
             Camps.CampSim.ResetSession();
             Quests.QuestSim.ResetSession();
             Quests.QuestWorld.ResetSession();
+            Villages.TownManager.ResetSession();
             _inWorld = false;
             _nextAutosaveUtc = DateTime.MaxValue;
         }

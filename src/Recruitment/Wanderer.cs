@@ -221,8 +221,9 @@ namespace ValheimDynasty.Recruitment
         }
 
         /// <summary>
-        /// The stored text is "beds|food|villagers": index 0 feeds FreeBeds, 1 feeds FoodIn and 2
-        /// feeds VillagersIn. Missing or malformed text gives null, which callers read as 0.
+        /// The stored text is "beds|food|villagers|mood" (VillageNet's VillageStats): index 0 feeds
+        /// FreeBeds, 1 feeds FoodIn and 2 feeds VillagersIn; the mood is the taxes' and not read
+        /// here. Missing or malformed text gives null, which callers read as 0.
         /// </summary>
         private static int[] Reported(VillageInfo v)
         {
@@ -230,7 +231,7 @@ namespace ValheimDynasty.Recruitment
             if (string.IsNullOrEmpty(r)) return null;
             string[] p = r.Split('|');
             int b, f, n;
-            if (p.Length != 3 || !int.TryParse(p[0], out b) || !int.TryParse(p[1], out f) || !int.TryParse(p[2], out n)) return null;
+            if (p.Length < 3 || !int.TryParse(p[0], out b) || !int.TryParse(p[1], out f) || !int.TryParse(p[2], out n)) return null;
             return new[] { b, f, n };
         }
 

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using ValheimDynasty.Buildings;
 using UnityEngine;
 
 namespace ValheimDynasty.Villagers

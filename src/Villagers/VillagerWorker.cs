@@ -408,8 +408,12 @@ namespace ValheimDynasty.Villagers
         private bool Usable(GameObject go, float range)
         {
             // Anything ignored, reserved by another hand or without a live network view is not
-            // usable.
+            // usable. A hand gives up on and claims a pickable or a creature by that component,
+            // and anything else by its GameObject, so both ids are asked for.
             if (go == null || _ignore.Contains(go.GetInstanceID()) || WorldScan.ReservedByOther(go, _ai)) return false;
+            Component worked = go.GetComponent<Pickable>();
+            if (worked == null) worked = go.GetComponent<Character>();
+            if (worked != null && (_ignore.Contains(worked.GetInstanceID()) || WorldScan.ReservedByOther(worked, _ai))) return false;
             var zn = go.GetComponent<ZNetView>();
             if (zn == null || !zn.IsValid()) return false;
             // The range is measured from home, not from the hand.

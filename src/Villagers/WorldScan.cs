@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using HarmonyLib;
 using UnityEngine;
@@ -45,11 +46,11 @@ namespace ValheimDynasty.Villagers
         /// maxAge only matters for Piece. Other types get the cached list, found once with
         /// FindObjectsOfType on the first request and then kept up to date by Tick.
         /// </summary>
-        public static List<UnityEngine.Component> All<T>(float maxAge) where T : UnityEngine.Component
+        public static IEnumerable<T> All<T>(float maxAge) where T : UnityEngine.Component
         {
             if (typeof(T) == typeof(Piece))
             {
-                return Pieces(maxAge);
+                return Pieces(maxAge).Cast<T>();
             }
             Type t = typeof(T);
             List<UnityEngine.Component> list;
@@ -64,7 +65,7 @@ namespace ValheimDynasty.Villagers
                 Cache[t] = list;
                 Types.Add(t);
             }
-            return list;
+            return list.Cast<T>();
         }
 
         private static List<UnityEngine.Component> Pieces(float maxAge)

@@ -24,7 +24,7 @@ namespace ValheimDynasty.Villages
         /// </summary>
         public const string KSite = "vd_site";
 
-        public enum Use { Structure, Bed, Workbench, Chest, Furniture }
+        public enum Use { Structure, Bed, Workbench, Chest, Furniture, Post, Warmth }
 
         internal sealed class Part
         {

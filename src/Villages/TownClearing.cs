@@ -74,7 +74,7 @@ namespace ValheimDynasty.Villages
             return c.Things;
         }
 
-        private static void Add(List<GameObject> into, List<Component> from, Vector3 center, float r)
+        private static void Add(List<GameObject> into, IEnumerable<Component> from, Vector3 center, float r)
         {
             foreach (Component c in from)
             {

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using Blueprints;
+using static ValheimDynasty.Villages.Blueprints;
 using UnityEngine;
 using ValheimDynasty.Core;
 using ValheimDynasty.Net;

@@ -1,0 +1,5 @@
+// Stand-in for BepInEx ConfigurationManager's attributes class: per-setting flags, here whether only admins may change it.
+public class ConfigurationManagerAttributes
+{
+    public bool? IsAdminOnly;
+}

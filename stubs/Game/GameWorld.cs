@@ -1,0 +1,138 @@
+// Stand-in for the game's world start and exit: builds a solo/host world (network, terrain, content, weather, UI, the local player) and seeds the ground round the spawn.
+using System.Collections.Generic;
+using System.Globalization;
+using UnityEngine;
+
+public static class GameWorld
+{
+    public const string LocalPlayerName = "Viking";
+    private const double StartTime = 1800.0 * 0.3;
+    private static readonly (string Prefab, int Count, float MinDistance, float MaxDistance)[] Seeds =
+    {
+        ("Beech1", 8, 22f, 50f),
+        ("Birch1", 2, 25f, 50f),
+        ("Oak1", 1, 30f, 50f),
+        ("FirTree", 2, 30f, 55f),
+        ("Pinetree_01", 2, 30f, 55f),
+        ("Rock_3", 3, 22f, 45f),
+        ("rock4_coast", 1, 25f, 45f),
+        ("RaspberryBush", 4, 21f, 40f),
+        ("Pickable_Branch", 3, 21f, 35f),
+        ("Pickable_Stone", 3, 21f, 35f),
+        ("Pickable_Mushroom", 2, 25f, 45f),
+        ("Boar", 2, 30f, 60f),
+        ("Deer", 2, 35f, 60f),
+    };
+
+    private static int s_joined;
+
+    /// <summary>Starts the world as a solo/host game; the local player stands at the sacrificial stones in the centre.</summary>
+    public static void Start(string worldName)
+    {
+        Terminal.m_cheat = false;
+        s_joined = 0;
+        World world = new World(worldName);
+        long session = 1000000L + (uint)world.m_seed % 9000000L;
+        new ZDOMan(session);
+        ZNet znet = new GameObject("_ZNet").AddComponent<ZNet>();
+        znet.m_world = world;
+        znet.SetNetTime(StartTime);
+        new ZRoutedRpc(session);
+        new WorldGenerator(world);
+        new GameObject("_Terrain").AddComponent<Heightmap>();
+        Engine.GroundHeight = (x, z) => ZoneSystem.instance != null ? ZoneSystem.instance.GetGroundHeight(new Vector3(x, 0f, z)) : 0f;
+        new GameObject("_ZoneSystem").AddComponent<ZoneSystem>();
+        new GameObject("_ObjectDB").AddComponent<ObjectDB>();
+        new GameObject("_ZNetScene").AddComponent<ZNetScene>();
+        new GameObject("_EnvMan").AddComponent<EnvMan>();
+        Game game = new GameObject("_Game").AddComponent<Game>();
+        GameObject gui = new GameObject("_GameGUI");
+        gui.AddComponent<Console>();
+        gui.AddComponent<Chat>();
+        gui.AddComponent<MessageHud>();
+        gui.AddComponent<Hud>();
+        gui.AddComponent<Minimap>();
+        gui.AddComponent<Menu>();
+        gui.AddComponent<InventoryGui>();
+        gui.AddComponent<TextInput>();
+        GameObject camera = new GameObject("_GameCamera");
+        camera.tag = "MainCamera";
+        camera.AddComponent<Camera>();
+        camera.AddComponent<GameCamera>();
+
+        Vector3 spawn = Ground(0f, 0f);
+        Player player = game.SpawnPlayer(spawn, LocalPlayerName, (uint)(LocalPlayerName + worldName).GetStableHashCode());
+        System.Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "[World] {0} (seed {1}): {2} is at the sacrificial stones ({3:0}, {4:0}, {5:0}); a pond lies at ({6:0}, {7:0}); day length {8} s.",
+            worldName, world.m_seed, player.GetPlayerName(), spawn.x, spawn.y, spawn.z, WorldGenerator.instance.Pond.x, WorldGenerator.instance.Pond.y, EnvMan.instance.m_dayLengthSec));
+        SeedAround(spawn, world.m_seed);
+    }
+
+    /// <summary>Another player joins this host and stands at x, z.</summary>
+    public static void AddPlayer(string name, float x, float z)
+    {
+        if (ZNet.instance == null)
+        {
+            return;
+        }
+        long uid = ZDOMan.GetSessionID() + ++s_joined;
+        GameObject go = Object.Instantiate(ZNetScene.instance.GetPrefab("Player"), Ground(x, z), Quaternion.identity);
+        Player player = go.GetComponent<Player>();
+        player.SetPlayerID((uint)name.GetStableHashCode(), name);
+        ZNetView view = go.GetComponent<ZNetView>();
+        ZNetPeer peer = new ZNetPeer(new ZSocket(uid.ToString(CultureInfo.InvariantCulture)), uid, name);
+        if (view != null && view.IsValid())
+        {
+            peer.m_characterID = view.GetZDO().m_uid;
+            view.GetZDO().SetOwner(uid);
+        }
+        ZNet.instance.AddPeer(peer);
+        if (MessageHud.instance != null)
+        {
+            MessageHud.instance.ShowMessage(MessageHud.MessageType.TopLeft, name + " has joined");
+        }
+    }
+
+    /// <summary>Leaves the world as the game does: the world is saved, then every object goes.</summary>
+    public static void Quit()
+    {
+        if (ZNet.instance != null)
+        {
+            ZNet.instance.Save(true);
+        }
+        Engine.Quit();
+        ZDOMan.instance = null;
+        ZRoutedRpc.instance = null;
+        WorldGenerator.instance = null;
+    }
+
+    private static Vector3 Ground(float x, float z) => new Vector3(x, ZoneSystem.instance.GetGroundHeight(new Vector3(x, 0f, z)), z);
+
+    private static void SeedAround(Vector3 spawn, int seed)
+    {
+        System.Random rng = new System.Random(seed);
+        List<Vector3> taken = new List<Vector3>();
+        foreach (var kind in Seeds)
+        {
+            GameObject prefab = ZNetScene.instance.GetPrefab(kind.Prefab);
+            if (prefab == null)
+            {
+                continue;
+            }
+            List<string> placed = new List<string>();
+            for (int tries = 0; tries < 50 && placed.Count < kind.Count; tries++)
+            {
+                float angle = (float)(rng.NextDouble() * Mathf.PI * 2.0);
+                float distance = kind.MinDistance + (float)rng.NextDouble() * (kind.MaxDistance - kind.MinDistance);
+                Vector3 p = Ground(spawn.x + Mathf.Cos(angle) * distance, spawn.z + Mathf.Sin(angle) * distance);
+                if (p.y < ZoneSystem.instance.m_waterLevel + 0.5f || taken.Exists(q => Utils.DistanceXZ(p, q) < 3f))
+                {
+                    continue;
+                }
+                taken.Add(p);
+                Object.Instantiate(prefab, p, Quaternion.Euler(0f, (float)(rng.NextDouble() * 360.0), 0f));
+                placed.Add(string.Format(CultureInfo.InvariantCulture, "({0:0}, {1:0})", p.x, p.z));
+            }
+            System.Console.WriteLine("[World] " + kind.Prefab + ": " + string.Join(" ", placed));
+        }
+    }
+}

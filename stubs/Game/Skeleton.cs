@@ -1,0 +1,3 @@
+// Stand-in for the game's classes: skeleton.
+using UnityEngine;
+
