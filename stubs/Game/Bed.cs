@@ -37,7 +37,6 @@ public partial class Bed : MonoBehaviour, Hoverable, Interactable
         return Player.m_localPlayer != null && GetOwner() == Player.m_localPlayer.GetPlayerID();
     }
 
-    /// First use claims an unowned bed; the owner then lies down in it, at night only.
     public bool Interact(Humanoid human, bool repeat, bool alt)
     {
         Player player = human as Player;

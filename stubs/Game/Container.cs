@@ -71,7 +71,6 @@ public partial class Container : MonoBehaviour, Hoverable, Interactable
         return true;
     }
 
-    /// Puts the whole stack of the used item from the user's inventory into the chest.
     public bool UseItem(Humanoid user, ItemDrop.ItemData item)
     {
         if (user == null || item == null || IsInUse() && m_user != user || !m_inventory.CanAddItem(item))

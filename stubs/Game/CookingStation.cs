@@ -51,7 +51,6 @@ public partial class CookingStation : MonoBehaviour, Hoverable, Interactable
         return false;
     }
 
-    /// Each slot holds a raw item's prefab name and its cooking time so far; at the cook time it becomes the cooked item.
     private void Update()
     {
         if (m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner())
@@ -82,7 +81,6 @@ public partial class CookingStation : MonoBehaviour, Hoverable, Interactable
         }
     }
 
-    /// Takes the first cooked item off, into the user's inventory.
     public bool Interact(Humanoid user, bool hold, bool alt)
     {
         if (hold || user == null || m_nview == null || !m_nview.IsValid())
@@ -104,7 +102,6 @@ public partial class CookingStation : MonoBehaviour, Hoverable, Interactable
         return false;
     }
 
-    /// Puts a raw item from the user's inventory on a free slot.
     public bool UseItem(Humanoid user, ItemDrop.ItemData item)
     {
         if (item == null || m_nview == null || !m_nview.IsValid() || item.m_dropPrefab == null || GetConversion(item.m_dropPrefab.name) == null)

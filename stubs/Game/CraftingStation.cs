@@ -27,7 +27,6 @@ public partial class CraftingStation : MonoBehaviour, Hoverable
         return m_rangeBuild;
     }
 
-    /// 1, plus one for each of its extensions standing near it.
     public int GetLevel(bool checkExtensions = true)
     {
         int level = 1;

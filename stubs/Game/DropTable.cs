@@ -63,7 +63,6 @@ public class DropTable
         return pool[pool.Count - 1];
     }
 
-    /// Puts the rolled drops in the world round a point, as loose items.
     public void DropAt(Vector3 at)
     {
         foreach (GameObject item in GetDropList())

@@ -62,7 +62,6 @@ public partial class Fireplace : MonoBehaviour, Hoverable, Interactable
         m_nview.GetZDO().Set("fuel", Mathf.Clamp(GetFuel() + fuel, 0f, m_maxFuel));
     }
 
-    /// Feeds the fire one of its fuel item from the user's inventory.
     public bool Interact(Humanoid user, bool hold, bool alt)
     {
         return !hold && m_fuelItem != null && UseItem(user, user.GetInventory().GetItem(m_fuelItem.m_itemData.m_shared.m_name));

@@ -16,7 +16,6 @@ public static class GameContent
     private static readonly Dictionary<string, PieceTable> Tables = new Dictionary<string, PieceTable>();
     private static readonly List<Action> Links = new List<Action>();
 
-    /// Makes the prefabs once (again after Engine.Quit destroyed them); references between lines are tied up after every line is read.
     public static void Build()
     {
         if (Prefabs.Count > 0 && Prefabs[0] != null)

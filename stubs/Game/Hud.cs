@@ -39,7 +39,7 @@ public class Hud : MonoBehaviour
         if (Input.GetKey(KeyCode.LeftControl) && Input.GetKeyDown(KeyCode.F3))
         {
             s_userHidden = !s_userHidden;
-            m_rootObject.SetActive(!s_userHidden);
+            m_rootObject.SetActive(!s_userHidden); System.Console.WriteLine("DBG hud hidden " + s_userHidden + " " + Time.frameCount);
         }
     }
 

@@ -74,7 +74,6 @@ public partial class Inventory
         return a.m_shared.m_name == b.m_shared.m_name && a.m_quality == b.m_quality && MaxStack(a) > 1;
     }
 
-    /// How many of this item fit: room left on its stacks plus the empty slots.
     private int Room(ItemDrop.ItemData item)
     {
         int room = GetEmptySlots() * MaxStack(item);

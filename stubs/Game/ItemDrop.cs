@@ -84,7 +84,6 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
         return Localization.instance != null ? Localization.instance.Localize(m_itemData.m_shared.m_name) : m_itemData.m_shared.m_name;
     }
 
-    /// Puts a stack of this item in the world as a loose item.
     public static ItemDrop DropItem(ItemData item, int amount, Vector3 position, Quaternion rotation)
     {
         if (item == null || item.m_dropPrefab == null)

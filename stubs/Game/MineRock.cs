@@ -69,7 +69,6 @@ public partial class MineRock5 : MonoBehaviour, IDestructible, Hoverable
 
 internal static class Rock
 {
-    /// Takes the blow's pickaxe damage off the health kept in the ZDO; true once it is gone.
     public static bool Hit(ZNetView nview, HitData hit, float maxHealth, int minToolTier)
     {
         if (nview == null || !nview.IsValid() || hit == null || hit.m_toolTier < minToolTier || hit.m_damage.m_pickaxe <= 0f)

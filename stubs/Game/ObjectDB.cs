@@ -20,7 +20,6 @@ public partial class ObjectDB : MonoBehaviour
         UpdateRegisters();
     }
 
-    /// Re-indexes m_items by name hash after items were added.
     public void UpdateRegisters()
     {
         m_itemByHash.Clear();

@@ -88,7 +88,6 @@ public partial class Pickable : MonoBehaviour, Hoverable, Interactable
         SetPicked(picked);
     }
 
-    /// A picked crop that doesn't grow back leaves the world.
     public void SetPicked(bool picked)
     {
         m_picked = picked;

@@ -19,7 +19,6 @@ public partial class Piece : StaticTarget
         public bool m_recover = true;
         public bool m_upgraderResource;
 
-        /// What this costs to make at the given quality: the base amount, or the per-level amount for upgrades.
         public int GetAmount(int qualityLevel)
         {
             return qualityLevel <= 1 ? m_amount : (qualityLevel - 1) * m_amountPerLevel;
@@ -84,7 +83,6 @@ public partial class Piece : StaticTarget
         return m_canBeRemoved;
     }
 
-    /// Puts the recoverable build resources on the ground where the piece stands.
     public void DropResources()
     {
         foreach (Requirement req in m_resources)

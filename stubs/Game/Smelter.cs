@@ -73,7 +73,6 @@ public partial class Smelter : MonoBehaviour, Hoverable, Interactable
         return null;
     }
 
-    /// Smelts what the fuel and the time since the last look allow, one ore at a time in queue order.
     private void Update()
     {
         if (m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner())
@@ -133,7 +132,6 @@ public partial class Smelter : MonoBehaviour, Hoverable, Interactable
         Zdo().Set("queued", queued + 1);
     }
 
-    /// Drops the finished products in front of the smelter.
     private void RPC_EmptyProcessed(long sender)
     {
         int amount = GetProcessedQueueSize();

@@ -50,7 +50,6 @@ public partial class WearNTear : MonoBehaviour, IDestructible
         return true;
     }
 
-    /// Breaks the piece: its resources fall to the ground and it leaves the world.
     public void Remove()
     {
         if (m_nview == null || !m_nview.IsValid())

@@ -88,7 +88,6 @@ public partial class ZNetScene : MonoBehaviour
         return m_instances.Count;
     }
 
-    /// Removes a networked object from the world, its ZDO included.
     public void Destroy(GameObject go)
     {
         if (go == null)

@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Text.RegularExpressions;
 using UnityEngine;
 using ValheimDynasty;
 
@@ -11,6 +12,7 @@ public static class HostProgram
     public const float Reach = 4f;
     public const float FrameTime = 1f / 30f;
     private const float MaxFrameTime = 0.5f;
+    private static readonly Regex Tags = new Regex("</?(b|i|u|s|color|size|material|quad)(=[^>]*)?>", RegexOptions.IgnoreCase);
     private static bool _running;
 
     private static readonly Dictionary<string, string> Usages = new Dictionary<string, string>
@@ -58,6 +60,11 @@ public static class HostProgram
         string verb = space < 0 ? line.Substring(1) : line.Substring(1, space - 1);
         string rest = space < 0 ? "" : line.Substring(space + 1).Trim();
         string[] args = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        if (verb == "quit")
+        {
+            Quit();
+            return false;
+        }
         bool ok = verb switch
         {
             "key" => Key(rest),
@@ -71,7 +78,6 @@ public static class HostProgram
             "equip" => Equip(rest),
             "eat" => Eat(rest),
             "player" => AddPlayer(args),
-            "quit" => Quit(),
             _ => false,
         };
         if (!ok)
@@ -81,14 +87,13 @@ public static class HostProgram
         return _running;
     }
 
-    public static bool Quit()
+    public static void Quit()
     {
         if (_running)
         {
             _running = false;
             GameWorld.Quit();
         }
-        return true;
     }
 
     public static void Frames(int count, float dt)
@@ -177,7 +182,7 @@ public static class HostProgram
         Hoverable hover = Nearest<Hoverable>();
         if (hover != null)
         {
-            System.Console.WriteLine("hover: " + hover.GetHoverText());
+            System.Console.WriteLine("hover: " + Tags.Replace(hover.GetHoverText() ?? "", ""));
         }
         if (Minimap.instance != null)
         {

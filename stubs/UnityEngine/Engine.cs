@@ -75,6 +75,8 @@ namespace UnityEngine
             }
             _pendingDestroy.Clear();
             Coroutines.Clear();
+            GUI.Clear();
+            Input.Clear();
         }
 
         public static GameObject NewPrefab(string name) => new GameObject(name, true);

@@ -32,6 +32,13 @@ namespace UnityEngine
 
         internal static void QueueType(string label, string text) => _type = (Plain(label).TrimEnd(':').Trim(), text ?? "");
 
+        internal static void Clear()
+        {
+            _lines = new List<string>();
+            _clicks.Clear();
+            _type = null;
+        }
+
         internal static void BeginPass()
         {
             _drawing = new List<string>();

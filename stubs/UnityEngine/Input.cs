@@ -16,6 +16,13 @@ namespace UnityEngine
 
         internal static void Hold(KeyCode[] keys) => _pending.UnionWith(keys);
 
+        internal static void Clear()
+        {
+            _pending.Clear();
+            _held.Clear();
+            _previous.Clear();
+        }
+
         internal static void NextFrame()
         {
             _previous = _held;

@@ -1,0 +1,63 @@
+using System;
+using System.IO;
+using System.Text;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+/// <summary>
+/// Starts the plug-in the way stubs/Host does, in a fresh working folder, and plays a player's
+/// input lines through the host, returning what the game and the plug-in printed meanwhile.
+/// </summary>
+internal static class Play
+{
+    public const string CfgName = "com.fenvorio.livingworld.cfg";
+    private static StringWriter _out;
+    private static bool _on;
+    public static string Dir;
+
+    public static string CfgPath => Path.Combine(Dir, "BepInEx", "config", CfgName);
+
+    /// <summary>A new world in a new folder; cfg lines ("[section]", "key = value") are written first.</summary>
+    public static string Start(string world = "Test", params string[] cfg)
+    {
+        Quit();
+        Dir = Path.Combine(Path.GetTempPath(), "vdtest-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(Path.Combine(Dir, "BepInEx", "config"));
+        if (cfg.Length > 0) File.WriteAllLines(CfgPath, cfg);
+        return Restart(world);
+    }
+
+    /// <summary>Starts the world again in the same folder, as a player coming back.</summary>
+    public static string Restart(string world = "Test")
+    {
+        Quit();
+        Directory.SetCurrentDirectory(Dir);
+        _out = new StringWriter();
+        System.Console.SetOut(_out);
+        HostProgram.Start(world);
+        _on = true;
+        return Take();
+    }
+
+    public static string Run(params string[] lines)
+    {
+        foreach (string line in lines) HostProgram.Run(line);
+        return Take();
+    }
+
+    public static string Quit()
+    {
+        if (!_on) return "";
+        _on = false;
+        HostProgram.Quit();
+        return Take();
+    }
+
+    private static string Take()
+    {
+        string s = _out.ToString();
+        _out.GetStringBuilder().Clear();
+        return s;
+    }
+}
