@@ -64,7 +64,17 @@ public partial class Fireplace : MonoBehaviour, Hoverable, Interactable
 
     public bool Interact(Humanoid user, bool hold, bool alt)
     {
-        return !hold && m_fuelItem != null && UseItem(user, user.GetInventory().GetItem(m_fuelItem.m_itemData.m_shared.m_name));
+        if (hold || m_fuelItem == null || m_infiniteFuel)
+        {
+            return false;
+        }
+        ItemDrop.ItemData fuel = user.GetInventory().GetItem(m_fuelItem.m_itemData.m_shared.m_name);
+        if (fuel == null)
+        {
+            user.Message(MessageHud.MessageType.Center, "You have no " + Localize(m_fuelItem.m_itemData.m_shared.m_name));
+            return false;
+        }
+        return UseItem(user, fuel);
     }
 
     public bool UseItem(Humanoid user, ItemDrop.ItemData item)

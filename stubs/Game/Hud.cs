@@ -16,6 +16,7 @@ public class Hud : MonoBehaviour
     private void Awake()
     {
         instance = this;
+        s_userHidden = false;
         m_rootObject = new GameObject("hudroot");
         m_rootObject.transform.SetParent(transform);
         m_rootObject.AddComponent<Canvas>();
@@ -39,7 +40,7 @@ public class Hud : MonoBehaviour
         if (Input.GetKey(KeyCode.LeftControl) && Input.GetKeyDown(KeyCode.F3))
         {
             s_userHidden = !s_userHidden;
-            m_rootObject.SetActive(!s_userHidden); System.Console.WriteLine("DBG hud hidden " + s_userHidden + " " + Time.frameCount);
+            m_rootObject.SetActive(!s_userHidden);
         }
     }
 

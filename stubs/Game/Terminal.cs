@@ -16,19 +16,19 @@ public class Terminal : MonoBehaviour
 
     static Terminal()
     {
-        new ConsoleCommand("devcommands", "toggles cheats", args =>
+        new ConsoleCommand("devcommands", "turns cheat commands on or off", args =>
         {
             m_cheat = !m_cheat;
             args.Context.AddString("Dev commands: " + m_cheat);
         });
-        new ConsoleCommand("save", "force saving of world and resets world save interval", args =>
+        new ConsoleCommand("save", "saves the world now", args =>
         {
             if (ZNet.instance != null)
             {
                 ZNet.instance.Save(false);
             }
         });
-        new ConsoleCommand("help", "Shows a list of console commands", args =>
+        new ConsoleCommand("help", "lists the console commands", args =>
         {
             foreach (ConsoleCommand command in commands.Values.OrderBy(c => c.Command, StringComparer.Ordinal))
             {
@@ -56,7 +56,6 @@ public class Terminal : MonoBehaviour
 
     protected virtual void Awake()
     {
-        m_chatBuffer = new List<string>();
         GameObject window = new GameObject(GetType().Name + "Window");
         m_chatWindow = window.AddComponent<RectTransform>();
         m_chatWindow.SetParent(transform);

@@ -204,17 +204,9 @@ namespace UnityEngine
             _lastRect = position;
             Label(text);
         }
-        public static void Box(Rect position, string text) => Label(text);
         public static void Box(Rect position, GUIContent content, GUIStyle style) => Label(content.text);
-        public static bool Button(Rect position, string text) => Button(text);
-        public static bool Button(Rect position, string text, GUIStyle style) => Button(text);
-        public static bool Toggle(Rect position, bool value, string text) => Toggle(value, text);
-        public static string TextField(Rect position, string text) => TextField(text, -1);
         public static void DrawTexture(Rect position, Texture image) { }
         public static void DragWindow(Rect position) { }
-        public static void DragWindow() { }
-
-        public static Rect Window(int id, Rect clientRect, WindowFunction func, string text) => Window(id, clientRect, func, text, null);
 
         public static Rect Window(int id, Rect clientRect, WindowFunction func, string text, GUIStyle style)
         {
@@ -235,11 +227,8 @@ namespace UnityEngine
         public static bool Button(string text, params GUILayoutOption[] options) => GUI.Button(text);
         public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.Button(text);
         public static bool Toggle(bool value, string text, params GUILayoutOption[] options) => GUI.Toggle(value, text);
-        public static bool Toggle(bool value, string text, GUIStyle style, params GUILayoutOption[] options) => GUI.Toggle(value, text);
-        public static string TextField(string text, params GUILayoutOption[] options) => GUI.TextField(text, -1);
         public static string TextField(string text, int maxLength, params GUILayoutOption[] options) => GUI.TextField(text, maxLength);
         public static int Toolbar(int selected, string[] texts, params GUILayoutOption[] options) => GUI.Toolbar(selected, texts);
-        public static int Toolbar(int selected, string[] texts, GUIStyle style, params GUILayoutOption[] options) => GUI.Toolbar(selected, texts);
         public static void Space(float pixels) { }
         public static void FlexibleSpace() { }
         public static void BeginHorizontal(params GUILayoutOption[] options) => GUI.BeginRow();
@@ -325,7 +314,6 @@ namespace UnityEngine
         public GUIStyle box { get; set; } = new GUIStyle();
         public GUIStyle button { get; set; } = new GUIStyle();
         public GUIStyle window { get; set; } = new GUIStyle();
-        public GUIStyle toggle { get; set; } = new GUIStyle();
     }
 
     public class Event

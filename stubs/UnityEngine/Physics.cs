@@ -9,7 +9,6 @@ namespace UnityEngine
     {
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
-        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
 
         private (Vector3, Quaternion, Vector3, Vector3, Vector3) _key;
         private Bounds _bounds;

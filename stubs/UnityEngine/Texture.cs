@@ -31,14 +31,13 @@ namespace UnityEngine
                 if (_white == null)
                 {
                     _white = new Texture2D(4, 4);
-                    _white.SetPixels(Array.ConvertAll(_white._pixels, _ => Color.white));
+                    Array.Fill(_white._pixels, Color.white);
                 }
                 return _white;
             }
         }
 
         public void SetPixel(int x, int y, Color c) => _pixels[y * width + x] = c;
-        public void SetPixels(Color[] colors) => Array.Copy(colors, _pixels, _pixels.Length);
         public void Apply() { }
 
         /// <summary>RGBA PNG of the pixels (the bottom row is the last one in the file, as in Unity).</summary>
