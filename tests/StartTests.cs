@@ -18,4 +18,17 @@ public class StartTests
         Assert.True(File.Exists(Path.Combine(Play.Dir, "BepInEx", "config", "LivingWorld", "worlds", "Alpha.vdd")));
         Assert.True(File.Exists(Play.CfgPath));
     }
+
+    [Fact]
+    public void ASecondWorldInTheSameProcessLoadsItsOwnData()
+    {
+        Play.Start("Alpha");
+        Play.Run("devcommands", "vd_data_set marker alpha");
+        Play.Restart("Beta");
+        string beta = Play.Run("vd_status", "vd_data_get marker");
+        Assert.Contains("World data: Beta", beta);
+        Assert.Contains("marker is not set", beta);
+        Play.Restart("Alpha");
+        Assert.Contains("marker = alpha", Play.Run("vd_data_get marker"));
+    }
 }

@@ -220,8 +220,10 @@ namespace ValheimDynasty.Villages
         /// <summary>The hammer in the player's hand.</summary>
         private static bool HoldsHammer(Player p)
         {
-            ItemDrop.ItemData item = p.GetCurrentWeapon();
-            return item != null && item.m_dropPrefab != null && item.m_dropPrefab.name == "Hammer";
+            // GetCurrentWeapon passes tools over, so the equipped flag of the pack's items is read.
+            foreach (ItemDrop.ItemData item in p.GetInventory().GetAllItems())
+                if (item.m_equipped && item.m_dropPrefab != null && item.m_dropPrefab.name == "Hammer") return true;
+            return false;
         }
     }
 }

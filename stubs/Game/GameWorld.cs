@@ -64,6 +64,12 @@ public static class GameWorld
         Player player = game.SpawnPlayer(spawn, LocalPlayerName, (uint)(LocalPlayerName + worldName).GetStableHashCode());
         System.Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "[World] {0} (seed {1}): {2} is at the sacrificial stones ({3:0}, {4:0}, {5:0}); a pond lies at ({6:0}, {7:0}); day length {8} s.",
             worldName, world.m_seed, player.GetPlayerName(), spawn.x, spawn.y, spawn.z, WorldGenerator.instance.Pond.x, WorldGenerator.instance.Pond.y, EnvMan.instance.m_dayLengthSec));
+        List<string> landmarks = new List<string>();
+        foreach (LocationInstance location in ZoneSystem.instance.m_locationInstances.Values)
+        {
+            landmarks.Add(string.Format(CultureInfo.InvariantCulture, "{0} ({1:0}, {2:0})", location.m_location.m_prefabName, location.m_position.x, location.m_position.z));
+        }
+        System.Console.WriteLine("[World] Landmarks: " + string.Join(", ", landmarks));
         SeedAround(spawn, world.m_seed);
     }
 
@@ -98,6 +104,7 @@ public static class GameWorld
         if (ZNet.instance != null)
         {
             ZNet.instance.Save(true);
+            Object.DestroyImmediate(ZNet.instance.gameObject);
         }
         Engine.Quit();
         ZDOMan.instance = null;

@@ -256,7 +256,6 @@ namespace UnityEngine
     {
         public string text;
 
-        public GUIContent() : this("") { }
         public GUIContent(string text) { this.text = text ?? ""; }
     }
 
