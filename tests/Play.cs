@@ -33,6 +33,9 @@ internal static class Play
     {
         Quit();
         Directory.SetCurrentDirectory(Dir);
+        // The plug-in keeps its data folder for the run, as one game process has one; each test world has its own.
+        typeof(ValheimDynasty.DynastyPlugin).Assembly.GetType("ValheimDynasty.Core.Folders")
+            .GetField("_root", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
         _out = new StringWriter();
         System.Console.SetOut(_out);
         HostProgram.Start(world);
