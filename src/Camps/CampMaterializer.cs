@@ -151,6 +151,9 @@ namespace ValheimDynasty.Camps
             if (pre != null && n > 0) inv.AddItem(pre, n);
         }
 
+        /// <summary>Forgets this session's deliveries and timers on leaving a world, so camps of the next world (with the same ids) start fresh.</summary>
+        public static void ResetSession() { Delivered.Clear(); LoadedSince.Clear(); LostAt.Clear(); }
+
         /// <summary>A camp was just taken: hold off repopulating it for a short while.</summary>
         public static void JustLost(string campId) { LostAt[campId] = Time.time; }
 

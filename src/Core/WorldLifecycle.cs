@@ -53,6 +53,7 @@ namespace ValheimDynasty.Core
             ModData.Unload();
             ValheimDynasty.Net.NetSync.ResetSession();
             Camps.CampSim.ResetSession();
+            Camps.CampMaterializer.ResetSession();
             Quests.QuestSim.ResetSession();
             Quests.QuestWorld.ResetSession();
             Villages.TownManager.ResetSession();

@@ -69,7 +69,7 @@ public static class GameContent
         Prefabs.Add(go);
         if (kind != "terrain")
         {
-            go.AddComponent<ZNetView>();
+            go.AddComponent<ZNetView>().m_persistent = kind != "player";
         }
         switch (kind)
         {
@@ -84,7 +84,7 @@ public static class GameContent
             case "rock5": MakeRock(go, a, true); break;
             case "stump": MakeStump(go, a); break;
             case "creature": MakeCreature(go, a); break;
-            case "player": Unarmed(go.AddComponent<Player>(), a); Collide(go, a, "character", new Vector3(0.8f, 1.8f, 0.8f)); break;
+            case "player": Unarmed(go.AddComponent<Player>(), a).m_health = Num(a, "health", 25f); Collide(go, a, "character", new Vector3(0.8f, 1.8f, 0.8f)); break;
             default: throw new InvalidDataException("content.txt: unknown kind " + kind);
         }
         foreach (string type in Str(a, "with", "").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))

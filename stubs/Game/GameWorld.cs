@@ -1,6 +1,7 @@
-// Stand-in for the game's world start and exit: builds a solo/host world (network, terrain, content, weather, UI, the local player) and seeds the ground round the spawn.
+// Stand-in for the game's world start and exit: builds a solo/host world (network, terrain, content, weather, UI, the local player with its saved character data) and seeds the ground round the spawn (a saved world gets its objects back instead); on exit the character and the world are saved.
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 using UnityEngine;
 
 public static class GameWorld
@@ -32,7 +33,7 @@ public static class GameWorld
         Terminal.m_cheat = false;
         s_joined = 0;
         World world = new World(worldName);
-        long session = 1000000L + (uint)world.m_seed % 9000000L;
+        long session = new System.Random().Next(1000000, 10000000);
         new ZDOMan(session);
         ZNet znet = new GameObject("_ZNet").AddComponent<ZNet>();
         znet.m_world = world;
@@ -44,6 +45,7 @@ public static class GameWorld
         new GameObject("_ZoneSystem").AddComponent<ZoneSystem>();
         new GameObject("_ObjectDB").AddComponent<ObjectDB>();
         new GameObject("_ZNetScene").AddComponent<ZNetScene>();
+        int restored = znet.LoadWorld();
         new GameObject("_EnvMan").AddComponent<EnvMan>();
         Game game = new GameObject("_Game").AddComponent<Game>();
         GameObject gui = new GameObject("_GameGUI");
@@ -62,6 +64,7 @@ public static class GameWorld
 
         Vector3 spawn = Ground(0f, 0f);
         Player player = game.SpawnPlayer(spawn, LocalPlayerName, (uint)(LocalPlayerName + worldName).GetStableHashCode());
+        LoadCharacter(player);
         System.Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "[World] {0} (seed {1}): {2} is at the sacrificial stones ({3:0}, {4:0}, {5:0}); a pond lies at ({6:0}, {7:0}); day length {8} s.",
             worldName, world.m_seed, player.GetPlayerName(), spawn.x, spawn.y, spawn.z, WorldGenerator.instance.Pond.x, WorldGenerator.instance.Pond.y, EnvMan.instance.m_dayLengthSec));
         List<string> landmarks = new List<string>();
@@ -70,7 +73,14 @@ public static class GameWorld
             landmarks.Add(string.Format(CultureInfo.InvariantCulture, "{0} ({1:0}, {2:0})", location.m_location.m_prefabName, location.m_position.x, location.m_position.z));
         }
         System.Console.WriteLine("[World] Landmarks: " + string.Join(", ", landmarks));
-        SeedAround(spawn, world.m_seed);
+        if (restored < 0)
+        {
+            SeedAround(spawn, world.m_seed);
+        }
+        else
+        {
+            System.Console.WriteLine("[World] " + restored + " objects kept from the last visit.");
+        }
     }
 
     /// <summary>Another player joins this host and stands at x, z.</summary>
@@ -101,6 +111,7 @@ public static class GameWorld
     /// <summary>Leaves the world as the game does: the world is saved, then every object goes.</summary>
     public static void Quit()
     {
+        SaveCharacter(Player.m_localPlayer);
         if (ZNet.instance != null)
         {
             ZNet.instance.Save(true);
@@ -110,6 +121,39 @@ public static class GameWorld
         ZDOMan.instance = null;
         ZRoutedRpc.instance = null;
         WorldGenerator.instance = null;
+    }
+
+    private static string CharacterFile(Player player) => Path.Combine(Directory.GetCurrentDirectory(), "characters_local", player.GetPlayerName() + ".fch");
+
+    private static void SaveCharacter(Player player)
+    {
+        if (player == null)
+        {
+            return;
+        }
+        List<string> lines = new List<string>();
+        foreach (KeyValuePair<string, string> entry in player.m_customData)
+        {
+            lines.Add(System.Uri.EscapeDataString(entry.Key) + "\t" + System.Uri.EscapeDataString(entry.Value ?? ""));
+        }
+        Directory.CreateDirectory(Path.GetDirectoryName(CharacterFile(player)));
+        File.WriteAllLines(CharacterFile(player), lines);
+    }
+
+    private static void LoadCharacter(Player player)
+    {
+        if (!File.Exists(CharacterFile(player)))
+        {
+            return;
+        }
+        foreach (string line in File.ReadAllLines(CharacterFile(player)))
+        {
+            string[] parts = line.Split('\t');
+            if (parts.Length == 2)
+            {
+                player.m_customData[System.Uri.UnescapeDataString(parts[0])] = System.Uri.UnescapeDataString(parts[1]);
+            }
+        }
     }
 
     private static Vector3 Ground(float x, float z) => new Vector3(x, ZoneSystem.instance.GetGroundHeight(new Vector3(x, 0f, z)), z);

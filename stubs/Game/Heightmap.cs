@@ -1,6 +1,7 @@
 // Stand-in for the game's Heightmap: the world's terrain (one piece covering it all): generated height, levelled spots, cultivated ground, biomes.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using UnityEngine;
 
 public class Heightmap : MonoBehaviour
@@ -85,6 +86,29 @@ public class Heightmap : MonoBehaviour
 
     /// <summary>Paints the ground within radius of center as cultivated (true) or plain (false).</summary>
     public void PaintTerrain(Vector3 center, float radius, bool cultivated) => Add(new Modifier { Center = center, Radius = radius, Cultivated = cultivated });
+
+    /// <summary>The levelled and painted spots, kept in the world file.</summary>
+    internal void Save(BinaryWriter w)
+    {
+        w.Write(_modifiers.Count);
+        foreach (Modifier m in _modifiers)
+        {
+            w.Write(m.Center.x);
+            w.Write(m.Center.y);
+            w.Write(m.Center.z);
+            w.Write(m.Radius);
+            w.Write(m.Level);
+            w.Write(m.Cultivated);
+        }
+    }
+
+    internal void Load(BinaryReader r)
+    {
+        for (int n = r.ReadInt32(); n > 0; n--)
+        {
+            Add(new Modifier { Center = new Vector3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle()), Radius = r.ReadSingle(), Level = r.ReadBoolean(), Cultivated = r.ReadBoolean() });
+        }
+    }
 
     private void Add(Modifier m)
     {

@@ -5,7 +5,7 @@ using UnityEngine;
 
 public partial class Player : Humanoid
 {
-    private const float InteractRange = 3f;
+    private const float InteractRange = 4f;
     private const float RespawnDelay = 10f;
     private static readonly List<Player> s_players = new List<Player>();
 
@@ -138,6 +138,7 @@ public partial class Player : Humanoid
                 continue;
             }
             Vector3 offset = b.transform.position - transform.position;
+            offset.y = 0f;
             float d = offset.magnitude;
             float score = Vector3.Dot(transform.forward, offset) >= 0f ? d : d + InteractRange;
             if (d <= InteractRange && score < bestScore)

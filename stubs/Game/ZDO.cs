@@ -1,5 +1,7 @@
 // Stand-in for the game's ZDO: a networked object's typed values by name or hash, its owner, position and rotation.
+using System;
 using System.Collections.Generic;
+using System.IO;
 using UnityEngine;
 
 public class ZDO
@@ -128,6 +130,79 @@ public class ZDO
     public ZDOID GetZDOID(int hash) => _ids.TryGetValue(hash, out ZDOID v) ? v : ZDOID.None;
 
     private static void Put<T>(Dictionary<int, T> values, int hash, T value) => values[hash] = value;
+
+    /// <summary>Kept in the world file (the ZNetView's m_persistent).</summary>
+    internal bool Persistent;
+
+    internal void Save(BinaryWriter w)
+    {
+        w.Write(m_uid.UserID);
+        w.Write(m_uid.ID);
+        w.Write(_prefab);
+        WriteVec(w, _position);
+        WriteQuat(w, _rotation);
+        Write(w, _floats, w.Write);
+        Write(w, _ints, w.Write);
+        Write(w, _longs, w.Write);
+        Write(w, _strings, w.Write);
+        Write(w, _vecs, v => WriteVec(w, v));
+        Write(w, _quats, q => WriteQuat(w, q));
+        Write(w, _bytes, b => { w.Write(b.Length); w.Write(b); });
+        Write(w, _ids, id => { w.Write(id.UserID); w.Write(id.ID); });
+    }
+
+    internal static ZDO Load(BinaryReader r)
+    {
+        ZDO zdo = new ZDO(new ZDOID(r.ReadInt64(), r.ReadUInt32()), Vector3.zero);
+        zdo._prefab = r.ReadInt32();
+        zdo._position = ReadVec(r);
+        zdo._rotation = new Quaternion(r.ReadSingle(), r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
+        Read(r, zdo._floats, r.ReadSingle);
+        Read(r, zdo._ints, r.ReadInt32);
+        Read(r, zdo._longs, r.ReadInt64);
+        Read(r, zdo._strings, r.ReadString);
+        Read(r, zdo._vecs, () => ReadVec(r));
+        Read(r, zdo._quats, () => new Quaternion(r.ReadSingle(), r.ReadSingle(), r.ReadSingle(), r.ReadSingle()));
+        Read(r, zdo._bytes, () => r.ReadBytes(r.ReadInt32()));
+        Read(r, zdo._ids, () => new ZDOID(r.ReadInt64(), r.ReadUInt32()));
+        return zdo;
+    }
+
+    private static void Write<T>(BinaryWriter w, Dictionary<int, T> values, Action<T> write)
+    {
+        w.Write(values.Count);
+        foreach (KeyValuePair<int, T> kv in values)
+        {
+            w.Write(kv.Key);
+            write(kv.Value);
+        }
+    }
+
+    private static void Read<T>(BinaryReader r, Dictionary<int, T> values, Func<T> read)
+    {
+        for (int n = r.ReadInt32(); n > 0; n--)
+        {
+            int key = r.ReadInt32();
+            values[key] = read();
+        }
+    }
+
+    private static void WriteVec(BinaryWriter w, Vector3 v)
+    {
+        w.Write(v.x);
+        w.Write(v.y);
+        w.Write(v.z);
+    }
+
+    private static void WriteQuat(BinaryWriter w, Quaternion q)
+    {
+        w.Write(q.x);
+        w.Write(q.y);
+        w.Write(q.z);
+        w.Write(q.w);
+    }
+
+    private static Vector3 ReadVec(BinaryReader r) => new Vector3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
 
     public override string ToString() => m_uid.ToString();
 }

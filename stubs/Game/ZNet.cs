@@ -1,6 +1,7 @@
-// Stand-in for the game's ZNet: the session of a solo/host game (server and local client at once), its peers, world and network clock.
+// Stand-in for the game's ZNet: the session of a solo/host game (server and local client at once), its peers, world and network clock; saving keeps the world (clock, keys, terrain, objects) in worlds_local/<name>.db.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -11,6 +12,7 @@ public class ZNet : MonoBehaviour
     public List<string> m_adminList = new List<string>();
     private readonly List<ZNetPeer> m_peers = new List<ZNetPeer>();
     private double m_netTime;
+    public bool m_isServer = true;
 
     private void Awake()
     {
@@ -34,13 +36,62 @@ public class ZNet : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Save(bool sync)
     {
+        if (m_world != null && ZDOMan.instance != null)
+        {
+            foreach (Container c in UnityEngine.Object.FindObjectsOfType<Container>())
+            {
+                c.Save();
+            }
+            Directory.CreateDirectory(Path.GetDirectoryName(WorldFile()));
+            using (BinaryWriter w = new BinaryWriter(File.Create(WorldFile())))
+            {
+                w.Write(m_netTime);
+                HashSet<string> keys = ZoneSystem.instance != null ? ZoneSystem.instance.GlobalKeys : new HashSet<string>();
+                w.Write(keys.Count);
+                foreach (string key in keys)
+                {
+                    w.Write(key);
+                }
+                Heightmap terrain = Heightmap.FindHeightmap(Vector3.zero);
+                if (terrain != null)
+                {
+                    terrain.Save(w);
+                }
+                else
+                {
+                    w.Write(0);
+                }
+                ZDOMan.instance.Save(w);
+            }
+        }
         if (MessageHud.instance != null)
         {
             MessageHud.instance.ShowMessage(MessageHud.MessageType.TopLeft, "World saved");
         }
     }
 
-    public bool IsServer() => true;
+    /// <summary>Brings back the saved world (clock, global keys, terrain, objects); the number of objects, or -1 when there is none.</summary>
+    internal int LoadWorld()
+    {
+        if (!File.Exists(WorldFile()))
+        {
+            return -1;
+        }
+        using (BinaryReader r = new BinaryReader(File.OpenRead(WorldFile())))
+        {
+            m_netTime = r.ReadDouble();
+            for (int n = r.ReadInt32(); n > 0; n--)
+            {
+                ZoneSystem.instance.SetGlobalKey(r.ReadString());
+            }
+            Heightmap.FindHeightmap(Vector3.zero).Load(r);
+            return ZDOMan.instance.Load(r);
+        }
+    }
+
+    private string WorldFile() => Path.Combine(Directory.GetCurrentDirectory(), "worlds_local", m_world.m_name + ".db");
+
+    public bool IsServer() => m_isServer;
 
     public bool IsDedicated() => false;
 

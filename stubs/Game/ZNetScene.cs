@@ -20,6 +20,27 @@ public partial class ZNetScene : MonoBehaviour
         }
     }
 
+    /// Builds the objects of the ZDOs brought back from the world file, once their prefabs exist.
+    private void Update()
+    {
+        if (ZDOMan.instance == null || ZDOMan.instance.Unbuilt.Count == 0)
+        {
+            return;
+        }
+        foreach (ZDO zdo in ZDOMan.instance.Unbuilt.ToArray())
+        {
+            GameObject prefab = GetPrefab(zdo.GetPrefab());
+            if (prefab == null)
+            {
+                continue;
+            }
+            ZDOMan.instance.Unbuilt.Remove(zdo);
+            ZNetView.m_initZDO = zdo;
+            Object.Instantiate(prefab, zdo.GetPosition(), zdo.GetRotation());
+            ZNetView.m_initZDO = null;
+        }
+    }
+
     private void OnDestroy()
     {
         if (instance == this)

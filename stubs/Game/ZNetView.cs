@@ -10,6 +10,8 @@ public class ZNetView : MonoBehaviour
     public ZDO.ObjectType m_type;
     private ZDO m_zdo;
     private Dictionary<int, Delegate> m_functions = new Dictionary<int, Delegate>();
+    /// <summary>The ZDO the next object ZNetScene builds takes instead of a new one.</summary>
+    internal static ZDO m_initZDO;
 
     private void Awake()
     {
@@ -19,8 +21,17 @@ public class ZNetView : MonoBehaviour
         {
             return;
         }
-        m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, Utils.GetPrefabName(gameObject).GetStableHashCode());
-        m_zdo.SetRotation(transform.rotation);
+        if (m_initZDO != null)
+        {
+            m_zdo = m_initZDO;
+            m_initZDO = null;
+        }
+        else
+        {
+            m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, Utils.GetPrefabName(gameObject).GetStableHashCode());
+            m_zdo.SetRotation(transform.rotation);
+        }
+        m_zdo.Persistent = m_persistent;
         if (ZNetScene.instance != null)
         {
             ZNetScene.instance.AddInstance(m_zdo, this);

@@ -120,4 +120,6 @@ public class ZoneSystem : MonoBehaviour
     public bool GetGlobalKey(string name) => m_globalKeys.Contains(name);
 
     public void SetGlobalKey(string name) => m_globalKeys.Add(name);
+
+    internal HashSet<string> GlobalKeys => m_globalKeys;
 }

@@ -121,7 +121,8 @@ public static class HostProgram
             return false;
         }
         Engine.HoldKeys(keys.ToArray());
-        Frames(1, FrameTime);
+        // A second frame lets the keys go, so the next :key of the same key is a new press.
+        Frames(2, FrameTime);
         return true;
     }
 

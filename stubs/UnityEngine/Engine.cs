@@ -77,6 +77,7 @@ namespace UnityEngine
             Coroutines.Clear();
             GUI.Clear();
             Input.Clear();
+            Time.LevelLoaded();
         }
 
         public static GameObject NewPrefab(string name) => new GameObject(name, true);
@@ -417,7 +418,11 @@ namespace UnityEngine
 
         /// <summary>Seconds of stand-in time (the frames' deltas added up), not the wall clock.</summary>
         public static float realtimeSinceStartup => time;
-        public static float timeSinceLevelLoad => time;
+        public static float timeSinceLevelLoad => time - _levelStart;
+        private static float _levelStart;
+
+        /// <summary>Leaving the world loads the menu scene: level time starts again.</summary>
+        internal static void LevelLoaded() => _levelStart = time;
 
         internal static void Advance(float dt)
         {

@@ -151,7 +151,10 @@ namespace UnityEngine
                 {
                     result = i;
                 }
-                parts.Add("[" + Plain(texts[i]) + "]" + (i == selected ? "*" : ""));
+            }
+            for (int i = 0; i < texts.Length; i++)
+            {
+                parts.Add("[" + Plain(texts[i]) + "]" + (i == result ? "*" : ""));
             }
             Emit(string.Join(" ", parts));
             return result;

@@ -1,0 +1,142 @@
+using System.Linq;
+using System.Text.RegularExpressions;
+using ValheimDynasty.Villagers;
+using ValheimDynasty.Villages;
+using Xunit;
+
+/// <summary>The town at work: building, catch-up, learning and progression, the village commands, the alarm.</summary>
+public class TownTests
+{
+    private static int Num(string text, string pattern)
+    {
+        Match m = Regex.Match(text, pattern);
+        return m.Success ? int.Parse(m.Groups[1].Value) : 0;
+    }
+
+    /// <summary>A village with a totem at (60, 60), three villagers and a chest of the player's.</summary>
+    private static string Town(params string[] cfg)
+    {
+        Play.Start("Beta", cfg);
+        return Play.Run("devcommands", ":goto 60 60", "vd_place VD_VillageTotem 0 0", "vd_villager_spawn 3", "vd_place piece_chest_wood 2 2", ":wait 6");
+    }
+
+    [Fact]
+    public void VillagersClearLevelAndBuildTheHutPayingFromTheChest()
+    {
+        Town();
+        // A tree and a rock dropped on the hut's site.
+        Play.Run("vd_villager_arm AxeStone", ":goto 49 55", "vd_spawn_at Beech1 5 0", "vd_spawn_at Rock_3 5 2", ":goto 60 60", ":wait 6");
+        string before = Play.Run("vd_village_give Wood 100", "vd_village_give Stone 20", ":wait 10", "vd_sites");
+        Assert.Contains("(hut blocked by: Beech1, Rock_3)", before);
+        int levelBefore = Num(before, @"(\d+) squares level");
+
+        string after = Play.Run(":wait 150", "vd_sites", "vd_village");
+        Assert.DoesNotContain("blocked by", after);
+        Assert.True(Num(after, @"(\d+) squares level") > levelBefore, after);
+        Assert.True(Num(after, @"hut 6 m.*built (\d+)/49") > 0, after);
+        // The wood for it came out of the chest.
+        Assert.True(Num(after, @"chest\(s\):.*Wood (\d+)") < 100, after);
+    }
+
+    [Fact]
+    public void ComingBackAfterTimeAwayStocksTheChestsAndBuildsTheMissedHours()
+    {
+        // No camps, so no raid comes while the town is away.
+        Town("[13 - Camps]", "EnableCamps = false");
+        Assert.Contains("Viking's village height", Play.Run("vd_village_give Wood 30", ":wait 30", "vd_sites"));
+        string log = Play.Run("vd_skipdays 3");
+        // Three days away count as the two-day cap; the player quits and comes back.
+        log += Play.Restart("Beta");
+        log += Play.Run(":goto 60 60", ":wait 60");
+        string village = Play.Run("vd_village");
+        Assert.Contains("caught up on 48 hours away", log);
+        Assert.True(Num(log, @"caught up on 48 hours away: cleared \d+, levelled \d+, built (\d+) piece") > 0, log);
+        // Three jobless villagers gather 48 stone each, capped at 120 for the town.
+        int stone = Num(village, @"chest\(s\):.*Stone (\d+)");
+        Assert.InRange(stone, 100, 120);
+        Assert.True(Regex.Matches(village, @"^  \S+: ", RegexOptions.Multiline).Count >= 3, village);
+    }
+
+    [Fact]
+    public void TheVillageLearnsFromMembersAndMaterialsAndGrowsWithTheBossesBeaten()
+    {
+        Play.Start("Beta");
+        string members = Play.Run("devcommands", ":goto 60 60", "vd_give Wood 10", "vd_place VD_VillageTotem 0 0", ":wait 20",
+            "vd_recipe Club AxeStone");
+        Assert.Contains("from its members", members);
+        Assert.Contains("RECIPE Club ($item_club): enabled True, onlyOne False, station none, armor 0; Wood:6(+1/lvl)[none in town] ; village knows: True", members);
+        Assert.Contains("Stone:4(+1/lvl)[none in town] ; village knows: False", members);
+
+        string materials = Play.Run("vd_place piece_chest_wood 2 2", ":wait 6", "vd_village_give Wood 10", "vd_village_give Stone 10", ":wait 25", "vd_recipe AxeStone");
+        Assert.Contains("Wood:5(+1/lvl) Stone:4(+1/lvl) ; village knows: True", materials);
+
+        // Base 4 villagers, 3 more for each boss down.
+        Assert.Contains("beds needed: 4", Play.Run("vd_villager_spawn 6", "vd_sites"));
+        Assert.Contains("beds needed: 6", Play.Run("setkey defeated_eikthyr", "vd_sites"));
+        Assert.Equal(7, VillageProgress.MaxVillagers());
+        Assert.Equal("The Elder", VillageProgress.NextBoss());
+
+        VillageInfo v = VillageInfo.At(Player.m_localPlayer.transform.position);
+        Assert.False(VillageProgress.Knows(v, "$item_sword_iron"));
+        VillagesConfig.FollowProgression.Value = false;
+        try
+        {
+            Assert.True(VillageProgress.Knows(v, "$item_sword_iron"));
+            Assert.Equal(999, VillageProgress.MaxVillagers());
+        }
+        finally
+        {
+            VillagesConfig.FollowProgression.Value = true;
+        }
+    }
+
+    [Fact]
+    public void VillageCommandsPlaceGiveMapTidyMoveAndRefuseBadInput()
+    {
+        Play.Start("Beta");
+        string bad = Play.Run("devcommands", ":goto 60 60", "vd_village_found Testville", "vd_place", "vd_place nosuch", "vd_spawn_at nosuch 1 1",
+            "vd_spawn_at Beech1", "vd_prefab_info nosuch", "vd_give", "vd_give nosuch", "vd_village_give nosuch");
+        Assert.Contains("Usage: Living World (cheat): vd_place", bad);
+        Assert.Contains("Living World: no such piece.", bad);
+        Assert.Contains("Living World: no prefab 'nosuch'.", bad);
+        Assert.Contains("vd_spawn_at <prefab> <meters forward> <meters right>", bad);
+        Assert.Contains("PREFAB nosuch: not found", bad);
+        Assert.Contains("Living World: vd_give <item prefab> [count]", bad);
+        Assert.Contains("Living World: no item called nosuch.", bad);
+        Assert.Contains("Living World: no item called nosuch", bad);
+
+        string ok = Play.Run("vd_place piece_chest_wood 3 1 90", "vd_spawn_at Beech1 5 0", "vd_prefab_info piece_chest_wood", "vd_give Wood 5", ":wait 6",
+            "vd_village_give Stone 3", "vd_village", "vd_village_map", "vd_village_tidy");
+        Assert.Contains("placed piece_chest_wood at 61.0 63.0 as Viking's.", ok);
+        Assert.Contains("placed Beech1 5 m ahead, 0 m right.", ok);
+        Assert.Contains("PREFAB piece_chest_wood: '$piece_chest_wood' min (-0.7,0,-0.4) max (0.7,0.8,0.4) cost Wood:10", ok);
+        Assert.Equal(5, Player.m_localPlayer.GetInventory().CountItems("$item_wood"));
+        Assert.Contains("put 3 Stone in the chest.", ok);
+        Assert.Contains("1 chest(s): Stone 3", ok);
+        Assert.Contains("MAP piece piece_chest_wood 61.00 63.00 90 1.40 0.80 player", ok);
+        Assert.Contains("Living World: wrote 1 pieces to the log.", ok);
+        Assert.Contains("Tidied the camp:", ok);
+
+        string moved = Play.Run("vd_village_move", "vd_village_move 100 100");
+        Assert.Contains("Living World: Moved Testville", moved);
+        Assert.Contains("stand in the village you want to move.", moved);
+        Assert.NotNull(VillageInfo.All().FirstOrDefault(x => x.Name == "Testville" && (x.Center.x != 60f || x.Center.z != 60f)));
+    }
+
+    [Fact]
+    public void RaidersRaiseTheAlarmWhichLapsesOnceTheyAreGone()
+    {
+        Play.Start("Beta", "[1 - Client]", "VerboseLog = true");
+        Play.Run("devcommands", ":goto 60 60", "vd_village_found Testville", "vd_villager_spawn 2", "vd_villager_job Guard all");
+        Assert.Equal("no alarm", VillageAlarm.Describe());
+        string raid = Play.Run("vd_raid 3 20", ":wait 5");
+        Assert.Matches(@"Village alarm: \S+ spotted Bandit at", raid);
+        Assert.Contains("Working -> Fighting (threat Bandit", raid);
+        Assert.StartsWith("alarm: ", VillageAlarm.Describe());
+        Assert.NotNull(VillageAlarm.Near(new UnityEngine.Vector3(60f, 0f, 60f), 30f));
+
+        Play.Run("vd_kill_bandits", ":wait 14");
+        Assert.Equal("no alarm", VillageAlarm.Describe());
+        Assert.Null(VillageAlarm.Near(new UnityEngine.Vector3(60f, 0f, 60f), 30f));
+    }
+}
