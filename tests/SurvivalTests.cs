@@ -108,12 +108,21 @@ public class SurvivalTests
     }
 
     [Fact]
-    public void SleepingHalvesDrainAndRestoresEnergy()
+    public void SleepingThroughTheNightHalvesDrainAndRestoresEnergy()
     {
         Play.Start("Alpha");
         Play.Run("devcommands", "vd_place bed 2", ":goto 0 1", ":use", ":wait 900", "vd_needs_set 50 50 50", ":use");
         Assert.True(Player.m_localPlayer.InBed());
-        Assert.Contains("Hunger 45%, Thirst 42%, Energy 100%", Play.Run(":wait 300", "vd_needs"));
+        double asleep = ZNet.instance.GetTimeSeconds();
+        // Once everyone sleeps the game skips to morning; the whole night is credited at the sleeping rates.
+        string run = Play.Run(":wait 5", "vd_needs", "vd_status");
+        Assert.False(Player.m_localPlayer.InBed());
+        Assert.Contains("Spring day 2 (day 2)", run);
+        double night = (ZNet.instance.GetTimeSeconds() - asleep) / 1800.0;
+        Match m = Regex.Match(run, @"Hunger (\d+)%, Thirst (\d+)%, Energy 100%");
+        Assert.True(m.Success, run);
+        Assert.InRange(int.Parse(m.Groups[1].Value), 50 - 30 * night - 1, 50 - 30 * night + 1);
+        Assert.InRange(int.Parse(m.Groups[2].Value), 50 - 45 * night - 1, 50 - 45 * night + 1);
     }
 
     [Fact]
@@ -204,6 +213,7 @@ public class SurvivalTests
         string[] tabs = { "Start here", "Keys", "Your village", "Villagers & jobs", "Building & growth", "Wandering traders & camps",
             "Jobs, taxes & trade", "Raids & war", "Survival & seasons", "Settings & servers" };
         foreach (string tab in tabs) Assert.Contains("[" + tab + "]", Engine.Screen);
+        Play.Run(":click Start here");
         Assert.Contains("Your first hour", Screen());
         Play.Run(":click Survival & seasons");
         Assert.Contains("Drink with [Y]", Screen());

@@ -1,4 +1,5 @@
-// Stand-in for the game's Game: the running game session; spawns the local player (the intro plays on a first spawn unless skipped).
+// Stand-in for the game's Game: the running game session; spawns the local player (the intro plays on a first spawn unless skipped) and skips the night once every player sleeps.
+using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -13,6 +14,31 @@ public class Game : MonoBehaviour
     private void Awake()
     {
         instance = this;
+    }
+
+    private float _sleepTime;
+    private float _wakeAt = -1f;
+
+    private void Update()
+    {
+        List<Player> players = Player.GetAllPlayers();
+        if (_wakeAt >= 0f && Time.time >= _wakeAt)
+        {
+            _wakeAt = -1f;
+            players.FindAll(p => p.InBed()).ForEach(p => p.AttachStop());
+        }
+        bool allAsleep = players.Count > 0 && players.TrueForAll(p => p.InBed());
+        _sleepTime = allAsleep && EnvMan.IsNight() && _wakeAt < 0f ? _sleepTime + Time.deltaTime : 0f;
+        if (_sleepTime < 3f || ZNet.instance == null || EnvMan.instance == null)
+        {
+            return;
+        }
+        double day = EnvMan.instance.m_dayLengthSec;
+        double now = ZNet.instance.GetTimeSeconds();
+        double morning = (System.Math.Floor(now / day) + (now % day > day * 0.5 ? 1 : 0)) * day + day * 0.26;
+        ZNet.instance.SetNetTime(morning);
+        _sleepTime = 0f;
+        _wakeAt = Time.time + 1f;
     }
 
     private void OnDestroy()
