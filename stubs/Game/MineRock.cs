@@ -1,7 +1,15 @@
-// Stand-in for the game's MineRock and MineRock5: rock and ore deposits that pickaxe blows break into their drops.
+// Stand-in for the game's MineRock and MineRock5: rock and ore deposits that pickaxe blows break into their drops (their shared part is Rock).
 using UnityEngine;
 
-public partial class MineRock : MonoBehaviour, IDestructible, Hoverable
+public class MineRock : Rock
+{
+}
+
+public class MineRock5 : Rock
+{
+}
+
+public abstract class Rock : MonoBehaviour, IDestructible, Hoverable
 {
     public string m_name = "Rock";
     public float m_health = 100f;
@@ -17,9 +25,9 @@ public partial class MineRock : MonoBehaviour, IDestructible, Hoverable
 
     public void Damage(HitData hit)
     {
-        if (Rock.Hit(m_nview, hit, m_health, m_minToolTier))
+        if (Hit(m_nview, hit, m_health, m_minToolTier))
         {
-            Rock.Break(m_nview, m_dropItems);
+            Break(m_nview, m_dropItems);
         }
     }
 
@@ -32,44 +40,8 @@ public partial class MineRock : MonoBehaviour, IDestructible, Hoverable
     {
         return Localization.instance != null ? Localization.instance.Localize(m_name) : m_name;
     }
-}
 
-public partial class MineRock5 : MonoBehaviour, IDestructible, Hoverable
-{
-    public string m_name = "Rock";
-    public float m_health = 100f;
-    public int m_minToolTier;
-    public DropTable m_dropItems = new DropTable();
-    public EffectList m_destroyedEffect = new EffectList();
-    private ZNetView m_nview;
-
-    private void Awake()
-    {
-        m_nview = GetComponent<ZNetView>();
-    }
-
-    public void Damage(HitData hit)
-    {
-        if (Rock.Hit(m_nview, hit, m_health, m_minToolTier))
-        {
-            Rock.Break(m_nview, m_dropItems);
-        }
-    }
-
-    public string GetHoverText()
-    {
-        return GetHoverName();
-    }
-
-    public string GetHoverName()
-    {
-        return Localization.instance != null ? Localization.instance.Localize(m_name) : m_name;
-    }
-}
-
-internal static class Rock
-{
-    public static bool Hit(ZNetView nview, HitData hit, float maxHealth, int minToolTier)
+    private static bool Hit(ZNetView nview, HitData hit, float maxHealth, int minToolTier)
     {
         if (nview == null || !nview.IsValid() || hit == null || hit.m_toolTier < minToolTier || hit.m_damage.m_pickaxe <= 0f)
         {
@@ -80,7 +52,7 @@ internal static class Rock
         return health <= 0f;
     }
 
-    public static void Break(ZNetView nview, DropTable drops)
+    private static void Break(ZNetView nview, DropTable drops)
     {
         drops.DropAt(nview.transform.position);
         ZNetScene.instance.Destroy(nview.gameObject);
