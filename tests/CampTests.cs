@@ -106,7 +106,10 @@ public class CampTests
         Assert.Equal(camp.People, VillagerCharacter.All.Count(v => v != null && v.CampId == camp.Id));
 
         // Bandits head for this camp and come when the player is near; killing them earns standing.
-        string raid = Play.Run("vd_camp_raid", ":wait 3", "vd_bandits");
+        // Looked at once they have come and taken up their weapons, before the camp's people (or they and the player) have fought.
+        string raid = Play.Run("vd_camp_raid");
+        for (int i = 0; i < 30 && !raid.Contains(" are attacking "); i++) raid += Play.Run(":wait 0.1");
+        raid += Play.Run(":wait 0.5", "vd_bandits");
         Assert.Contains("bandits are heading for " + camp.Name, raid);
         Assert.Matches($@"Bandits( from \S+)? are attacking {camp.Name}! Help them!", raid);
         Assert.Matches(@"Bandit: health 60/60, (Club|AxeStone|KnifeFlint|SpearFlint),", raid);
@@ -124,7 +127,8 @@ public class CampTests
         Play.Run(string.Format(CultureInfo.InvariantCulture, ":goto {0:0} {1:0}", camp.Center.x + 150f, camp.Center.z));
         Play.Run("vd_village_found Raidby", "vd_camp_war", ":wait 3");
         Assert.True(Camp(camp.Name).Hostile);
-        Play.Run(string.Format(CultureInfo.InvariantCulture, ":goto {0:0} {1:0}", camp.Center.x, camp.Center.z - 18f), ":wait 8");
+        Play.Run(string.Format(CultureInfo.InvariantCulture, ":goto {0:0} {1:0}", camp.Center.x, camp.Center.z - 18f));
+        for (int i = 0; i < 16 && Bandits(camp) < camp.People; i++) Play.Run(":wait 0.5");
         Assert.Equal(camp.People, Bandits(camp));
         Assert.Contains(Object.FindObjectsOfType<Fireplace>(), f => Vector3.Distance(f.transform.position, camp.Center) < 15f);
         Play.Run(string.Format(CultureInfo.InvariantCulture, ":goto {0:0} {1:0}", camp.Center.x + 150f, camp.Center.z));

@@ -38,6 +38,8 @@ internal static class Play
             .GetField("_root", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
         _out = new StringWriter();
         System.Console.SetOut(_out);
+        // Loading a world takes the game a while; caches the plug-in keeps for half a second expire meanwhile.
+        UnityEngine.Engine.Frame(1f);
         HostProgram.Start(world);
         _on = true;
         return Take();

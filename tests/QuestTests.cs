@@ -74,7 +74,8 @@ public class QuestTests
         Assert.Contains("job done: Bring Resin ×5", handed);
         Assert.Equal(2, Player.m_localPlayer.GetInventory().CountItems("$item_resin"));
 
-        Play.Run(":click Close", "vd_give AxeBronze", ":equip AxeBronze", "vd_spawn_at Neck 1.5 0");
+        // Out of the camp people's reach, so that none of them kills the Neck first.
+        Play.Run(":click Close", "vd_give AxeBronze", ":equip AxeBronze", $":goto {camp.Center.x:0} {camp.Center.z - 70f:0}", "vd_spawn_at Neck 1.5 0");
         Assert.Contains("Job done: Hunt 1 Neck", Until("Job done", 6, ":attack", ":wait 1"));
 
         // The lost villager waits at the spot, follows the player home and is counted there.
@@ -104,11 +105,15 @@ public class QuestTests
     public void JobsArePostedDailyAndFailOrExpireWhenTheirDaysRunOut()
     {
         string start = Play.Start("Quests");
-        Assert.Contains("posted a job", start);
         Play.Run("devcommands");
+        // Each free place on a camp's board is filled by chance each day, so the first posting may take a day or two.
+        for (int i = 0; i < 5 && !start.Contains("posted a job"); i++) start += Play.Run("vd_skipdays 1", ":wait 1");
+        Assert.Contains("posted a job", start);
         Assert.Contains("[Open]", Play.Run("vd_quests"));
-        QuestInfo taken = QuestInfo.All().First(q => q.Type == QuestType.Deliver || q.Type == QuestType.Hunt);
-        string open = QuestInfo.All().First(q => q != taken && (q.Type == QuestType.Deliver || q.Type == QuestType.Hunt)).Id;
+        CampInfo camp = FriendlyCamp();
+        QuestInfo taken = Job("0-a", camp, QuestType.Deliver, "Resin", 5, 14);
+        string open = "0-b";
+        Board(taken, Job(open, camp, QuestType.Hunt, "Boar", 3, 15));
         Assert.Contains("job taken", Ask(Me, VillageNet.Action.QuestAccept, taken.Id, p => p.Write(false))[0]);
 
         string later = Play.Run("vd_skipdays 5", ":wait 1", "vd_quests", ":key F6", ":screen");

@@ -66,7 +66,7 @@ public class RecruitTests
     {
         Play.Start("Alpha", NoWanderers);
         Play.Run("devcommands", ":goto 200 0", "vd_village_found Testby", ":goto 195 0", "vd_wanderer_spawn 2 5",
-            "vd_give Coins 100", "vd_give Wood 20", "vd_give RawMeat 1");
+            "vd_give Coins 200", "vd_give Wood 20", "vd_give RawMeat 1");
         foreach (VillagerCharacter w in VillagerCharacter.All.Where(Wanderer.Is))
         {
             w.Zdo2.Set(Wanderer.KFavor, "Wood:20");
@@ -79,7 +79,7 @@ public class RecruitTests
         Assert.Contains("[needed] They trust you (standing 3 / 25)", s);
 
         Play.Run(":click Sell 1 for 2 1", ":click Buy 1 for 5 1");
-        Assert.Equal(97, Count("Coins"));
+        Assert.Equal(197, Count("Coins"));
         Assert.Equal(0, Count("RawMeat"));
         Assert.Equal(1, Count("Honey"));
         Assert.Equal("Honey:1:5", a.Zdo2.GetString(Wanderer.KGoods, ""));
@@ -101,7 +101,7 @@ public class RecruitTests
         Assert.NotSame(a, b);
         string pay = Button(@"Pay \d+ coins to join");
         Assert.Contains("joins Testby!", Play.Run(":click " + pay));
-        Assert.Equal(97 - Wanderer.Price(b), Count("Coins"));
+        Assert.Equal(197 - Wanderer.Price(b), Count("Coins"));
         Assert.False(Wanderer.Is(b));
     }
 
@@ -129,19 +129,24 @@ public class RecruitTests
         Assert.Equal(people - 1, CampInfo.ById(camp.Id).People);
         Assert.False(TalkScreen.IsOpen);
 
-        // A lost villager follows only someone holding the job.
-        QuestInfo q = QuestInfo.All().First(x => x.GiverKind == 'c' && x.State == QuestState.Open);
+        // A lost villager follows only someone holding the job. Camps post jobs by chance: a press fills their boards.
+        // The job is another camp's: one from this camp would count its lost villager home at once.
+        Play.Run("vd_quests post");
+        QuestInfo q = QuestInfo.All().First(x => x.GiverKind == 'c' && x.State == QuestState.Open && x.GiverId != camp.Id);
         Play.Run("vd_wanderer_spawn 1 4");
         VillagerCharacter lost = VillagerCharacter.All.Last(Wanderer.Is);
         lost.Zdo2.Set(QuestWorld.KLost, q.Id);
-        s = Play.Run("vd_talk", ":screen");
+        // Beside it, so that vd_talk picks it rather than a camp dweller standing nearer.
+        string beside = ":goto " + (lost.transform.position.x + 1f).ToString(Inv) + " " + lost.transform.position.z.ToString(Inv);
+        s = Play.Run(beside, "vd_talk", ":screen");
         Assert.Contains("Lost villager from " + q.GiverName, s);
         Assert.Contains("Take the job at " + q.GiverName + " first", s);
         QuestNet.Accept(q.Id, false);
         Play.Run(":wait 1", ":click \"Follow me home.\"");
         Assert.Equal(Me, lost.Zdo2.GetLong(QuestWorld.KFollow, 0));
         Assert.False(TalkScreen.IsOpen);
-        Play.Run("vd_talk", ":click \"Wait here.\"");
+        beside = ":goto " + (lost.transform.position.x + 1f).ToString(Inv) + " " + lost.transform.position.z.ToString(Inv);
+        Play.Run(beside, "vd_talk", ":click \"Wait here.\"");
         Assert.Equal(0L, lost.Zdo2.GetLong(QuestWorld.KFollow, 0));
     }
 
@@ -180,8 +185,9 @@ public class RecruitTests
     public void AFarVillagesReportedBedsAndPeopleReachTheTalkScreen()
     {
         Play.Start("Alpha", NoWanderers);
+        // The village reports its beds every 30 s from a scan up to 5 s old: in 37 s one report sees the new beds.
         Play.Run("devcommands", ":goto 200 0", "vd_village_found Testby", "vd_villager_spawn 1",
-            "vd_place bed 3 0", "vd_place bed 3 3", "vd_place bed 3 -3", ":wait 31", ":goto 0 0");
+            "vd_place bed 3 0", "vd_place bed 3 3", "vd_place bed 3 -3", ":wait 37", ":goto 0 0");
         VillageInfo village = VillageInfo.All().Single();
         Assert.False(Wanderer.Loaded(village));
         Assert.Equal(2, Wanderer.FreeBeds(village));

@@ -17,7 +17,8 @@ public class TownTests
     private static string Town(params string[] cfg)
     {
         Play.Start("Beta", cfg);
-        return Play.Run("devcommands", ":goto 60 60", "vd_place VD_VillageTotem 0 0", "vd_villager_spawn 3", "vd_place piece_chest_wood 2 2", ":wait 6");
+        // The totem checks the plug-in's village list, cached for 0.5 s of game time: let the previous test's world lapse.
+        return Play.Run("devcommands", ":wait 1", ":goto 60 60", "vd_place VD_VillageTotem 0 0", "vd_villager_spawn 3", "vd_place piece_chest_wood 2 2", ":wait 6");
     }
 
     [Fact]
@@ -61,7 +62,7 @@ public class TownTests
     public void TheVillageLearnsFromMembersAndMaterialsAndGrowsWithTheBossesBeaten()
     {
         Play.Start("Beta");
-        string members = Play.Run("devcommands", ":goto 60 60", "vd_give Wood 10", "vd_place VD_VillageTotem 0 0", ":wait 20",
+        string members = Play.Run("devcommands", ":wait 1", ":goto 60 60", "vd_give Wood 10", "vd_place VD_VillageTotem 0 0", ":wait 20",
             "vd_recipe Club AxeStone");
         Assert.Contains("from its members", members);
         Assert.Contains("RECIPE Club ($item_club): enabled True, onlyOne False, station none, armor 0; Wood:6(+1/lvl)[none in town] ; village knows: True", members);

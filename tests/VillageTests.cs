@@ -19,7 +19,8 @@ public class VillageTests
     public void TotemFoundsAVillageOrIsTakenDownWithItsCostBack()
     {
         Play.Start("Alpha");
-        Play.Run("devcommands");
+        // The plug-in's village list is cached for 0.5 s of game time and may still hold the previous test's world.
+        Play.Run("devcommands", ":wait 1");
 
         // On the sacrificial stones the server refuses; the totem waits for the village, then comes down.
         string run = Play.Run(":goto 0 5", "vd_place VD_VillageTotem", ":wait 11");
