@@ -142,14 +142,16 @@ public class VillageTests
         List<TownPlanView.Entry> entries = TownPlanView.Entries(v);
         int nth = entries.FindIndex(e => e.Key == "workshop") + 1;
         Assert.True(nth > 0);
-        Vector3 before = Sites(v).First(s => s.Key == "workshop").Pos;
+        // The first building listed is the home (here the hut, whose setback is searched).
+        string first = entries[0].Key;
+        Vector3 before = Sites(v).First(s => s.Key == first).Pos;
 
         Play.Run(":key F7", ":click Buildings");
         Assert.Contains("Workshop  0/", Screen());
-        Play.Run(":click ► " + nth, ":wait 0.2");
-        Assert.Equal("workshop:0:2:0:0", ModData.Get(Blueprints.EditKey(v.Id)));
-        Assert.Contains("moved +2 m across", TownPlanView.Entries(v).Find(e => e.Key == "workshop").State);
-        Assert.Equal(2f, Vector3.Distance(before, Sites(v).First(s => s.Key == "workshop").Pos), 2);
+        Play.Run(":click ► 1", ":wait 0.2");
+        Assert.Equal(first + ":0:2:0:0", ModData.Get(Blueprints.EditKey(v.Id)));
+        Assert.Contains("moved +2 m across", TownPlanView.Entries(v).Find(e => e.Key == first).State);
+        Assert.Equal(2f, Vector3.Distance(before, Sites(v).First(s => s.Key == first).Pos), 2);
 
         Play.Run(":click Turn " + nth, ":wait 0.2", ":click Remove " + nth, ":wait 0.2");
         TownPlanView.Entry w = TownPlanView.Entries(v).Find(e => e.Key == "workshop");
@@ -165,7 +167,7 @@ public class VillageTests
         Play.Restart("Alpha");
         Play.Run(":goto 80 80");
         v = Here();
-        Assert.Equal("workshop:0:2:0:90", ModData.Get(Blueprints.EditKey(v.Id)));
+        Assert.Contains("workshop:0:0:0:90", ModData.Get(Blueprints.EditKey(v.Id)));
         Assert.Contains("turned 90°", TownPlanView.Entries(v).Find(e => e.Key == "workshop").State);
 
         // The outlines' names show only while the hammer is in hand.

@@ -849,27 +849,35 @@ namespace ValheimDynasty.Villages
                     float keep = -1f;
                     // The "H|" prefix guarantees a second field.
                     if (Stamped(villageCenter, "H|", out var ht)) float.TryParse(ht.Split('|')[1], NumberStyles.Float, CultureInfo.InvariantCulture, out keep);
+                    float readyPush = 0f;
+                    Site HutAt(float push, bool edited)
+                    {
+                        var C = new Site { Yaw = HouseYaws[0], Base = baseHeight, Plan = HutWith(1), Tag = "H|" + push.ToString(CultureInfo.InvariantCulture), Key = "hut", Make = HutWith, MinStairs = 0 };
+                        HouseFrame(villageCenter, face, 0, 6, out C.Pos, out C.Rot, push);
+                        if (edited) Edit(C, face);
+                        ResolveBase(C);
+                        C.Plan = HutWith(StairsFor(C, 1f, 0));
+                        Footings(C);
+                        return C;
+                    }
                     foreach (float push in PushBack)
                     {
                         // A stamped hut is only rebuilt at the push it was stamped with.
                         if (keep >= 0f && push != keep) continue;
-                        var C = new Site { Yaw = HouseYaws[0], Base = baseHeight, Plan = HutWith(1), Tag = "H|" + push.ToString(CultureInfo.InvariantCulture), Key = "hut", Make = HutWith, MinStairs = 0 };
-                        HouseFrame(villageCenter, face, 0, 6, out C.Pos, out C.Rot, push);
-                        Edit(C, face);
-                        ResolveBase(C);
-                        C.Plan = HutWith(StairsFor(C, 1f, 0));
-                        Footings(C);
+                        // A new hut's push is chosen where it would stand unmoved, so the
+                        // player's move is taken from there.
+                        var C = HutAt(push, keep >= 0f);
                         // A started or stamped hut is taken at once, without checking fit or bed
                         // count.
                         if (C.Started || keep >= 0f) { go = C; break; }
                         if (OnCommons(C, villageCenter, face) || PlayerBuiltOn(C)) continue;
                         // Prefer ready ground, then less drop by more than 0.5.
                         if (ready == null || (!SiteReady(ready) && SiteReady(C)) || (SiteReady(C) && Drop(C) + 0.5f < Drop(ready)))
-                            ready = C;
+                        { ready = C; readyPush = push; }
                     }
                     // A new hut only when 1 to HutBeds beds remain. More than that goes to a
                     // longhouse in this slot.
-                    if (go == null && left > 0 && left <= HutBeds) go = ready;
+                    if (go == null && left > 0 && left <= HutBeds && ready != null) go = HutAt(readyPush, true);
                     // Taking the hut skips the longhouse for slot 0.
                     if (go != null) { list.Add(go); left -= Mathf.Min(left, HutBeds); continue; }
                 }
