@@ -1,3 +1,0 @@
-// Stand-in for the game's classes: skeleton.
-using UnityEngine;
-
