@@ -6,35 +6,21 @@ public enum DestructibleType
     None, Default, Tree, Character
 }
 
-public partial class Destructible : MonoBehaviour, IDestructible, Hoverable
+public class Destructible : Breakable
 {
-    public string m_name = "";
-    public float m_health = 10f;
-    public int m_minToolTier;
     public DestructibleType m_destructibleType = DestructibleType.Default;
     public GameObject m_spawnWhenDestroyed;
-    public EffectList m_destroyedEffect = new EffectList();
-    private ZNetView m_nview;
 
-    private void Awake()
+    public Destructible()
     {
-        m_nview = GetComponent<ZNetView>();
+        m_name = "";
+        m_health = 10f;
     }
 
-    public void Damage(HitData hit)
+    public override void Damage(HitData hit)
     {
-        if (m_nview == null || !m_nview.IsValid() || hit == null || hit.m_toolTier < m_minToolTier)
-        {
-            return;
-        }
-        float damage = m_destructibleType == DestructibleType.Tree ? hit.m_damage.m_chop : hit.m_damage.GetTotalDamage();
-        if (damage <= 0f)
-        {
-            return;
-        }
-        float health = m_nview.GetZDO().GetFloat("health", m_health) - damage;
-        m_nview.GetZDO().Set("health", health);
-        if (health > 0f)
+        float damage = hit == null ? 0f : m_destructibleType == DestructibleType.Tree ? hit.m_damage.m_chop : hit.m_damage.GetTotalDamage();
+        if (!Wears(hit, damage))
         {
             return;
         }
@@ -50,12 +36,7 @@ public partial class Destructible : MonoBehaviour, IDestructible, Hoverable
         ZNetScene.instance.Destroy(gameObject);
     }
 
-    public string GetHoverText()
-    {
-        return GetHoverName();
-    }
-
-    public string GetHoverName()
+    public override string GetHoverName()
     {
         string name = string.IsNullOrEmpty(m_name) ? Utils.GetPrefabName(gameObject) : m_name;
         return Localization.instance != null ? Localization.instance.Localize(name) : name;
