@@ -1,6 +1,11 @@
 using System;
+using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
+using System.Text;
+using System.Threading;
 using ValheimDynasty.Core;
 using ValheimDynasty.Net;
 using Xunit;
@@ -11,7 +16,6 @@ public class CoreTests
     private static string Root => Folders.Root;
 
     private static readonly MethodInfo HandleServer = typeof(NetSync).GetMethod("HandleServer", BindingFlags.NonPublic | BindingFlags.Static);
-    private static readonly MethodInfo HandleClient = typeof(NetSync).GetMethod("HandleClient", BindingFlags.NonPublic | BindingFlags.Static);
 
     /// <summary>A mod message as it goes over the wire: protocol byte, op byte, then the fields.</summary>
     private static ZPackage Msg(byte op, params object[] fields)
@@ -34,8 +38,6 @@ public class CoreTests
     }
 
     private static void FromPeer(long sender, ZPackage pkg) => HandleServer.Invoke(null, new object[] { sender, pkg });
-
-    private static void FromServer(ZPackage pkg) => HandleClient.Invoke(null, new object[] { pkg });
 
     [Fact]
     public void WorldDataCommandsSaveAutosaveAndRestoreFromBackup()
@@ -112,31 +114,92 @@ public class CoreTests
         Assert.Equal(dropped + 3, NetSync.RequestsDropped);
     }
 
-    [Fact]
-    public void ClientAppliesSnapshotDeltaPongAndNotice()
+    /// <summary>A server host process on a free port of this machine, its output gathered as it comes.</summary>
+    private sealed class ServerProcess : IDisposable
     {
-        Play.Start("CoreClient");
-        ZNet.instance.m_isServer = false;
+        private readonly Process _process;
+        private readonly StringBuilder _out = new StringBuilder();
+        public readonly int Port;
+
+        public ServerProcess(string world)
+        {
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            Port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            string dir = Path.Combine(Path.GetTempPath(), "vdserver-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            ProcessStartInfo start = new ProcessStartInfo("dotnet") { WorkingDirectory = dir, RedirectStandardInput = true, RedirectStandardOutput = true };
+            start.ArgumentList.Add(typeof(HostProgram).Assembly.Location);
+            start.ArgumentList.Add(world);
+            start.ArgumentList.Add("--port");
+            start.ArgumentList.Add(Port.ToString());
+            _process = Process.Start(start);
+            _process.OutputDataReceived += (_, e) => { lock (_out) _out.AppendLine(e.Data); };
+            _process.BeginOutputReadLine();
+            WaitFor("listening on port");
+        }
+
+        public void Type(string line) => _process.StandardInput.WriteLine(line);
+
+        public void WaitFor(string text)
+        {
+            Stopwatch clock = Stopwatch.StartNew();
+            while (!Output().Contains(text))
+            {
+                Assert.True(clock.Elapsed.TotalSeconds < 60 && !_process.HasExited, "server never printed: " + text + "\n" + Output());
+                Thread.Sleep(50);
+            }
+        }
+
+        private string Output()
+        {
+            lock (_out) return _out.ToString();
+        }
+
+        public void Dispose()
+        {
+            if (!_process.HasExited) Type(":quit");
+            if (!_process.WaitForExit(10000)) Process.GetProcessById(_process.Id).Kill(true);
+        }
+    }
+
+    /// <summary>Runs the client's frames in real time until its output, from run on, holds the text.</summary>
+    private static string ClientUntil(string text, string run)
+    {
+        for (int i = 0; i < 100 && !run.Contains(text); i++) run += Play.Run(":wait 0.1");
+        Assert.True(run.Contains(text), run);
+        return run;
+    }
+
+    [Fact]
+    public void ClientJoinsAndGetsSnapshotDeltasPongAndRefusals()
+    {
+        using ServerProcess server = new ServerProcess("CoreJoin");
+        server.Type("devcommands");
+        server.Type("vd_data_set s 1");
+        server.WaitFor("set s.");
         try
         {
-            FromServer(Msg(2, "Srv", 1, -1));
-            Assert.False(NetSync.HasSnapshot);
-            FromServer(Msg(2, "Srv", 1, 2, "a", "1", "b", "2"));
-            FromServer(Msg(3, "c", true, "3"));
-            FromServer(Msg(3, "a", false, ""));
-            FromServer(Msg(6, (double)UnityEngine.Time.realtimeSinceStartup, 0.0));
-            FromServer(Msg(8, "Living World: hello there"));
-            string run = Play.Run("vd_status", "vd_data_list", "devcommands", "vd_data_set d 4", ":key F8", ":screen");
-            Assert.True(NetSync.HasSnapshot);
+            Assert.Contains("Server config received.", ClientUntil("Received Dynasty world data from server", Play.Join(server.Port, "CoreJoin")));
+            string run = Play.Run("vd_status", "vd_data_list");
             Assert.Contains("Role: Client", run);
             Assert.Contains("Snapshot received: True", run);
-            Assert.Contains("Living World keys: b, c", run);
-            Assert.Contains("server round trip", run);
-            Assert.Contains("[HUD] hello there", run);
-            Assert.Contains("asked server to set d", run);
-            Assert.False(ModData.TryGet("d", out _));
-            Assert.Contains("Server sync: in sync", run);
-            Assert.Contains("Last ping:", run);
+            Assert.Matches("Living World keys: .*\\bs\\b", run);
+            ClientUntil("server round trip", Play.Run("vd_ping"));
+
+            Assert.Contains("asked server to set k", ClientUntil("[HUD] only admins can change world data.", Play.Run("devcommands", "vd_data_set k 1")));
+            ClientUntil("[HUD] only admins can skip time.", Play.Run("vd_skipdays 1"));
+            server.Type("vd_data_get k");
+            server.WaitFor("k is not set.");
+
+            server.Type("vd_data_set d 2");
+            server.Type("vd_data_remove s");
+            for (int i = 0; i < 100 && ModData.TryGet("s", out _); i++) Play.Run(":wait 0.1");
+            Assert.Equal("2", ModData.Get("d"));
+            string screen = Play.Run(":key F8", ":screen");
+            Assert.Contains("Server sync: in sync", screen);
+            Assert.Contains("Last ping:", screen);
         }
         finally
         {

@@ -21,15 +21,27 @@ internal static class Play
     /// <summary>A new world in a new folder; cfg lines ("[section]", "key = value") are written first.</summary>
     public static string Start(string world = "Test", params string[] cfg)
     {
+        NewFolder(cfg);
+        return Restart(world);
+    }
+
+    /// <summary>A new game in a new folder that joins the server at that port on this machine as a client.</summary>
+    public static string Join(int port, string world)
+    {
+        NewFolder();
+        return Restart(world, port);
+    }
+
+    private static void NewFolder(params string[] cfg)
+    {
         Quit();
         Dir = Path.Combine(Path.GetTempPath(), "vdtest-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(Path.Combine(Dir, "BepInEx", "config"));
         if (cfg.Length > 0) File.WriteAllLines(CfgPath, cfg);
-        return Restart(world);
     }
 
     /// <summary>Starts the world again in the same folder, as a player coming back.</summary>
-    public static string Restart(string world = "Test")
+    public static string Restart(string world = "Test", int join = 0)
     {
         Quit();
         Directory.SetCurrentDirectory(Dir);
@@ -40,7 +52,7 @@ internal static class Play
         System.Console.SetOut(_out);
         // Loading a world takes the game a while; caches the plug-in keeps for half a second expire meanwhile.
         UnityEngine.Engine.Frame(1f);
-        HostProgram.Start(world);
+        HostProgram.Start(world, join: join);
         _on = true;
         return Take();
     }

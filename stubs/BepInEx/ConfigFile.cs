@@ -39,6 +39,7 @@ namespace BepInEx.Configuration
         }
 
         public string ConfigFilePath { get; }
+        internal IEnumerable<ConfigEntryBase> Entries => _entries;
         public bool SaveOnConfigSet { get; set; } = true;
 
         public event EventHandler<SettingChangedEventArgs> SettingChanged;

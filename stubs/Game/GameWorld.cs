@@ -1,4 +1,4 @@
-// Stand-in for the game's world start and exit: builds a solo/host world (network, terrain, content, weather, UI, the local player with its saved character data) and seeds the ground round the spawn (a saved world gets its objects back instead); on exit the character and the world are saved.
+// Stand-in for the game's world start and exit: builds a solo/host, server or client world (network, terrain, content, weather, UI, the local player with its saved character data, none on a dedicated server) and seeds the ground round the spawn (a saved world gets its objects back instead); on exit the character and the world are saved.
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
@@ -27,8 +27,8 @@ public static class GameWorld
 
     private static int s_joined;
 
-    /// <summary>Starts the world as a solo/host game; the local player stands at the sacrificial stones in the centre.</summary>
-    public static void Start(string worldName)
+    /// <summary>Starts the world as a solo/host game, a server that takes joins at a port, or a client of the server at a port; the local player (none on a dedicated server) stands at the sacrificial stones in the centre.</summary>
+    public static void Start(string worldName, int port = 0, int join = 0, bool dedicated = false)
     {
         Terminal.m_cheat = false;
         s_joined = 0;
@@ -37,8 +37,17 @@ public static class GameWorld
         new ZDOMan(session);
         ZNet znet = new GameObject("_ZNet").AddComponent<ZNet>();
         znet.m_world = world;
+        znet.m_isDedicated = dedicated;
         znet.SetNetTime(StartTime);
         new ZRoutedRpc(session);
+        if (join > 0)
+        {
+            znet.Connect(join, LocalPlayerName);
+        }
+        else if (port > 0)
+        {
+            znet.Listen(port);
+        }
         new WorldGenerator(world);
         new GameObject("_Terrain").AddComponent<Heightmap>();
         Engine.GroundHeight = (x, z) => ZoneSystem.instance != null ? ZoneSystem.instance.GetGroundHeight(new Vector3(x, 0f, z)) : 0f;
@@ -63,10 +72,13 @@ public static class GameWorld
         camera.AddComponent<GameCamera>();
 
         Vector3 spawn = Ground(0f, 0f);
-        Player player = game.SpawnPlayer(spawn, LocalPlayerName, (uint)(LocalPlayerName + worldName).GetStableHashCode());
-        LoadCharacter(player);
-        System.Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "[World] {0} (seed {1}): {2} is at the sacrificial stones ({3:0}, {4:0}, {5:0}); a pond lies at ({6:0}, {7:0}); day length {8} s.",
-            worldName, world.m_seed, player.GetPlayerName(), spawn.x, spawn.y, spawn.z, WorldGenerator.instance.Pond.x, WorldGenerator.instance.Pond.y, EnvMan.instance.m_dayLengthSec));
+        Player player = dedicated ? null : game.SpawnPlayer(spawn, LocalPlayerName, (uint)(LocalPlayerName + worldName).GetStableHashCode());
+        if (player != null)
+        {
+            LoadCharacter(player);
+        }
+        System.Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "[World] {0} (seed {1}): {2} at the sacrificial stones ({3:0}, {4:0}, {5:0}); a pond lies at ({6:0}, {7:0}); day length {8} s.",
+            worldName, world.m_seed, player != null ? player.GetPlayerName() + " is" : "nobody (dedicated server) is", spawn.x, spawn.y, spawn.z, WorldGenerator.instance.Pond.x, WorldGenerator.instance.Pond.y, EnvMan.instance.m_dayLengthSec));
         List<string> landmarks = new List<string>();
         foreach (LocationInstance location in ZoneSystem.instance.m_locationInstances.Values)
         {

@@ -1,7 +1,9 @@
-// Stand-in for the game's ZNet: the session of a solo/host game (server and local client at once), its peers, world and network clock; saving keeps the world (clock, keys, terrain, objects) in worlds_local/<name>.db.
+// Stand-in for the game's ZNet: the session (a solo/host game, a server that other games on this machine join over TCP, or a client of one), its peers, world and network clock; saving keeps the world (clock, keys, terrain, objects) in worlds_local/<name>.db.
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -13,24 +15,154 @@ public class ZNet : MonoBehaviour
     private readonly List<ZNetPeer> m_peers = new List<ZNetPeer>();
     private double m_netTime;
     public bool m_isServer = true;
+    public bool m_isDedicated;
+    /// <summary>Set on a client once its server has gone; the game then leaves the world.</summary>
+    public bool m_serverLost;
+    private TcpListener _listener;
+    private ZNetPeer _serverPeer;
 
     private void Awake()
     {
         instance = this;
+        if (File.Exists("adminlist.txt"))
+        {
+            foreach (string line in File.ReadAllLines("adminlist.txt"))
+            {
+                if (line.Trim().Length > 0 && !line.StartsWith("//"))
+                {
+                    m_adminList.Add(line.Trim());
+                }
+            }
+        }
     }
 
     private void Update()
     {
         m_netTime += Time.deltaTime;
+        while (_listener != null && _listener.Pending())
+        {
+            Accept(new ZSocket(_listener.AcceptTcpClient()));
+        }
+        foreach (ZNetPeer peer in m_peers.ToArray())
+        {
+            if (!(peer.m_socket is ZSocket socket))
+            {
+                continue;
+            }
+            for (ZPackage pkg = socket.Recv(); pkg != null; pkg = socket.Recv())
+            {
+                string kind = pkg.ReadString();
+                if (kind == "NetTime" && !m_isServer)
+                {
+                    m_netTime = pkg.ReadPackage().ReadDouble();
+                }
+                else if (kind == "RoutedRPC" && ZRoutedRpc.instance != null)
+                {
+                    ZRoutedRpc.instance.HandleRoutedRPC(pkg.ReadPackage(), peer);
+                }
+            }
+            if (!socket.IsConnected())
+            {
+                Disconnect(peer);
+            }
+            else if (m_isServer)
+            {
+                ZPackage time = new ZPackage();
+                time.Write(m_netTime);
+                Send(socket, "NetTime", time);
+            }
+        }
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void OnDestroy()
     {
+        _listener?.Stop();
+        foreach (ZNetPeer peer in m_peers)
+        {
+            (peer.m_socket as ZSocket)?.Close();
+        }
         if (instance == this)
         {
             instance = null;
         }
+    }
+
+    /// <summary>Takes joining games on this machine at that port.</summary>
+    internal void Listen(int port)
+    {
+        _listener = new TcpListener(IPAddress.Loopback, port);
+        _listener.Start();
+        System.Console.WriteLine("[Net] " + (m_isDedicated ? "Dedicated server" : "Server") + " listening on port " + port + ".");
+    }
+
+    /// <summary>Joins the server at that port on this machine: says who this peer is and waits for the server's answer.</summary>
+    internal void Connect(int port, string playerName)
+    {
+        m_isServer = false;
+        TcpClient client = new TcpClient();
+        client.Connect(IPAddress.Loopback, port);
+        ZSocket socket = new ZSocket(client);
+        ZPackage info = new ZPackage();
+        info.Write(GetUID());
+        info.Write(playerName);
+        Send(socket, "PeerInfo", info);
+        ZPackage answer = socket.Recv(10000);
+        if (answer == null || answer.ReadString() != "ServerInfo")
+        {
+            socket.Close();
+            throw new IOException("the server at port " + port + " did not answer");
+        }
+        answer = answer.ReadPackage();
+        _serverPeer = new ZNetPeer(socket, answer.ReadLong(), "Server");
+        m_netTime = answer.ReadDouble();
+        m_peers.Add(_serverPeer);
+        System.Console.WriteLine("[Net] Connected to the server at port " + port + ".");
+    }
+
+    private void Accept(ZSocket socket)
+    {
+        ZPackage info = socket.Recv(5000);
+        if (info == null || info.ReadString() != "PeerInfo")
+        {
+            socket.Close();
+            return;
+        }
+        info = info.ReadPackage();
+        ZNetPeer peer = new ZNetPeer(socket, info.ReadLong(), info.ReadString());
+        ZPackage answer = new ZPackage();
+        answer.Write(GetUID());
+        answer.Write(m_netTime);
+        Send(socket, "ServerInfo", answer);
+        m_peers.Add(peer);
+        System.Console.WriteLine("[Net] " + peer.m_playerName + " joined from " + socket.GetHostName() + " (peer " + peer.m_uid + ").");
+        if (MessageHud.instance != null)
+        {
+            MessageHud.instance.ShowMessage(MessageHud.MessageType.TopLeft, peer.m_playerName + " has joined");
+        }
+        ZRoutedRpc.instance?.m_onNewPeer?.Invoke(peer.m_uid);
+    }
+
+    private void Disconnect(ZNetPeer peer)
+    {
+        m_peers.Remove(peer);
+        if (peer == _serverPeer)
+        {
+            _serverPeer = null;
+            m_serverLost = true;
+            System.Console.WriteLine("[Net] Lost the connection to the server.");
+            return;
+        }
+        System.Console.WriteLine("[Net] " + peer.m_playerName + " has left.");
+    }
+
+    /// <summary>Sends one package of that kind over a peer's connection.</summary>
+    internal static void Send(ZSocket socket, string kind, ZPackage body)
+    {
+        ZPackage pkg = new ZPackage();
+        pkg.Write(kind);
+        pkg.Write(body);
+        socket.Send(pkg);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -93,7 +225,7 @@ public class ZNet : MonoBehaviour
 
     public bool IsServer() => m_isServer;
 
-    public bool IsDedicated() => false;
+    public bool IsDedicated() => m_isDedicated;
 
     public string GetWorldName() => m_world != null ? m_world.m_name : null;
 
@@ -107,7 +239,7 @@ public class ZNet : MonoBehaviour
 
     public bool IsAdmin(string hostName) => m_adminList.Contains(hostName);
 
-    public ZNetPeer GetServerPeer() => null;
+    public ZNetPeer GetServerPeer() => _serverPeer;
 
     public List<ZNetPeer> GetPeers() => m_peers;
 

@@ -1,9 +1,11 @@
 // Stand-in for the game program: starts the stand-in world, loads the plug-in as BepInEx does and plays a player's input lines.
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Text.RegularExpressions;
+using System.Threading;
 using UnityEngine;
 using ValheimDynasty;
 
@@ -14,6 +16,11 @@ public static class HostProgram
     private const float MaxFrameTime = 0.5f;
     private static readonly Regex Tags = new Regex("</?(b|i|u|s|color|size|material|quad)(=[^>]*)?>", RegexOptions.IgnoreCase);
     private static bool _running;
+    private static readonly Stopwatch Clock = Stopwatch.StartNew();
+    private static double _lastFrame;
+
+    /// <summary>A game that other games join, or that joined one, runs in real time, as they do.</summary>
+    public static bool RealTime { get; private set; }
 
     private static readonly Dictionary<string, string> Usages = new Dictionary<string, string>
     {
@@ -31,15 +38,25 @@ public static class HostProgram
         { "quit", ":quit" },
     };
 
-    public static void Start(string world)
+    /// <summary>Starts the game: solo/host, a server taking joins at port, a client of the server at join; dedicated leaves out the local player.</summary>
+    public static void Start(string world, int port = 0, int join = 0, bool dedicated = false)
     {
         BepInEx.Paths.ConfigPath = Path.Combine(Directory.GetCurrentDirectory(), "BepInEx", "config");
         Directory.CreateDirectory(BepInEx.Paths.ConfigPath);
         new GameObject("BepInEx_Manager").AddComponent<DynastyPlugin>();
-        GameWorld.Start(world);
+        GameWorld.Start(world, port, join, dedicated);
         Jotunn.Managers.PrefabManager.InvokeOnVanillaPrefabsAvailable();
         _running = true;
+        RealTime = port > 0 || join > 0;
+        _lastFrame = Clock.Elapsed.TotalSeconds;
         Frames(10, FrameTime);
+    }
+
+    /// <summary>Runs one frame while no input line is waiting; false once the world has been left.</summary>
+    public static bool Idle()
+    {
+        Frames(1, FrameTime);
+        return _running;
     }
 
     /// <summary>Runs one input line; false once the world has been left.</summary>
@@ -98,9 +115,24 @@ public static class HostProgram
 
     public static void Frames(int count, float dt)
     {
-        for (int i = 0; i < count; i++)
+        for (int i = 0; i < count && _running; i++)
         {
+            if (RealTime)
+            {
+                double wait = _lastFrame + FrameTime - Clock.Elapsed.TotalSeconds;
+                if (wait > 0)
+                {
+                    Thread.Sleep(TimeSpan.FromSeconds(wait));
+                }
+                double now = Clock.Elapsed.TotalSeconds;
+                dt = (float)Math.Min(now - _lastFrame, MaxFrameTime);
+                _lastFrame = now;
+            }
             Engine.Frame(dt);
+            if (ZNet.instance != null && ZNet.instance.m_serverLost)
+            {
+                Quit();
+            }
         }
     }
 
@@ -200,6 +232,15 @@ public static class HostProgram
         if (args.Length != 1 || !float.TryParse(args[0], NumberStyles.Float, CultureInfo.InvariantCulture, out float seconds) || seconds <= 0f)
         {
             return false;
+        }
+        if (RealTime)
+        {
+            double end = Clock.Elapsed.TotalSeconds + seconds;
+            while (_running && Clock.Elapsed.TotalSeconds < end)
+            {
+                Frames(1, FrameTime);
+            }
+            return true;
         }
         // Long waits take larger frames so that a few in-game hours stay quick.
         float dt = Mathf.Clamp(seconds / 300f, FrameTime, MaxFrameTime);

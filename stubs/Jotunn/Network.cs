@@ -1,7 +1,9 @@
-// Stand-in for Jotunn's RPCs and config sync: the host is server and client in one process, so packages reach the handlers here and now.
+// Stand-in for Jotunn's RPCs and config sync: packages travel as the game's routed RPCs; the server's admin-only config values reach each client when it joins and when they change.
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.Linq;
+using BepInEx;
 using BepInEx.Configuration;
 using Jotunn.Entities;
 
@@ -23,23 +25,17 @@ namespace Jotunn.Entities
 
         public string Name { get; }
 
-        // A package for the server runs the server handler as sent by the local peer; one for everybody
-        // or a client runs the client handler as sent by the server.
         public void SendPackage(long target, ZPackage package)
         {
-            if (ZRoutedRpc.instance == null)
-            {
-                return;
-            }
-            long server = ZRoutedRpc.instance.GetServerPeerID();
-            if (target == server)
-            {
-                Deliver(_onServerReceive, ZDOMan.GetSessionID(), package);
-            }
-            else
-            {
-                Deliver(_onClientReceive, server, package);
-            }
+            ZRoutedRpc.instance?.InvokeRoutedRPC(target, Name, package);
+        }
+
+        internal void Register(ZRoutedRpc rpc) => rpc.Register<ZPackage>(Name, Receive);
+
+        // A package that reaches the server runs the server handler; one that reaches a client, the client handler.
+        private void Receive(long sender, ZPackage package)
+        {
+            Deliver(ZNet.instance != null && ZNet.instance.IsServer() ? _onServerReceive : _onClientReceive, sender, package);
         }
 
         private static void Deliver(CoroutineHandler handler, long sender, ZPackage package)
@@ -73,19 +69,40 @@ namespace Jotunn.Managers
 {
     public class NetworkManager
     {
+        private readonly List<CustomRPC> _rpcs = new List<CustomRPC>();
+
+        private NetworkManager()
+        {
+            ZRoutedRpc.Created += rpc => _rpcs.ForEach(r => r.Register(rpc));
+        }
+
         public static NetworkManager Instance { get; } = new NetworkManager();
 
         public CustomRPC AddRPC(string name, CustomRPC.CoroutineHandler serverReceive, CustomRPC.CoroutineHandler clientReceive)
         {
-            return new CustomRPC(name, serverReceive, clientReceive);
+            CustomRPC rpc = new CustomRPC(name, serverReceive, clientReceive);
+            _rpcs.Add(rpc);
+            if (ZRoutedRpc.instance != null)
+            {
+                rpc.Register(ZRoutedRpc.instance);
+            }
+            return rpc;
         }
     }
 
     public class SynchronizationManager
     {
+        private const string SyncRpc = "JotunnConfigSync";
+        private static bool _applying;
+
         static SynchronizationManager()
         {
             ConfigFile.AnySettingChanged += OnSettingChanged;
+            ZRoutedRpc.Created += rpc =>
+            {
+                rpc.Register<ZPackage>(SyncRpc, OnSyncReceived);
+                rpc.m_onNewPeer += peer => Send(peer, true, AdminOnlyEntries());
+            };
         }
 
         public static event EventHandler<Utils.ConfigurationSynchronizationEventArgs> OnConfigurationSynchronized;
@@ -93,11 +110,65 @@ namespace Jotunn.Managers
         // An admin-only value changed in a running world is what the server sends to its clients.
         private static void OnSettingChanged(ConfigEntryBase entry)
         {
-            if (ZNet.instance == null || !entry.Description.Tags.OfType<ConfigurationManagerAttributes>().Any(a => a.IsAdminOnly == true))
+            if (_applying || ZNet.instance == null || !IsAdminOnly(entry))
             {
                 return;
             }
             OnConfigurationSynchronized?.Invoke(null, new Utils.ConfigurationSynchronizationEventArgs(false));
+            Send(ZRoutedRpc.Everybody, false, new[] { entry });
+        }
+
+        private static bool IsAdminOnly(ConfigEntryBase entry) => entry.Description.Tags.OfType<ConfigurationManagerAttributes>().Any(a => a.IsAdminOnly == true);
+
+        private static IEnumerable<ConfigEntryBase> AdminOnlyEntries()
+        {
+            return UnityEngine.Object.FindObjectsOfType<BaseUnityPlugin>().SelectMany(p => p.Config.Entries).Where(IsAdminOnly);
+        }
+
+        private static void Send(long target, bool initial, IEnumerable<ConfigEntryBase> entries)
+        {
+            if (ZRoutedRpc.instance == null || !ZNet.instance.IsServer())
+            {
+                return;
+            }
+            ZPackage pkg = new ZPackage();
+            pkg.Write(initial);
+            List<ConfigEntryBase> list = entries.ToList();
+            pkg.Write(list.Count);
+            foreach (ConfigEntryBase entry in list)
+            {
+                pkg.Write(entry.Definition.Section);
+                pkg.Write(entry.Definition.Key);
+                pkg.Write(entry.GetSerializedValue());
+            }
+            ZRoutedRpc.instance.InvokeRoutedRPC(target, SyncRpc, pkg);
+        }
+
+        private static void OnSyncReceived(long sender, ZPackage pkg)
+        {
+            if (ZNet.instance == null || ZNet.instance.IsServer())
+            {
+                return;
+            }
+            bool initial = pkg.ReadBool();
+            Dictionary<ConfigDefinition, string> values = new Dictionary<ConfigDefinition, string>();
+            for (int n = pkg.ReadInt(); n > 0; n--)
+            {
+                values[new ConfigDefinition(pkg.ReadString(), pkg.ReadString())] = pkg.ReadString();
+            }
+            _applying = true;
+            try
+            {
+                foreach (ConfigEntryBase entry in AdminOnlyEntries().Where(e => values.ContainsKey(e.Definition)))
+                {
+                    entry.SetSerializedValue(values[entry.Definition]);
+                }
+            }
+            finally
+            {
+                _applying = false;
+            }
+            OnConfigurationSynchronized?.Invoke(null, new Utils.ConfigurationSynchronizationEventArgs(initial));
         }
     }
 }
