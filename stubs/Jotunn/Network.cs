@@ -159,9 +159,13 @@ namespace Jotunn.Managers
             _applying = true;
             try
             {
+                // The server's values hold for this session; the client's own file keeps its own.
                 foreach (ConfigEntryBase entry in AdminOnlyEntries().Where(e => values.ContainsKey(e.Definition)))
                 {
+                    bool save = entry.ConfigFile.SaveOnConfigSet;
+                    entry.ConfigFile.SaveOnConfigSet = false;
                     entry.SetSerializedValue(values[entry.Definition]);
+                    entry.ConfigFile.SaveOnConfigSet = save;
                 }
             }
             finally
