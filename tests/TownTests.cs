@@ -68,7 +68,10 @@ public class TownTests
         Assert.Contains("RECIPE Club ($item_club): enabled True, onlyOne False, station none, armor 0; Wood:6(+1/lvl)[none in town] ; village knows: True", members);
         Assert.Contains("Stone:4(+1/lvl)[none in town] ; village knows: False", members);
 
-        string materials = Play.Run("vd_place piece_chest_wood 2 2", ":wait 6", "vd_village_give Wood 10", "vd_village_give Stone 10", ":wait 25", "vd_recipe AxeStone");
+        // The character keeps its inventory and what it knows across a restart, so the village goes on learning.
+        Play.Restart("Beta");
+        Assert.Equal(10, Player.m_localPlayer.GetInventory().CountItems("$item_wood"));
+        string materials = Play.Run("devcommands", ":goto 60 60", "vd_place piece_chest_wood 2 2", ":wait 6", "vd_village_give Wood 10", "vd_village_give Stone 10", ":wait 25", "vd_recipe AxeStone");
         Assert.Contains("Wood:5(+1/lvl) Stone:4(+1/lvl) ; village knows: True", materials);
 
         // Base 4 villagers, 3 more for each boss down.

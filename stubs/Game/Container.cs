@@ -1,6 +1,5 @@
 // Stand-in for the game's Container: a chest with an inventory; opening it (E) shows its contents and keeps it in use while the opener stays by it.
 using System.Collections.Generic;
-using System.Globalization;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -20,22 +19,7 @@ public partial class Container : MonoBehaviour, Hoverable, Interactable
     {
         m_nview = GetComponent<ZNetView>();
         m_inventory = new Inventory(m_name, null, m_width, m_height);
-        string saved = m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetString("items", "") : "";
-        foreach (string entry in saved.Split(';', System.StringSplitOptions.RemoveEmptyEntries))
-        {
-            string[] f = entry.Split(',');
-            GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(f[0]) : null;
-            if (prefab == null)
-            {
-                continue;
-            }
-            ItemDrop.ItemData item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
-            item.m_dropPrefab = prefab;
-            item.m_stack = int.Parse(f[1], CultureInfo.InvariantCulture);
-            item.m_quality = int.Parse(f[2], CultureInfo.InvariantCulture);
-            item.m_durability = float.Parse(f[3], CultureInfo.InvariantCulture);
-            m_inventory.AddItem(item);
-        }
+        m_inventory.Load(m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetString("items", "") : "");
     }
 
     /// Puts the contents into the ZDO, as the world is saved.
@@ -45,15 +29,7 @@ public partial class Container : MonoBehaviour, Hoverable, Interactable
         {
             return;
         }
-        var parts = new List<string>();
-        foreach (ItemDrop.ItemData item in m_inventory.GetAllItems())
-        {
-            if (item.m_dropPrefab != null)
-            {
-                parts.Add(string.Format(CultureInfo.InvariantCulture, "{0},{1},{2},{3}", Utils.GetPrefabName(item.m_dropPrefab), item.m_stack, item.m_quality, item.m_durability));
-            }
-        }
-        m_nview.GetZDO().Set("items", string.Join(";", parts));
+        m_nview.GetZDO().Set("items", m_inventory.Save());
     }
 
     private void Update()

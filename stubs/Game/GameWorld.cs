@@ -1,4 +1,4 @@
-// Stand-in for the game's world start and exit: builds a solo/host world (network, terrain, content, weather, UI, the local player with its saved character data) and seeds the ground round the spawn (a saved world gets its objects back instead); on exit the character and the world are saved.
+// Stand-in for the game's world start and exit: builds a solo/host world (network, terrain, content, weather, UI, the local player with its saved character data) and seeds the ground round the spawn (a saved world gets its objects back instead); on exit the character (inventory, known recipes and materials, custom data) and the world are saved.
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
@@ -131,10 +131,17 @@ public static class GameWorld
         {
             return;
         }
-        List<string> lines = new List<string>();
+        List<string> lines = new List<string> { "inventory\t" + player.GetInventory().Save() };
+        foreach ((string kind, HashSet<string> names) in new[] { ("recipe", player.m_knownRecipes), ("material", player.m_knownMaterial) })
+        {
+            foreach (string name in names)
+            {
+                lines.Add(kind + "\t" + System.Uri.EscapeDataString(name));
+            }
+        }
         foreach (KeyValuePair<string, string> entry in player.m_customData)
         {
-            lines.Add(System.Uri.EscapeDataString(entry.Key) + "\t" + System.Uri.EscapeDataString(entry.Value ?? ""));
+            lines.Add("data\t" + System.Uri.EscapeDataString(entry.Key) + "\t" + System.Uri.EscapeDataString(entry.Value ?? ""));
         }
         Directory.CreateDirectory(Path.GetDirectoryName(CharacterFile(player)));
         File.WriteAllLines(CharacterFile(player), lines);
@@ -149,9 +156,18 @@ public static class GameWorld
         foreach (string line in File.ReadAllLines(CharacterFile(player)))
         {
             string[] parts = line.Split('\t');
-            if (parts.Length == 2)
+            switch (parts[0])
             {
-                player.m_customData[System.Uri.UnescapeDataString(parts[0])] = System.Uri.UnescapeDataString(parts[1]);
+                case "inventory":
+                    player.GetInventory().Load(parts[1]);
+                    break;
+                case "recipe":
+                case "material":
+                    (parts[0] == "recipe" ? player.m_knownRecipes : player.m_knownMaterial).Add(System.Uri.UnescapeDataString(parts[1]));
+                    break;
+                case "data":
+                    player.m_customData[System.Uri.UnescapeDataString(parts[1])] = System.Uri.UnescapeDataString(parts[2]);
+                    break;
             }
         }
     }

@@ -1,6 +1,7 @@
-// Stand-in for the game's Inventory: a grid of item stacks (a player's pockets, a chest), stacking by item name.
+// Stand-in for the game's Inventory: a grid of item stacks (a player's pockets, a chest), stacking by item name, kept as text by prefab name.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -232,6 +233,38 @@ public partial class Inventory
             }
         }
         return null;
+    }
+
+    internal string Save()
+    {
+        var parts = new List<string>();
+        foreach (ItemDrop.ItemData item in m_inventory)
+        {
+            if (item.m_dropPrefab != null)
+            {
+                parts.Add(string.Format(CultureInfo.InvariantCulture, "{0},{1},{2},{3}", Utils.GetPrefabName(item.m_dropPrefab), item.m_stack, item.m_quality, item.m_durability));
+            }
+        }
+        return string.Join(";", parts);
+    }
+
+    internal void Load(string saved)
+    {
+        foreach (string entry in saved.Split(';', StringSplitOptions.RemoveEmptyEntries))
+        {
+            string[] f = entry.Split(',');
+            GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(f[0]) : null;
+            if (prefab == null)
+            {
+                continue;
+            }
+            ItemDrop.ItemData item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
+            item.m_dropPrefab = prefab;
+            item.m_stack = int.Parse(f[1], CultureInfo.InvariantCulture);
+            item.m_quality = int.Parse(f[2], CultureInfo.InvariantCulture);
+            item.m_durability = float.Parse(f[3], CultureInfo.InvariantCulture);
+            AddItem(item);
+        }
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -11,8 +11,8 @@ public partial class Player : Humanoid
 
     public static Player m_localPlayer;
     public Dictionary<string, string> m_customData = new Dictionary<string, string>();
-    private HashSet<string> m_knownRecipes = new HashSet<string>();
-    private HashSet<string> m_knownMaterial = new HashSet<string>();
+    internal HashSet<string> m_knownRecipes = new HashSet<string>();
+    internal HashSet<string> m_knownMaterial = new HashSet<string>();
     private long m_playerID;
     private string m_playerName = "";
     private Vector3 _spawnPoint;
