@@ -227,5 +227,7 @@ public class CoreTests
         Assert.Contains("Role: SoloOrHost", Play.Run("vd_shot snapB", ":screen"));
         Play.Run(":wait 0.5");
         Assert.True(File.Exists(Path.Combine(Root, "shots", "snapB.png")));
+        // A name in a folder that doesn't exist writes nothing, and the UI still comes back.
+        Assert.Contains("Role: SoloOrHost", Play.Run("vd_shot sub/bad clean", ":wait 0.5", ":screen"));
     }
 }

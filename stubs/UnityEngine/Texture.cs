@@ -64,9 +64,14 @@ namespace UnityEngine
 
     public static class ScreenCapture
     {
-        /// <summary>Writes a blank (black) PNG of the screen's size times superSize; nothing is rendered here.</summary>
+        /// <summary>Writes a blank (black) PNG of the screen's size times superSize; nothing is rendered here. A missing folder is logged, not thrown.</summary>
         public static void CaptureScreenshot(string filename, int superSize = 1)
         {
+            if (!Directory.Exists(Path.GetDirectoryName(Path.GetFullPath(filename))))
+            {
+                Debug.LogError("Failed to store screenshot " + filename + ": the folder does not exist.");
+                return;
+            }
             int s = Math.Max(1, superSize);
             var rgba = new byte[Screen.width * s * Screen.height * s * 4];
             for (int i = 3; i < rgba.Length; i += 4)
