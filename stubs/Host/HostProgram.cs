@@ -131,7 +131,7 @@ public static class HostProgram
         string label = rest;
         int nth = 1;
         int last = rest.LastIndexOf(' ');
-        if (last > 0 && int.TryParse(rest.Substring(last + 1), NumberStyles.Integer, CultureInfo.InvariantCulture, out int n))
+        if (last > 0 && !Engine.ControlDrawn(rest) && int.TryParse(rest.Substring(last + 1), NumberStyles.Integer, CultureInfo.InvariantCulture, out int n))
         {
             label = rest.Substring(0, last).TrimEnd();
             nth = n;

@@ -61,6 +61,8 @@ namespace UnityEngine
 
         public static void Click(string label, int nth = 1) => GUI.QueueClick(label, nth);
 
+        public static bool ControlDrawn(string label) => GUI.Drawn(label);
+
         public static void Type(string label, string text) => GUI.QueueType(label, text);
 
         public static void Quit()

@@ -30,6 +30,8 @@ namespace UnityEngine
 
         internal static void QueueClick(string label, int nth) => _clicks.Add((Plain(label), Math.Max(1, nth)));
 
+        internal static bool Drawn(string label) => _matches.ContainsKey(Plain(label));
+
         internal static void QueueType(string label, string text) => _type = (Plain(label).TrimEnd(':').Trim(), text ?? "");
 
         internal static void Clear()
