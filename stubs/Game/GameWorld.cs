@@ -54,6 +54,8 @@ public static class GameWorld
         new GameObject("_ZoneSystem").AddComponent<ZoneSystem>();
         new GameObject("_ObjectDB").AddComponent<ObjectDB>();
         new GameObject("_ZNetScene").AddComponent<ZNetScene>();
+        // Mods add their prefabs and items once the game's exist, before the world and the character load.
+        Jotunn.Managers.PrefabManager.InvokeOnVanillaPrefabsAvailable();
         int restored = znet.LoadWorld();
         new GameObject("_EnvMan").AddComponent<EnvMan>();
         Game game = new GameObject("_Game").AddComponent<Game>();

@@ -45,7 +45,6 @@ public static class HostProgram
         Directory.CreateDirectory(BepInEx.Paths.ConfigPath);
         new GameObject("BepInEx_Manager").AddComponent<DynastyPlugin>();
         GameWorld.Start(world, port, join, dedicated);
-        Jotunn.Managers.PrefabManager.InvokeOnVanillaPrefabsAvailable();
         _running = true;
         RealTime = port > 0 || join > 0;
         _lastFrame = Clock.Elapsed.TotalSeconds;
