@@ -40,6 +40,18 @@ public class TownTests
     }
 
     [Fact]
+    public void VillagersWithoutAnAxeClearATreeOffTheSiteAndBuild()
+    {
+        // Issue 11: clearing works with whatever is held, so no axe doesn't leave the tree standing.
+        Town();
+        Play.Run("vd_place fire_pit -3 3", ":goto 49 55", "vd_spawn_at Beech1 5 0", ":goto 60 60", "vd_village_give Wood 50");
+        string sites = "";
+        for (int i = 0; i < 30 && Num(sites, @"hut 6 m.*built (\d+)/49") == 0; i++) sites = Play.Run(":wait 10", "vd_sites");
+        Assert.DoesNotContain("blocked by", sites);
+        Assert.True(Num(sites, @"hut 6 m.*built (\d+)/49") > 0, sites);
+    }
+
+    [Fact]
     public void ComingBackAfterTimeAwayStocksTheChestsAndBuildsTheMissedHours()
     {
         // No camps, so no raid comes while the town is away.

@@ -2123,9 +2123,9 @@ namespace ValheimDynasty.Villagers
             if (_target == null || !_target.GetComponent<ZNetView>().IsValid()) { if (_wasTree) _replantTrees.Add(_lootPoint); MarkLoot(_lootPoint); Done(); return; }
 
             var skill = ToolFor(_target);
-            // Only a missing axe drops the target here. Without a pickaxe, the swing goes ahead
-            // anyway.
-            if (skill != Skills.SkillType.None && !Hold(skill) && skill == Skills.SkillType.Axes)
+            // Only a missing axe drops the target here, and never while clearing, which works with
+            // whatever is held. Without a pickaxe, the swing goes ahead anyway.
+            if (skill != Skills.SkillType.None && !Hold(skill) && skill == Skills.SkillType.Axes && !_clearing)
             {
                 // No axe for timber: leave this one, and have an axe made at the next chance.
                 _ignore.Add(_target.GetInstanceID()); _nextToolCraft = 0f;
