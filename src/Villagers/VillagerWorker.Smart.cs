@@ -137,6 +137,9 @@ namespace ValheimDynasty.Villagers
             // call.
             foreach (var o in _options)
                 if (P(o.Name, o.Try)) return;
+            // Nothing could start: idle with the reason, as the fixed order ends.
+            if (_step != Step.Idle) _idleSince = Time.time;
+            Begin(Step.Idle, IdleReason());
         }
 
         /// <summary>The villager's own trade, at about the given score.</summary>
