@@ -46,7 +46,8 @@ public class TownTests
         Town();
         Play.Run("vd_place fire_pit -3 3", ":goto 49 55", "vd_spawn_at Beech1 5 0", ":goto 60 60", "vd_village_give Wood 50");
         string sites = "";
-        for (int i = 0; i < 30 && Num(sites, @"hut 6 m.*built (\d+)/49") == 0; i++) sites = Play.Run(":wait 10", "vd_sites");
+        for (int i = 0; i < 30 && (sites.Contains("blocked by") || Num(sites, @"hut 6 m.*built (\d+)/49") == 0); i++)
+            sites = Play.Run(":wait 10", "vd_sites");
         Assert.DoesNotContain("blocked by", sites);
         Assert.True(Num(sites, @"hut 6 m.*built (\d+)/49") > 0, sites);
     }
@@ -134,6 +135,21 @@ public class TownTests
         Assert.Contains("Living World: Moved Testville", moved);
         Assert.Contains("stand in the village you want to move.", moved);
         Assert.NotNull(VillageInfo.All().FirstOrDefault(x => x.Name == "Testville" && (x.Center.x != 60f || x.Center.z != 60f)));
+    }
+
+    [Fact]
+    public void AMovedVillageTakesTheHeightOfItsNewGroundAndLevelsIt()
+    {
+        // Issue 11: the move forgets the old spot's level, so one is decided at the new centre.
+        Town("[1 - Client]", "VerboseLog = true");
+        Play.Run("vd_place fire_pit -3 3", "vd_villager_arm Hoe", "vd_village_give Wood 30", ":wait 20", "vd_village_move 140 140",
+            ":goto 140 140", "vd_place piece_chest_wood 2 2", "vd_place fire_pit -3 3");
+        string run = "";
+        for (int i = 0; i < 30 && !Regex.IsMatch(run, @" 0 to do"); i++) run += Play.Run(":wait 10", "vd_sites");
+        float h = float.Parse(Regex.Match(run, @"village height ([\d.]+)").Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture);
+        float ground = WorldGenerator.instance.GetHeight(140f, 140f);
+        Assert.InRange(h, ground - 0.6f, ground + 0.6f);
+        Assert.Matches(@"levelled the ground at \(1[2-5]\d\.", run);
     }
 
     [Fact]

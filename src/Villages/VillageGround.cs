@@ -10,7 +10,7 @@ using ValheimDynasty.Villagers;
 namespace ValheimDynasty.Villages
 {
     // A village builds on level ground. The level is decided once (the middle ground height
-    // round the centre) and kept in a key per village.
+    // round the centre; again after a move) and kept in a key per village.
     internal static class VillageGround
     {
         /// <summary>

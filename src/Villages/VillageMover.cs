@@ -89,10 +89,12 @@ namespace ValheimDynasty.Villages
                 Vector3 hh = h + delta; hh.y = ZoneSystem.instance.GetGroundHeight(hh);
                 hzn.GetZDO().Set("vdyn_home", hh);
             }
-            // The new centre is saved, and caches are dropped, before Dismantle and Tidy run, so
+            // The new centre is saved, the old spot's ground level forgotten (the next hand decides
+            // one at the new centre), and caches are dropped, before Dismantle and Tidy run, so
             // they work from the new centre.
             v.Center = to;
             ModData.ServerApply(v.Key, v.Serialize());
+            ModData.ServerApply(VillageGround.Key(v.Id), null);
             VillageInfo.Invalidate();
             WorldScan.Invalidate<Container>(); WorldScan.Invalidate<Fireplace>();
             WorldScan.Invalidate<Piece>(); WorldScan.Invalidate<CookingStation>();
