@@ -138,6 +138,21 @@ public class QuestTests
     }
 
     [Fact]
+    public void NoCampHoldsTwoFightJobsOfOneKind()
+    {
+        // Issue 11: a job posted a moment before counts in the same posting pass. Emptied boards fill every slot at once.
+        Play.Start("Quests");
+        Play.Run("devcommands", "vd_camp_days 20");
+        for (int day = 0; day < 20; day++)
+        {
+            Board();
+            Play.Run("vd_skipdays 1", ":wait 1", "vd_quests post", ":wait 1");
+            Assert.DoesNotContain(QuestInfo.All().Where(q => (q.State == QuestState.Open || q.State == QuestState.Active) &&
+                (q.Type == QuestType.Rescue || q.Type == QuestType.Bandits)).GroupBy(q => q.GiverId + q.Type), g => g.Count() > 1);
+        }
+    }
+
+    [Fact]
     public void JobRequestsFollowTheRulesForTakingJoiningDeliveringClaimingAndKills()
     {
         Play.Start("Quests");

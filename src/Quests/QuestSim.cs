@@ -35,10 +35,10 @@ namespace ValheimDynasty.Quests
         private static long Today { get { return GameCalendar.Day; } }
 
         private static void Save(QuestInfo q)
-        { ModData.ServerApply(q.Key, q.Serialize()); }
+        { ModData.ServerApply(q.Key, q.Serialize()); QuestInfo.Invalidate(); }
 
         private static void Delete(QuestInfo q)
-        { ModData.ServerApply(q.Key, null); }
+        { ModData.ServerApply(q.Key, null); QuestInfo.Invalidate(); }
 
         private static void Expire()
         {
