@@ -62,6 +62,18 @@ public class RecruitTests
     }
 
     [Fact]
+    public void AWandererIsAnnouncedByItsOwnNameThoughThePinsRunOnTheFrameItSpawns()
+    {
+        // Issue 11: as a natural spawn in the same frame as the pins' pass, before the wanderer's Start names it.
+        Play.Start("Alpha", NoWanderers);
+        VillagerCharacter w = WandererSpawner.Spawn(Player.m_localPlayer.transform.position, 55f, 85f);
+        typeof(WandererPins).GetField("_next", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, 0f);
+        WandererPins.Tick();
+        string seen = Play.Run(":wait 3");
+        Assert.Contains(w.VillagerName + ", a wandering trader, is passing nearby", seen);
+    }
+
+    [Fact]
     public void TalkToAWandererTradeDoTheFavourAndRecruit()
     {
         Play.Start("Alpha", NoWanderers);

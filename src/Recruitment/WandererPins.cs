@@ -44,6 +44,8 @@ namespace ValheimDynasty.Recruitment
             foreach (VillagerCharacter wv in VillagerCharacter.All)
             {
                 if (wv == null || wv.IsDead() || !wv.IsWanderer) continue;
+                // One spawned this frame has no name until its Start; the notice is never repeated.
+                if (!wv.Zdo2.GetBool(VillagerCharacter.KInit, false)) continue;
                 // Wanderers that have a lost-villager quest get no trader pin.
                 if (!string.IsNullOrEmpty(QuestWorld.LostQuest(wv))) continue;
                 float d = Vector3.Distance(wv.transform.position, p.transform.position);
