@@ -156,16 +156,16 @@ public class TownTests
     public void RaidersRaiseTheAlarmWhichLapsesOnceTheyAreGone()
     {
         Play.Start("Beta", "[1 - Client]", "VerboseLog = true");
-        Play.Run("devcommands", ":goto 60 60", "vd_village_found Testville", "vd_villager_spawn 2", "vd_villager_job Guard all");
-        Assert.Equal("no alarm", VillageAlarm.Describe());
-        string raid = Play.Run("vd_raid 3 20", ":wait 5");
+        string calm = Play.Run("devcommands", ":goto 60 60", "vd_village_found Testville", "vd_villager_spawn 2", "vd_villager_job Guard all", "vd_village");
+        Assert.Contains("\n  no alarm", calm);
+        string raid = Play.Run("vd_raid 3 20", ":wait 5", "vd_village");
         Assert.Matches(@"Village alarm: \S+ spotted Bandit at", raid);
         Assert.Contains("Working -> Fighting (threat Bandit", raid);
-        Assert.StartsWith("alarm: ", VillageAlarm.Describe());
+        // vd_village says who spotted which enemy and how long ago.
+        Assert.Matches(@"\n  alarm: \S+ spotted Bandit \d+s ago", raid);
         Assert.NotNull(VillageAlarm.Near(new UnityEngine.Vector3(60f, 0f, 60f), 30f));
 
-        Play.Run("vd_kill_bandits", ":wait 14");
-        Assert.Equal("no alarm", VillageAlarm.Describe());
+        Assert.Contains("\n  no alarm", Play.Run("vd_kill_bandits", ":wait 14", "vd_village"));
         Assert.Null(VillageAlarm.Near(new UnityEngine.Vector3(60f, 0f, 60f), 30f));
     }
 }

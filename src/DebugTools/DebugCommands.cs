@@ -1124,6 +1124,8 @@ namespace ValheimDynasty.DebugTools
                 if (!RequireWorld() || Player.m_localPlayer == null) return;
                 Vector3 now = Player.m_localPlayer.transform.position;
                 GameApi.Print("Living World: " + ValheimDynasty.Villagers.Village.Summary(now, ValheimDynasty.Villagers.VillagersConfig.HomeRadius.Value));
+                // The alarm, if any: who spotted which enemy and how long ago.
+                GameApi.Print("  " + ValheimDynasty.Villagers.VillageAlarm.Describe());
                 foreach (var v in ValheimDynasty.Villagers.VillagerCharacter.All)
                 {
                     if (v == null) continue;
