@@ -40,6 +40,19 @@ public class TownTests
     }
 
     [Fact]
+    public void VillagersWithoutAnAxeClearATreeOffTheSiteAndBuild()
+    {
+        // Issue 11: clearing works with whatever is held, so no axe doesn't leave the tree standing.
+        Town();
+        Play.Run("vd_place fire_pit -3 3", ":goto 49 55", "vd_spawn_at Beech1 5 0", ":goto 60 60", "vd_village_give Wood 50");
+        string sites = "";
+        for (int i = 0; i < 30 && (sites.Contains("blocked by") || Num(sites, @"hut 6 m.*built (\d+)/49") == 0); i++)
+            sites = Play.Run(":wait 10", "vd_sites");
+        Assert.DoesNotContain("blocked by", sites);
+        Assert.True(Num(sites, @"hut 6 m.*built (\d+)/49") > 0, sites);
+    }
+
+    [Fact]
     public void ComingBackAfterTimeAwayStocksTheChestsAndBuildsTheMissedHours()
     {
         // No camps, so no raid comes while the town is away.
@@ -128,19 +141,34 @@ public class TownTests
     }
 
     [Fact]
+    public void AMovedVillageTakesTheHeightOfItsNewGroundAndLevelsIt()
+    {
+        // Issue 11: the move forgets the old spot's level, so one is decided at the new centre.
+        Town("[1 - Client]", "VerboseLog = true");
+        Play.Run("vd_place fire_pit -3 3", "vd_villager_arm Hoe", "vd_village_give Wood 30", ":wait 20", "vd_village_move 140 140",
+            ":goto 140 140", "vd_place piece_chest_wood 2 2", "vd_place fire_pit -3 3");
+        string run = "";
+        for (int i = 0; i < 30 && !Regex.IsMatch(run, @" 0 to do"); i++) run += Play.Run(":wait 10", "vd_sites");
+        float h = float.Parse(Regex.Match(run, @"village height ([\d.]+)").Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture);
+        float ground = WorldGenerator.instance.GetHeight(140f, 140f);
+        Assert.InRange(h, ground - 0.6f, ground + 0.6f);
+        Assert.Matches(@"levelled the ground at \(1[2-5]\d\.", run);
+    }
+
+    [Fact]
     public void RaidersRaiseTheAlarmWhichLapsesOnceTheyAreGone()
     {
         Play.Start("Beta", "[1 - Client]", "VerboseLog = true");
-        Play.Run("devcommands", ":goto 60 60", "vd_village_found Testville", "vd_villager_spawn 2", "vd_villager_job Guard all");
-        Assert.Equal("no alarm", VillageAlarm.Describe());
-        string raid = Play.Run("vd_raid 3 20", ":wait 5");
+        string calm = Play.Run("devcommands", ":goto 60 60", "vd_village_found Testville", "vd_villager_spawn 2", "vd_villager_job Guard all", "vd_village");
+        Assert.Contains("\n  no alarm", calm);
+        string raid = Play.Run("vd_raid 3 20", ":wait 5", "vd_village");
         Assert.Matches(@"Village alarm: \S+ spotted Bandit at", raid);
         Assert.Contains("Working -> Fighting (threat Bandit", raid);
-        Assert.StartsWith("alarm: ", VillageAlarm.Describe());
+        // vd_village says who spotted which enemy and how long ago.
+        Assert.Matches(@"\n  alarm: \S+ spotted Bandit \d+s ago", raid);
         Assert.NotNull(VillageAlarm.Near(new UnityEngine.Vector3(60f, 0f, 60f), 30f));
 
-        Play.Run("vd_kill_bandits", ":wait 14");
-        Assert.Equal("no alarm", VillageAlarm.Describe());
+        Assert.Contains("\n  no alarm", Play.Run("vd_kill_bandits", ":wait 14", "vd_village"));
         Assert.Null(VillageAlarm.Near(new UnityEngine.Vector3(60f, 0f, 60f), 30f));
     }
 }
