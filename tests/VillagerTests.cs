@@ -117,7 +117,8 @@ public class VillagerTests
         // Issue 11: smart towns (the default) end on the idle step too, whose reason the break carries.
         Play.Start("Alpha", "[13 - Camps]", "EnableCamps = false");
         string run = Play.Run("devcommands", ":goto 200 0", "vd_place fire_pit 3 3", "vd_villager_spawn 1");
-        for (int i = 0; i < 12 && !run.Contains("Taking a break"); i++) run += Play.Run(":wait 5", "vd_villagers");
+        for (int i = 0; i < 12 && !run.Contains("Taking a break"); i++) run += Play.Run(":wait 5", "vd_village", "vd_villagers");
+        Assert.Contains("work Idle (Everything nearby is gathered)", run);
         Assert.Matches(@"  \S+ \([MF]\): Taking a break \(everything nearby is gathered\), ", run);
     }
 

@@ -2438,10 +2438,10 @@ namespace ValheimDynasty.Villagers
             return interesting.Count == 0 ? "nothing better to craft" : "wants: " + string.Join(" | ", interesting.ToArray());
         }
 
-        /// <summary>One line for the actor report: the step, what it's working on, and how much is carried.</summary>
+        /// <summary>One line for the actor report: the step (with the reason when idle), what it's working on, and how much is carried.</summary>
         internal string Describe()
         {
-            return _step + (_target != null ? " " + _target.name : "") + (_pickable != null ? " " + _pickable.name : "") +
+            return _step + (_step == Step.Idle ? " (" + _v.Task + ")" : "") + (_target != null ? " " + _target.name : "") + (_pickable != null ? " " + _pickable.name : "") +
                    ", carrying " + Carrying;
         }
 
