@@ -123,6 +123,18 @@ public class VillagerTests
     }
 
     [Fact]
+    public void AVillagerOnABreakAtTheFireWhenEveningStartsEatsItsSupperFromTheStores()
+    {
+        // Issue 16: a break that runs into the evening at the fire counts as arriving there for supper.
+        Play.Start("Alpha", "[1 - Client]", "VerboseLog = true", "[10 - Work]", "AutoBuild = false", "[13 - Camps]", "EnableCamps = false");
+        Play.Run("devcommands", ":goto 300 300", "vd_place fire_pit 5 5", "vd_place piece_chest_wood 2 2", ":wait 40", "vd_villager_spawn 1", ":wait 6", "vd_village_give CookedMeat 5");
+        // Spawned 40 s in, its breaks fall so that one is running at the fire when the evening starts.
+        string run = Play.Run(":wait 700");
+        Assert.DoesNotContain("-> AtFire (night False, evening True", run);
+        Assert.Matches(@"Villager \S+ ate \$item_boar_meat_cooked from the stores\.", run);
+    }
+
+    [Fact]
     public void AnArmedGuardFightsAndDiesDroppingGearOthersFleeWhenToldNotToFight()
     {
         Play.Start("Alpha", "[1 - Client]", "VerboseLog = true", "[8 - Villagers]", "Health = 40");

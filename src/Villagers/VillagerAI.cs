@@ -586,6 +586,8 @@ namespace ValheimDynasty.Villagers
                         return;
                     }
                 }
+                // A break that runs into the evening at the fire counts as arriving there for supper.
+                bool supper = _onBreak && evening && _activity == VillagerActivity.AtFire;
                 _onBreak = false;
                 // Outside work hours they go back to work only to drop what they carry, and only
                 // if a chest has room.
@@ -597,6 +599,7 @@ namespace ValheimDynasty.Villagers
                     ValheimDynasty.Core.Safe.Run("AI.Think", () => _worker.Think(depositOnly));
                     return;
                 }
+                if (supper) EatMeal();
             }
 
             if (night || tired)
