@@ -187,6 +187,9 @@ public class CoreTests
             Assert.Contains("Snapshot received: True", run);
             Assert.Matches("Living World keys: .*\\bs\\b", run);
             ClientUntil("server round trip", Play.Run("vd_ping"));
+            // The server keeps a body for the joined game's player, so the client founds a village of its own.
+            ClientUntil("[HUD] founded Clienttown.", Play.Run(":goto 60 60", "vd_village_found Clienttown"));
+            server.WaitFor("Village founded: Clienttown by Viking");
 
             Assert.Contains("asked server to set k", ClientUntil("[HUD] only admins can change world data.", Play.Run("devcommands", "vd_data_set k 1")));
             ClientUntil("[HUD] only admins can skip time.", Play.Run("vd_skipdays 1"));

@@ -23,6 +23,9 @@ namespace BepInEx.Configuration
         public ConfigDescription Description { get; }
         public abstract object BoxedValue { get; set; }
 
+        /// <summary>While a value synced from a server holds, the one the .cfg keeps.</summary>
+        internal string OwnValue { get; set; }
+
         public string GetSerializedValue()
         {
             return ToText(BoxedValue);
@@ -58,7 +61,7 @@ namespace BepInEx.Configuration
             {
                 sb.AppendLine(Description.AcceptableValues.ToDescriptionString());
             }
-            sb.Append(Definition.Key).Append(" = ").AppendLine(GetSerializedValue()).AppendLine();
+            sb.Append(Definition.Key).Append(" = ").AppendLine(OwnValue ?? GetSerializedValue()).AppendLine();
         }
 
         private static string ToText(object value)

@@ -1,4 +1,4 @@
-// Stand-in for the game's world start and exit: builds a solo/host, server or client world (network, terrain, content, weather, UI, the local player with its saved character data, none on a dedicated server) and seeds the ground round the spawn (a saved world gets its objects back instead); on exit the character (inventory, known recipes and materials, custom data) and the world are saved.
+// Stand-in for the game's world start and exit: builds a solo/host, server or client world (network, terrain, content, weather, UI, the local player with its saved character data, none on a dedicated server) and seeds the ground round the spawn (a saved world gets its objects back instead); on exit the character (player id, inventory, known recipes and materials, custom data) and the world are saved.
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
@@ -74,7 +74,7 @@ public static class GameWorld
         camera.AddComponent<GameCamera>();
 
         Vector3 spawn = Ground(0f, 0f);
-        Player player = dedicated ? null : game.SpawnPlayer(spawn, LocalPlayerName, (uint)(LocalPlayerName + worldName).GetStableHashCode());
+        Player player = dedicated ? null : game.SpawnPlayer(spawn, LocalPlayerName, CharacterID(LocalPlayerName));
         if (player != null)
         {
             LoadCharacter(player);
@@ -105,21 +105,28 @@ public static class GameWorld
             return;
         }
         long uid = ZDOMan.GetSessionID() + ++s_joined;
-        GameObject go = Object.Instantiate(ZNetScene.instance.GetPrefab("Player"), Ground(x, z), Quaternion.identity);
-        Player player = go.GetComponent<Player>();
-        player.SetPlayerID((uint)name.GetStableHashCode(), name);
-        ZNetView view = go.GetComponent<ZNetView>();
         ZNetPeer peer = new ZNetPeer(new ZSocket(uid.ToString(CultureInfo.InvariantCulture)), uid, name);
-        if (view != null && view.IsValid())
-        {
-            peer.m_characterID = view.GetZDO().m_uid;
-            view.GetZDO().SetOwner(uid);
-        }
+        AddBody(peer, (uint)name.GetStableHashCode(), name, Ground(x, z));
         ZNet.instance.AddPeer(peer);
         if (MessageHud.instance != null)
         {
             MessageHud.instance.ShowMessage(MessageHud.MessageType.TopLeft, name + " has joined");
         }
+    }
+
+    /// <summary>The body of another game's player here: a Player with that id and name; the peer it came with (if any) owns it and has it as its character.</summary>
+    internal static Player AddBody(ZNetPeer peer, long playerID, string name, Vector3 position)
+    {
+        GameObject go = Object.Instantiate(ZNetScene.instance.GetPrefab("Player"), position, Quaternion.identity);
+        Player player = go.GetComponent<Player>();
+        player.SetPlayerID(playerID, name);
+        ZNetView view = go.GetComponent<ZNetView>();
+        if (peer != null && view != null && view.IsValid())
+        {
+            peer.m_characterID = view.GetZDO().m_uid;
+            view.GetZDO().SetOwner(peer.m_uid);
+        }
+        return player;
     }
 
     /// <summary>Leaves the world as the game does: the world is saved, then every object goes.</summary>
@@ -137,7 +144,14 @@ public static class GameWorld
         WorldGenerator.instance = null;
     }
 
-    private static string CharacterFile(Player player) => Path.Combine(Directory.GetCurrentDirectory(), "characters_local", player.GetPlayerName() + ".fch");
+    private static string CharacterFile(string name) => Path.Combine(Directory.GetCurrentDirectory(), "characters_local", name + ".fch");
+
+    /// <summary>The character's player id: made when the character is first created, then kept in its file.</summary>
+    private static long CharacterID(string name)
+    {
+        string line = File.Exists(CharacterFile(name)) ? System.Array.Find(File.ReadAllLines(CharacterFile(name)), l => l.StartsWith("id\t")) : null;
+        return line != null ? long.Parse(line.Substring(3), CultureInfo.InvariantCulture) : new System.Random().NextInt64(1L, long.MaxValue);
+    }
 
     private static void SaveCharacter(Player player)
     {
@@ -145,7 +159,7 @@ public static class GameWorld
         {
             return;
         }
-        List<string> lines = new List<string> { "inventory\t" + player.GetInventory().Save() };
+        List<string> lines = new List<string> { "id\t" + player.GetPlayerID().ToString(CultureInfo.InvariantCulture), "inventory\t" + player.GetInventory().Save() };
         foreach ((string kind, HashSet<string> names) in new[] { ("recipe", player.m_knownRecipes), ("material", player.m_knownMaterial) })
         {
             foreach (string name in names)
@@ -157,17 +171,17 @@ public static class GameWorld
         {
             lines.Add("data\t" + System.Uri.EscapeDataString(entry.Key) + "\t" + System.Uri.EscapeDataString(entry.Value ?? ""));
         }
-        Directory.CreateDirectory(Path.GetDirectoryName(CharacterFile(player)));
-        File.WriteAllLines(CharacterFile(player), lines);
+        Directory.CreateDirectory(Path.GetDirectoryName(CharacterFile(player.GetPlayerName())));
+        File.WriteAllLines(CharacterFile(player.GetPlayerName()), lines);
     }
 
     private static void LoadCharacter(Player player)
     {
-        if (!File.Exists(CharacterFile(player)))
+        if (!File.Exists(CharacterFile(player.GetPlayerName())))
         {
             return;
         }
-        foreach (string line in File.ReadAllLines(CharacterFile(player)))
+        foreach (string line in File.ReadAllLines(CharacterFile(player.GetPlayerName())))
         {
             string[] parts = line.Split('\t');
             switch (parts[0])

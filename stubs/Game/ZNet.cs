@@ -1,7 +1,8 @@
-// Stand-in for the game's ZNet: the session (a solo/host game, a server that other games on this machine join over TCP, or a client of one), its peers, world and network clock; saving keeps the world (clock, keys, terrain, objects) in worlds_local/<name>.db.
+// Stand-in for the game's ZNet: the session (a solo/host game, a server that other games on this machine join over TCP, or a client of one), its peers, world and network clock, and bodies for the players of the other games where they stand; saving keeps the world (clock, keys, terrain, objects) in worlds_local/<name>.db.
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.CompilerServices;
@@ -20,6 +21,8 @@ public class ZNet : MonoBehaviour
     public bool m_serverLost;
     private TcpListener _listener;
     private ZNetPeer _serverPeer;
+    /// <summary>Bodies of the other games' players: on a server by their peer's uid, on a client by player id.</summary>
+    private readonly Dictionary<long, Player> _bodies = new Dictionary<long, Player>();
 
     private void Awake()
     {
@@ -56,6 +59,23 @@ public class ZNet : MonoBehaviour
                 {
                     m_netTime = pkg.ReadPackage().ReadDouble();
                 }
+                else if (kind == "Player" && m_isServer)
+                {
+                    ZPackage body = pkg.ReadPackage();
+                    Place(peer.m_uid, body.ReadLong(), body.ReadString(), body.ReadVector3(), peer);
+                }
+                else if (kind == "Players" && !m_isServer)
+                {
+                    ZPackage list = pkg.ReadPackage();
+                    HashSet<long> present = new HashSet<long>();
+                    for (int n = list.ReadInt(); n > 0; n--)
+                    {
+                        long id = list.ReadLong();
+                        present.Add(id);
+                        Place(id, id, list.ReadString(), list.ReadVector3(), null);
+                    }
+                    RemoveBodies(key => !present.Contains(key));
+                }
                 else if (kind == "RoutedRPC" && ZRoutedRpc.instance != null)
                 {
                     ZRoutedRpc.instance.HandleRoutedRPC(pkg.ReadPackage(), peer);
@@ -70,6 +90,27 @@ public class ZNet : MonoBehaviour
                 ZPackage time = new ZPackage();
                 time.Write(m_netTime);
                 Send(socket, "NetTime", time);
+                // Each client hears of everybody else who is in, where they stand.
+                _bodies.TryGetValue(peer.m_uid, out Player own);
+                List<Player> others = Player.GetAllPlayers().Where(p => p != own).ToList();
+                ZPackage list = new ZPackage();
+                list.Write(others.Count);
+                foreach (Player p in others)
+                {
+                    list.Write(p.GetPlayerID());
+                    list.Write(p.GetPlayerName());
+                    list.Write(p.transform.position);
+                }
+                Send(socket, "Players", list);
+            }
+            else if (Player.m_localPlayer != null)
+            {
+                // A client keeps telling its server who its player is and where it stands.
+                ZPackage body = new ZPackage();
+                body.Write(Player.m_localPlayer.GetPlayerID());
+                body.Write(Player.m_localPlayer.GetPlayerName());
+                body.Write(Player.m_localPlayer.transform.position);
+                Send(socket, "Player", body);
             }
         }
     }
@@ -153,7 +194,30 @@ public class ZNet : MonoBehaviour
             System.Console.WriteLine("[Net] Lost the connection to the server.");
             return;
         }
+        RemoveBodies(key => key == peer.m_uid);
         System.Console.WriteLine("[Net] " + peer.m_playerName + " has left.");
+    }
+
+    /// <summary>Keeps a body for another game's player where that player stands.</summary>
+    private void Place(long key, long playerID, string name, Vector3 position, ZNetPeer peer)
+    {
+        if (!_bodies.TryGetValue(key, out Player body) || body == null)
+        {
+            _bodies[key] = body = GameWorld.AddBody(peer, playerID, name, position);
+        }
+        body.transform.position = position;
+    }
+
+    private void RemoveBodies(Func<long, bool> gone)
+    {
+        foreach (long key in _bodies.Keys.Where(gone).ToList())
+        {
+            if (_bodies[key] != null)
+            {
+                UnityEngine.Object.Destroy(_bodies[key].gameObject);
+            }
+            _bodies.Remove(key);
+        }
     }
 
     /// <summary>Sends one package of that kind over a peer's connection.</summary>

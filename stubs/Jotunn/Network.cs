@@ -162,10 +162,8 @@ namespace Jotunn.Managers
                 // The server's values hold for this session; the client's own file keeps its own.
                 foreach (ConfigEntryBase entry in AdminOnlyEntries().Where(e => values.ContainsKey(e.Definition)))
                 {
-                    bool save = entry.ConfigFile.SaveOnConfigSet;
-                    entry.ConfigFile.SaveOnConfigSet = false;
+                    entry.OwnValue ??= entry.GetSerializedValue();
                     entry.SetSerializedValue(values[entry.Definition]);
-                    entry.ConfigFile.SaveOnConfigSet = save;
                 }
             }
             finally
