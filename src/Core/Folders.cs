@@ -27,13 +27,15 @@ namespace ValheimDynasty.Core
                     if (!Directory.Exists(_root) && Directory.Exists(legacy))
                     {
                         // Moves only when the new folder doesn't exist yet, so existing data is
-                        // never overwritten. If the move throws, the new path is still returned
-                        // and the old folder stays.
+                        // never overwritten. If the move throws, the old folder is used for this
+                        // run and the move is tried again on the next.
                         Directory.Move(legacy, _root);
                     }
                 }
-                catch
+                catch (System.Exception e)
                 {
+                    DynastyPlugin.Log.LogWarning("Living World: could not move " + legacy + " to " + _root + ": " + e.Message);
+                    _root = legacy;
                 }
 
                 return _root;

@@ -137,7 +137,7 @@ namespace ValheimDynasty.Core
             GUILayout.FlexibleSpace();
             GUILayout.Label("<color=#bbbbbb>v0.19.0 · " + Key + " opens this · Esc closes</color>",
                 _text, GUILayout.Width(300f));
-            if (GUILayout.Button("Close", GUILayout.Width(80f), GUILayout.Height(28f))) { Close(); return; }
+            if (GUILayout.Button("Close", GUILayout.Width(80f), GUILayout.Height(28f))) { GUILayout.EndHorizontal(); Close(); return; }
             GUILayout.EndHorizontal();
             GUILayout.Space(6f);
 

@@ -403,7 +403,7 @@ namespace ValheimDynasty.DebugTools
                 catch { GameApi.Print("Living World: unknown job. Gatherer, Woodcutter, Miner, Hunter, Guard or Farmer."); return; }
                 string target = args.Length > 1 ? args[1] : "all";
                 float radius = 40f;
-                if (args.Length > 2) float.TryParse(args[2], out radius);
+                if (args.Length > 2) float.TryParse(args[2], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out radius);
                 int changed = 0;
                 foreach (var v in ValheimDynasty.Villagers.VillagerCharacter.All)
                 {
@@ -440,11 +440,11 @@ namespace ValheimDynasty.DebugTools
                     // No chest with room: hand the items to the nearest villager within 40 m.
                     ValheimDynasty.Villagers.VillagerCharacter withRoom = null;
                     // The search starts at 40 m, so only villagers closer than that qualify, and
-                    // the nearest one receives the items.
+                    // the nearest one with room for the items receives them.
                     float best = 40f;
                     foreach (var v in ValheimDynasty.Villagers.VillagerCharacter.All)
                     {
-                        if (v != null && Vector3.Distance(v.transform.position, me) < best) { best = Vector3.Distance(v.transform.position, me); withRoom = v; }
+                        if (v != null && Vector3.Distance(v.transform.position, me) < best && v.GetInventory().CanAddItem(prefab, count)) { best = Vector3.Distance(v.transform.position, me); withRoom = v; }
                     }
                     if (withRoom == null) { GameApi.Print("Living World: no village chest with room within 60 m."); return; }
                     // Ownership of the villager's network object is claimed before its inventory
@@ -1170,7 +1170,7 @@ namespace ValheimDynasty.DebugTools
                 if (!RequireWorld() || Player.m_localPlayer == null) return;
                 string prefab = args.Length > 0 ? args[0] : "AxeStone";
                 float range = 30f;
-                if (args.Length > 1) float.TryParse(args[1], out range);
+                if (args.Length > 1) float.TryParse(args[1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out range);
                 int given = 0;
                 foreach (var v in ValheimDynasty.Villagers.VillagerCharacter.All)
                 {
