@@ -25,8 +25,9 @@ public class TownTests
     public void VillagersClearLevelAndBuildTheHutPayingFromTheChest()
     {
         Town();
-        // A tree and a rock dropped on the hut's site.
-        Play.Run("vd_villager_arm AxeStone", ":goto 49 55", "vd_spawn_at Beech1 5 0", "vd_spawn_at Rock_3 5 2", ":goto 60 60", ":wait 6");
+        // A tree, a rock and two of the village's chests dropped on the hut's site.
+        Play.Run("vd_villager_arm AxeStone", ":goto 49 55", "vd_spawn_at Beech1 5 0", "vd_spawn_at Rock_3 5 2", "vd_spawn_at piece_chest_wood 4 -2",
+            "vd_spawn_at piece_chest_wood 6 -2", ":goto 60 60", ":wait 6");
         string before = Play.Run("vd_village_give Wood 100", "vd_village_give Stone 20", ":wait 10", "vd_sites");
         Assert.Contains("(hut blocked by: Beech1, Rock_3)", before);
         int levelBefore = Num(before, @"(\d+) squares level");
@@ -37,6 +38,9 @@ public class TownTests
         Assert.True(Num(after, @"hut 6 m.*built (\d+)/49") > 0, after);
         // The wood for it came out of the chest.
         Assert.True(Num(after, @"chest\(s\):.*Wood (\d+)") < 100, after);
+        // The two chests were moved off the site, each to a spot of its own.
+        var moved = Regex.Matches(Play.Run("vd_village_map"), @"MAP piece piece_chest_wood (\S+ \S+) .* villager").Select(m => m.Groups[1].Value);
+        Assert.Equal(2, moved.Distinct().Count());
     }
 
     [Fact]
@@ -122,8 +126,9 @@ public class TownTests
         Assert.Contains("Living World: no item called nosuch.", bad);
         Assert.Contains("Living World: no item called nosuch", bad);
 
+        // Stake walls of the village's ring (no creator) are all kept by the tidy.
         string ok = Play.Run("vd_place piece_chest_wood 3 1 90", "vd_spawn_at Beech1 5 0", "vd_prefab_info piece_chest_wood", "vd_give Wood 5", ":wait 6",
-            "vd_village_give Stone 3", "vd_village", "vd_village_map", "vd_village_tidy");
+            "vd_village_give Stone 3", "vd_village", "vd_village_map", "vd_spawn_at stake_wall 8 4", "vd_spawn_at stake_wall 8 7", "vd_spawn_at stake_wall 8 10", "vd_village_tidy");
         Assert.Contains("placed piece_chest_wood at 61.0 63.0 as Viking's.", ok);
         Assert.Contains("placed Beech1 5 m ahead, 0 m right.", ok);
         Assert.Contains("PREFAB piece_chest_wood: '$piece_chest_wood' min (-0.7,0,-0.4) max (0.7,0.8,0.4) cost Wood:10", ok);
@@ -132,7 +137,7 @@ public class TownTests
         Assert.Contains("1 chest(s): Stone 3", ok);
         Assert.Contains("MAP piece piece_chest_wood 61.00 63.00 90 1.40 0.80 player", ok);
         Assert.Contains("Living World: wrote 1 pieces to the log.", ok);
-        Assert.Contains("Tidied the camp:", ok);
+        Assert.Contains("Tidied the camp: moved 3 building(s) into place, took down 0 extra.", ok);
 
         string moved = Play.Run("vd_village_move", "vd_village_move 100 100");
         Assert.Contains("Living World: Moved Testville", moved);

@@ -537,7 +537,7 @@ namespace ValheimDynasty.Villagers
                 List<Piece> list = pair.Value;
                 // The nearest pieces get the earliest slots and are the ones kept.
                 list.Sort((a, b) => { var da = a.transform.position - center; float opA = da.sqrMagnitude; var db = b.transform.position - center; float opB = db.sqrMagnitude; return opA.CompareTo(opB); });
-                int keepAtMost = pair.Key == Kind.Bed ? Mathf.Max(1, beds) : pair.Key == Kind.Chest ? int.MaxValue : 1; // beds match villagers and chests are not owned
+                int keepAtMost = pair.Key == Kind.Bed ? Mathf.Max(1, beds) : pair.Key == Kind.Chest || pair.Key == Kind.Wall ? int.MaxValue : 1; // beds match villagers, chests are not owned and walls fill the ring
                 List<Slot> grid = Slots(pair.Key, center);
                 // Shared by every piece of this kind, so each piece takes a later slot than the
                 // one before.
@@ -625,6 +625,7 @@ namespace ValheimDynasty.Villagers
                 }
             }
             // Indexes that may hold the moved or removed pieces are cleared.
+            WorldScan.Invalidate<Piece>();
             WorldScan.Invalidate<Container>();
             WorldScan.Invalidate<Fireplace>();
             WorldScan.Invalidate<CookingStation>();

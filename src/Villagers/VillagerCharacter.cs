@@ -539,11 +539,11 @@ namespace ValheimDynasty.Villagers
                     {
                         UnequipItem(old, false);
                     }
-                    // Replaced gear goes back into the giver's inventory. Rags, and items without
-                    // a drop prefab, are simply removed.
-                    if (!IsDefaultClothing(old) && old.m_dropPrefab != null)
+                    // Replaced gear goes back into the giver's inventory, or at their feet when it
+                    // doesn't fit. Rags, and items without a drop prefab, are simply removed.
+                    if (!IsDefaultClothing(old) && old.m_dropPrefab != null && !player.GetInventory().AddItem(old))
                     {
-                        player.GetInventory().AddItem(old);
+                        ItemDrop.DropItem(old, old.m_stack, player.transform.position + Vector3.up, Quaternion.identity);
                     }
                     GetInventory().RemoveItem(old);
                 }

@@ -732,13 +732,18 @@ namespace ValheimDynasty.Villagers
                     if (!FreeChestSpot(all, out at, out rot))
                     {
                         if (!site.Contains(x.transform.position, 0.6f)) continue;
-                        // Spaced 1.7 m apart, with each row 1 m further out. The fifth chest
-                        // (stored = 4) goes second along in the second row.
-                        at = site.Pos + site.Rot * new Vector3(-1.6f + 1.7f * (stored % 3), 0f,
-                                                               -plan.Half.y - 1f - 1f * (stored / 3));
-                        rot = site.Rot;
-                        stored++;
-                        at.y = ZoneSystem.instance.GetGroundHeight(at);
+                        // Spaced 1.7 m apart, with each row 1 m further out; the first spot no
+                        // chest stands on yet is taken, so the fifth (stored = 4) goes second
+                        // along in the second row.
+                        do
+                        {
+                            at = site.Pos + site.Rot * new Vector3(-1.6f + 1.7f * (stored % 3), 0f,
+                                                                   -plan.Half.y - 1f - 1f * (stored / 3));
+                            rot = site.Rot;
+                            stored++;
+                            at.y = ZoneSystem.instance.GetGroundHeight(at);
+                        }
+                        while (Village.Chests(at, 0.5f).Count > 0);
                     }
                     // The chest is moved, not rebuilt.
                     VillageLayout.Move(x.gameObject, new VillageLayout.Slot { Pos = at, Rot = rot });
@@ -1868,8 +1873,8 @@ namespace ValheimDynasty.Villagers
             if (_timer < 3f) return;
 
             CraftingStation st;
-            // The station and stores are checked again after the wait.
-            if (!CanCraft(_recipe, out st)) { Done(); return; }
+            // The station, stores and room in the pockets are checked again after the wait.
+            if (!CanCraft(_recipe, out st) || !Inv.CanAddItem(_recipe.m_item.gameObject, Mathf.Max(1, _recipe.m_amount))) { Done(); return; }
             Village.Pay(_v, _recipe.m_resources, Home, HomeRange);
             // At least one, even for a recipe with an amount of 0.
             Inv.AddItem(_recipe.m_item.gameObject, Mathf.Max(1, _recipe.m_amount));

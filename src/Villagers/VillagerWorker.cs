@@ -225,13 +225,14 @@ namespace ValheimDynasty.Villagers
             if (Busy) return;
 
             // A short rest after heavy work.
-            if (Time.time < _restUntil) { if (_step != Step.Idle) Begin(Step.Idle, "Taking a breather"); return; }
+            if (Time.time < _restUntil) { if (_step != Step.Idle) { _idleSince = Time.time; Begin(Step.Idle, "Taking a breather"); } return; }
 
             if (depositOnly)
             {
                 // Bedtime: store whatever is carried and stop there, rather than going out to work in the night.
                 if (Carrying > 0 && P("TryDeposit", () => TryDeposit())) return;
                 // While Idle, Act only wanders near home.
+                if (_step != Step.Idle) _idleSince = Time.time;
                 Begin(Step.Idle, "Done for the day");
                 return;
             }
