@@ -93,6 +93,20 @@ public class VillagerTests
     }
 
     [Fact]
+    public void AVillagerWhosePocketsFillWhileCraftingIsNotChargedForIt()
+    {
+        Play.Start("Alpha", "[13 - Camps]", "EnableCamps = false");
+        Play.Run("devcommands", ":goto 200 0", "vd_place piece_workbench 4 -4", "vd_place piece_chest_wood 2 -2", ":wait 3",
+            "vd_village_give Wood 5", "vd_village_give Stone 4", "vd_villager_spawn 1", ":wait 0.5");
+        var v = ValheimDynasty.Villagers.VillagerCharacter.All.First(x => !x.IsWanderer);
+        Assert.Equal("Crafting Axe stone", v.Task);
+        // Its pockets fill before the craft's wait ends, so the axe would not fit.
+        while (v.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Resin"), 50)) { }
+        for (int i = 0; i < 20 && v.Task == "Crafting Axe stone"; i++) Play.Run(":wait 0.5");
+        Assert.Contains("1 chest(s): Stone 4, Wood 5", Play.Run("vd_village"));
+    }
+
+    [Fact]
     public void VillagersSitByTheFireInTheEveningSleepAtNightAndShelterFromRain()
     {
         Play.Start("Alpha");
@@ -115,8 +129,10 @@ public class VillagerTests
     public void WithSmartTownsAVillagerWithNothingInReachIdlesAndTakesABreakAtTheFire()
     {
         // Issue 11: smart towns (the default) end on the idle step too, whose reason the break carries.
+        // Its first work is an axe from the stores, so it turns idle through the breather after crafting.
         Play.Start("Alpha", "[13 - Camps]", "EnableCamps = false");
-        string run = Play.Run("devcommands", ":goto 200 0", "vd_place fire_pit 3 3", "vd_villager_spawn 1");
+        string run = Play.Run("devcommands", ":goto 200 0", "vd_place fire_pit 3 3", "vd_place piece_workbench 4 -4", "vd_place piece_chest_wood 2 -2",
+            ":wait 3", "vd_village_give Wood 5", "vd_village_give Stone 4", "vd_villager_spawn 1");
         for (int i = 0; i < 12 && !run.Contains("Taking a break"); i++) run += Play.Run(":wait 5", "vd_village", "vd_villagers");
         Assert.Contains("work Idle (Everything nearby is gathered)", run);
         Assert.Matches(@"  \S+ \([MF]\): Taking a break \(everything nearby is gathered\), ", run);
