@@ -57,17 +57,22 @@ public class TownTests
     {
         // No camps, so no raid comes while the town is away.
         Town("[13 - Camps]", "EnableCamps = false");
-        Assert.Contains("Viking's village height", Play.Run("vd_village_give Wood 30", ":wait 30", "vd_sites"));
+        // A second chest keeps room for what two times away bring.
+        Assert.Contains("Viking's village height", Play.Run("vd_place piece_chest_wood -2 2", "vd_village_give Wood 30", ":wait 30", "vd_sites"));
         string log = Play.Run("vd_skipdays 3");
         // Three days away count as the two-day cap; the player quits and comes back.
         log += Play.Restart("Beta");
+        log += Play.Run(":goto 60 60");
+        // Away a day more while the catch-up is still under way: that day counts too.
+        for (int i = 0; i < 20 && Num(Play.Run(":wait 1", "vd_village"), @"chest\(s\):.*Stone (\d+)") == 0; i++) { }
+        log += Play.Run("devcommands", "vd_skipdays 1") + Play.Restart("Beta");
         log += Play.Run(":goto 60 60", ":wait 60");
         string village = Play.Run("vd_village");
         Assert.Contains("caught up on 48 hours away", log);
         Assert.True(Num(log, @"caught up on 48 hours away: cleared \d+, levelled \d+, built (\d+) piece") > 0, log);
-        // Three jobless villagers gather 48 stone each, capped at 120 for the town.
+        // Three jobless villagers gather 48 stone each, capped at 120 for the town, then 24 each for the day more.
         int stone = Num(village, @"chest\(s\):.*Stone (\d+)");
-        Assert.InRange(stone, 100, 120);
+        Assert.InRange(stone, 160, 192);
         Assert.True(Regex.Matches(village, @"^  \S+: ", RegexOptions.Multiline).Count >= 3, village);
     }
 

@@ -140,7 +140,8 @@ namespace ValheimDynasty.Villages
             float homeRadius = VillagersConfig.HomeRadius.Value;
 
             Work w;
-            if (!Pending.TryGetValue(t.V.Id, out w))
+            // A long gap while a catch-up is still under way is a new time away, added to it.
+            if (!Pending.TryGetValue(t.V.Id, out w) || now - last >= 150d)
             {
                 double gone = now - last;
                 if (gone >= 150d)
@@ -152,9 +153,11 @@ namespace ValheimDynasty.Villages
                 z.Set(KWorked, (float)now);
                 // Time away, in in-game hours.
                 float hours = Mathf.Min((float)(gone / (GameApi.DayLengthSeconds / 24d)), MaxHours);
-                // Five people away 8 hours: 5 × 8 × 3 = 120 pieces of work. The budget never goes
-                // above 400.
-                w = new Work { Hours = hours, Budget = Mathf.Min(Mathf.RoundToInt(people.Count * hours * PiecesPerWorkerHour), 400) };
+                // Five people away 8 hours: 5 × 8 × 3 = 120 pieces of work, added to what a pending
+                // catch-up has left. The budget never goes above 400.
+                if (w == null) w = new Work();
+                w.Hours = Mathf.Min(w.Hours + hours, MaxHours);
+                w.Budget = Mathf.Min(w.Budget + Mathf.RoundToInt(people.Count * hours * PiecesPerWorkerHour), 400);
 
                 // Fill the town's chests with what its woodcutters and miners gathered.
                 if (!t.Camp)
