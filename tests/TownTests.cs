@@ -91,6 +91,9 @@ public class TownTests
         Assert.Equal(10, Player.m_localPlayer.GetInventory().CountItems("$item_wood"));
         string materials = Play.Run("devcommands", ":goto 60 60", "vd_place piece_chest_wood 2 2", ":wait 6", "vd_village_give Wood 10", "vd_village_give Stone 10", ":wait 25", "vd_recipe AxeStone");
         Assert.Contains("Wood:5(+1/lvl) Stone:4(+1/lvl) ; village knows: True", materials);
+        // Stone taken out of the chest no longer counts as the village's.
+        foreach (Container c in UnityEngine.Object.FindObjectsOfType<Container>()) c.GetInventory().RemoveItem("$item_stone", 10);
+        Assert.Contains("Wood:5(+1/lvl) Stone:4(+1/lvl)[none in town] ;", Play.Run("vd_recipe AxeStone"));
 
         // Base 4 villagers, 3 more for each boss down.
         Assert.Contains("beds needed: 4", Play.Run("vd_villager_spawn 6", "vd_sites"));

@@ -14,13 +14,15 @@ namespace ValheimDynasty.Villages
         /// the hands of its own people.</summary>
         public static HashSet<string> Materials(VillageInfo v)
         {
-            // The set is kept per village id, and the same instance is returned to every caller.
+            // The set is kept per village id, and the same instance is returned to every caller,
+            // emptied and filled again on each call.
             HashSet<string> have;
             if (!Handled.TryGetValue(v.Id, out have))
             {
                 have = new HashSet<string>();
                 Handled[v.Id] = have;
             }
+            have.Clear();
             foreach (Container chest in Village.Chests(v.Center, v.Radius))
                 foreach (ItemDrop.ItemData item in chest.GetInventory().GetAllItems())
                     have.Add(item.m_shared.m_name);
