@@ -40,6 +40,18 @@ public class TownTests
     }
 
     [Fact]
+    public void ABoulderWithItsFirstPartMinedAwayStillBlocksTheSite()
+    {
+        Town();
+        Play.Run(":goto 49 55", "vd_spawn_at MineRock_Copper 5 0", ":goto 60 60");
+        // The first part is broken (its collider off); the part left stands on the hut's site.
+        UnityEngine.GameObject rock = UnityEngine.Object.FindObjectsOfType<MineRock5>().Single(r => r.name.StartsWith("MineRock_Copper")).gameObject;
+        rock.GetComponent<UnityEngine.Collider>().enabled = false;
+        new UnityEngine.GameObject("part").AddComponent<UnityEngine.BoxCollider>().transform.SetParent(rock.transform, false);
+        Assert.Contains("(hut blocked by: MineRock_Copper)", Play.Run(":wait 5", "vd_sites"));
+    }
+
+    [Fact]
     public void VillagersWithoutAnAxeClearATreeOffTheSiteAndBuild()
     {
         // Issue 11: clearing works with whatever is held, so no axe doesn't leave the tree standing.

@@ -111,8 +111,11 @@ namespace ValheimDynasty.Villages
             // Only MineRock5 needs the collider centre; anything else uses its root.
             if (g.GetComponent<MineRock5>() == null) return g.transform.position;
             Collider[] colliders = g.GetComponentsInChildren<Collider>();
-            if (colliders.Length == 0) return g.transform.position;
-            Bounds b = colliders[0].bounds;
+            // The bounds start from the first enabled collider, since a disabled one's are empty, at
+            // the world origin; with none enabled, the root is used.
+            Collider first = System.Array.Find(colliders, delegate(Collider c) { return c != null && c.enabled; });
+            if (first == null) return g.transform.position;
+            Bounds b = first.bounds;
             foreach (Collider col in colliders)
             {
                 // Disabled colliders are skipped, as they belong to parts that are already gone.

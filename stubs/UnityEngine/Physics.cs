@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine's physics queries: colliders as boxes/spheres round their transforms, and the ground from Engine.GroundHeight.
+// Stand-in for UnityEngine's physics queries: colliders as boxes/spheres round their transforms (empty bounds at the origin while disabled), and the ground from Engine.GroundHeight.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -18,6 +18,10 @@ namespace UnityEngine
 
         protected Bounds Box(Vector3 center, Vector3 size)
         {
+            if (!enabled)
+            {
+                return new Bounds();
+            }
             var key = (transform.position, transform.rotation, transform.lossyScale, center, size);
             if (key.Equals(_key))
             {
@@ -58,7 +62,7 @@ namespace UnityEngine
 
         private float WorldRadius => radius * Mathf.Max(Mathf.Abs(transform.lossyScale.x), Mathf.Max(Mathf.Abs(transform.lossyScale.y), Mathf.Abs(transform.lossyScale.z)));
 
-        public override Bounds bounds => new Bounds(transform.TransformPoint(center), Vector3.one * (2f * WorldRadius));
+        public override Bounds bounds => enabled ? new Bounds(transform.TransformPoint(center), Vector3.one * (2f * WorldRadius)) : new Bounds();
 
         internal override float Overlap(Vector3 p)
         {
