@@ -145,9 +145,10 @@ namespace ValheimDynasty.Villages
             foreach (VillageInfo v in All())
             {
                 if (!v.Contains(p)) continue;
-                float d = (v.Center - p).sqrMagnitude;
-                // Where villages overlap, the one whose centre is nearest wins. On a tie, the
-                // first stays.
+                Vector3 f = v.Center - p; f.y = 0f;
+                float d = f.sqrMagnitude;
+                // Where villages overlap, the one whose centre is nearest on the ground wins, flat
+                // as Contains is. On a tie, the first stays.
                 if (d >= whole) continue;
                 whole = d; best = v;
             }
