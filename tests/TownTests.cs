@@ -44,6 +44,18 @@ public class TownTests
     }
 
     [Fact]
+    public void ABoulderWithItsFirstPartMinedAwayStillBlocksTheSite()
+    {
+        Town();
+        Play.Run(":goto 49 55", "vd_spawn_at MineRock_Copper 5 0", ":goto 60 60");
+        // The first part is broken (its collider off); the part left stands on the hut's site.
+        UnityEngine.GameObject rock = UnityEngine.Object.FindObjectsOfType<MineRock5>().Single(r => r.name.StartsWith("MineRock_Copper")).gameObject;
+        rock.GetComponent<UnityEngine.Collider>().enabled = false;
+        new UnityEngine.GameObject("part").AddComponent<UnityEngine.BoxCollider>().transform.SetParent(rock.transform, false);
+        Assert.Contains("(hut blocked by: MineRock_Copper)", Play.Run(":wait 5", "vd_sites"));
+    }
+
+    [Fact]
     public void VillagersWithoutAnAxeClearATreeOffTheSiteAndBuild()
     {
         // Issue 11: clearing works with whatever is held, so no axe doesn't leave the tree standing.
@@ -61,17 +73,22 @@ public class TownTests
     {
         // No camps, so no raid comes while the town is away.
         Town("[13 - Camps]", "EnableCamps = false");
-        Assert.Contains("Viking's village height", Play.Run("vd_village_give Wood 30", ":wait 30", "vd_sites"));
+        // A second chest keeps room for what two times away bring.
+        Assert.Contains("Viking's village height", Play.Run("vd_place piece_chest_wood -2 2", "vd_village_give Wood 30", ":wait 30", "vd_sites"));
         string log = Play.Run("vd_skipdays 3");
         // Three days away count as the two-day cap; the player quits and comes back.
         log += Play.Restart("Beta");
+        log += Play.Run(":goto 60 60");
+        // Away a day more while the catch-up is still under way: that day counts too.
+        for (int i = 0; i < 20 && Num(Play.Run(":wait 1", "vd_village"), @"chest\(s\):.*Stone (\d+)") == 0; i++) { }
+        log += Play.Run("devcommands", "vd_skipdays 1") + Play.Restart("Beta");
         log += Play.Run(":goto 60 60", ":wait 60");
         string village = Play.Run("vd_village");
         Assert.Contains("caught up on 48 hours away", log);
         Assert.True(Num(log, @"caught up on 48 hours away: cleared \d+, levelled \d+, built (\d+) piece") > 0, log);
-        // Three jobless villagers gather 48 stone each, capped at 120 for the town.
+        // Three jobless villagers gather 48 stone each, capped at 120 for the town, then 24 each for the day more.
         int stone = Num(village, @"chest\(s\):.*Stone (\d+)");
-        Assert.InRange(stone, 100, 120);
+        Assert.InRange(stone, 160, 192);
         Assert.True(Regex.Matches(village, @"^  \S+: ", RegexOptions.Multiline).Count >= 3, village);
     }
 
@@ -90,6 +107,9 @@ public class TownTests
         Assert.Equal(10, Player.m_localPlayer.GetInventory().CountItems("$item_wood"));
         string materials = Play.Run("devcommands", ":goto 60 60", "vd_place piece_chest_wood 2 2", ":wait 6", "vd_village_give Wood 10", "vd_village_give Stone 10", ":wait 25", "vd_recipe AxeStone");
         Assert.Contains("Wood:5(+1/lvl) Stone:4(+1/lvl) ; village knows: True", materials);
+        // Stone taken out of the chest no longer counts as the village's.
+        foreach (Container c in UnityEngine.Object.FindObjectsOfType<Container>()) c.GetInventory().RemoveItem("$item_stone", 10);
+        Assert.Contains("Wood:5(+1/lvl) Stone:4(+1/lvl)[none in town] ;", Play.Run("vd_recipe AxeStone"));
 
         // Base 4 villagers, 3 more for each boss down.
         Assert.Contains("beds needed: 4", Play.Run("vd_villager_spawn 6", "vd_sites"));
