@@ -113,7 +113,7 @@ namespace ValheimDynasty.Villages
             Collider[] colliders = g.GetComponentsInChildren<Collider>();
             // The bounds start from the first enabled collider, since a disabled one's are empty, at
             // the world origin; with none enabled, the root is used.
-            Collider first = System.Array.Find(colliders, delegate(Collider c) { return c != null && c.enabled; });
+            Collider first = System.Array.Find(colliders, c => c != null && c.enabled);
             if (first == null) return g.transform.position;
             Bounds b = first.bounds;
             foreach (Collider col in colliders)
