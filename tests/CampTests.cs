@@ -130,7 +130,14 @@ public class CampTests
         Play.Run(string.Format(CultureInfo.InvariantCulture, ":goto {0:0} {1:0}", camp.Center.x, camp.Center.z - 18f));
         for (int i = 0; i < 16 && Bandits(camp) < camp.People; i++) Play.Run(":wait 0.5");
         Assert.Equal(camp.People, Bandits(camp));
-        Assert.Contains(Object.FindObjectsOfType<Fireplace>(), f => Vector3.Distance(f.transform.position, camp.Center) < 15f);
+        // One fire pit stands there through several passes (watched from out of the bandits' sight), and one
+        // that has burnt out is fed, not laid again.
+        Play.Run(string.Format(CultureInfo.InvariantCulture, ":goto {0:0} {1:0}", camp.Center.x, camp.Center.z - 80f), ":wait 6");
+        Fireplace pit = Assert.Single(Object.FindObjectsOfType<Fireplace>(), f => Vector3.Distance(f.transform.position, camp.Center) < 15f);
+        pit.GetComponent<ZNetView>().GetZDO().Set("fuel", 0f);
+        Play.Run(":wait 6");
+        Assert.Single(Object.FindObjectsOfType<Fireplace>(), f => Vector3.Distance(f.transform.position, camp.Center) < 15f);
+        Assert.True(pit.IsBurning());
         Play.Run(string.Format(CultureInfo.InvariantCulture, ":goto {0:0} {1:0}", camp.Center.x + 150f, camp.Center.z));
         string village = Play.Run("vd_skipdays 1", ":wait 3");
         Assert.Contains($"Bandits from {camp.Name} are heading for Raidby.", village);

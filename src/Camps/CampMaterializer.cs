@@ -205,7 +205,7 @@ namespace ValheimDynasty.Camps
             if (c.Hostile)
             {
                 // A hostile camp is filled back up with bandits to its number (at most 12), and gets a fire pit
-                // when none burns nearby.
+                // when none burns nearby (one that stands there but is out is fed instead).
                 foreach (var ch in Character.GetAllCharacters())
                     if (ch != null && !ch.IsDead() && ch.m_name == "Bandit" && CampOf(ch) == c.Id) n++;
                 // 12 is a hard cap: a camp with 20 people gets at most 12 bandits.
@@ -221,8 +221,16 @@ namespace ValheimDynasty.Camps
                 }
                 if (VillagerPlaces.NearestBurningFire(center, 15f) == null)
                 {
+                    Fireplace pit = null;
+                    foreach (var o in WorldScan.All<Fireplace>(5f)) if (o != null && (o.transform.position - center).sqrMagnitude < 15f * 15f) pit = o;
                     var f = ZNetScene.instance.GetPrefab("fire_pit");
-                    if (f != null) UnityEngine.Object.Instantiate(f, center, Quaternion.identity).GetComponent<ZNetView>().GetZDO().Set(KCamp, c.Id);
+                    if (pit != null) { pit.GetComponent<ZNetView>().ClaimOwnership(); pit.AddFuel(pit.m_startFuel); }
+                    else if (f != null)
+                    {
+                        var go = UnityEngine.Object.Instantiate(f, center, Quaternion.identity);
+                        go.GetComponent<ZNetView>().GetZDO().Set(KCamp, c.Id);
+                        WorldScan.Add(go.GetComponent<Fireplace>());   // seen on the next pass, not only after the next rescan
+                    }
                 }
             }
             else
