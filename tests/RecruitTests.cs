@@ -67,10 +67,27 @@ public class RecruitTests
         // Issue 11: as a natural spawn in the same frame as the pins' pass, before the wanderer's Start names it.
         Play.Start("Alpha", NoWanderers);
         VillagerCharacter w = WandererSpawner.Spawn(Player.m_localPlayer.transform.position, 55f, 85f);
-        typeof(WandererPins).GetField("_next", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, 0f);
+        var next = typeof(WandererPins).GetField("_next", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+        next.SetValue(null, 0f);
         WandererPins.Tick();
         string seen = Play.Run(":wait 3");
         Assert.Contains(w.VillagerName + ", a wandering trader, is passing nearby", seen);
+        Assert.Contains("You found ", seen);
+
+        // A pass while the player is gone (dead, not yet back) keeps the pins: none doubled, no camp found again.
+        Player me = Player.m_localPlayer;
+        Player.m_localPlayer = null;
+        next.SetValue(null, 0f);
+        WandererPins.Tick();
+        Player.m_localPlayer = me;
+        next.SetValue(null, 0f);
+        WandererPins.Tick();
+        string screen = Play.Run(":wait 0.1", ":screen");
+        Assert.DoesNotContain("You found ", screen);
+        Assert.Single(Regex.Matches(screen, "pin: Wandering trader: " + w.VillagerName));
+        string[] camps = Regex.Matches(screen, "pin: Camp: .*").Select(m => m.Value).ToArray();
+        Assert.NotEmpty(camps);
+        Assert.Equal(camps.Distinct(), camps);
     }
 
     [Fact]

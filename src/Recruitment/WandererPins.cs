@@ -33,10 +33,14 @@ namespace ValheimDynasty.Recruitment
             Minimap mm = Minimap.instance;
             if (p == null || mm == null)
             {
-                // Without a player or map, the stored pin references are dropped, so nothing is
-                // removed later through a stale map.
-                Pins.Clear();
-                CampPins.Clear();
+                // Without a map, the stored pin references are dropped, so nothing is removed later
+                // through a stale map. Without a player (dead, not yet back) the map keeps its pins
+                // and they stay tracked.
+                if (mm == null)
+                {
+                    Pins.Clear();
+                    CampPins.Clear();
+                }
                 return;
             }
 
