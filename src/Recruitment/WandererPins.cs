@@ -23,6 +23,7 @@ namespace ValheimDynasty.Recruitment
             new System.Collections.Generic.Dictionary<string, CampPin>();
 
         private static float _next;
+        private static Minimap _map;
 
         public static void Tick()
         {
@@ -31,18 +32,16 @@ namespace ValheimDynasty.Recruitment
             _next = Time.time + 1.5f;
             Player p = Player.m_localPlayer;
             Minimap mm = Minimap.instance;
-            if (p == null || mm == null)
+            if (mm != _map)
             {
-                // Without a map, the stored pin references are dropped, so nothing is removed later
-                // through a stale map. Without a player (dead, not yet back) the map keeps its pins
-                // and they stay tracked.
-                if (mm == null)
-                {
-                    Pins.Clear();
-                    CampPins.Clear();
-                }
-                return;
+                // The stored pin references go with the map they were put on, so nothing is removed
+                // later through a stale map.
+                Pins.Clear();
+                CampPins.Clear();
+                _map = mm;
             }
+            // Without a player (dead, not yet back) the map keeps its pins, and they stay tracked.
+            if (p == null || mm == null) return;
 
             var live = new System.Collections.Generic.HashSet<VillagerCharacter>();
             foreach (VillagerCharacter wv in VillagerCharacter.All)
