@@ -168,8 +168,9 @@ namespace ValheimDynasty.Camps
                 selling = true;
                 GUILayout.BeginHorizontal();
                 GUILayout.Label($"Sell {Name(prefab)} (you have {carried})", small, GUILayout.Width(230f));
-                // Needs room for one more in at least one chest.
-                GUI.enabled = store.CanAdd(prefab);
+                // Needs room for one more in at least one chest, and for the coins (selling the last one
+                // frees its slot).
+                GUI.enabled = store.CanAdd(prefab) && (carried == 1 || inv.CanAddItem(coinPrefab, kv.Value));
                 if (GUILayout.Button($"Sell 1 for {kv.Value}", GUILayout.Width(120f)))
                 {
                     inv.RemoveItem(tok, 1);

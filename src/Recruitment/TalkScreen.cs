@@ -32,6 +32,7 @@ namespace ValheimDynasty.Recruitment
                 return true;
             }
             _who = v;
+            _attackArmed = false;
             // The opening line is picked in this order: a lost-villager quest first, then a
             // wanderer's greeting, then a settled villager's remark on what they are doing.
             _line = !string.IsNullOrEmpty(QuestWorld.LostQuest(v)) ? "\"Thank the gods, someone found me!\""
@@ -138,7 +139,7 @@ namespace ValheimDynasty.Recruitment
             GUILayout.BeginHorizontal();
             GUILayout.Label(v.VillagerName, _header);
             GUILayout.FlexibleSpace();
-            if (GUILayout.Button("Goodbye", GUILayout.Width(90f), GUILayout.Height(28f))) { Close(); return; }
+            if (GUILayout.Button("Goodbye", GUILayout.Width(90f), GUILayout.Height(28f))) { GUILayout.EndHorizontal(); Close(); return; }
             GUILayout.EndHorizontal();
 
             // Branch order decides which screen shows. A camp dweller gets the camp screen, then a
@@ -314,8 +315,7 @@ namespace ValheimDynasty.Recruitment
                 GUILayout.Space(8);
                 GUI.color = new Color(1f, 0.6f, 0.55f);
                 // Attacking takes two clicks. The first arms the button and the second declares
-                // war. _attackArmed is static, so an armed state carries over to the next camp
-                // window.
+                // war. Opening a window disarms it.
                 if (GUILayout.Button(_attackArmed ? "Really attack " + camp.Name + "? Click again" : "Attack " + camp.Name, GUILayout.Width(260f), GUILayout.Height(26f)))
                 {
                     if (!_attackArmed) _attackArmed = true;
@@ -433,16 +433,13 @@ namespace ValheimDynasty.Recruitment
         private static void RecruitFromCamp(VillagerCharacter v, CampInfo camp, VillageInfo village, int price)
         {
             Player player = Player.m_localPlayer;
-            if (price > 0)
-            {
-                if (Coins(player) < price) return;
-                player.GetInventory().RemoveItem(CoinToken, price);
-            }
+            if (price > 0 && Coins(player) < price) return;
             v.GetComponent<ZNetView>().ClaimOwnership();
             ZDO z = v.Zdo2;
             // After ownership is claimed, the villager must still belong to this camp. Otherwise
-            // nothing more is changed.
+            // nothing more is changed, and no coins are taken.
             if (z.GetString("vdyn_camp", "") != camp.Id) return;  // raced
+            if (price > 0) player.GetInventory().RemoveItem(CoinToken, price);
             z.Set("vdyn_camp", "");
             // The new home point lies within 3 metres of the village centre, flattened to the
             // ground plane.
@@ -608,17 +605,14 @@ namespace ValheimDynasty.Recruitment
         private static void DoRecruit(VillagerCharacter v, VillageInfo village, int price)
         {
             Player player = Player.m_localPlayer;
-            if (price > 0)
-            {
-                // Coins are checked again at click time because the button state came from the
-                // earlier layout pass.
-                if (Coins(player) < price) return;   // raced
-                player.GetInventory().RemoveItem(CoinToken, price);
-            }
+            // Coins are checked again at click time because the button state came from the
+            // earlier layout pass, and taken only once the wanderer has joined.
+            if (price > 0 && Coins(player) < price) return;   // raced
             if (Wanderer.Recruit(v, village))
             {
+                if (price > 0) player.GetInventory().RemoveItem(CoinToken, price);
                 player.Message(MessageHud.MessageType.Center, v.VillagerName + " joins " + village.Name + "!");
-                _who = null;
+                Close();
             }
         }
     }
