@@ -226,7 +226,7 @@ namespace ValheimDynasty.Needs
             float alpha = value < low ? 0.55f + 0.45f * Mathf.Abs(Mathf.Sin(Time.realtimeSinceStartup * 3f)) : 1f;
             GUI.color = new Color(color.r, color.g, color.b, alpha);
             // Values outside 0–100 are clamped. For example, 40 fills 80 px of a 200 px bar.
-            GUI.DrawTexture(new Rect(x, y, w * Mathf.Clamp01(value / 100f), h), Texture2D.whiteTexture);
+            GUI.DrawTexture(new Rect(x, y, w * Mathf.Clamp01(value / NeedsState.Max), h), Texture2D.whiteTexture);
             GUI.color = saved;
             Text(new Rect(x + 6f, y, w, h), name + "  " + Mathf.RoundToInt(value) + "%", Color.white);
         }

@@ -245,14 +245,14 @@ namespace ValheimDynasty.Needs
 
         private static int FillWaterskins(Player p)
         {
-            GameObject full = NeedsItems.Prefab("VD_WaterskinFull");
+            GameObject full = NeedsItems.Prefab(NeedsItems.WaterskinFull);
             if (full == null) return 0;
             int count = 0;
             Inventory inv = p.GetInventory();
             List<ItemDrop.ItemData> items = inv.GetAllItems();
             for (int i = 0; i < items.Count; i++)
             {
-                if (NeedsItems.Is(items[i], "VD_WaterskinEmpty"))
+                if (NeedsItems.Is(items[i], NeedsItems.WaterskinEmpty))
                 {
                     // Every empty waterskin is swapped in one press, and NotifyChanged runs once
                     // afterwards.
@@ -266,13 +266,13 @@ namespace ValheimDynasty.Needs
 
         private static bool DrinkFromWaterskin(Player p)
         {
-            GameObject empty = NeedsItems.Prefab("VD_WaterskinEmpty");
+            GameObject empty = NeedsItems.Prefab(NeedsItems.WaterskinEmpty);
             if (empty == null) return false;
             Inventory inv = p.GetInventory();
             List<ItemDrop.ItemData> items = inv.GetAllItems();
             for (int i = 0; i < items.Count; i++)
             {
-                if (NeedsItems.Is(items[i], "VD_WaterskinFull"))
+                if (NeedsItems.Is(items[i], NeedsItems.WaterskinFull))
                 {
                     // Only the first full waterskin found is used per drink.
                     Swap(items[i], empty);
