@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Reflection;
 using HarmonyLib;
 using UnityEngine;
@@ -482,7 +483,7 @@ namespace ValheimDynasty.Needs
         {
             // Example: 30 health and 20 stamina at multiplier 1.5 restore (30 + 20) × 1.5 = 75
             // hunger.
-            Hunger = Clamp(Hunger + (System.Math.Max(0f, foodHealth) + System.Math.Max(0f, foodStamina)) * multiplier);
+            Hunger = Clamp(Hunger + (Math.Max(0f, foodHealth) + Math.Max(0f, foodStamina)) * multiplier);
         }
 
         public void Drink(float amount) => Thirst = Clamp(Thirst + amount);
@@ -493,7 +494,7 @@ namespace ValheimDynasty.Needs
         /// Format is version;hunger;thirst;energy in invariant culture, so '.' is always the
         /// decimal mark. Example: "1;75.5;40;100".
         /// </summary>
-        public string Serialize() => string.Format(System.Globalization.CultureInfo.InvariantCulture,
+        public string Serialize() => string.Format(CultureInfo.InvariantCulture,
             "1;{0:0.###};{1:0.###};{2:0.###}", Hunger, Thirst, Energy);
 
         public static bool TryParse(string s, out NeedsState state)
@@ -503,9 +504,9 @@ namespace ValheimDynasty.Needs
             string[] f = s.Split(';');
             // Extra fields are tolerated, but the version field must be exactly "1".
             if (f.Length < 4 || f[0] != "1") return false;
-            if (!float.TryParse(f[1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float h)) return false;
-            if (!float.TryParse(f[2], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float t)) return false;
-            if (!float.TryParse(f[3], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float e)) return false;
+            if (!float.TryParse(f[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float h)) return false;
+            if (!float.TryParse(f[2], NumberStyles.Float, CultureInfo.InvariantCulture, out float t)) return false;
+            if (!float.TryParse(f[3], NumberStyles.Float, CultureInfo.InvariantCulture, out float e)) return false;
             // Loaded values are clamped, so edited saves still land in 0..100.
             state = new NeedsState { Hunger = Clamp(h), Thirst = Clamp(t), Energy = Clamp(e) };
             return true;
