@@ -202,9 +202,8 @@ namespace ValheimDynasty.Needs
             {
                 _canvas = _health.GetComponentInParent<Canvas>();
             }
-            Canvas canvas = _canvas;
-            Camera cam = canvas != null && canvas.renderMode != RenderMode.ScreenSpaceOverlay
-                ? canvas.worldCamera : null;
+            Camera cam = _canvas != null && _canvas.renderMode != RenderMode.ScreenSpaceOverlay
+                ? _canvas.worldCamera : null;
             Vector2 bl = RectTransformUtility.WorldToScreenPoint(cam, Corners[0]);
             Vector2 tr = RectTransformUtility.WorldToScreenPoint(cam, Corners[2]);
             float l = Mathf.Min(bl.x, tr.x), r = Mathf.Max(bl.x, tr.x);
