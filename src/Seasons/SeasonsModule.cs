@@ -73,7 +73,7 @@ namespace ValheimDynasty.Seasons
             {
                 // FieldInfo.SetValue needs the exact boxed type; a boxed int cannot go into a long
                 // field.
-                object unreachable = EnvPeriod.FieldType == typeof(long) ? (object)(long)-1 : (object)-1;
+                object unreachable = EnvPeriod.FieldType == typeof(long) ? (object)(long)-1 : -1;
                 EnvPeriod.SetValue(EnvMan.instance, unreachable);
             });
         }
