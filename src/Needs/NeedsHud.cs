@@ -202,9 +202,8 @@ namespace ValheimDynasty.Needs
             {
                 _canvas = _health.GetComponentInParent<Canvas>();
             }
-            Canvas canvas = _canvas;
-            Camera cam = canvas != null && canvas.renderMode != RenderMode.ScreenSpaceOverlay
-                ? canvas.worldCamera : null;
+            Camera cam = _canvas != null && _canvas.renderMode != RenderMode.ScreenSpaceOverlay
+                ? _canvas.worldCamera : null;
             Vector2 bl = RectTransformUtility.WorldToScreenPoint(cam, Corners[0]);
             Vector2 tr = RectTransformUtility.WorldToScreenPoint(cam, Corners[2]);
             float l = Mathf.Min(bl.x, tr.x), r = Mathf.Max(bl.x, tr.x);
@@ -226,7 +225,7 @@ namespace ValheimDynasty.Needs
             float alpha = value < low ? 0.55f + 0.45f * Mathf.Abs(Mathf.Sin(Time.realtimeSinceStartup * 3f)) : 1f;
             GUI.color = new Color(color.r, color.g, color.b, alpha);
             // Values outside 0–100 are clamped. For example, 40 fills 80 px of a 200 px bar.
-            GUI.DrawTexture(new Rect(x, y, w * Mathf.Clamp01(value / 100f), h), Texture2D.whiteTexture);
+            GUI.DrawTexture(new Rect(x, y, w * Mathf.Clamp01(value / NeedsState.Max), h), Texture2D.whiteTexture);
             GUI.color = saved;
             Text(new Rect(x + 6f, y, w, h), name + "  " + Mathf.RoundToInt(value) + "%", Color.white);
         }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Reflection;
 using HarmonyLib;
 using UnityEngine;
@@ -245,14 +246,14 @@ namespace ValheimDynasty.Needs
 
         private static int FillWaterskins(Player p)
         {
-            GameObject full = NeedsItems.Prefab("VD_WaterskinFull");
+            GameObject full = NeedsItems.Prefab(NeedsItems.WaterskinFull);
             if (full == null) return 0;
             int count = 0;
             Inventory inv = p.GetInventory();
             List<ItemDrop.ItemData> items = inv.GetAllItems();
             for (int i = 0; i < items.Count; i++)
             {
-                if (NeedsItems.Is(items[i], "VD_WaterskinEmpty"))
+                if (NeedsItems.Is(items[i], NeedsItems.WaterskinEmpty))
                 {
                     // Every empty waterskin is swapped in one press, and NotifyChanged runs once
                     // afterwards.
@@ -266,13 +267,13 @@ namespace ValheimDynasty.Needs
 
         private static bool DrinkFromWaterskin(Player p)
         {
-            GameObject empty = NeedsItems.Prefab("VD_WaterskinEmpty");
+            GameObject empty = NeedsItems.Prefab(NeedsItems.WaterskinEmpty);
             if (empty == null) return false;
             Inventory inv = p.GetInventory();
             List<ItemDrop.ItemData> items = inv.GetAllItems();
             for (int i = 0; i < items.Count; i++)
             {
-                if (NeedsItems.Is(items[i], "VD_WaterskinFull"))
+                if (NeedsItems.Is(items[i], NeedsItems.WaterskinFull))
                 {
                     // Only the first full waterskin found is used per drink.
                     Swap(items[i], empty);
@@ -482,7 +483,7 @@ namespace ValheimDynasty.Needs
         {
             // Example: 30 health and 20 stamina at multiplier 1.5 restore (30 + 20) × 1.5 = 75
             // hunger.
-            Hunger = Clamp(Hunger + (System.Math.Max(0f, foodHealth) + System.Math.Max(0f, foodStamina)) * multiplier);
+            Hunger = Clamp(Hunger + (Math.Max(0f, foodHealth) + Math.Max(0f, foodStamina)) * multiplier);
         }
 
         public void Drink(float amount) => Thirst = Clamp(Thirst + amount);
@@ -493,7 +494,7 @@ namespace ValheimDynasty.Needs
         /// Format is version;hunger;thirst;energy in invariant culture, so '.' is always the
         /// decimal mark. Example: "1;75.5;40;100".
         /// </summary>
-        public string Serialize() => string.Format(System.Globalization.CultureInfo.InvariantCulture,
+        public string Serialize() => string.Format(CultureInfo.InvariantCulture,
             "1;{0:0.###};{1:0.###};{2:0.###}", Hunger, Thirst, Energy);
 
         public static bool TryParse(string s, out NeedsState state)
@@ -503,9 +504,9 @@ namespace ValheimDynasty.Needs
             string[] f = s.Split(';');
             // Extra fields are tolerated, but the version field must be exactly "1".
             if (f.Length < 4 || f[0] != "1") return false;
-            if (!float.TryParse(f[1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float h)) return false;
-            if (!float.TryParse(f[2], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float t)) return false;
-            if (!float.TryParse(f[3], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float e)) return false;
+            if (!float.TryParse(f[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float h)) return false;
+            if (!float.TryParse(f[2], NumberStyles.Float, CultureInfo.InvariantCulture, out float t)) return false;
+            if (!float.TryParse(f[3], NumberStyles.Float, CultureInfo.InvariantCulture, out float e)) return false;
             // Loaded values are clamped, so edited saves still land in 0..100.
             state = new NeedsState { Hunger = Clamp(h), Thirst = Clamp(t), Energy = Clamp(e) };
             return true;
