@@ -60,7 +60,7 @@ namespace ValheimDynasty
             NeedsConfig.Bind(Config);
             SeasonsConfig.Bind(Config);
             VillagersConfig.Bind(Config);
-            ValheimDynasty.Villages.VillagesConfig.Bind(Config);
+            VillagesConfig.Bind(Config);
             RecruitConfig.Bind(Config);
             CampConfig.Bind(Config);
             QuestConfig.Bind(Config);
@@ -69,9 +69,9 @@ namespace ValheimDynasty
             GamePatches.Apply(_harmony);
             SeasonPatches.Apply(_harmony);
             DevCommandFile.Apply(_harmony);
-            ValheimDynasty.Villages.VillageScreen.Apply(_harmony);
+            VillageScreen.Apply(_harmony);
             CampDeathPatch.Apply(_harmony);
-            ValheimDynasty.Camps.CampWar.Apply(_harmony);
+            CampWar.Apply(_harmony);
 
             // Networking + debug commands need to be registered before
             // the server starts accepting connections.
@@ -98,7 +98,7 @@ namespace ValheimDynasty
             float dt = Time.deltaTime;
 
             Perf.Frame();
-            Safe.Run("WorldLifecycle", ValheimDynasty.Core.WorldLifecycle.Tick);
+            Safe.Run("WorldLifecycle", WorldLifecycle.Tick);
             Safe.Run("WorldScan", WorldScan.Tick);
             Safe.Run("NetSync", NetSync.Tick);
             // The null check means that if Awake fails before the host exists, this line does not
@@ -107,7 +107,7 @@ namespace ValheimDynasty
 
             Safe.Run("DebugOverlay.Input", DebugOverlay.HandleInput);
             Safe.Run("DevCommandFile", DevCommandFile.Tick);
-            Safe.Run("VillageScreen", ValheimDynasty.Villages.VillageScreen.Tick);
+            Safe.Run("VillageScreen", VillageScreen.Tick);
             Safe.Run("TalkScreen", TalkScreen.Tick);
             Safe.Run("Wanderers", WandererSpawner.Tick);
             Safe.Run("WandererPins", WandererPins.Tick);
@@ -127,9 +127,9 @@ namespace ValheimDynasty
             if (HideOwnUi) return;
             // This is wrapped in a delegate because Draw takes the host as an argument.
             Safe.Run("DebugOverlay.Draw", delegate { DebugOverlay.Draw(_modules); });
-            Safe.Run("NeedsHud.Draw", ValheimDynasty.Needs.NeedsHud.Draw);
-            Safe.Run("TownPlanView.Draw", ValheimDynasty.Villages.TownPlanView.Draw);
-            Safe.Run("VillageScreen.Draw", ValheimDynasty.Villages.VillageScreen.Draw);
+            Safe.Run("NeedsHud.Draw", NeedsHud.Draw);
+            Safe.Run("TownPlanView.Draw", TownPlanView.Draw);
+            Safe.Run("VillageScreen.Draw", VillageScreen.Draw);
             Safe.Run("TalkScreen.Draw", TalkScreen.Draw);
             Safe.Run("QuestLog.Draw", QuestLog.Draw);
             Safe.Run("Guide.Draw", GuideScreen.Draw);
