@@ -179,7 +179,7 @@ namespace ValheimDynasty.Core
         private static void Page(int tab)
         {
             // These two labels are fixed text, not read from the config.
-            string e = "E", ctrl = "Shift";
+            string e = "E", shift = "Shift";
             string vKey = ValheimDynasty.Villages.VillagesConfig.ScreenKey.Value.ToString();
             string qKey = ValheimDynasty.Quests.QuestConfig.LogKey.Value.ToString();
             string dKey = ValheimDynasty.Needs.NeedsConfig.DrinkKey.Value.ToString();
@@ -207,7 +207,7 @@ namespace ValheimDynasty.Core
                     P(K(qKey) + "  Your job list (quests you've taken)");
                     P(K(dKey) + "  Drink: from water you're standing in (also fills empty waterskins), or from a full waterskin");
                     P(K(e) + " on a person  Talk (villager, wandering trader or camp townsperson)");
-                    P(K(ctrl) + " + " + K(e) + " on your villager  Change their job");
+                    P(K(shift) + " + " + K(e) + " on your villager  Change their job");
                     P("Use an item on a villager (from your hotbar)  Give it: weapons, shields and armor are equipped; food feeds them");
                     P(K("Esc") + "  Closes any Living World window");
                     // The section name quoted here must match the one ModConfig binds GuideKey
@@ -231,7 +231,7 @@ namespace ValheimDynasty.Core
                     P("Villagers work by day, gather at the fire in the evening and sleep in their own bed at night. They walk calmly around town and only run from danger or after prey. They open doors as they pass and give each other room in doorways.");
                     H("Jobs");
                     P("<b>Gatherer</b>: branches, stone, flint, berries, mushrooms.  <b>Woodcutter</b>: fells trees, chops logs, replants outside town.  <b>Miner</b>: stone and flint, then rock and ore once they have a pickaxe.  <b>Hunter</b>: deer and boar for meat and hides.  <b>Farmer</b>: tills, plants and harvests the field (needs a cultivator).  <b>Cook</b>: cooks raw meat at the fire.  <b>Guard</b>: patrols and fights.");
-                    P("Change a job with " + K(ctrl) + " + " + K(e) + ". Every villager also helps with building, clearing and hauling.");
+                    P("Change a job with " + K(shift) + " + " + K(e) + ". Every villager also helps with building, clearing and hauling.");
                     P("<b>The foreman</b>: each town hands out the work every few seconds. While there's building to do everyone builds; when the builders run short, the woodcutter fetches wood and the miner stone; when food runs low the hunter, farmer or cook brings some in; when things pile up someone puts them away. Guards stay on guard. The village screen's <b>Today</b> line shows the plan. Villagers also skip long trips when they're tired or it's getting dark.");
                     H("Tools and gear");
                     P("Villagers craft their own tools at the village's workbench from Valheim's recipes, with materials from the village chests, and always use the best they have. You can hand them better weapons and armor directly.");
