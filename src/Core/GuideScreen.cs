@@ -135,7 +135,7 @@ namespace ValheimDynasty.Core
             GUILayout.BeginHorizontal();
             GUILayout.Label("Living World — Guide", _title);
             GUILayout.FlexibleSpace();
-            GUILayout.Label("<color=#bbbbbb>v0.19.0 · " + Key + " opens this · Esc closes</color>",
+            GUILayout.Label("<color=#bbbbbb>v" + DynastyPlugin.ModVersion + " · " + Key + " opens this · Esc closes</color>",
                 _text, GUILayout.Width(300f));
             if (GUILayout.Button("Close", GUILayout.Width(80f), GUILayout.Height(28f))) { GUILayout.EndHorizontal(); Close(); return; }
             GUILayout.EndHorizontal();
