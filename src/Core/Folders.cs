@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using BepInEx;
 
@@ -32,7 +33,7 @@ namespace ValheimDynasty.Core
                         Directory.Move(legacy, _root);
                     }
                 }
-                catch (System.Exception e)
+                catch (Exception e)
                 {
                     DynastyPlugin.Log.LogWarning("Living World: could not move " + legacy + " to " + _root + ": " + e.Message);
                     _root = legacy;

@@ -1,4 +1,7 @@
 using UnityEngine;
+using ValheimDynasty.Needs;
+using ValheimDynasty.Quests;
+using ValheimDynasty.Villages;
 
 namespace ValheimDynasty.Core
 {
@@ -51,7 +54,7 @@ namespace ValheimDynasty.Core
         {
             // AfterWindow runs only on a real change from open to closed, so calling Close again
             // does not repeat it.
-            if (_open) ValheimDynasty.Villages.VillageScreen.AfterWindow();
+            if (_open) VillageScreen.AfterWindow();
             _open = false;
         }
 
@@ -180,9 +183,9 @@ namespace ValheimDynasty.Core
         {
             // These two labels are fixed text, not read from the config.
             string e = "E", shift = "Shift";
-            string vKey = ValheimDynasty.Villages.VillagesConfig.ScreenKey.Value.ToString();
-            string qKey = ValheimDynasty.Quests.QuestConfig.LogKey.Value.ToString();
-            string dKey = ValheimDynasty.Needs.NeedsConfig.DrinkKey.Value.ToString();
+            string vKey = VillagesConfig.ScreenKey.Value.ToString();
+            string qKey = QuestConfig.LogKey.Value.ToString();
+            string dKey = NeedsConfig.DrinkKey.Value.ToString();
             switch (tab)
             {
                 case 0:

@@ -261,7 +261,7 @@ namespace ValheimDynasty.Core
 
         private static string PathFor(string world)
         {
-            return System.IO.Path.Combine(Folders.Root, "worlds", SafeFileName(world) + ".vdd");
+            return Path.Combine(Folders.Root, "worlds", SafeFileName(world) + ".vdd");
         }
 
         private static string SafeFileName(string name)
@@ -270,7 +270,7 @@ namespace ValheimDynasty.Core
             // "My_World". A null or empty name uses "unnamed".
             if (string.IsNullOrEmpty(name)) return "unnamed";
             var sb = new StringBuilder(name.Length);
-            var invalid = System.IO.Path.GetInvalidFileNameChars();
+            var invalid = Path.GetInvalidFileNameChars();
             foreach (char c in name)
                 sb.Append(Array.IndexOf(invalid, c) < 0 ? c : '_');
             return sb.ToString();

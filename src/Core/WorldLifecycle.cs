@@ -51,7 +51,7 @@ namespace ValheimDynasty.Core
             if (!_inWorld && !ModData.IsLoaded) return;
             ModData.SaveIfServer("leaving world");
             ModData.Unload();
-            ValheimDynasty.Net.NetSync.ResetSession();
+            Net.NetSync.ResetSession();
             Camps.CampSim.ResetSession();
             Camps.CampMaterializer.ResetSession();
             Quests.QuestSim.ResetSession();
