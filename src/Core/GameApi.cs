@@ -103,7 +103,7 @@ namespace ValheimDynasty.Core
                 EnvMan env = EnvMan.instance;
                 // Zero or negative means environment data isn't ready. The 1800 s fallback matches
                 // GameCalendar.Compute, so both agree on day length.
-                return env == null || env.m_dayLengthSec <= 0L ? 1800d : (double)env.m_dayLengthSec;
+                return env == null || env.m_dayLengthSec <= 0L ? 1800d : env.m_dayLengthSec;
             }
         }
 

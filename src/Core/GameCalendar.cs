@@ -117,7 +117,7 @@ namespace ValheimDynasty.Core
             year = wholeDay / yearLength + 1L;
             long inYear = wholeDay % yearLength;
             // inYear is below 4 × daysPerSeason, so the season index is always 0 to 3.
-            season = (Season)(int)(inYear / daysPerSeason);
+            season = (Season)(inYear / daysPerSeason);
             dayOfSeason = (int)(inYear % daysPerSeason) + 1;
         }
 
