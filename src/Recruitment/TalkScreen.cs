@@ -212,7 +212,7 @@ namespace ValheimDynasty.Recruitment
             GUILayout.Label("<b>A favour</b>", _label);
             // "vdyn_favor" holds "prefab:count", or "prefab" alone for a count of 1. An empty
             // string means the favour is already done.
-            string fav = v.Zdo2.GetString("vdyn_favor", "");
+            string fav = v.Zdo2.GetString(Wanderer.KFavor, "");
             if (string.IsNullOrEmpty(fav))
                 GUILayout.Label("\"You've already helped me. Thank you.\"", _small);
             else
@@ -234,7 +234,7 @@ namespace ValheimDynasty.Recruitment
                     Wanderer.AddRep(v, me, 30f);
                     // Clearing the entry makes the favour, and its 30 reputation, a one-time
                     // event.
-                    v.Zdo2.Set("vdyn_favor", "");
+                    v.Zdo2.Set(Wanderer.KFavor, "");
                     _line = "\"You're a good soul. I won't forget this.\"";
                 }
                 GUI.enabled = true;
@@ -390,7 +390,7 @@ namespace ValheimDynasty.Recruitment
             ZNetView nv = v.GetComponent<ZNetView>();
             // "vdyn_follow" holds the id of the player being followed, and 0 means the villager
             // waits in place.
-            long cur = v.Zdo2.GetLong("vdyn_follow", 0);
+            long cur = v.Zdo2.GetLong(QuestWorld.KFollow, 0);
             GUILayout.BeginHorizontal();
             if (GUILayout.Button(cur == Player.m_localPlayer.GetPlayerID() ? "Keep following me" : "\"Follow me home.\"",
                     GUILayout.Width(200f), GUILayout.Height(28f)))
@@ -398,7 +398,7 @@ namespace ValheimDynasty.Recruitment
                 // Ownership is claimed before writing, so the follow target is set on this
                 // client's copy of the ZDO.
                 nv.ClaimOwnership();
-                v.Zdo2.Set("vdyn_follow", Player.m_localPlayer.GetPlayerID());
+                v.Zdo2.Set(QuestWorld.KFollow, Player.m_localPlayer.GetPlayerID());
                 _line = "\"Lead the way. I'll stay close.\"";
                 Close();
                 Player.m_localPlayer.Message(MessageHud.MessageType.Center,
@@ -408,7 +408,7 @@ namespace ValheimDynasty.Recruitment
             if (GUILayout.Button("\"Wait here.\"", GUILayout.Width(140f), GUILayout.Height(28f)))
             {
                 nv.ClaimOwnership();
-                v.Zdo2.Set("vdyn_follow", 0L);
+                v.Zdo2.Set(QuestWorld.KFollow, 0L);
                 _line = "\"I'll wait. Don't be long.\"";
             }
             GUILayout.EndHorizontal();
@@ -438,13 +438,13 @@ namespace ValheimDynasty.Recruitment
             ZDO z = v.Zdo2;
             // After ownership is claimed, the villager must still belong to this camp. Otherwise
             // nothing more is changed, and no coins are taken.
-            if (z.GetString("vdyn_camp", "") != camp.Id) return;  // raced
+            if (z.GetString(CampMaterializer.KCamp, "") != camp.Id) return;  // raced
             if (price > 0) player.GetInventory().RemoveItem(CoinToken, price);
-            z.Set("vdyn_camp", "");
+            z.Set(CampMaterializer.KCamp, "");
             // The new home point lies within 3 metres of the village centre, flattened to the
             // ground plane.
-            z.Set("vdyn_home", village.Center + VecExt.Flat(UnityEngine.Random.insideUnitSphere) * 3f);
-            z.Set("vdyn_happy", 70f);
+            z.Set(VillagerCharacter.KHome, village.Center + VecExt.Flat(UnityEngine.Random.insideUnitSphere) * 3f);
+            z.Set(VillagerCharacter.KHappy, 70f);
             // The camp bed is cleared so the recruit looks for a bed in the new village.
             VillagerCharacter.SetBed(z, null);
             VillageNet.CampLosePerson(camp.Id);
@@ -486,7 +486,7 @@ namespace ValheimDynasty.Recruitment
         {
             // "vdyn_goods" is a ';'-separated list of "prefab:left:price" entries, and empty
             // pieces are dropped.
-            var goods = new List<string>(v.Zdo2.GetString("vdyn_goods", "").Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries));
+            var goods = new List<string>(v.Zdo2.GetString(Wanderer.KGoods, "").Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries));
             if (goods.Count == 0)
             {
                 GUILayout.Label("\"I've nothing left to sell.\"", _small);
@@ -521,7 +521,7 @@ namespace ValheimDynasty.Recruitment
                     // compounds. A sold-out entry becomes "" and is filtered out on save.
                     goods[i] = left > 0 ? string.Format("{0}:{1}:{2}", parts[0], left, parts[2]) : "";
                     v.GetComponent<ZNetView>().ClaimOwnership();
-                    v.Zdo2.Set("vdyn_goods", string.Join(";", goods.FindAll(x => x != "").ToArray()));
+                    v.Zdo2.Set(Wanderer.KGoods, string.Join(";", goods.FindAll(x => x != "").ToArray()));
                     Wanderer.AddRep(v, me, 1f);
                 }
                 GUI.enabled = true;

@@ -77,9 +77,9 @@ namespace ValheimDynasty.Recruitment
             // The preferred job is stored as the enum's int value and also set as the current job.
             VillagerJob pref = jobs[rng.Next(jobs.Length)];
             z.Set(KPrefJob, (int)pref);
-            z.Set("vdyn_job", (int)pref);
+            z.Set(VillagerCharacter.KJob, (int)pref);
             // Next(0, 35) excludes its upper bound, so skill is 0 to 34.
-            z.Set("vdyn_skill", (float)rng.Next(0, 35));
+            z.Set(VillagerCharacter.KSkill, (float)rng.Next(0, 35));
             z.Set(KStory, rng.Next(Stories.Length));
             int f = rng.Next(FavorItems.Length);
             // Stored as "item:count", for example "Wood:20".
@@ -308,10 +308,10 @@ namespace ValheimDynasty.Recruitment
             z.Set(KDest, Vector3.zero);
             // insideUnitSphere is shorter than 1, and Flat drops its height, so home lies within 3
             // m of the centre horizontally, at the centre's height.
-            Vector3 home = village.Center + (UnityEngine.Random.insideUnitSphere).Flat() * 3f;
-            z.Set("vdyn_home", home);
-            z.Set("vdyn_job", z.GetInt(KPrefJob, 0));
-            z.Set("vdyn_happy", 70f);
+            Vector3 home = village.Center + UnityEngine.Random.insideUnitSphere.Flat() * 3f;
+            z.Set(VillagerCharacter.KHome, home);
+            z.Set(VillagerCharacter.KJob, z.GetInt(KPrefJob, 0));
+            z.Set(VillagerCharacter.KHappy, 70f);
             z.Set(KTalkPid, 0L);
             DynastyPlugin.Log.LogInfo(string.Format("{0} was recruited to {1} as a {2}.", v.VillagerName, village.Name, (VillagerJob)z.GetInt(KPrefJob, 0)));
             return true;
