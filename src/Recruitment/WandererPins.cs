@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using UnityEngine;
 using ValheimDynasty.Camps;
 using ValheimDynasty.Quests;
@@ -13,14 +14,14 @@ namespace ValheimDynasty.Recruitment
         /// Pins are keyed by the character. Notices are keyed by ZDOID and never cleared, so each
         /// notice shows at most once per wanderer while the game runs.
         /// </summary>
-        private static readonly System.Collections.Generic.Dictionary<VillagerCharacter, Minimap.PinData> Pins =
-            new System.Collections.Generic.Dictionary<VillagerCharacter, Minimap.PinData>();
-        private static readonly System.Collections.Generic.HashSet<ZDOID> Announced = new System.Collections.Generic.HashSet<ZDOID>();
-        private static readonly System.Collections.Generic.HashSet<ZDOID> Greeted = new System.Collections.Generic.HashSet<ZDOID>();
+        private static readonly Dictionary<VillagerCharacter, Minimap.PinData> Pins =
+            new Dictionary<VillagerCharacter, Minimap.PinData>();
+        private static readonly HashSet<ZDOID> Announced = new HashSet<ZDOID>();
+        private static readonly HashSet<ZDOID> Greeted = new HashSet<ZDOID>();
 
         private sealed class CampPin { public string Title; public Minimap.PinData Pin; }
-        private static readonly System.Collections.Generic.Dictionary<string, CampPin> CampPins =
-            new System.Collections.Generic.Dictionary<string, CampPin>();
+        private static readonly Dictionary<string, CampPin> CampPins =
+            new Dictionary<string, CampPin>();
 
         private static float _next;
         private static Minimap _map;
@@ -43,7 +44,7 @@ namespace ValheimDynasty.Recruitment
             // Without a player (dead, not yet back) the map keeps its pins, and they stay tracked.
             if (p == null || mm == null) return;
 
-            var live = new System.Collections.Generic.HashSet<VillagerCharacter>();
+            var live = new HashSet<VillagerCharacter>();
             foreach (VillagerCharacter wv in VillagerCharacter.All)
             {
                 if (wv == null || wv.IsDead() || !wv.IsWanderer) continue;
@@ -91,7 +92,7 @@ namespace ValheimDynasty.Recruitment
 
             // Keys are gathered first because removing from a dictionary while enumerating it
             // throws.
-            var gone = new System.Collections.Generic.List<VillagerCharacter>();
+            var gone = new List<VillagerCharacter>();
             foreach (var kv in Pins)
                 if (!live.Contains(kv.Key)) gone.Add(kv.Key);
             foreach (VillagerCharacter v in gone)
