@@ -22,7 +22,7 @@ namespace ValheimDynasty.Recruitment
             MaxNearby = config.Bind("12 - Recruitment", "MaxNearby", 2,
                 Admin("No new wandering traders appear while this many are already near a player.",
                     new AcceptableValueRange<int>(0, 10)));
-            // The key is RecruitmentReputation, not the field name. BepInEx stores values by
+            // The key is RecruitReputation, not the field name. BepInEx stores values by
             // section and key, so renaming a key loses saved values.
             RecruitRep = config.Bind("12 - Recruitment", "RecruitReputation", 25f,
                 Admin("Standing a wandering trader needs with you to join your village without payment.",
