@@ -4,6 +4,7 @@ using System.Globalization;
 using UnityEngine;
 using ValheimDynasty.Camps;
 using ValheimDynasty.Core;
+using ValheimDynasty.Raids;
 using ValheimDynasty.Villages;
 
 namespace ValheimDynasty.Quests
@@ -197,7 +198,7 @@ namespace ValheimDynasty.Quests
         // or a bandit kill near the bandit camp.
         public static void CreditKill(string creature, Vector3 pos, long killer)
         {
-            bool isBandit = creature == "VD_Bandit";
+            bool isBandit = creature == BanditPrefab.Name;
             foreach (QuestInfo q in new List<QuestInfo>(QuestInfo.All()))
             {
                 if (q.State != QuestState.Active || !q.Has(killer)) continue;

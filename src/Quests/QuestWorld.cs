@@ -4,6 +4,7 @@ using HarmonyLib;
 using UnityEngine;
 using ValheimDynasty.Camps;
 using ValheimDynasty.Core;
+using ValheimDynasty.Raids;
 using ValheimDynasty.Recruitment;
 using ValheimDynasty.Villagers;
 using ValheimDynasty.Villages;
@@ -84,7 +85,7 @@ namespace ValheimDynasty.Quests
                 // The job id is set right after spawning so the next pass, 2 s later, sees the
                 // villager as present.
                 lost.Zdo2.Set(KLost, quest.Id);
-                lost.Zdo2.Set("vdyn_goods", "");
+                lost.Zdo2.Set(Wanderer.KGoods, "");
                 DynastyPlugin.Log.LogInfo(string.Format("Lost villager {0} is waiting at {1} ({2}).", lost.VillagerName, at, quest.Title));
             }
 
@@ -123,10 +124,10 @@ namespace ValheimDynasty.Quests
                 ZDO zdo = v.Zdo2;
                 zdo.Set(KLost, "");
                 zdo.Set(KFollow, 0L);
-                zdo.Set("vdyn_wanderer", false);
-                zdo.Set("vdyn_dest", Vector3.zero);
-                zdo.Set("vdyn_camp", camp.Id);
-                zdo.Set("vdyn_home", camp.Center);
+                zdo.Set(Wanderer.KWanderer, false);
+                zdo.Set(Wanderer.KDest, Vector3.zero);
+                zdo.Set(CampMaterializer.KCamp, camp.Id);
+                zdo.Set(VillagerCharacter.KHome, camp.Center);
                 player.Message(MessageHud.MessageType.Center, v.VillagerName + " is home at " + camp.Name + "!");
             }
         }
@@ -227,7 +228,7 @@ namespace ValheimDynasty.Quests
             {
                 if (quest.State != QuestState.Active || !quest.Has(killerId)) continue;
                 // Bandit jobs count any kill of the VD_Bandit prefab.
-                if ((quest.Type == QuestType.Hunt && quest.Item == prefab) || (quest.Type == QuestType.Bandits && prefab == "VD_Bandit"))
+                if ((quest.Type == QuestType.Hunt && quest.Item == prefab) || (quest.Type == QuestType.Bandits && prefab == BanditPrefab.Name))
                 {
                     counts = true;
                     break;
