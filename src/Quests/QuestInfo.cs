@@ -170,7 +170,7 @@ internal sealed class QuestInfo
     /// Village jobs always show a fixed +15 happiness, whatever Rep holds.
     /// </summary>
     public string RewardText => GiverKind == 'v'
-        ? $"Villagers happier (+15)" + (Coins > 0 ? $", {Coins} coins" : "")
+        ? "Villagers happier (+15)" + (Coins > 0 ? $", {Coins} coins" : "")
         : $"{Coins} coins, +{Rep:0} standing";
 
     /// <summary>

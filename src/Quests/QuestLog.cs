@@ -85,7 +85,7 @@ internal static class QuestLog
         var mine = QuestInfo.Mine(me);
         // Only Active jobs count toward the shown limit; finished jobs still waiting for a claim
         // are listed but not counted.
-        GUILayout.Label($"<b>Your jobs</b> ({CountActive(mine)} / 3)", _label);
+        GUILayout.Label($"<b>Your jobs</b> ({CountActive(mine)} / {QuestNet.MaxActive})", _label);
         if (mine.Count == 0) GUILayout.Label("No jobs yet. Talk to people at camps (or your own villagers) to find work.", _small);
         foreach (var q in mine) Row(q, false);
 

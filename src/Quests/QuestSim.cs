@@ -285,8 +285,7 @@ namespace ValheimDynasty.Quests
             ModData.ServerApply(TaxSeasonKey, season.ToString(CultureInfo.InvariantCulture));
             foreach (VillageInfo v in VillageInfo.All())
             {
-                VillageInfo village = v;
-                Safe.Run("Quests.TaxVillage", delegate { CollectTax(village); });
+                Safe.Run("Quests.TaxVillage", delegate { CollectTax(v); });
             }
         }
 
