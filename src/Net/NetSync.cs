@@ -1,5 +1,7 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
+using Jotunn.Entities;
 using Jotunn.Managers;
 using UnityEngine;
 using ValheimDynasty.Core;
@@ -26,7 +28,7 @@ namespace ValheimDynasty.Net
         /// </summary>
         private const byte Protocol = 1;
 
-        private static Jotunn.Entities.CustomRPC _rpc;
+        private static CustomRPC _rpc;
         private static readonly RateLimiter Limiter = new RateLimiter();
         private static bool _snapshotRequested;
         private static float _snapshotRequestTime;
@@ -384,7 +386,7 @@ namespace ValheimDynasty.Net
                     // An out-of-range count discards the whole snapshot. HasSnapshot stays false,
                     // so Tick asks again 10 s later.
                     if (count < 0 || count > 1000000) return;
-                    var entries = new System.Collections.Generic.Dictionary<string, string>(count);
+                    var entries = new Dictionary<string, string>(count);
                     for (int i = 0; i < count; i++)
                     {
                         string k = pkg.ReadString();
@@ -436,7 +438,7 @@ namespace ValheimDynasty.Net
         /// There is one bucket per sender id, holding up to perSecond tokens.
         /// </summary>
         private sealed class Bucket { public float Tokens; public float LastTime; }
-        private readonly System.Collections.Generic.Dictionary<long, Bucket> _buckets = new System.Collections.Generic.Dictionary<long, Bucket>();
+        private readonly Dictionary<long, Bucket> _buckets = new Dictionary<long, Bucket>();
         private int _dropped;
         public int Dropped { get { return _dropped; } }
 

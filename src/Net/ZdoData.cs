@@ -1,4 +1,6 @@
+using System;
 using UnityEngine;
+using ValheimDynasty.Core;
 
 namespace ValheimDynasty.Net
 {
@@ -27,25 +29,25 @@ namespace ValheimDynasty.Net
         public static string GetString(ZNetView view, string name, string fallback = "")
         {
             // A null or invalid view, or one without a ZDO, yields the fallback.
-            ZDO zdo = view != null && view.IsValid() ? view.GetZDO() : (ZDO)null;
+            ZDO zdo = view != null && view.IsValid() ? view.GetZDO() : null;
             return zdo == null ? fallback : zdo.GetString(Key(name), fallback);
         }
 
         public static int GetInt(ZNetView view, string name, int fallback = 0)
         {
-            ZDO zdo = view != null && view.IsValid() ? view.GetZDO() : (ZDO)null;
+            ZDO zdo = view != null && view.IsValid() ? view.GetZDO() : null;
             return zdo == null ? fallback : zdo.GetInt(Key(name), fallback);
         }
 
         public static float GetFloat(ZNetView view, string name, float fallback = 0f)
         {
-            ZDO zdo = view != null && view.IsValid() ? view.GetZDO() : (ZDO)null;
+            ZDO zdo = view != null && view.IsValid() ? view.GetZDO() : null;
             return zdo == null ? fallback : zdo.GetFloat(Key(name), fallback);
         }
 
         public static long GetLong(ZNetView view, string name, long fallback = 0L)
         {
-            ZDO zdo = view != null && view.IsValid() ? view.GetZDO() : (ZDO)null;
+            ZDO zdo = view != null && view.IsValid() ? view.GetZDO() : null;
             return zdo == null ? fallback : zdo.GetLong(Key(name), fallback);
         }
 
@@ -82,10 +84,10 @@ namespace ValheimDynasty.Net
     /// <summary>Reactive wrapper around ZNetView.IsOwner(). Raises GainedOwnership when
     /// this client receives ownership and LostOwnership when it is taken away (disconnect,
     /// remote takeover).</summary>
-    internal sealed class OwnershipTracker : UnityEngine.MonoBehaviour
+    internal sealed class OwnershipTracker : MonoBehaviour
     {
-        public event System.Action<OwnershipTracker> GainedOwnership;
-        public event System.Action<OwnershipTracker> LostOwnership;
+        public event Action<OwnershipTracker> GainedOwnership;
+        public event Action<OwnershipTracker> LostOwnership;
 
         public ZNetView View { get; private set; }
         /// <summary>
@@ -113,9 +115,9 @@ namespace ValheimDynasty.Net
                 if (owner) { if (GainedOwnership != null) GainedOwnership(this); }
                 else { if (LostOwnership != null) LostOwnership(this); }
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
-                ValheimDynasty.Core.Safe.Report("OwnershipTracker", ex);
+                Safe.Report("OwnershipTracker", ex);
             }
         }
     }
