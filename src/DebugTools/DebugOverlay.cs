@@ -1,6 +1,7 @@
 using System.Text;
 using UnityEngine;
 using ValheimDynasty.Core;
+using ValheimDynasty.Net;
 
 namespace ValheimDynasty.DebugTools
 {
@@ -84,20 +85,20 @@ namespace ValheimDynasty.DebugTools
                 // shows the other's lines.
                 if (GameApi.Role == NetRole.Client)
                 {
-                    Sb.Append("Server sync: ").Append(Net.NetSync.HasSnapshot ? "in sync" : "waiting for server").Append('\n');
+                    Sb.Append("Server sync: ").Append(NetSync.HasSnapshot ? "in sync" : "waiting for server").Append('\n');
                     // A negative ping means none has been measured yet, so the line is left out.
-                    if (Net.NetSync.LastPingMs >= 0f)
+                    if (NetSync.LastPingMs >= 0f)
                     {
-                        Sb.Append("Last ping: ").Append(Net.NetSync.LastPingMs.ToString("0")).Append(" ms\n");
+                        Sb.Append("Last ping: ").Append(NetSync.LastPingMs.ToString("0")).Append(" ms\n");
                     }
                 }
                 else if (GameApi.IsServer)
                 {
                     Sb.Append("Authority: this game (server)\n");
                     Sb.Append("Unsaved changes: ").Append(ModData.IsDirty ? "yes" : "no").Append('\n');
-                    Sb.Append("Sent: ").Append(Net.NetSync.SnapshotsSent).Append(" snapshots, ")
-                      .Append(Net.NetSync.DeltasSent).Append(" changes; dropped requests: ")
-                      .Append(Net.NetSync.RequestsDropped).Append('\n');
+                    Sb.Append("Sent: ").Append(NetSync.SnapshotsSent).Append(" snapshots, ")
+                      .Append(NetSync.DeltasSent).Append(" changes; dropped requests: ")
+                      .Append(NetSync.RequestsDropped).Append('\n');
                 }
             }
 

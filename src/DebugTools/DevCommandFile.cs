@@ -1,5 +1,8 @@
+using System;
 using System.IO;
+using System.Reflection;
 using HarmonyLib;
+using UnityEngine;
 using ValheimDynasty.Core;
 
 namespace ValheimDynasty.DebugTools
@@ -17,14 +20,14 @@ namespace ValheimDynasty.DebugTools
             {
                 // Needs an AddString overload with exactly one string parameter. If there is none,
                 // console mirroring is skipped and the intro patch below still runs.
-                System.Reflection.MethodInfo addString = AccessTools.Method(typeof(Terminal), "AddString", new[] { typeof(string) });
+                MethodInfo addString = AccessTools.Method(typeof(Terminal), "AddString", new[] { typeof(string) });
                 if (addString != null)
                 {
                     harmony.Patch(addString, postfix: new HarmonyMethod(
                         AccessTools.Method(typeof(DevCommandFile), nameof(AddString_Postfix))));
                 }
             }
-            catch (System.Exception e)
+            catch (Exception e)
             {
                 // Each patch has its own try, so a failure here doesn't stop the intro-skip patch.
                 Safe.Report("DevCommandFile.Apply", e);
@@ -33,11 +36,11 @@ namespace ValheimDynasty.DebugTools
             // The "skip intro" toggle: force Valheim's own "intro already seen" check true while it's on.
             try
             {
-                System.Type platformPrefs = AccessTools.TypeByName("PlatformPrefs");
+                Type platformPrefs = AccessTools.TypeByName("PlatformPrefs");
                 int patched = 0;
                 if (platformPrefs != null)
                 {
-                    foreach (System.Reflection.MethodInfo method in AccessTools.GetDeclaredMethods(platformPrefs))
+                    foreach (MethodInfo method in AccessTools.GetDeclaredMethods(platformPrefs))
                     {
                         // Every GetBool overload whose first parameter is a string key is patched,
                         // so the postfix sees the key whichever overload the game calls.
@@ -45,7 +48,7 @@ namespace ValheimDynasty.DebugTools
                         {
                             continue;
                         }
-                        System.Reflection.ParameterInfo[] ps = method.GetParameters();
+                        ParameterInfo[] ps = method.GetParameters();
                         if (ps.Length == 0 || ps[0].ParameterType != typeof(string))
                         {
                             continue;
@@ -63,7 +66,7 @@ namespace ValheimDynasty.DebugTools
                     DynastyPlugin.Log.LogWarning("SkipIntro: couldn't find Valheim's intro setting; the intro will play.");
                 }
             }
-            catch (System.Exception e)
+            catch (Exception e)
             {
                 Safe.Report("DevCommandFile.SkipIntro", e);
             }
@@ -101,12 +104,12 @@ namespace ValheimDynasty.DebugTools
         public static void Tick()
         {
             // The setting is checked before the timer, so while it is off the file is never read.
-            if (!ModConfig.DevCommandFile.Value || UnityEngine.Time.realtimeSinceStartup < _next)
+            if (!ModConfig.DevCommandFile.Value || Time.realtimeSinceStartup < _next)
             {
                 return;
             }
             // At most one file read a second.
-            _next = UnityEngine.Time.realtimeSinceStartup + 1f;
+            _next = Time.realtimeSinceStartup + 1f;
 
             string path = FilePath;
             if (!File.Exists(path))
