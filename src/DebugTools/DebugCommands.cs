@@ -9,6 +9,13 @@ using Jotunn.Managers;
 using ValheimDynasty.Core;
 using ValheimDynasty.Net;
 using ValheimDynasty.Needs;
+using ValheimDynasty.Camps;
+using ValheimDynasty.Quests;
+using ValheimDynasty.Raids;
+using ValheimDynasty.Recruitment;
+using ValheimDynasty.Seasons;
+using ValheimDynasty.Villagers;
+using ValheimDynasty.Villages;
 
 namespace ValheimDynasty.DebugTools
 {
@@ -105,9 +112,9 @@ namespace ValheimDynasty.DebugTools
             private static IEnumerator Take(string name, bool clean)
             {
                 // CreateDirectory does nothing when the folder already exists.
-                string dir = System.IO.Path.Combine(ValheimDynasty.Core.Folders.Root, "shots");
-                System.IO.Directory.CreateDirectory(dir);
-                string path = System.IO.Path.Combine(dir, name + ".png");
+                string dir = Path.Combine(Folders.Root, "shots");
+                Directory.CreateDirectory(dir);
+                string path = Path.Combine(dir, name + ".png");
                 GameObject root = null; bool hud = false;
                 // This records whether the HUD was active beforehand, so the restore step puts it
                 // back in that state instead of forcing it on.
@@ -180,7 +187,7 @@ namespace ValheimDynasty.DebugTools
 
             public override void Run(string[] args)
             {
-                var sb = new System.Text.StringBuilder();
+                var sb = new StringBuilder();
                 sb.AppendLine("Living World 0.19.0 (unofficial mod)");
                 sb.AppendLine("Role: " + GameApi.Role);
                 sb.AppendLine("World data: " + (ModData.IsLoaded ? ModData.LoadedWorld + ", " + ModData.Count + " entries" : "not loaded"));
@@ -222,7 +229,7 @@ namespace ValheimDynasty.DebugTools
             public override void Run(string[] args)
             {
                 if (!RequireWorld()) return;
-                System.Collections.Generic.List<string> keys = ModData.Keys();
+                List<string> keys = ModData.Keys();
                 GameApi.Print(keys.Count == 0 ? "Living World: no world data." : "Living World keys: " + string.Join(", ", keys.ToArray()));
             }
         }
@@ -347,7 +354,7 @@ namespace ValheimDynasty.DebugTools
                     // The second argument is the player's own position, so every villager in the
                     // batch shares the spot where the player stands as home, not its own spawn
                     // point.
-                    if (ValheimDynasty.Villagers.VillagerPrefab.Spawn(pos, t.position) != null) spawned++;
+                    if (VillagerPrefab.Spawn(pos, t.position) != null) spawned++;
                 }
                 GameApi.Print(spawned > 0 ? string.Format("Living World: spawned {0} villager(s). Home is where you stand.", spawned) : "Living World: villager prefab isn't ready.");
             }
@@ -382,7 +389,7 @@ namespace ValheimDynasty.DebugTools
                     // Without ZoneSystem, the spawn height stays at the player's height instead of
                     // 0.5 m above the ground.
                     if (ZoneSystem.instance != null) pos.y = ZoneSystem.instance.GetGroundHeight(pos) + 0.5f;
-                    if (ValheimDynasty.Raids.BanditPrefab.Spawn(pos) != null) spawned++;
+                    if (BanditPrefab.Spawn(pos) != null) spawned++;
                 }
                 DynastyPlugin.Log.LogInfo(string.Format("Raid: {0} bandits spawned {1:0} m away at bearing {2:0}.", spawned, distance, bearing));
                 GameApi.Print(spawned > 0 ? string.Format("Living World: {0} bandits are coming from {1:0} m away.", spawned, distance) : "Living World: bandit prefab isn't ready.");
@@ -397,15 +404,15 @@ namespace ValheimDynasty.DebugTools
             public override void Run(string[] args)
             {
                 if (!RequireWorld() || Player.m_localPlayer == null || args.Length == 0) { GameApi.Print(Help); return; }
-                ValheimDynasty.Villagers.VillagerJob job;
+                VillagerJob job;
                 // Enum.Parse ignores case here and also accepts a number in place of a name.
-                try { job = (ValheimDynasty.Villagers.VillagerJob)Enum.Parse(typeof(ValheimDynasty.Villagers.VillagerJob), args[0], true); }
+                try { job = (VillagerJob)Enum.Parse(typeof(VillagerJob), args[0], true); }
                 catch { GameApi.Print("Living World: unknown job. Gatherer, Woodcutter, Miner, Hunter, Guard or Farmer."); return; }
                 string target = args.Length > 1 ? args[1] : "all";
                 float radius = 40f;
                 if (args.Length > 2) float.TryParse(args[2], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out radius);
                 int changed = 0;
-                foreach (var v in ValheimDynasty.Villagers.VillagerCharacter.All)
+                foreach (var v in VillagerCharacter.All)
                 {
                     // The radius is measured from the player and defaults to 40 m.
                     if (v == null || Vector3.Distance(v.transform.position, Player.m_localPlayer.transform.position) > radius) continue;
@@ -434,15 +441,15 @@ namespace ValheimDynasty.DebugTools
                 if (prefab == null) { GameApi.Print("Living World: no item called " + args[0]); return; }
                 Vector3 me = Player.m_localPlayer.transform.position;
                 // This searches for a chest within 60 m of the player.
-                Container chest = ValheimDynasty.Villagers.Village.ChestWithRoom(me, 60f, me);
+                Container chest = Village.ChestWithRoom(me, 60f, me);
                 if (chest == null)
                 {
                     // No chest with room: hand the items to the nearest villager within 40 m.
-                    ValheimDynasty.Villagers.VillagerCharacter withRoom = null;
+                    VillagerCharacter withRoom = null;
                     // The search starts at 40 m, so only villagers closer than that qualify, and
                     // the nearest one with room for the items receives them.
                     float best = 40f;
-                    foreach (var v in ValheimDynasty.Villagers.VillagerCharacter.All)
+                    foreach (var v in VillagerCharacter.All)
                     {
                         if (v != null && Vector3.Distance(v.transform.position, me) < best && v.GetInventory().CanAddItem(prefab, count)) { best = Vector3.Distance(v.transform.position, me); withRoom = v; }
                     }
@@ -467,7 +474,7 @@ namespace ValheimDynasty.DebugTools
             {
                 if (!RequireWorld() || Player.m_localPlayer == null) return;
                 Vector3 me = Player.m_localPlayer.transform.position;
-                var camps = new System.Collections.Generic.List<ValheimDynasty.Camps.CampInfo>(ValheimDynasty.Camps.CampInfo.All());
+                var camps = new List<CampInfo>(CampInfo.All());
                 // Sorting by squared distance gives the same order as by distance without a square
                 // root. The numbers printed here are the ones vd_camp_goto expects.
                 camps.Sort((a, b) => (a.Center - me).sqrMagnitude.CompareTo((b.Center - me).sqrMagnitude));
@@ -491,7 +498,7 @@ namespace ValheimDynasty.DebugTools
                 // An index that doesn't parse becomes 0 and is rejected as "no such camp".
                 if (args.Length > 0) int.TryParse(args[0], out n);
                 Vector3 me = Player.m_localPlayer.transform.position;
-                var camps = new System.Collections.Generic.List<ValheimDynasty.Camps.CampInfo>(ValheimDynasty.Camps.CampInfo.All());
+                var camps = new List<CampInfo>(CampInfo.All());
                 // This uses the same sort as vd_camps, so n refers to the same camp only while the
                 // player stands where that list was printed.
                 camps.Sort((a, b) => (a.Center - me).sqrMagnitude.CompareTo((b.Center - me).sqrMagnitude));
@@ -512,8 +519,8 @@ namespace ValheimDynasty.DebugTools
                 Player p = Player.m_localPlayer;
                 // Without a player or outside a village the material set is empty, so every
                 // material is tagged "[none in town]".
-                var here = p != null ? ValheimDynasty.Villages.VillageInfo.At(p.transform.position) : null;
-                var materials = here != null ? ValheimDynasty.Villages.VillageNeeds.Materials(here) : new System.Collections.Generic.HashSet<string>();
+                var here = p != null ? VillageInfo.At(p.transform.position) : null;
+                var materials = here != null ? VillageNeeds.Materials(here) : new HashSet<string>();
                 foreach (string name in args)
                 {
                     int n = 0;
@@ -523,7 +530,7 @@ namespace ValheimDynasty.DebugTools
                         // them.
                         if (r == null || r.m_item == null || r.m_item.gameObject.name != name) continue;
                         n++;
-                        var mats = new System.Text.StringBuilder();
+                        var mats = new StringBuilder();
                         // Materials are matched against the town's list by their shared display
                         // token (m_name), not by prefab name.
                         if (r.m_resources != null)
@@ -535,7 +542,7 @@ namespace ValheimDynasty.DebugTools
                             name, itemName, r.m_enabled, r.m_requireOnlyOneIngredient,
                             r.m_craftingStation != null ? r.m_craftingStation.m_name + " lvl " + r.m_minStationLevel : "none",
                             r.m_item.m_itemData.GetArmor(),
-                            mats, here != null ? ValheimDynasty.Villages.VillageProgress.Knows(here, itemName).ToString() : "no village here"));
+                            mats, here != null ? VillageProgress.Knows(here, itemName).ToString() : "no village here"));
                     }
                     if (n == 0) GameApi.Print("RECIPE " + name + ": no recipe");
                 }
@@ -594,7 +601,7 @@ namespace ValheimDynasty.DebugTools
                         }
                     }
                     var piece = p.GetComponent<Piece>();
-                    var snaps = new System.Collections.Generic.List<string>();
+                    var snaps = new List<string>();
                     // Snap points are found by the "snappoint" tag, including children that are
                     // inactive.
                     foreach (Transform t in p.GetComponentsInChildren<Transform>(true))
@@ -620,33 +627,33 @@ namespace ValheimDynasty.DebugTools
                 Player p = Player.m_localPlayer;
                 if (!RequireWorld() || p == null) return;
                 // A village is looked up first, and a camp is used as the fallback.
-                var v = ValheimDynasty.Villages.VillageInfo.At(p.transform.position) ?? ValheimDynasty.Camps.CampTown.At(p.transform.position);
+                var v = VillageInfo.At(p.transform.position) ?? CampTown.At(p.transform.position);
                 if (v == null) { GameApi.Print("Living World: not in a village or camp."); return; }
                 float surface;
                 // Villages are checked at stage 3. Camps use their own stage, or 0 when there is
                 // no camp info.
                 int stage = 3;
-                bool camp = ValheimDynasty.Camps.CampTown.IsCamp(v);
+                bool camp = CampTown.IsCamp(v);
                 if (camp)
                 {
-                    surface = ValheimDynasty.Camps.CampTown.Height(v);
-                    var cinfo = ValheimDynasty.Camps.CampTown.Camp(v);
+                    surface = CampTown.Height(v);
+                    var cinfo = CampTown.Camp(v);
                     stage = cinfo != null ? cinfo.Stage : 0;
                 }
-                else if (!ValheimDynasty.Villages.VillageGround.Target(v, out surface)) { GameApi.Print("Living World: no town height yet."); return; }
+                else if (!VillageGround.Target(v, out surface)) { GameApi.Print("Living World: no town height yet."); return; }
                 int done, todo;
-                ValheimDynasty.Villages.VillageGround.Progress(v, out done, out todo);
+                VillageGround.Progress(v, out done, out todo);
                 GameApi.Print(string.Format("Living World: {0} height {1:0.00}; {2} squares level, {3} to do.", v.Name, surface, done, todo));
-                int beds = camp ? ValheimDynasty.Camps.CampTown.Beds(v) : ValheimDynasty.Villages.Blueprints.BedsWanted(v, ValheimDynasty.Recruitment.Wanderer.VillagersIn(v));
+                int beds = camp ? CampTown.Beds(v) : Blueprints.BedsWanted(v, Wanderer.VillagersIn(v));
                 GameApi.Print(string.Format("  beds needed: {0}", beds));
                 // Needs are computed for one resident whose home is inside the town and who is not
                 // a wanderer. Without such a resident, the needs line is skipped.
-                var anyone = ValheimDynasty.Villagers.VillagerCharacter.All.Find(c => c != null && v.Contains(c.Home) && !c.IsWanderer);
+                var anyone = VillagerCharacter.All.Find(c => c != null && v.Contains(c.Home) && !c.IsWanderer);
                 if (anyone != null)
                 {
-                    System.Collections.Generic.Dictionary<string, string> why;
-                    var needs = ValheimDynasty.Villages.VillageNeeds.Wanted(v, anyone, out why);
-                    var list = new System.Text.StringBuilder();
+                    Dictionary<string, string> why;
+                    var needs = VillageNeeds.Wanted(v, anyone, out why);
+                    var list = new StringBuilder();
                     // `why` must hold a reason for every item that Wanted returns, because it is
                     // read by key here.
                     foreach (var kv in needs) list.Append(string.Format(" {0} x{1} (for {2})", kv.Key, kv.Value, why[kv.Key]));
@@ -658,19 +665,19 @@ namespace ValheimDynasty.DebugTools
                     var pr = ZNetScene.instance.GetPrefab(piece);
                     var pp = pr != null ? pr.GetComponent<Piece>() : null;
                     // Knowledge is checked by the piece's display token (m_name).
-                    if (pp != null) GameApi.Print(string.Format("  knows {0}: {1}", piece, ValheimDynasty.Villages.VillageProgress.Knows(v, pp.m_name)));
+                    if (pp != null) GameApi.Print(string.Format("  knows {0}: {1}", piece, VillageProgress.Knows(v, pp.m_name)));
                 }
                 if (camp)
                 {
-                    var c = ValheimDynasty.Camps.CampTown.Camp(v);
+                    var c = CampTown.Camp(v);
                     GameApi.Print(string.Format("  camp stage {0} ({1}), people {2}, limit {3}, built through stage {4}",
                         stage, c != null ? c.StageName : null, c != null ? (int?)c.People : null,
-                        ValheimDynasty.Camps.CampInfo.Limit(stage), c != null ? ValheimDynasty.Camps.CampTown.BuiltStage(c) : -9));
+                        CampInfo.Limit(stage), c != null ? CampTown.BuiltStage(c) : -9));
                 }
-                GameApi.Print("  houses:" + ValheimDynasty.Villages.Blueprints.DebugHouses(v.Center, surface, beds));
-                foreach (var s in ValheimDynasty.Villages.Blueprints.Sites(v.Center, surface, beds, stage, true))
+                GameApi.Print("  houses:" + Blueprints.DebugHouses(v.Center, surface, beds));
+                foreach (var s in Blueprints.Sites(v.Center, surface, beds, stage, true))
                 {
-                    var heights = new System.Text.StringBuilder();
+                    var heights = new StringBuilder();
                     // This samples a 3 x 3 grid over the site. n % 3 picks the column (-1, 0, +1)
                     // and n / 3 picks the row. Samples sit 0.5 m inside the edges, and the depth
                     // half is capped at 4 m. For Half (3, 6), dx is -2.5, 0 or +2.5 and dz is
@@ -687,23 +694,23 @@ namespace ValheimDynasty.DebugTools
                         heights.Append(string.Format(" {0:+0.0;-0.0}", ZoneSystem.instance.GetGroundHeight(check) - surface));
                     }
                     int builtParts = 0;
-                    var missing = new System.Collections.Generic.Dictionary<string, int>();
+                    var missing = new Dictionary<string, int>();
                     foreach (var part in s.Plan.Parts)
                     {
                         // A part counts as built when its prefab or any of its alternates stands
                         // at the part's world position.
-                        if (ValheimDynasty.Villagers.VillageLayout.Built(part.Prefab, s.World(part), false)) { builtParts++; continue; }
+                        if (VillageLayout.Built(part.Prefab, s.World(part), false)) { builtParts++; continue; }
                         bool alternatePresent = false;
-                        foreach (string alt in part.Alt) if (ValheimDynasty.Villagers.VillageLayout.Built(alt, s.World(part), false)) alternatePresent = true;
+                        foreach (string alt in part.Alt) if (VillageLayout.Built(alt, s.World(part), false)) alternatePresent = true;
                         if (alternatePresent) { builtParts++; continue; }
                         // TryGetValue leaves the count at 0 when the prefab is absent, so the
                         // first missing part records 1.
                         int count; missing.TryGetValue(part.Prefab, out count); missing[part.Prefab] = count + 1;
                     }
-                    var what = new System.Text.StringBuilder();
+                    var what = new StringBuilder();
                     foreach (var kv in missing) what.Append(string.Format(" {0} x{1}", kv.Key, kv.Value));
-                    int blocking = 0; var blockers = new System.Collections.Generic.List<string>();
-                    foreach (var obj in ValheimDynasty.Villages.TownClearing.OnSite(v, s, 1.5f))
+                    int blocking = 0; var blockers = new List<string>();
+                    foreach (var obj in TownClearing.OnSite(v, s, 1.5f))
                     {
                         blocking++;
                         // Only the first 6 blocker names are listed, but `blocking` counts all of
@@ -713,8 +720,8 @@ namespace ValheimDynasty.DebugTools
                     if (blockers.Count > 0) GameApi.Print("  (" + s.Plan.Name + " blocked by: " + string.Join(", ", blockers.ToArray()) + ")");
                     GameApi.Print(string.Format("  {0}{1}, {2} stair flight(s) at {3:0} {4:0}: ready {5} floor {6:0.00} started {7}, in the way {8}, clear {9}, ground vs town:{10}; built {11}/{12}{13}",
                         s.Plan.Name, s.Plan.Length > 0 ? " " + s.Plan.Length + " m" : "", s.Plan.Stairs, s.Pos.x, s.Pos.z,
-                        ValheimDynasty.Villages.Blueprints.SiteReady(s), s.Base + s.Plan.Raise, s.Started,
-                        blocking, ValheimDynasty.Villages.TownClearing.SiteClear(v, s),
+                        Blueprints.SiteReady(s), s.Base + s.Plan.Raise, s.Started,
+                        blocking, TownClearing.SiteClear(v, s),
                         heights, builtParts, s.Plan.Parts.Count,
                         missing.Count > 0 ? "; missing" + what : ""));
                 }
@@ -730,7 +737,7 @@ namespace ValheimDynasty.DebugTools
             {
                 Player p = Player.m_localPlayer;
                 if (!RequireWorld() || p == null || args.Length < 1) { GameApi.Print("Living World: vd_give <item prefab> [count]"); return; }
-                UnityEngine.GameObject item = ObjectDB.instance.GetItemPrefab(args[0]);
+                GameObject item = ObjectDB.instance.GetItemPrefab(args[0]);
                 if (item == null) { GameApi.Print("Living World: no item called " + args[0] + "."); return; }
                 int count = 1;
                 if (args.Length > 1) int.TryParse(args[1], out count);
@@ -750,10 +757,10 @@ namespace ValheimDynasty.DebugTools
                 string what = args.Length > 0 ? args[0] : "";
                 // "on" also clears the old numbers, so the report covers only time since timing
                 // was switched on.
-                if (what == "on") { ValheimDynasty.Core.Perf.On = true; ValheimDynasty.Core.Perf.Reset(); GameApi.Print("Living World: timing on."); return; }
-                if (what == "off") { ValheimDynasty.Core.Perf.On = false; GameApi.Print("Living World: timing off."); return; }
-                if (what == "reset") { ValheimDynasty.Core.Perf.Reset(); GameApi.Print("Living World: timing reset."); return; }
-                foreach (string line in ValheimDynasty.Core.Perf.Report().Split('\n'))
+                if (what == "on") { Perf.On = true; Perf.Reset(); GameApi.Print("Living World: timing on."); return; }
+                if (what == "off") { Perf.On = false; GameApi.Print("Living World: timing off."); return; }
+                if (what == "reset") { Perf.Reset(); GameApi.Print("Living World: timing reset."); return; }
+                foreach (string line in Perf.Report().Split('\n'))
                     if (line.Trim().Length > 0) GameApi.Print(line.TrimEnd());
             }
         }
@@ -766,10 +773,10 @@ namespace ValheimDynasty.DebugTools
             public override void Run(string[] args)
             {
                 if (!RequireWorld()) return;
-                if (args.Length > 0 && args[0] == "post") { ValheimDynasty.Quests.QuestNet.PostNow(); return; }
+                if (args.Length > 0 && args[0] == "post") { QuestNet.PostNow(); return; }
                 // "claim <id>" is also accepted here.
-                if (args.Length > 1 && args[0] == "claim") { ValheimDynasty.Quests.QuestNet.Claim(args[1]); return; }
-                var all = ValheimDynasty.Quests.QuestInfo.All();
+                if (args.Length > 1 && args[0] == "claim") { QuestNet.Claim(args[1]); return; }
+                var all = QuestInfo.All();
                 GameApi.Print(string.Format("Living World: {0} job(s).", all.Count));
                 foreach (var q in all)
                     GameApi.Print(string.Format("  {0} [{1}{2}] {3} · {4} · {5} · players {6}, paid {7}{8}",
@@ -792,11 +799,11 @@ namespace ValheimDynasty.DebugTools
                 // This iterates a copy of All(). Progress is set to Count so the job reads as
                 // complete. Each changed job is written back through ModData.ServerApply under its
                 // own key.
-                foreach (var q in new System.Collections.Generic.List<ValheimDynasty.Quests.QuestInfo>(ValheimDynasty.Quests.QuestInfo.All()))
-                    if (q.State == ValheimDynasty.Quests.QuestState.Active && q.Has(me)) { q.Progress = q.Count; q.State = ValheimDynasty.Quests.QuestState.Done; ModData.ServerApply(q.Key, q.Serialize()); n++; }
+                foreach (var q in new List<QuestInfo>(QuestInfo.All()))
+                    if (q.State == QuestState.Active && q.Has(me)) { q.Progress = q.Count; q.State = QuestState.Done; ModData.ServerApply(q.Key, q.Serialize()); n++; }
                 // Invalidate is called once, after every job has been written, rather than once
                 // per job.
-                ValheimDynasty.Quests.QuestInfo.Invalidate();
+                QuestInfo.Invalidate();
                 GameApi.Print(string.Format("Living World: {0} job(s) marked done.", n));
             }
         }
@@ -809,10 +816,10 @@ namespace ValheimDynasty.DebugTools
             public override void Run(string[] args)
             {
                 if (!RequireWorld() || !GameApi.IsServer || Player.m_localPlayer == null) { GameApi.Print("Living World: host only."); return; }
-                var village = ValheimDynasty.Villages.VillageInfo.At(Player.m_localPlayer.transform.position);
+                var village = VillageInfo.At(Player.m_localPlayer.transform.position);
                 if (village == null) { GameApi.Print("Living World: you're not in a village."); return; }
-                int paid = ValheimDynasty.Quests.QuestSim.CollectTax(village);
-                GameApi.Print(string.Format("Living World: {0} paid {1} coins in taxes. Treasury {2}.", village.Name, paid, ValheimDynasty.Quests.QuestNet.TreasuryOf(village.Id)));
+                int paid = QuestSim.CollectTax(village);
+                GameApi.Print(string.Format("Living World: {0} paid {1} coins in taxes. Treasury {2}.", village.Name, paid, QuestNet.TreasuryOf(village.Id)));
             }
         }
 
@@ -825,10 +832,10 @@ namespace ValheimDynasty.DebugTools
             {
                 if (!RequireWorld() || Player.m_localPlayer == null || !GameApi.IsServer) { GameApi.Print("Living World: host only."); return; }
                 Vector3 me = Player.m_localPlayer.transform.position;
-                ValheimDynasty.Camps.CampInfo target = null, bandits = null;
+                CampInfo target = null, bandits = null;
                 // One pass finds two camps: the nearest hostile camp, which sends the raiders, and
                 // the nearest peaceful camp, which is the target.
-                foreach (var c in ValheimDynasty.Camps.CampInfo.All())
+                foreach (var c in CampInfo.All())
                 {
                     if (c.Hostile)
                     {
@@ -857,7 +864,7 @@ namespace ValheimDynasty.DebugTools
             {
                 var p = Player.m_localPlayer;
                 if (!RequireWorld() || p == null || !GameApi.IsServer) { GameApi.Print("Living World: host only."); return; }
-                var village = ValheimDynasty.Villages.VillageInfo.At(p.transform.position);
+                var village = VillageInfo.At(p.transform.position);
                 if (village == null) { GameApi.Print("Living World: stand in the village you want to move."); return; }
                 Vector3 to;
                 float x, z;
@@ -866,8 +873,8 @@ namespace ValheimDynasty.DebugTools
                 // finding a spot.
                 if (args.Length >= 2 && float.TryParse(args[0], System.Globalization.NumberStyles.Float, inv, out x) && float.TryParse(args[1], System.Globalization.NumberStyles.Float, inv, out z))
                     to = new Vector3(x, 0f, z);
-                else if (!ValheimDynasty.Villages.VillageMover.FindSpot(village, out to)) { GameApi.Print("Living World: no flat, clear spot within 110 m. Give x z."); return; }
-                GameApi.Print("Living World: " + ValheimDynasty.Villages.VillageMover.Move(village, to));
+                else if (!VillageMover.FindSpot(village, out to)) { GameApi.Print("Living World: no flat, clear spot within 110 m. Give x z."); return; }
+                GameApi.Print("Living World: " + VillageMover.Move(village, to));
             }
         }
 
@@ -883,13 +890,13 @@ namespace ValheimDynasty.DebugTools
                 int killed = 0;
                 // This loops over a copy, because killing a character can change the live
                 // character list.
-                foreach (Character c in new System.Collections.Generic.List<Character>(Character.GetAllCharacters()))
+                foreach (Character c in new List<Character>(Character.GetAllCharacters()))
                 {
                     if (c == null || c.IsDead() || Vector3.Distance(c.transform.position, p.transform.position) > 60f) continue;
                     // With no argument the target is the prefab VD_Bandit. A character matches
                     // either by exact prefab name or, for villagers, by name ignoring case.
                     string wanted = args.Length > 0 ? args[0] : "VD_Bandit";
-                    if (Utils.GetPrefabName(c.gameObject) != wanted && !(c is ValheimDynasty.Villagers.VillagerCharacter && string.Equals(((ValheimDynasty.Villagers.VillagerCharacter)c).VillagerName, wanted, StringComparison.OrdinalIgnoreCase))) continue;
+                    if (Utils.GetPrefabName(c.gameObject) != wanted && !(c is VillagerCharacter && string.Equals(((VillagerCharacter)c).VillagerName, wanted, StringComparison.OrdinalIgnoreCase))) continue;
                     int count;
                     // The limit applies only when the second argument parses. The loop stops once
                     // that many have been struck, so a count of 0 strikes none.
@@ -917,11 +924,11 @@ namespace ValheimDynasty.DebugTools
             {
                 if (!RequireWorld() || Player.m_localPlayer == null) return;
                 Vector3 me = Player.m_localPlayer.transform.position;
-                ValheimDynasty.Camps.CampInfo target = null;
-                foreach (var c in ValheimDynasty.Camps.CampInfo.All())
+                CampInfo target = null;
+                foreach (var c in CampInfo.All())
                     if (!c.Hostile && (target == null || (c.Center - me).sqrMagnitude < (target.Center - me).sqrMagnitude)) target = c;
                 if (target == null) { GameApi.Print("Living World: no friendly camp."); return; }
-                ValheimDynasty.Camps.CampWar.Declare(target, "console");
+                CampWar.Declare(target, "console");
                 GameApi.Print(string.Format("Living World: war with {0} ({1:0} m away).", target.Name, Vector3.Distance(target.Center, me)));
             }
         }
@@ -938,11 +945,11 @@ namespace ValheimDynasty.DebugTools
                 // The default change is +10. A value that doesn't parse gives 0.
                 if (args.Length > 0) float.TryParse(args[0], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out delta);
                 Vector3 me = Player.m_localPlayer.transform.position;
-                ValheimDynasty.Camps.CampInfo target = null;
-                foreach (var c in ValheimDynasty.Camps.CampInfo.All())
+                CampInfo target = null;
+                foreach (var c in CampInfo.All())
                     if (target == null || (c.Center - me).sqrMagnitude < (target.Center - me).sqrMagnitude) target = c;
                 if (target == null) return;
-                ValheimDynasty.Villages.VillageNet.CampRep(target.Id, delta);
+                VillageNet.CampRep(target.Id, delta);
                 // A "+" is added only for zero or more. Negative values already carry their own
                 // minus sign.
                 GameApi.Print(string.Format("Living World: standing with {0} {1}{2:0}.", target.Name, delta >= 0 ? "+" : "", delta));
@@ -959,7 +966,7 @@ namespace ValheimDynasty.DebugTools
                 int days = 1;
                 // A day count that doesn't parse becomes 0.
                 if (args.Length > 0) int.TryParse(args[0], out days);
-                ValheimDynasty.Villages.VillageNet.CampSimDays(days);
+                VillageNet.CampSimDays(days);
             }
         }
 
@@ -968,7 +975,7 @@ namespace ValheimDynasty.DebugTools
             public override string Name { get { return "vd_camps_regen"; } }
             public override string Help { get { return "Living World (admin): forget all camps and place new ones (testing)."; } }
             public override bool IsCheat { get { return true; } }
-            public override void Run(string[] args) { ValheimDynasty.Villages.VillageNet.CampRegen(); }
+            public override void Run(string[] args) { VillageNet.CampRegen(); }
         }
 
         private sealed class TalkCommand : ConsoleCommand
@@ -978,9 +985,9 @@ namespace ValheimDynasty.DebugTools
             public override void Run(string[] args)
             {
                 if (!RequireWorld() || Player.m_localPlayer == null) return;
-                ValheimDynasty.Villagers.VillagerCharacter best = null;
+                VillagerCharacter best = null;
                 float dist = 25f;
-                foreach (var c in ValheimDynasty.Villagers.VillagerCharacter.All)
+                foreach (var c in VillagerCharacter.All)
                 {
                     if (c == null) continue;
                     // Wandering traders count as 2 m closer than they are, so they win over
@@ -992,7 +999,7 @@ namespace ValheimDynasty.DebugTools
                 if (best == null) { GameApi.Print("Living World: nobody within 25 m."); return; }
                 // Bring them close for the chat.
                 best.transform.position = Player.m_localPlayer.transform.position + Player.m_localPlayer.transform.forward * 2f;
-                ValheimDynasty.Recruitment.TalkScreen.Open(best);
+                TalkScreen.Open(best);
                 // The console is hidden so it doesn't cover the talk screen.
                 if (Console.instance != null) Console.instance.m_chatWindow.gameObject.SetActive(false);
             }
@@ -1022,8 +1029,8 @@ namespace ValheimDynasty.DebugTools
                     // Traders are placed 0.3 m above the ground so they don't start inside it.
                     dir.y = ZoneSystem.instance.GetGroundHeight(dir) + 0.3f;
                     // Spawn position and home are the same spot.
-                    var v = ValheimDynasty.Villagers.VillagerPrefab.Spawn(dir, dir);
-                    if (v != null) { ValheimDynasty.Recruitment.Wanderer.MakeWanderer(v); spawned++; }
+                    var v = VillagerPrefab.Spawn(dir, dir);
+                    if (v != null) { Wanderer.MakeWanderer(v); spawned++; }
                 }
                 GameApi.Print(string.Format("Living World: {0} wandering trader(s) appeared.", spawned));
             }
@@ -1037,12 +1044,12 @@ namespace ValheimDynasty.DebugTools
             {
                 if (!RequireWorld() || Player.m_localPlayer == null) return;
                 Vector3 now = Player.m_localPlayer.transform.position;
-                var v = ValheimDynasty.Villages.VillageInfo.At(now);
+                var v = VillageInfo.At(now);
                 Vector3 c = v != null ? v.Center : now;
                 // Outside a village, the map covers 40 m around the player.
                 float r = v != null ? v.Radius : 40f;
                 var inv = System.Globalization.CultureInfo.InvariantCulture;
-                DynastyPlugin.Log.LogInfo("MAP center " + c.x.ToString("0.00", inv) + " " + c.z.ToString("0.00", inv) + " " + r.ToString("0", inv) + " facing " + ValheimDynasty.Villagers.VillageLayout.Facing(c).eulerAngles.y.ToString("0", inv));
+                DynastyPlugin.Log.LogInfo("MAP center " + c.x.ToString("0.00", inv) + " " + c.z.ToString("0.00", inv) + " " + r.ToString("0", inv) + " facing " + VillageLayout.Facing(c).eulerAngles.y.ToString("0", inv));
                 int n = 0;
                 // FindObjectsOfType sees only pieces currently loaded in the scene.
                 foreach (Piece piece in UnityEngine.Object.FindObjectsOfType<Piece>())
@@ -1050,13 +1057,13 @@ namespace ValheimDynasty.DebugTools
                     // Pieces exactly on the radius are included, while villagers must be strictly
                     // inside it.
                     if (piece == null || (piece.transform.position - c).sqrMagnitude > r * r) continue;
-                    Vector3 fp = ValheimDynasty.Villagers.VillageLayout.Footprint(piece.gameObject);
+                    Vector3 fp = VillageLayout.Footprint(piece.gameObject);
                     // Each entry is one space-separated line with invariant-culture numbers, so
                     // the log can be read back by a parser.
                     DynastyPlugin.Log.LogInfo("MAP piece " + Utils.GetPrefabName(piece.gameObject) + " " + piece.transform.position.x.ToString("0.00", inv) + " " + piece.transform.position.z.ToString("0.00", inv) + " " + piece.transform.eulerAngles.y.ToString("0", inv) + " " + fp.x.ToString("0.00", inv) + " " + fp.z.ToString("0.00", inv) + " " + (piece.GetCreator() == 0 ? "villager" : "player"));
                     n++;
                 }
-                foreach (var vill in ValheimDynasty.Villagers.VillagerCharacter.All)
+                foreach (var vill in VillagerCharacter.All)
                     if (vill != null && (vill.transform.position - c).sqrMagnitude < r * r)
                         DynastyPlugin.Log.LogInfo("MAP villager " + vill.VillagerName + " " + vill.transform.position.x.ToString("0.00", inv) + " " + vill.transform.position.z.ToString("0.00", inv));
                 GameApi.Print(string.Format("Living World: wrote {0} pieces to the log.", n));
@@ -1070,11 +1077,11 @@ namespace ValheimDynasty.DebugTools
             {
                 if (!RequireWorld() || Player.m_localPlayer == null) return;
                 Vector3 now = Player.m_localPlayer.transform.position;
-                var v = ValheimDynasty.Villages.VillageInfo.At(now);
+                var v = VillageInfo.At(now);
                 Vector3 c = v != null ? v.Center : now;
                 // Outside a village, tidying covers 40 m around the player.
                 float r = v != null ? v.Radius : 40f;
-                GameApi.Print("Living World: " + ValheimDynasty.Villagers.VillageLayout.Tidy(c, r));
+                GameApi.Print("Living World: " + VillageLayout.Tidy(c, r));
             }
         }
         private sealed class VillageFoundCommand : ConsoleCommand
@@ -1085,7 +1092,7 @@ namespace ValheimDynasty.DebugTools
             {
                 if (!RequireWorld() || Player.m_localPlayer == null) return;
                 // The name is all arguments joined by spaces, which is empty when none are given.
-                ValheimDynasty.Villages.VillageNet.Found(string.Join(" ", args), Player.m_localPlayer.transform.position, ValheimDynasty.Villages.VillagesConfig.Radius.Value);
+                VillageNet.Found(string.Join(" ", args), Player.m_localPlayer.transform.position, VillagesConfig.Radius.Value);
             }
         }
 
@@ -1100,7 +1107,7 @@ namespace ValheimDynasty.DebugTools
                 float pct = 10f;
                 if (args.Length > 0) float.TryParse(args[0], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out pct);
                 int n = 0;
-                foreach (var v in ValheimDynasty.Villagers.VillagerCharacter.All)
+                foreach (var v in VillagerCharacter.All)
                 {
                     if (v == null || Vector3.Distance(v.transform.position, Player.m_localPlayer.transform.position) > 40f) continue;
                     var w = v.GetCurrentWeapon();
@@ -1123,13 +1130,13 @@ namespace ValheimDynasty.DebugTools
             {
                 if (!RequireWorld() || Player.m_localPlayer == null) return;
                 Vector3 now = Player.m_localPlayer.transform.position;
-                GameApi.Print("Living World: " + ValheimDynasty.Villagers.Village.Summary(now, ValheimDynasty.Villagers.VillagersConfig.HomeRadius.Value));
+                GameApi.Print("Living World: " + Village.Summary(now, VillagersConfig.HomeRadius.Value));
                 // The alarm, if any: who spotted which enemy and how long ago.
-                GameApi.Print("  " + ValheimDynasty.Villagers.VillageAlarm.Describe());
-                foreach (var v in ValheimDynasty.Villagers.VillagerCharacter.All)
+                GameApi.Print("  " + VillageAlarm.Describe());
+                foreach (var v in VillagerCharacter.All)
                 {
                     if (v == null) continue;
-                    var ai = v.GetComponent<ValheimDynasty.Villagers.VillagerAI>();
+                    var ai = v.GetComponent<VillagerAI>();
                     GameApi.Print("  " + (ai != null ? ai.Describe() : v.VillagerName));
                     if (ai != null && ai.Worker != null)
                         GameApi.Print("     " + ai.Worker.ExplainCrafting());
@@ -1172,7 +1179,7 @@ namespace ValheimDynasty.DebugTools
                 float range = 30f;
                 if (args.Length > 1) float.TryParse(args[1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out range);
                 int given = 0;
-                foreach (var v in ValheimDynasty.Villagers.VillagerCharacter.All)
+                foreach (var v in VillagerCharacter.All)
                 {
                     if (v != null && Vector3.Distance(v.transform.position, Player.m_localPlayer.transform.position) < range && v.GiveItemPrefab(prefab))
                         given++;
@@ -1188,7 +1195,7 @@ namespace ValheimDynasty.DebugTools
             public override string Help { get { return "Living World: list villagers near you and what they're doing."; } }
             public override void Run(string[] args)
             {
-                var all = ValheimDynasty.Villagers.VillagerCharacter.All;
+                var all = VillagerCharacter.All;
                 if (all.Count == 0) { GameApi.Print("Living World: no villagers nearby."); return; }
                 foreach (var v in all)
                 {
@@ -1210,7 +1217,7 @@ namespace ValheimDynasty.DebugTools
                 if (Player.m_localPlayer == null) return;
                 Vector3 here = Player.m_localPlayer.transform.position;
                 int moved = 0;
-                foreach (var v in ValheimDynasty.Villagers.VillagerCharacter.All)
+                foreach (var v in VillagerCharacter.All)
                 {
                     if (v == null || Vector3.Distance(v.transform.position, here) > 30f) continue;
                     ZNetView z = v.GetComponent<ZNetView>();
@@ -1233,9 +1240,9 @@ namespace ValheimDynasty.DebugTools
             {
                 Player p = Player.m_localPlayer;
                 if (p == null) return;
-                ValheimDynasty.Villagers.VillagerCharacter nearest = null;
+                VillagerCharacter nearest = null;
                 float dist = float.MaxValue;
-                foreach (var v in ValheimDynasty.Villagers.VillagerCharacter.All)
+                foreach (var v in VillagerCharacter.All)
                 {
                     if (v == null) continue;
                     float d = Vector3.Distance(v.transform.position, p.transform.position);
@@ -1244,7 +1251,7 @@ namespace ValheimDynasty.DebugTools
                 if (nearest == null) { GameApi.Print("Living World: no villagers."); return; }
                 Vector3 pos = nearest.transform.position;
                 float ground = ZoneSystem.instance != null ? ZoneSystem.instance.GetGroundHeight(pos) : 0f;
-                var sb = new System.Text.StringBuilder();
+                var sb = new StringBuilder();
                 sb.AppendLine(string.Format("{0}: {1:0.0} m away, y {2:0.00}, ground {3:0.00}, active {4}, layer {5}",
                     nearest.VillagerName, dist, pos.y, ground, nearest.gameObject.activeInHierarchy, nearest.gameObject.layer));
                 VisEquipment vis = nearest.GetComponent<VisEquipment>();
@@ -1256,7 +1263,7 @@ namespace ValheimDynasty.DebugTools
                     sb.AppendLine(string.Format("  renderer {0}: enabled {1}, active {2}, visible {3}", r.name, r.enabled, r.gameObject.activeInHierarchy, r.isVisible));
                 Transform visual = nearest.transform.Find("Visual");
                 sb.AppendLine("  Visual child: " + (visual != null ? visual.gameObject.activeSelf + " scale " + visual.localScale : "missing"));
-                sb.Append("  Near home: " + ValheimDynasty.Villagers.VillagerPlaces.Describe(nearest.Home, ValheimDynasty.Villagers.VillagersConfig.HomeRadius.Value));
+                sb.Append("  Near home: " + VillagerPlaces.Describe(nearest.Home, VillagersConfig.HomeRadius.Value));
                 GameApi.Print(sb.ToString());
             }
         }
@@ -1271,7 +1278,7 @@ namespace ValheimDynasty.DebugTools
                 Player p = Player.m_localPlayer;
                 if (p == null) return;
                 int n = 0;
-                foreach (var v in ValheimDynasty.Villagers.VillagerCharacter.All)
+                foreach (var v in VillagerCharacter.All)
                 {
                     if (v == null) continue;
                     ZNetView z = v.GetComponent<ZNetView>();
@@ -1325,9 +1332,9 @@ namespace ValheimDynasty.DebugTools
             public override string Help { get { return "Living World: show the current weather and what the seasons system is doing."; } }
             public override void Run(string[] args)
             {
-                string current = ValheimDynasty.Seasons.SeasonPatches.DescribeEnv(EnvMan.instance != null ? EnvMan.instance.GetCurrentEnvironment() : null);
-                GameApi.Print("Living World: weather " + current + ", season " + GameCalendar.Season + ", seasons active " + ValheimDynasty.Seasons.SeasonsModule.Active + ", "
-                    + "picker calls " + ValheimDynasty.Seasons.SeasonPatches.Calls + ", last: " + ValheimDynasty.Seasons.SeasonPatches.LastResult);
+                string current = SeasonPatches.DescribeEnv(EnvMan.instance != null ? EnvMan.instance.GetCurrentEnvironment() : null);
+                GameApi.Print("Living World: weather " + current + ", season " + GameCalendar.Season + ", seasons active " + SeasonsModule.Active + ", "
+                    + "picker calls " + SeasonPatches.Calls + ", last: " + SeasonPatches.LastResult);
             }
         }
 
