@@ -188,7 +188,7 @@ namespace ValheimDynasty.DebugTools
             public override void Run(string[] args)
             {
                 var sb = new StringBuilder();
-                sb.AppendLine("Living World 0.19.0 (unofficial mod)");
+                sb.AppendLine(DynastyPlugin.ModName + " " + DynastyPlugin.ModVersion + " (unofficial mod)");
                 sb.AppendLine("Role: " + GameApi.Role);
                 sb.AppendLine("World data: " + (ModData.IsLoaded ? ModData.LoadedWorld + ", " + ModData.Count + " entries" : "not loaded"));
                 // A snapshot only applies to clients.
@@ -895,7 +895,7 @@ namespace ValheimDynasty.DebugTools
                     if (c == null || c.IsDead() || Vector3.Distance(c.transform.position, p.transform.position) > 60f) continue;
                     // With no argument the target is the prefab VD_Bandit. A character matches
                     // either by exact prefab name or, for villagers, by name ignoring case.
-                    string wanted = args.Length > 0 ? args[0] : "VD_Bandit";
+                    string wanted = args.Length > 0 ? args[0] : BanditPrefab.Name;
                     if (Utils.GetPrefabName(c.gameObject) != wanted && !(c is VillagerCharacter && string.Equals(((VillagerCharacter)c).VillagerName, wanted, StringComparison.OrdinalIgnoreCase))) continue;
                     int count;
                     // The limit applies only when the second argument parses. The loop stops once

@@ -73,7 +73,7 @@ namespace ValheimDynasty.DebugTools
         {
             // Setting Length to 0 clears the text but keeps the 512-char buffer.
             Sb.Length = 0;
-            Sb.Append("Living World").Append(' ').Append("0.19.0").Append("  (unofficial mod, F8 to hide)\n");
+            Sb.Append(DynastyPlugin.ModName).Append(' ').Append(DynastyPlugin.ModVersion).Append("  (unofficial mod, F8 to hide)\n");
             Sb.Append("Role: ").Append(GameApi.Role).Append('\n');
 
             if (GameApi.InWorld)
