@@ -659,8 +659,8 @@ namespace ValheimDynasty.DebugTools
                     foreach (var kv in needs) list.Append(string.Format(" {0} x{1} (for {2})", kv.Key, kv.Value, why[kv.Key]));
                     GameApi.Print("  needs:" + (needs.Count == 0 ? " nothing" : list.ToString()));
                 }
-                string[] materialsToCheck = { "piece_workbench_ext1", "piece_workbench_ext2", "piece_workbench_ext3", "piece_workbench_ext4", "piece_table", "piece_bench01", "piece_logbench01" };
-                foreach (string piece in materialsToCheck)
+                string[] piecesToCheck = { "piece_workbench_ext1", "piece_workbench_ext2", "piece_workbench_ext3", "piece_workbench_ext4", "piece_table", "piece_bench01", "piece_logbench01" };
+                foreach (string piece in piecesToCheck)
                 {
                     var pr = ZNetScene.instance.GetPrefab(piece);
                     var pp = pr != null ? pr.GetComponent<Piece>() : null;
@@ -1024,12 +1024,12 @@ namespace ValheimDynasty.DebugTools
                 {
                     // Traders line up to the player's right, 2 m apart, starting straight ahead at
                     // the given distance. The row is not centred.
-                    Vector3 dir = Player.m_localPlayer.transform.position + Player.m_localPlayer.transform.forward * dist
+                    Vector3 pos = Player.m_localPlayer.transform.position + Player.m_localPlayer.transform.forward * dist
                         + Player.m_localPlayer.transform.right * (i * 2f);
                     // Traders are placed 0.3 m above the ground so they don't start inside it.
-                    dir.y = ZoneSystem.instance.GetGroundHeight(dir) + 0.3f;
+                    pos.y = ZoneSystem.instance.GetGroundHeight(pos) + 0.3f;
                     // Spawn position and home are the same spot.
-                    var v = VillagerPrefab.Spawn(dir, dir);
+                    var v = VillagerPrefab.Spawn(pos, pos);
                     if (v != null) { Wanderer.MakeWanderer(v); spawned++; }
                 }
                 GameApi.Print(string.Format("Living World: {0} wandering trader(s) appeared.", spawned));
@@ -1158,8 +1158,8 @@ namespace ValheimDynasty.DebugTools
                     if (c == null || c.m_name != "Bandit") continue;
                     count++;
                     float d = Player.m_localPlayer != null ? Vector3.Distance(c.transform.position, Player.m_localPlayer.transform.position) : 0f;
-                    var shell = c as Humanoid;
-                    ItemDrop.ItemData w = shell != null ? shell.GetCurrentWeapon() : null;
+                    var humanoid = c as Humanoid;
+                    ItemDrop.ItemData w = humanoid != null ? humanoid.GetCurrentWeapon() : null;
                     GameApi.Print(string.Format("  Bandit: health {0:0}/{1:0}, {2}, {3:0} m away",
                         c.GetHealth(), c.GetMaxHealth(), w != null && w.m_dropPrefab != null ? w.m_dropPrefab.name : "?", d));
                 }
