@@ -1,6 +1,7 @@
 using System.Text;
 using UnityEngine;
 using ValheimDynasty.Core;
+using ValheimDynasty.Net;
 
 namespace ValheimDynasty.DebugTools
 {
@@ -72,7 +73,7 @@ namespace ValheimDynasty.DebugTools
         {
             // Setting Length to 0 clears the text but keeps the 512-char buffer.
             Sb.Length = 0;
-            Sb.Append("Living World").Append(' ').Append("0.19.0").Append("  (unofficial mod, F8 to hide)\n");
+            Sb.Append(DynastyPlugin.ModName).Append(' ').Append(DynastyPlugin.ModVersion).Append("  (unofficial mod, F8 to hide)\n");
             Sb.Append("Role: ").Append(GameApi.Role).Append('\n');
 
             if (GameApi.InWorld)
@@ -84,20 +85,20 @@ namespace ValheimDynasty.DebugTools
                 // shows the other's lines.
                 if (GameApi.Role == NetRole.Client)
                 {
-                    Sb.Append("Server sync: ").Append(Net.NetSync.HasSnapshot ? "in sync" : "waiting for server").Append('\n');
+                    Sb.Append("Server sync: ").Append(NetSync.HasSnapshot ? "in sync" : "waiting for server").Append('\n');
                     // A negative ping means none has been measured yet, so the line is left out.
-                    if (Net.NetSync.LastPingMs >= 0f)
+                    if (NetSync.LastPingMs >= 0f)
                     {
-                        Sb.Append("Last ping: ").Append(Net.NetSync.LastPingMs.ToString("0")).Append(" ms\n");
+                        Sb.Append("Last ping: ").Append(NetSync.LastPingMs.ToString("0")).Append(" ms\n");
                     }
                 }
                 else if (GameApi.IsServer)
                 {
                     Sb.Append("Authority: this game (server)\n");
                     Sb.Append("Unsaved changes: ").Append(ModData.IsDirty ? "yes" : "no").Append('\n');
-                    Sb.Append("Sent: ").Append(Net.NetSync.SnapshotsSent).Append(" snapshots, ")
-                      .Append(Net.NetSync.DeltasSent).Append(" changes; dropped requests: ")
-                      .Append(Net.NetSync.RequestsDropped).Append('\n');
+                    Sb.Append("Sent: ").Append(NetSync.SnapshotsSent).Append(" snapshots, ")
+                      .Append(NetSync.DeltasSent).Append(" changes; dropped requests: ")
+                      .Append(NetSync.RequestsDropped).Append('\n');
                 }
             }
 
