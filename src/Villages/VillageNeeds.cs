@@ -17,10 +17,10 @@ namespace ValheimDynasty.Villages
             // The set is kept per village id, and the same instance is returned to every caller,
             // emptied and filled again on each call.
             HashSet<string> have;
-            if (!Handled.TryGetValue(v.Id, out have))
+            if (!MaterialSets.TryGetValue(v.Id, out have))
             {
                 have = new HashSet<string>();
-                Handled[v.Id] = have;
+                MaterialSets[v.Id] = have;
             }
             have.Clear();
             foreach (Container chest in Village.Chests(v.Center, v.Radius))
@@ -39,16 +39,16 @@ namespace ValheimDynasty.Villages
         private static bool AllIn(Piece.Requirement[] reqs, HashSet<string> mats)
         {
             if (reqs == null) return false;
-            int Handled = 0;
+            int counted = 0;
             foreach (Piece.Requirement r in reqs)
             {
                 if (r == null || r.m_resItem == null || r.m_amount <= 0 || Village.UpgradeOnly(r)) continue;
                 if (!mats.Contains(r.m_resItem.m_itemData.m_shared.m_name)) return false;
-                Handled++;
+                counted++;
             }
             // A recipe whose every requirement is skipped counts as not learnable. Only presence
             // of each material is checked, not its amount.
-            return Handled > 0;
+            return counted > 0;
         }
 
         private static List<Piece> _pieces;
@@ -62,18 +62,18 @@ namespace ValheimDynasty.Villages
             foreach (GameObject g in ObjectDB.instance.m_items)
             {
                 ItemDrop d = g != null ? g.GetComponent<ItemDrop>() : null;
-                PieceTable T = d != null ? d.m_itemData.m_shared.m_buildPieces : null;
-                if (T == null || T.m_pieces == null) continue;
-                foreach (GameObject pg in T.m_pieces)
+                PieceTable table = d != null ? d.m_itemData.m_shared.m_buildPieces : null;
+                if (table == null || table.m_pieces == null) continue;
+                foreach (GameObject pg in table.m_pieces)
                 {
-                    Piece P = pg != null ? pg.GetComponent<Piece>() : null;
-                    if (P != null && !_pieces.Contains(P)) _pieces.Add(P);
+                    Piece piece = pg != null ? pg.GetComponent<Piece>() : null;
+                    if (piece != null && !_pieces.Contains(piece)) _pieces.Add(piece);
                 }
             }
             return _pieces;
         }
 
-        private static readonly Dictionary<string, HashSet<string>> Handled = new Dictionary<string, HashSet<string>>();
+        private static readonly Dictionary<string, HashSet<string>> MaterialSets = new Dictionary<string, HashSet<string>>();
 
         public static void Learn(VillageInfo v)
         {
@@ -98,10 +98,10 @@ namespace ValheimDynasty.Villages
                 if (Known.Contains(n) || won.Contains(n)) continue;
                 if (AllIn(r.m_resources, own)) won.Add(n);
             }
-            foreach (Piece P in AllPieces())
+            foreach (Piece piece in AllPieces())
             {
-                if (!P.m_enabled || Known.Contains(P.m_name) || won.Contains(P.m_name)) continue;
-                if (AllIn(P.m_resources, own)) won.Add(P.m_name);
+                if (!piece.m_enabled || Known.Contains(piece.m_name) || won.Contains(piece.m_name)) continue;
+                if (AllIn(piece.m_resources, own)) won.Add(piece.m_name);
             }
             if (won.Count == 0) return;
             if (DynastyPlugin.VerboseOn)
@@ -112,53 +112,53 @@ namespace ValheimDynasty.Villages
 
         public static List<KeyValuePair<string, int>> Wanted(VillageInfo v, VillagerCharacter asker, out Dictionary<string, string> purpose)
         {
-            Wants W;
+            Wants wants;
             // At starts at -100 so the first call always refreshes, even at Time.time 0.
-            if (!WantCache.TryGetValue(v.Id, out W)) { W = new Wants { At = -100f }; WantCache[v.Id] = W; }
+            if (!WantCache.TryGetValue(v.Id, out wants)) { wants = new Wants { At = -100f }; WantCache[v.Id] = wants; }
             // purpose is the cached dictionary itself, cleared and refilled in place below. The
             // caller sees the refreshed contents, and the returned list is shared the same way.
-            purpose = W.For;
+            purpose = wants.For;
             // Results are reused for 20 seconds per village.
-            if (Time.time - W.At < 20f) return W.Items;
-            W.At = Time.time;
-            W.Items.Clear();
-            W.For.Clear();
+            if (Time.time - wants.At < 20f) return wants.Items;
+            wants.At = Time.time;
+            wants.Items.Clear();
+            wants.For.Clear();
             Dictionary<string, int> need = new Dictionary<string, int>();
             List<string> order = new List<string>();
-            int Handled = 0;
-            float Radius;
-            if (VillageGround.Target(v, out Radius) && ZoneSystem.instance != null)
+            int listed = 0;
+            float height;
+            if (VillageGround.Target(v, out height) && ZoneSystem.instance != null)
             {
                 int wantBeds = Blueprints.BedsWanted(v, Wanderer.VillagersIn(v));
                 HashSet<string> Stated = new HashSet<string>();
-                foreach (Blueprints.Site s in Blueprints.Sites(v.Center, Radius, wantBeds, 3, false))
+                foreach (Blueprints.Site s in Blueprints.Sites(v.Center, height, wantBeds, 3, false))
                 {
                     foreach (Blueprints.Part p in s.Plan.Parts)
                     {
                         // At most 4 parts that come up short are listed per refresh. The break
                         // ends only the inner loop, so later sites break at once.
-                        if (Handled >= 4) break;
+                        if (listed >= 4) break;
                         if (p.Use == Blueprints.Use.Chest || p.Use == Blueprints.Use.Bed) continue;
                         // A post prefab already stated by one site is not listed again for
                         // another.
                         if (Stated.Contains(p.Prefab) && p.Use == Blueprints.Use.Post) continue;
-                        GameObject G = ZNetScene.instance.GetPrefab(p.Prefab);
-                        Piece P = G != null ? G.GetComponent<Piece>() : null;
-                        if (P == null) continue;
+                        GameObject prefab = ZNetScene.instance.GetPrefab(p.Prefab);
+                        Piece piece = prefab != null ? prefab.GetComponent<Piece>() : null;
+                        if (piece == null) continue;
                         // An unknown piece still counts when it is not a post and the village may
                         // learn on its own.
-                        if (!VillageProgress.Knows(v, P.m_name) && !(p.Use != Blueprints.Use.Post && VillagesConfig.LearnOnTheirOwn.Value)) continue;
+                        if (!VillageProgress.Knows(v, piece.m_name) && !(p.Use != Blueprints.Use.Post && VillagesConfig.LearnOnTheirOwn.Value)) continue;
                         if (VillageLayout.Built(p.Prefab, s.World(p), false)) continue;
-                        bool Other = false;
+                        bool altBuilt = false;
                         foreach (string alt in p.Alt)
-                            if (VillageLayout.Built(alt, s.World(p), false)) { Other = true; break; }
-                        if (Other) continue;
+                            if (VillageLayout.Built(alt, s.World(p), false)) { altBuilt = true; break; }
+                        if (altBuilt) continue;
                         Stated.Add(p.Prefab);
                         // Pieces the village does not know are only listed if every input can be
                         // had.
-                        if (!VillageProgress.Knows(v, P.m_name) && !Reachable(v, P.m_resources)) continue;
-                        if (Short(v, asker, P.m_resources, need, order, W.For,
-                            Localization.instance.Localize(P.m_name))) Handled++;
+                        if (!VillageProgress.Knows(v, piece.m_name) && !Reachable(v, piece.m_resources)) continue;
+                        if (Short(v, asker, piece.m_resources, need, order, wants.For,
+                            Localization.instance.Localize(piece.m_name))) listed++;
                     }
                 }
             }
@@ -192,11 +192,11 @@ namespace ValheimDynasty.Villages
                 foreach (VillagerCharacter p in VillagerCharacter.All)
                     if (p != null && p.Job == job && v.Contains(p.Home) &&
                         p.GetInventory().CountItems(best.m_item.m_itemData.m_shared.m_name) > 0) { already = true; break; }
-                if (!already) Short(v, asker, best.m_resources, need, order, W.For,
+                if (!already) Short(v, asker, best.m_resources, need, order, wants.For,
                     Localization.instance.Localize(best.m_item.m_itemData.m_shared.m_name));
             }
 
-            ArmorWants(v, asker, need, order, W.For);
+            ArmorWants(v, asker, need, order, wants.For);
 
             // Three passes break wanted items down by up to three steps, because parts added in
             // one pass are only expanded in the next. For example, a bar is broken into ore on one
@@ -205,19 +205,19 @@ namespace ValheimDynasty.Villages
             {
                 // The loop runs over a copy because Expand appends to order, and enumerating a
                 // list while it grows throws.
-                foreach (string item in new List<string>(order)) Expand(v, asker, item, need, order, W.For);
+                foreach (string item in new List<string>(order)) Expand(v, asker, item, need, order, wants.For);
             }
 
-            // Every key in order also has an entry in need and in W.For, since they are added
+            // Every key in order also has an entry in need and in wants.For, since they are added
             // together.
-            foreach (string item in order) W.Items.Add(new KeyValuePair<string, int>(item, need[item]));
-            if (DynastyPlugin.VerboseOn && W.Items.Count > 0)
+            foreach (string item in order) wants.Items.Add(new KeyValuePair<string, int>(item, need[item]));
+            if (DynastyPlugin.VerboseOn && wants.Items.Count > 0)
             {
                 StringBuilder list = new StringBuilder();
-                foreach (KeyValuePair<string, int> kv in W.Items) list.Append(string.Format(" {0} x{1} ({2})", kv.Key, kv.Value, W.For[kv.Key]));
+                foreach (KeyValuePair<string, int> kv in wants.Items) list.Append(string.Format(" {0} x{1} ({2})", kv.Key, kv.Value, wants.For[kv.Key]));
                 DynastyPlugin.Log.LogInfo(string.Format("{0} needs:{1}", v.Name, list));
             }
-            return W.Items;
+            return wants.Items;
         }
 
         private static readonly ItemDrop.ItemData.ItemType[] ArmorSlots = {
@@ -226,10 +226,10 @@ namespace ValheimDynasty.Villages
 
         private static float WornArmor(VillagerCharacter p, ItemDrop.ItemData.ItemType slot)
         {
-            float V = 0f;
+            float best = 0f;
             foreach (ItemDrop.ItemData it in p.GetInventory().GetAllItems())
-                if (it.m_shared.m_itemType == slot && !VillagerCharacter.Broken(it)) V = Mathf.Max(V, it.GetArmor());
-            return V;
+                if (it.m_shared.m_itemType == slot && !VillagerCharacter.Broken(it)) best = Mathf.Max(best, it.GetArmor());
+            return best;
         }
 
         private static void ArmorWants(VillageInfo v, VillagerCharacter asker, Dictionary<string, int> need,
@@ -257,14 +257,14 @@ namespace ValheimDynasty.Villages
                     // standing in range.
                     if (r.m_craftingStation != null && CraftingStation.FindClosestStationInRange(r.m_craftingStation.m_name, v.Center, v.Radius) == null &&
                         !(r.m_craftingStation.m_name == "$piece_forge" && VillageProgress.Knows(v, "$piece_forge"))) continue;
-                    float element = it.GetArmor();
-                    if (element <= bestV) continue;
+                    float armor = it.GetArmor();
+                    if (armor <= bestV) continue;
                     bool fits = false;
                     foreach (VillagerCharacter p in all)
-                        if (WornArmor(p, slot) < element) { fits = true; break; }
+                        if (WornArmor(p, slot) < armor) { fits = true; break; }
                     if (!fits) continue;
                     if (!Reachable(v, r.m_resources)) continue;
-                    best = r; bestV = element;
+                    best = r; bestV = armor;
                 }
                 if (best != null && Short(v, asker, best.m_resources, need, order, forWhat,
                     Localization.instance.Localize(best.m_item.m_itemData.m_shared.m_name))) ask++;
@@ -275,8 +275,8 @@ namespace ValheimDynasty.Villages
         {
             // Things gatherable nearby are asked for as they are, not broken into inputs.
             if (FoundNearby(item)) return;
-            int have;
-            if (!need.TryGetValue(item, out have) || have <= 0) return;
+            int wanted;
+            if (!need.TryGetValue(item, out wanted) || wanted <= 0) return;
             string goal;
             forWhat.TryGetValue(item, out goal);
             foreach (Smelter s in WorldScan.All<Smelter>(5f))
@@ -285,10 +285,10 @@ namespace ValheimDynasty.Villages
                 foreach (Smelter.ItemConversion ic in s.m_conversion)
                 {
                     if (ic == null || ic.m_from == null || ic.m_to == null || ic.m_to.gameObject.name != item) continue;
-                    Add(v, asker, ic.m_from, have, need, order, forWhat, goal);
+                    Add(v, asker, ic.m_from, wanted, need, order, forWhat, goal);
                     // Fuel scales with output. For example, 10 bars at a fuel per product of 2 ask
                     // for 20 fuel, and the fuel per product is treated as at least 1.
-                    if (s.m_fuelItem != null) Add(v, asker, s.m_fuelItem, Mathf.CeilToInt(have * Mathf.Max(1, s.m_fuelPerProduct)), need, order, forWhat, goal);
+                    if (s.m_fuelItem != null) Add(v, asker, s.m_fuelItem, Mathf.CeilToInt(wanted * Mathf.Max(1, s.m_fuelPerProduct)), need, order, forWhat, goal);
                     // Only the first smelter conversion within the village that yields the item is
                     // used, and recipes are then not tried.
                     return;
@@ -300,7 +300,7 @@ namespace ValheimDynasty.Villages
                 if (!VillageProgress.Knows(v, r.m_item.m_itemData.m_shared.m_name)) continue;
                 // This is the number of crafts needed. For example, 5 wanted from a recipe giving
                 // 2 makes ceil(2.5) = 3 crafts, so each input is asked times 3.
-                int times = Mathf.CeilToInt(have / (float)Mathf.Max(1, r.m_amount));
+                int times = Mathf.CeilToInt(wanted / (float)Mathf.Max(1, r.m_amount));
                 foreach (Piece.Requirement req in r.m_resources)
                 {
                     if (req == null || req.m_resItem == null || req.m_amount <= 0 || Village.UpgradeOnly(req)) continue;
@@ -356,17 +356,17 @@ namespace ValheimDynasty.Villages
             if (reqs == null) return false;
             // This rescans the chests and villagers on every call.
             HashSet<string> have = Materials(v);
-            int Asked = 0;
+            int counted = 0;
             foreach (Piece.Requirement req in reqs)
             {
                 if (req == null || req.m_resItem == null || req.m_amount <= 0 || Village.UpgradeOnly(req)) continue;
-                Asked++;
+                counted++;
                 // Each counted requirement must be owned, gatherable nearby, or made in the
                 // village. With no counted requirement the answer is false.
                 if (!have.Contains(req.m_resItem.m_itemData.m_shared.m_name) && !FoundNearby(req.m_resItem.gameObject.name)
                     && !MadeHere(v, req.m_resItem.gameObject.name, have, 0)) return false;
             }
-            return Asked > 0;
+            return counted > 0;
         }
 
         private static bool MadeHere(VillageInfo v, string item, HashSet<string> have, int depth)
