@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using UnityEngine;
 using ValheimDynasty.Camps;
+using ValheimDynasty.Core;
 using ValheimDynasty.Villagers;
 
 namespace ValheimDynasty.Villages
@@ -508,9 +509,9 @@ namespace ValheimDynasty.Villages
                 for (int i = 0; i < 6; i++)
                 {
                     var local = new Vector3(doorX, 0f, south + 1f + 2f * i);
-                    var y = s.Pos + s.Rot * local;
-                    y.y = floor - 1f - i;
-                    if (!VillageLayout.Built("wood_stair", y, false)) break;
+                    var at = s.Pos + s.Rot * local;
+                    at.y = floor - 1f - i;
+                    if (!VillageLayout.Built("wood_stair", at, false)) break;
                     steps = i + 1;
                 }
                 // Standing steps decide, but never fewer than `min`.
@@ -685,8 +686,8 @@ namespace ValheimDynasty.Villages
             int n = 0;
             foreach (var b in VillagerPlaces.BedsNear(v.Center, v.Radius))
             {
-                var P = b != null ? b.GetComponent<Piece>() : null;
-                if (P != null && P.GetCreator() != 0 && !VillagerPlaces.PlayersOwn(b)) n++;
+                var piece = b != null ? b.GetComponent<Piece>() : null;
+                if (piece != null && piece.GetCreator() != 0 && !VillagerPlaces.PlayersOwn(b)) n++;
             }
             return n;
         }
@@ -813,13 +814,12 @@ namespace ValheimDynasty.Villages
 
             var demolish = new List<Site>();
             int left = beds;
-            var starts = HouseDirs;
-            for (int i = 0; i < starts.Length; i++)
+            for (int i = 0; i < HouseDirs.Length; i++)
             {
                 int length = -1;
                 // An unstamped slot needs at least two corner poles to count as a standing house.
                 // On ties the longer length wins.
-                int bestRail = 2;
+                int bestCorners = 2;
                 float extra = 0f;
                 if (Stamped(villageCenter, "L|" + i + "|", out var t))
                 {
@@ -836,7 +836,7 @@ namespace ValheimDynasty.Villages
                     foreach (int len in HouseLengths)
                     {
                         int c = CornersAt(villageCenter, face, i, len);
-                        if (c >= bestRail) { bestRail = c; length = len; }
+                        if (c >= bestCorners) { bestCorners = c; length = len; }
                     }
                 // An empty cancelled slot is skipped, except that slot 0 can still take the hut
                 // when 1 to HutBeds beds remain.
@@ -844,7 +844,7 @@ namespace ValheimDynasty.Villages
                     && !(i == 0 && !Cancelled("hut") && left > 0 && left <= HutBeds)) continue;
                 if (i == 0 && length < 0 && !Cancelled("hut"))
                 {
-                    Site go = null;
+                    Site taken = null;
                     Site ready = null;
                     float keep = -1f;
                     // The "H|" prefix guarantees a second field.
@@ -869,7 +869,7 @@ namespace ValheimDynasty.Villages
                         var C = HutAt(push, keep >= 0f);
                         // A started or stamped hut is taken at once, without checking fit or bed
                         // count.
-                        if (C.Started || keep >= 0f) { go = C; break; }
+                        if (C.Started || keep >= 0f) { taken = C; break; }
                         if (OnCommons(C, villageCenter, face) || PlayerBuiltOn(C)) continue;
                         // Prefer ready ground, then less drop by more than 0.5.
                         if (ready == null || (!SiteReady(ready) && SiteReady(C)) || (SiteReady(C) && Drop(C) + 0.5f < Drop(ready)))
@@ -877,9 +877,9 @@ namespace ValheimDynasty.Villages
                     }
                     // A new hut only when 1 to HutBeds beds remain. More than that goes to a
                     // longhouse in this slot.
-                    if (go == null && left > 0 && left <= HutBeds && ready != null) go = HutAt(readyPush, true);
+                    if (taken == null && left > 0 && left <= HutBeds && ready != null) taken = HutAt(readyPush, true);
                     // Taking the hut skips the longhouse for slot 0.
-                    if (go != null) { list.Add(go); left -= Mathf.Min(left, HutBeds); continue; }
+                    if (taken != null) { list.Add(taken); left -= Mathf.Min(left, HutBeds); continue; }
                 }
                 // No beds left: a standing house is kept at full capacity, an empty slot stays
                 // empty.
@@ -907,7 +907,7 @@ namespace ValheimDynasty.Villages
                     if (best == null && reserve != null)
                     {
                         bool farther = false;
-                        for (int j = i + 1; j < starts.Length && !farther; j++)
+                        for (int j = i + 1; j < HouseDirs.Length && !farther; j++)
                             foreach (float push in PushBack)
                             {
                                 var C = HouseSite(villageCenter, face, j, length, seats, baseHeight, push);
@@ -1000,7 +1000,7 @@ namespace ValheimDynasty.Villages
         {
             var v = VillageInfo.At(villageCenter);
             if (v == null) return new Dictionary<string, PlanEdit>();
-            return ParseEdits(ValheimDynasty.Core.ModData.Get(EditKey(v.Id), null));
+            return ParseEdits(ModData.Get(EditKey(v.Id), null));
         }
 
         private static bool Cancelled(string key)
@@ -1026,7 +1026,7 @@ namespace ValheimDynasty.Villages
         public static List<string> CancelledKeys(VillageInfo v)
         {
             var l = new List<string>();
-            foreach (var k in ParseEdits(ValheimDynasty.Core.ModData.Get(EditKey(v.Id), null)))
+            foreach (var k in ParseEdits(ModData.Get(EditKey(v.Id), null)))
                 if (k.Value.Cancel) l.Add(k.Key);
             return l;
         }
@@ -1093,11 +1093,11 @@ namespace ValheimDynasty.Villages
         /// if there is one, otherwise the highest ground under it.
         public static void ResolveBase(Site s)
         {
-            int any = 0;
+            int villagePieces = 0;
             PieceIndex.Near(s.Pos, s.Plan.Half.magnitude + 1f, Hits);
             foreach (var p in Hits)
-                if (p.GetCreator() == 0 && s.Inside(p.transform.position, 0.5f)) any++;
-            if (any == 0)
+                if (p.GetCreator() == 0 && s.Inside(p.transform.position, 0.5f)) villagePieces++;
+            if (villagePieces == 0)
             {
                 GroundRange(s, out var tlo, out var thi);
                 // Nothing of the village inside: build level with the highest ground, so no part
@@ -1128,7 +1128,7 @@ namespace ValheimDynasty.Villages
                         GroundRange(s, out var lo, out var hi);
                         // A match among three or fewer village pieces counts only if it lies
                         // within 1.5 of the highest ground.
-                        if (any <= 3 && Mathf.Abs(s.Base - hi) > 1.5f) { s.Base = hi; s.Started = false; }
+                        if (villagePieces <= 3 && Mathf.Abs(s.Base - hi) > 1.5f) { s.Base = hi; s.Started = false; }
                         return;
                     }
                 }
@@ -1180,7 +1180,7 @@ namespace ValheimDynasty.Villages
                 if (!VillageGround.Target(v, out h)) return e.Sites;
                 beds = BedsWanted(v, Recruitment.Wanderer.VillagersIn(v));
             }
-            var sites = Blueprints.Sites(v.Center, h, beds, stage);
+            var sites = Sites(v.Center, h, beds, stage);
             foreach (var s in sites)
             {
                 if (!s.Plan.HasDoor || !s.Started) continue;
@@ -1211,26 +1211,26 @@ namespace ValheimDynasty.Villages
                 // The first such building wins.
                 if (goalIn == meIn) continue;
 
-                var L = s.Local(me);
+                var local = s.Local(me);
                 var doorX = s.Plan.DoorX;
                 var south = s.Plan.Half.y;
                 var length = 2f * s.Plan.Stairs;
                 // The strip in front of the door: within 1.6 of the door line, from 2.3 inside the
                 // door wall to 2.5 past the foot of the stairs. Example: Half.y 4 with 2 steps
                 // runs from z 1.7 to z 10.5.
-                var height = Mathf.Abs(L.x - doorX) < 1.6f && L.z > south - 2.3f && L.z < south + length + 2.5f;
-                // Despite its name, this point is 1.1 inside the door wall, at floor height.
-                var outside = s.Pos + s.Rot * new Vector3(doorX, 0f, south - 1.1f);
-                outside.y = floor;
+                var inStrip = Mathf.Abs(local.x - doorX) < 1.6f && local.z > south - 2.3f && local.z < south + length + 2.5f;
+                // This point is 1.1 inside the door wall, at floor height.
+                var inside = s.Pos + s.Rot * new Vector3(doorX, 0f, south - 1.1f);
+                inside.y = floor;
                 // A point on the ground one unit past the lowest step.
-                var rear = s.Pos + s.Rot * new Vector3(doorX, 0f, south + length + 1f);
-                rear.y = ZoneSystem.instance.GetGroundHeight(rear);
+                var foot = s.Pos + s.Rot * new Vector3(doorX, 0f, south + length + 1f);
+                foot.y = ZoneSystem.instance.GetGroundHeight(foot);
                 // Going in: from the strip, head for the floor just inside the door; from anywhere
                 // else, head for the foot of the stairs first. Going out is the reverse.
                 if (goalIn)
-                    via = height ? outside : rear;
+                    via = inStrip ? inside : foot;
                 else
-                    via = height ? rear : outside;
+                    via = inStrip ? foot : inside;
                 return true;
             }
             return false;
