@@ -506,7 +506,7 @@ namespace ValheimDynasty.Villages
                 var steps = 0;
                 // Counts consecutive standing steps, each 1 lower and 2 farther out. The first gap
                 // ends the count.
-                for (int i = 0; i < 6; i++)
+                for (int i = 0; i < MaxStairs; i++)
                 {
                     var local = new Vector3(doorX, 0f, south + 1f + 2f * i);
                     var at = s.Pos + s.Rot * local;
@@ -523,7 +523,7 @@ namespace ValheimDynasty.Villages
             // Step n ends 2n in front of the wall and n below the floor. The first n whose ground
             // reaches that bottom wins. Example: floor 10.3 with ground 8.4 at 4 out gives 2 steps
             // (8.4 >= 8.2). If nothing up to 5 meets the ground, the result is MaxStairs.
-            for (int n = 1; n < 6; n++)
+            for (int n = 1; n < MaxStairs; n++)
                 if (s.Ground(doorX, south + 2f * n).y >= floor - n - 0.1f) return n;
             return MaxStairs;
         }
@@ -1149,7 +1149,7 @@ namespace ValheimDynasty.Villages
             // The same stair test as StairsFor, but measured from the highest ground rather than
             // Base, and allowing up to 6 steps.
             if (s.Ground(s.Plan.DoorX, rear + 0.8f).y >= floor - 0.2f) return true;
-            for (int n = 1; n <= 6; n++)
+            for (int n = 1; n <= MaxStairs; n++)
                 if (s.Ground(s.Plan.DoorX, rear + 2f * n).y >= floor - n - 0.1f) return true;
             return false;
         }
