@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using ValheimDynasty.Camps;
 using ValheimDynasty.Core;
+using ValheimDynasty.Recruitment;
 using ValheimDynasty.Villagers;
 
 namespace ValheimDynasty.Villages
@@ -197,7 +198,7 @@ namespace ValheimDynasty.Villages
             else
             {
                 if (!VillageGround.Target(t.V, out ground)) { Finish(t, w); return; }
-                beds = Blueprints.BedsWanted(t.V, ValheimDynasty.Recruitment.Wanderer.VillagersIn(t.V));
+                beds = Blueprints.BedsWanted(t.V, Wanderer.VillagersIn(t.V));
             }
             List<Container> boxes = Village.Chests(t.V.Center, homeRadius);
             // Tools count as spare when there are two or more chests, or when the only chests have
@@ -356,7 +357,7 @@ namespace ValheimDynasty.Villages
 
         private static void Place(GameObject prefab, Vector3 at, Quaternion rot, string tag)
         {
-            GameObject go = UnityEngine.Object.Instantiate(prefab, at, rot);
+            GameObject go = Object.Instantiate(prefab, at, rot);
             ZNetView zn = go.GetComponent<ZNetView>();
             // Mark it as built by the village, and which site it belongs to.
             if (zn != null && zn.IsValid())

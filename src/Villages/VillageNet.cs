@@ -5,6 +5,7 @@ using System.Linq;
 using ValheimDynasty.Camps;
 using ValheimDynasty.Core;
 using ValheimDynasty.Net;
+using ValheimDynasty.Quests;
 using UnityEngine;
 
 namespace ValheimDynasty.Villages
@@ -248,8 +249,8 @@ namespace ValheimDynasty.Villages
             if (who == 0L) { reply("Living World: you need to be in the world to manage a village."); return; }
 
             VillageInfo.Invalidate();
-            if ((byte)action >= (byte)Action.QuestAccept) { ValheimDynasty.Quests.QuestNet.ServerHandle(who, action, id, pkg, reply); return; }
-            if ((byte)action >= (byte)Action.CampRep) { CampHandle(sender, who, action, id, pkg, reply); return; }
+            if (action >= Action.QuestAccept) { QuestNet.ServerHandle(who, action, id, pkg, reply); return; }
+            if (action >= Action.CampRep) { CampHandle(sender, who, action, id, pkg, reply); return; }
 
             if (action == Action.Found)
             {

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using ValheimDynasty.Core;
 using ValheimDynasty.Net;
 using HarmonyLib;
@@ -14,8 +15,8 @@ namespace ValheimDynasty.Villages
     ///  Compared by membership rather than set equality so only *new* knowledge is ever sent.</summary>
     internal static class VillageProgress
     {
-        private static readonly System.Reflection.FieldInfo KnownField =
-            HarmonyLib.AccessTools.Field(typeof(Player), "m_knownRecipes");
+        private static readonly FieldInfo KnownField =
+            AccessTools.Field(typeof(Player), "m_knownRecipes");
         private static float _nextReport;
 
         /// <summary>Every name a village has learned, recipes and pieces together. Queried often, so

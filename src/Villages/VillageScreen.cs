@@ -4,6 +4,7 @@ using HarmonyLib;
 using UnityEngine;
 using ValheimDynasty.Core;
 using ValheimDynasty.Quests;
+using ValheimDynasty.Recruitment;
 using ValheimDynasty.Villagers;
 
 namespace ValheimDynasty.Villages
@@ -98,8 +99,8 @@ namespace ValheimDynasty.Villages
                 _nextStats = Time.time + 30f;
                 var here = VillageInfo.At(Player.m_localPlayer.transform.position);
                 if (here != null && here.IsMember(VillageInfo.LocalPlayerId))
-                    VillageNet.Stats(here.Id, Recruitment.Wanderer.FreeBeds(here),
-                                     Recruitment.Wanderer.FoodIn(here), Recruitment.Wanderer.VillagersIn(here), Mood(here));
+                    VillageNet.Stats(here.Id, Wanderer.FreeBeds(here),
+                                     Wanderer.FoodIn(here), Wanderer.VillagersIn(here), Mood(here));
             }
         }
 
@@ -148,7 +149,7 @@ namespace ValheimDynasty.Villages
         /// </summary>
         private static void TakeInput_Postfix(ref bool __result)
         {
-            if (IsOpen || Recruitment.TalkScreen.IsOpen || Quests.QuestLog.IsOpen || GuideScreen.IsOpen) __result = false;
+            if (IsOpen || TalkScreen.IsOpen || QuestLog.IsOpen || GuideScreen.IsOpen) __result = false;
         }
 
         /// <summary>
@@ -158,12 +159,12 @@ namespace ValheimDynasty.Villages
         /// </summary>
         private static bool MenuUpdate_Prefix()
         {
-            if (!IsOpen && !Recruitment.TalkScreen.IsOpen && !Quests.QuestLog.IsOpen && !GuideScreen.IsOpen) return true;
+            if (!IsOpen && !TalkScreen.IsOpen && !QuestLog.IsOpen && !GuideScreen.IsOpen) return true;
             if (Input.GetKeyDown(KeyCode.Escape))
             {
                 if (GuideScreen.IsOpen) GuideScreen.Close();
-                else if (Quests.QuestLog.IsOpen) Quests.QuestLog.Close();
-                else if (Recruitment.TalkScreen.IsOpen) Recruitment.TalkScreen.Close();
+                else if (QuestLog.IsOpen) QuestLog.Close();
+                else if (TalkScreen.IsOpen) TalkScreen.Close();
                 else Close();
             }
             return false;
@@ -174,7 +175,7 @@ namespace ValheimDynasty.Villages
         /// </summary>
         private static bool MouseCapture_Prefix()
         {
-            if (!IsOpen && !Recruitment.TalkScreen.IsOpen && !Quests.QuestLog.IsOpen && !GuideScreen.IsOpen) return true;
+            if (!IsOpen && !TalkScreen.IsOpen && !QuestLog.IsOpen && !GuideScreen.IsOpen) return true;
             Cursor.lockState = CursorLockMode.None;
             Cursor.visible = true;
             return false;
@@ -269,7 +270,7 @@ namespace ValheimDynasty.Villages
             string daysFood = people.Count > 0 ? ((float)food / people.Count).ToString("0.#") : "-";
             GUILayout.Label($"Leader {v.LeaderName} · {v.Members.Count} member(s) · {people.Count} villager(s) · {beds} bed(s) · happiness {happy:0}%", _small);
             GUILayout.Label($"Food in store: {food} ({daysFood} days) · Firewood: {firewood} · Fire: {(campfire ? "burning" : "<color=#ff8866>out</color>")}", _small);
-            if (Quests.QuestConfig.Enable.Value) Treasury(v, me);
+            if (QuestConfig.Enable.Value) Treasury(v, me);
 
             // Ground levelling progress, recounted every few seconds.
             if (VillagersConfig.LevelGround.Value && Time.time > _nextLevelCount)
@@ -308,7 +309,7 @@ namespace ValheimDynasty.Villages
             {
                 int needed = VillageProgress.MaxVillagers();
                 string boss = VillageProgress.NextBoss();
-                System.Collections.Generic.HashSet<string> known = VillageProgress.Known(v.Id);
+                HashSet<string> known = VillageProgress.Known(v.Id);
                 GUILayout.Label(
                     $"Room for {needed} villagers ({people.Count} now){(boss != null ? $" · beat {boss} for {VillagesConfig.VillagersPerBoss.Value} more" : "")} · villagers can make what your members have learned ({(known != null ? known.Count + " recipes and pieces" : "waiting for a member to report")})", _small);
             }
@@ -340,7 +341,7 @@ namespace ValheimDynasty.Villages
                 if (p != null && p.GetCreator() != 0L) yourChests++;
             }
             bool yourBench = Blueprints.PlayerWorkbench(v.Center, v.Radius);
-            var parts = new System.Collections.Generic.List<string>();
+            var parts = new List<string>();
             if (yourBeds > 0) parts.Add(yourBeds == 1 ? "1 bed" : yourBeds + " beds");
             if (yourBench) parts.Add("a workbench");
             if (yourChests > 0) parts.Add(yourChests == 1 ? "1 chest" : yourChests + " chests");

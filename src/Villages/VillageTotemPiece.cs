@@ -4,6 +4,7 @@ using Jotunn.Configs;
 using Jotunn.Entities;
 using Jotunn.Managers;
 using UnityEngine;
+using ValheimDynasty.Camps;
 using ValheimDynasty.Core;
 
 namespace ValheimDynasty.Villages
@@ -160,7 +161,7 @@ namespace ValheimDynasty.Villages
                     return;
                 }
             }
-            foreach (Camps.CampInfo camp in Camps.CampInfo.All())
+            foreach (CampInfo camp in CampInfo.All())
             {
                 // Camps use a fixed 30 m margin instead of their own radius: with radius 50, the
                 // totem must be at least 80 m from the camp center.
@@ -232,10 +233,10 @@ namespace ValheimDynasty.Villages
         public string GetHoverText()
         {
             // Totems belonging to a materialized camp show the camp instead of a village.
-            string campId = Camps.CampMaterializer.CampOf(this);
+            string campId = CampMaterializer.CampOf(this);
             if (!string.IsNullOrEmpty(campId))
             {
-                Camps.CampInfo camp = Camps.CampInfo.ById(campId);
+                CampInfo camp = CampInfo.ById(campId);
                 return camp == null ? "Camp"
                     : camp.Title + "\n<color=#bbbbbb>" + camp.People + " people</color>";
             }
@@ -259,10 +260,10 @@ namespace ValheimDynasty.Villages
             {
                 return false;
             }
-            string campId = Camps.CampMaterializer.CampOf(this);
+            string campId = CampMaterializer.CampOf(this);
             if (!string.IsNullOrEmpty(campId))
             {
-                Camps.CampInfo camp = Camps.CampInfo.ById(campId);
+                CampInfo camp = CampInfo.ById(campId);
                 if (camp != null)
                 {
                     ((Player)user).Message(MessageHud.MessageType.Center, camp.Hostile
