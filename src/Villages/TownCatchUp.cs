@@ -69,9 +69,8 @@ namespace ValheimDynasty.Villages
             // bd is compared with squared distances, so 100 means only totems within 10 m of the
             // centre count.
             float bd = 100f;
-            foreach (Component c in WorldScan.All<VillageTotem>(3f))
+            foreach (VillageTotem t in WorldScan.All<VillageTotem>(3f))
             {
-                VillageTotem t = c as VillageTotem;
                 if (t == null) continue;
                 Vector3 d = t.transform.position - v.Center; d.y = 0;
                 if (d.sqrMagnitude < bd) { bd = d.sqrMagnitude; best = t; }
@@ -91,9 +90,8 @@ namespace ValheimDynasty.Villages
             Fireplace best = null;
             // Squared, as the comparison below uses sqrMagnitude.
             float bd = 14f * 14f;
-            foreach (Component c in WorldScan.All<Fireplace>(3f))
+            foreach (Fireplace f in WorldScan.All<Fireplace>(3f))
             {
-                Fireplace f = c as Fireplace;
                 if (f == null || f.m_infiniteFuel) continue;
                 Vector3 d = f.transform.position - v.Center; d.y = 0;
                 if (d.sqrMagnitude < bd) { bd = d.sqrMagnitude; best = f; }

@@ -161,7 +161,7 @@ namespace ValheimDynasty.Villages
             var rocks = WorldScan.All<MineRock>(10f);
             foreach (var r in rocks) if (r != null && Flat(r.transform.position - cell) < 4f) return CellState.Skip;
             var stumps = WorldScan.All<Destructible>(8f);
-            foreach (var s in stumps) if (s is Destructible d && IsStump(d) && Flat(d.transform.position - cell) < 3f) return CellState.Skip;
+            foreach (var d in stumps) if (IsStump(d) && Flat(d.transform.position - cell) < 3f) return CellState.Skip;
             int tries;
             if (Tries.TryGetValue(CellKey(cell), out tries) && tries >= 1) return CellState.Skip;
             return CellState.Todo;

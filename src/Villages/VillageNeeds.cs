@@ -421,22 +421,19 @@ namespace ValheimDynasty.Villages
             foreach (Pickable p in WorldScan.All<Pickable>(8f))
                 if (p != null && Yields(p.gameObject).Contains(item)) { found = true; break; }
             if (!found)
-                foreach (Component c in WorldScan.All<TreeBase>(10f))
+                foreach (TreeBase t in WorldScan.All<TreeBase>(10f))
                 {
-                    TreeBase t = c as TreeBase;
                     // Only sources needing tool tier 1 or lower count.
                     if (t != null && t.m_minToolTier <= 1 && Yields(t.gameObject).Contains(item)) { found = true; break; }
                 }
             if (!found)
-                foreach (Component c in WorldScan.All<Destructible>(8f))
+                foreach (Destructible d in WorldScan.All<Destructible>(8f))
                 {
-                    Destructible d = c as Destructible;
                     if (d != null && d.m_minToolTier <= 1 && Yields(d.gameObject).Contains(item)) { found = true; break; }
                 }
             if (!found)
-                foreach (Component c in WorldScan.All<MineRock5>(10f))
+                foreach (MineRock5 m in WorldScan.All<MineRock5>(10f))
                 {
-                    MineRock5 m = c as MineRock5;
                     if (m != null && m.m_minToolTier <= 1 && Yields(m.gameObject).Contains(item)) { found = true; break; }
                 }
             if (!found)
