@@ -852,13 +852,13 @@ namespace ValheimDynasty.Villages
                     float readyPush = 0f;
                     Site HutAt(float push, bool edited)
                     {
-                        var C = new Site { Yaw = HouseYaws[0], Base = baseHeight, Plan = HutWith(1), Tag = "H|" + push.ToString(CultureInfo.InvariantCulture), Key = "hut", Make = HutWith, MinStairs = 0 };
-                        HouseFrame(villageCenter, face, 0, 6, out C.Pos, out C.Rot, push);
-                        if (edited) Edit(C, face);
-                        ResolveBase(C);
-                        C.Plan = HutWith(StairsFor(C, 1f, 0));
-                        Footings(C);
-                        return C;
+                        var hut = new Site { Yaw = HouseYaws[0], Base = baseHeight, Plan = HutWith(1), Tag = "H|" + push.ToString(CultureInfo.InvariantCulture), Key = "hut", Make = HutWith, MinStairs = 0 };
+                        HouseFrame(villageCenter, face, 0, 6, out hut.Pos, out hut.Rot, push);
+                        if (edited) Edit(hut, face);
+                        ResolveBase(hut);
+                        hut.Plan = HutWith(StairsFor(hut, 1f, 0));
+                        Footings(hut);
+                        return hut;
                     }
                     foreach (float push in PushBack)
                     {
@@ -866,14 +866,14 @@ namespace ValheimDynasty.Villages
                         if (keep >= 0f && push != keep) continue;
                         // A new hut's push is chosen where it would stand unmoved, so the
                         // player's move is taken from there.
-                        var C = HutAt(push, keep >= 0f);
+                        var hut = HutAt(push, keep >= 0f);
                         // A started or stamped hut is taken at once, without checking fit or bed
                         // count.
-                        if (C.Started || keep >= 0f) { taken = C; break; }
-                        if (OnCommons(C, villageCenter, face) || PlayerBuiltOn(C)) continue;
+                        if (hut.Started || keep >= 0f) { taken = hut; break; }
+                        if (OnCommons(hut, villageCenter, face) || PlayerBuiltOn(hut)) continue;
                         // Prefer ready ground, then less drop by more than 0.5.
-                        if (ready == null || (!SiteReady(ready) && SiteReady(C)) || (SiteReady(C) && Drop(C) + 0.5f < Drop(ready)))
-                        { ready = C; readyPush = push; }
+                        if (ready == null || (!SiteReady(ready) && SiteReady(hut)) || (SiteReady(hut) && Drop(hut) + 0.5f < Drop(ready)))
+                        { ready = hut; readyPush = push; }
                     }
                     // A new hut only when 1 to HutBeds beds remain. More than that goes to a
                     // longhouse in this slot.
@@ -896,12 +896,12 @@ namespace ValheimDynasty.Villages
                     Site reserve = null;
                     foreach (float push in PushBack)
                     {
-                        var C = HouseSite(villageCenter, face, i, length, seats, baseHeight, push);
-                        if (!Fits(C, list, villageCenter, face)) continue;
+                        var house = HouseSite(villageCenter, face, i, length, seats, baseHeight, push);
+                        if (!Fits(house, list, villageCenter, face)) continue;
                         // Ready ground with a drop of 1.6 or less is taken without trying farther
                         // pushes.
-                        if (SiteReady(C)) { if (best == null || Drop(C) + 0.5f < Drop(best)) best = C; if (Drop(C) <= 1.6f) break; continue; }
-                        if (reserve == null) reserve = C;
+                        if (SiteReady(house)) { if (best == null || Drop(house) + 0.5f < Drop(best)) best = house; if (Drop(house) <= 1.6f) break; continue; }
+                        if (reserve == null) reserve = house;
                     }
                     // an unready spot is taken only when no later slot has a ready one
                     if (best == null && reserve != null)
@@ -910,8 +910,8 @@ namespace ValheimDynasty.Villages
                         for (int j = i + 1; j < HouseDirs.Length && !farther; j++)
                             foreach (float push in PushBack)
                             {
-                                var C = HouseSite(villageCenter, face, j, length, seats, baseHeight, push);
-                                if (Fits(C, list, villageCenter, face) && SiteReady(C)) { farther = true; break; }
+                                var house = HouseSite(villageCenter, face, j, length, seats, baseHeight, push);
+                                if (Fits(house, list, villageCenter, face) && SiteReady(house)) { farther = true; break; }
                             }
                         if (!farther) best = reserve;
                     }

@@ -66,14 +66,14 @@ namespace ValheimDynasty.Villages
         {
             // Prefer the nearest totem; otherwise the village's fire.
             VillageTotem best = null;
-            // bd is compared with squared distances, so 100 means only totems within 10 m of the
+            // bestSq is compared with squared distances, so 100 means only totems within 10 m of the
             // centre count.
-            float bd = 100f;
+            float bestSq = 100f;
             foreach (VillageTotem t in WorldScan.All<VillageTotem>(3f))
             {
                 if (t == null) continue;
                 Vector3 d = t.transform.position - v.Center; d.y = 0;
-                if (d.sqrMagnitude < bd) { bd = d.sqrMagnitude; best = t; }
+                if (d.sqrMagnitude < bestSq) { bestSq = d.sqrMagnitude; best = t; }
             }
             if (best != null)
             {
@@ -89,12 +89,12 @@ namespace ValheimDynasty.Villages
             // The nearest fuel-burning fire within 14 m of the centre.
             Fireplace best = null;
             // Squared, as the comparison below uses sqrMagnitude.
-            float bd = 14f * 14f;
+            float bestSq = 14f * 14f;
             foreach (Fireplace f in WorldScan.All<Fireplace>(3f))
             {
                 if (f == null || f.m_infiniteFuel) continue;
                 Vector3 d = f.transform.position - v.Center; d.y = 0;
-                if (d.sqrMagnitude < bd) { bd = d.sqrMagnitude; best = f; }
+                if (d.sqrMagnitude < bestSq) { bestSq = d.sqrMagnitude; best = f; }
             }
             return best;
         }
@@ -209,12 +209,12 @@ namespace ValheimDynasty.Villages
             int cleared = 0;
             int levelled = 0;
             int built = 0;
-            foreach (Blueprints.Site sm in sites)
+            foreach (Blueprints.Site site in sites)
             {
-                if (sm.Plan.Parts.Count == 0) continue;
+                if (site.Plan.Parts.Count == 0) continue;
                 // The list is copied because things are destroyed inside the loop, and OnSite
                 // walks the cached list that In() prunes.
-                foreach (GameObject thing in new List<GameObject>(TownClearing.OnSite(t.V, sm, 1.5f)))
+                foreach (GameObject thing in new List<GameObject>(TownClearing.OnSite(t.V, site, 1.5f)))
                 {
                     // Once the budget or the step cap is reached, each later site also breaks at
                     // once.

@@ -141,7 +141,7 @@ namespace ValheimDynasty.Villages
         public static VillageInfo At(Vector3 p)
         {
             VillageInfo best = null;
-            float whole = float.MaxValue;
+            float bestSq = float.MaxValue;
             foreach (VillageInfo v in All())
             {
                 if (!v.Contains(p)) continue;
@@ -149,8 +149,8 @@ namespace ValheimDynasty.Villages
                 float d = f.sqrMagnitude;
                 // Where villages overlap, the one whose centre is nearest on the ground wins, flat
                 // as Contains is. On a tie, the first stays.
-                if (d >= whole) continue;
-                whole = d; best = v;
+                if (d >= bestSq) continue;
+                bestSq = d; best = v;
             }
             return best;
         }

@@ -75,14 +75,14 @@ namespace ValheimDynasty.Villages
                 VillageLayout.Move(p.gameObject, new VillageLayout.Slot { Pos = np, Rot = p.transform.rotation });
                 moved++;
             }
-            foreach (VillagerCharacter v2 in VillagerCharacter.All)
+            foreach (VillagerCharacter villager in VillagerCharacter.All)
             {
                 // Camp villagers belong to their camp and keep their homes.
-                if (v2 == null || v2.IsDead() || !string.IsNullOrEmpty(v2.CampId)) continue;
-                Vector3 h = v2.Home;
+                if (villager == null || villager.IsDead() || !string.IsNullOrEmpty(villager.CampId)) continue;
+                Vector3 h = villager.Home;
                 Vector3 hd = h - from; hd.y = 0f;
                 if (hd.sqrMagnitude > rs) continue;
-                ZNetView hzn = v2.GetComponent<ZNetView>();
+                ZNetView hzn = villager.GetComponent<ZNetView>();
                 // Ownership is taken before the ZDO is written, so the new home is set by the
                 // owner.
                 hzn.ClaimOwnership();
