@@ -363,7 +363,7 @@ namespace ValheimDynasty.Villages
                 ZDO zdo = zn.GetZDO();
                 // The flags are written only when the network view is valid.
                 zdo.Set("vdyn_built", true);
-                if (!string.IsNullOrEmpty(tag)) zdo.Set("vd_site", tag);
+                if (!string.IsNullOrEmpty(tag)) zdo.Set(Blueprints.KSite, tag);
             }
             // The scan caches are updated so the new piece is found without waiting for a rescan.
             WorldScan.Add(go.GetComponent<Container>());
