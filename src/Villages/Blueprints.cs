@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using UnityEngine;
 using ValheimDynasty.Camps;
+using ValheimDynasty.Core;
 using ValheimDynasty.Villagers;
 
 namespace ValheimDynasty.Villages
@@ -505,12 +506,12 @@ namespace ValheimDynasty.Villages
                 var steps = 0;
                 // Counts consecutive standing steps, each 1 lower and 2 farther out. The first gap
                 // ends the count.
-                for (int i = 0; i < 6; i++)
+                for (int i = 0; i < MaxStairs; i++)
                 {
                     var local = new Vector3(doorX, 0f, south + 1f + 2f * i);
-                    var y = s.Pos + s.Rot * local;
-                    y.y = floor - 1f - i;
-                    if (!VillageLayout.Built("wood_stair", y, false)) break;
+                    var at = s.Pos + s.Rot * local;
+                    at.y = floor - 1f - i;
+                    if (!VillageLayout.Built("wood_stair", at, false)) break;
                     steps = i + 1;
                 }
                 // Standing steps decide, but never fewer than `min`.
@@ -522,7 +523,7 @@ namespace ValheimDynasty.Villages
             // Step n ends 2n in front of the wall and n below the floor. The first n whose ground
             // reaches that bottom wins. Example: floor 10.3 with ground 8.4 at 4 out gives 2 steps
             // (8.4 >= 8.2). If nothing up to 5 meets the ground, the result is MaxStairs.
-            for (int n = 1; n < 6; n++)
+            for (int n = 1; n < MaxStairs; n++)
                 if (s.Ground(doorX, south + 2f * n).y >= floor - n - 0.1f) return n;
             return MaxStairs;
         }
@@ -685,8 +686,8 @@ namespace ValheimDynasty.Villages
             int n = 0;
             foreach (var b in VillagerPlaces.BedsNear(v.Center, v.Radius))
             {
-                var P = b != null ? b.GetComponent<Piece>() : null;
-                if (P != null && P.GetCreator() != 0 && !VillagerPlaces.PlayersOwn(b)) n++;
+                var piece = b != null ? b.GetComponent<Piece>() : null;
+                if (piece != null && piece.GetCreator() != 0 && !VillagerPlaces.PlayersOwn(b)) n++;
             }
             return n;
         }
@@ -813,13 +814,12 @@ namespace ValheimDynasty.Villages
 
             var demolish = new List<Site>();
             int left = beds;
-            var starts = HouseDirs;
-            for (int i = 0; i < starts.Length; i++)
+            for (int i = 0; i < HouseDirs.Length; i++)
             {
                 int length = -1;
                 // An unstamped slot needs at least two corner poles to count as a standing house.
                 // On ties the longer length wins.
-                int bestRail = 2;
+                int bestCorners = 2;
                 float extra = 0f;
                 if (Stamped(villageCenter, "L|" + i + "|", out var t))
                 {
@@ -836,7 +836,7 @@ namespace ValheimDynasty.Villages
                     foreach (int len in HouseLengths)
                     {
                         int c = CornersAt(villageCenter, face, i, len);
-                        if (c >= bestRail) { bestRail = c; length = len; }
+                        if (c >= bestCorners) { bestCorners = c; length = len; }
                     }
                 // An empty cancelled slot is skipped, except that slot 0 can still take the hut
                 // when 1 to HutBeds beds remain.
@@ -844,7 +844,7 @@ namespace ValheimDynasty.Villages
                     && !(i == 0 && !Cancelled("hut") && left > 0 && left <= HutBeds)) continue;
                 if (i == 0 && length < 0 && !Cancelled("hut"))
                 {
-                    Site go = null;
+                    Site taken = null;
                     Site ready = null;
                     float keep = -1f;
                     // The "H|" prefix guarantees a second field.
@@ -852,13 +852,13 @@ namespace ValheimDynasty.Villages
                     float readyPush = 0f;
                     Site HutAt(float push, bool edited)
                     {
-                        var C = new Site { Yaw = HouseYaws[0], Base = baseHeight, Plan = HutWith(1), Tag = "H|" + push.ToString(CultureInfo.InvariantCulture), Key = "hut", Make = HutWith, MinStairs = 0 };
-                        HouseFrame(villageCenter, face, 0, 6, out C.Pos, out C.Rot, push);
-                        if (edited) Edit(C, face);
-                        ResolveBase(C);
-                        C.Plan = HutWith(StairsFor(C, 1f, 0));
-                        Footings(C);
-                        return C;
+                        var hut = new Site { Yaw = HouseYaws[0], Base = baseHeight, Plan = HutWith(1), Tag = "H|" + push.ToString(CultureInfo.InvariantCulture), Key = "hut", Make = HutWith, MinStairs = 0 };
+                        HouseFrame(villageCenter, face, 0, 6, out hut.Pos, out hut.Rot, push);
+                        if (edited) Edit(hut, face);
+                        ResolveBase(hut);
+                        hut.Plan = HutWith(StairsFor(hut, 1f, 0));
+                        Footings(hut);
+                        return hut;
                     }
                     foreach (float push in PushBack)
                     {
@@ -866,20 +866,20 @@ namespace ValheimDynasty.Villages
                         if (keep >= 0f && push != keep) continue;
                         // A new hut's push is chosen where it would stand unmoved, so the
                         // player's move is taken from there.
-                        var C = HutAt(push, keep >= 0f);
+                        var hut = HutAt(push, keep >= 0f);
                         // A started or stamped hut is taken at once, without checking fit or bed
                         // count.
-                        if (C.Started || keep >= 0f) { go = C; break; }
-                        if (OnCommons(C, villageCenter, face) || PlayerBuiltOn(C)) continue;
+                        if (hut.Started || keep >= 0f) { taken = hut; break; }
+                        if (OnCommons(hut, villageCenter, face) || PlayerBuiltOn(hut)) continue;
                         // Prefer ready ground, then less drop by more than 0.5.
-                        if (ready == null || (!SiteReady(ready) && SiteReady(C)) || (SiteReady(C) && Drop(C) + 0.5f < Drop(ready)))
-                        { ready = C; readyPush = push; }
+                        if (ready == null || (!SiteReady(ready) && SiteReady(hut)) || (SiteReady(hut) && Drop(hut) + 0.5f < Drop(ready)))
+                        { ready = hut; readyPush = push; }
                     }
                     // A new hut only when 1 to HutBeds beds remain. More than that goes to a
                     // longhouse in this slot.
-                    if (go == null && left > 0 && left <= HutBeds && ready != null) go = HutAt(readyPush, true);
+                    if (taken == null && left > 0 && left <= HutBeds && ready != null) taken = HutAt(readyPush, true);
                     // Taking the hut skips the longhouse for slot 0.
-                    if (go != null) { list.Add(go); left -= Mathf.Min(left, HutBeds); continue; }
+                    if (taken != null) { list.Add(taken); left -= Mathf.Min(left, HutBeds); continue; }
                 }
                 // No beds left: a standing house is kept at full capacity, an empty slot stays
                 // empty.
@@ -896,22 +896,22 @@ namespace ValheimDynasty.Villages
                     Site reserve = null;
                     foreach (float push in PushBack)
                     {
-                        var C = HouseSite(villageCenter, face, i, length, seats, baseHeight, push);
-                        if (!Fits(C, list, villageCenter, face)) continue;
+                        var house = HouseSite(villageCenter, face, i, length, seats, baseHeight, push);
+                        if (!Fits(house, list, villageCenter, face)) continue;
                         // Ready ground with a drop of 1.6 or less is taken without trying farther
                         // pushes.
-                        if (SiteReady(C)) { if (best == null || Drop(C) + 0.5f < Drop(best)) best = C; if (Drop(C) <= 1.6f) break; continue; }
-                        if (reserve == null) reserve = C;
+                        if (SiteReady(house)) { if (best == null || Drop(house) + 0.5f < Drop(best)) best = house; if (Drop(house) <= 1.6f) break; continue; }
+                        if (reserve == null) reserve = house;
                     }
                     // an unready spot is taken only when no later slot has a ready one
                     if (best == null && reserve != null)
                     {
                         bool farther = false;
-                        for (int j = i + 1; j < starts.Length && !farther; j++)
+                        for (int j = i + 1; j < HouseDirs.Length && !farther; j++)
                             foreach (float push in PushBack)
                             {
-                                var C = HouseSite(villageCenter, face, j, length, seats, baseHeight, push);
-                                if (Fits(C, list, villageCenter, face) && SiteReady(C)) { farther = true; break; }
+                                var house = HouseSite(villageCenter, face, j, length, seats, baseHeight, push);
+                                if (Fits(house, list, villageCenter, face) && SiteReady(house)) { farther = true; break; }
                             }
                         if (!farther) best = reserve;
                     }
@@ -1000,7 +1000,7 @@ namespace ValheimDynasty.Villages
         {
             var v = VillageInfo.At(villageCenter);
             if (v == null) return new Dictionary<string, PlanEdit>();
-            return ParseEdits(ValheimDynasty.Core.ModData.Get(EditKey(v.Id), null));
+            return ParseEdits(ModData.Get(EditKey(v.Id), null));
         }
 
         private static bool Cancelled(string key)
@@ -1026,7 +1026,7 @@ namespace ValheimDynasty.Villages
         public static List<string> CancelledKeys(VillageInfo v)
         {
             var l = new List<string>();
-            foreach (var k in ParseEdits(ValheimDynasty.Core.ModData.Get(EditKey(v.Id), null)))
+            foreach (var k in ParseEdits(ModData.Get(EditKey(v.Id), null)))
                 if (k.Value.Cancel) l.Add(k.Key);
             return l;
         }
@@ -1093,11 +1093,11 @@ namespace ValheimDynasty.Villages
         /// if there is one, otherwise the highest ground under it.
         public static void ResolveBase(Site s)
         {
-            int any = 0;
+            int villagePieces = 0;
             PieceIndex.Near(s.Pos, s.Plan.Half.magnitude + 1f, Hits);
             foreach (var p in Hits)
-                if (p.GetCreator() == 0 && s.Inside(p.transform.position, 0.5f)) any++;
-            if (any == 0)
+                if (p.GetCreator() == 0 && s.Inside(p.transform.position, 0.5f)) villagePieces++;
+            if (villagePieces == 0)
             {
                 GroundRange(s, out var tlo, out var thi);
                 // Nothing of the village inside: build level with the highest ground, so no part
@@ -1128,7 +1128,7 @@ namespace ValheimDynasty.Villages
                         GroundRange(s, out var lo, out var hi);
                         // A match among three or fewer village pieces counts only if it lies
                         // within 1.5 of the highest ground.
-                        if (any <= 3 && Mathf.Abs(s.Base - hi) > 1.5f) { s.Base = hi; s.Started = false; }
+                        if (villagePieces <= 3 && Mathf.Abs(s.Base - hi) > 1.5f) { s.Base = hi; s.Started = false; }
                         return;
                     }
                 }
@@ -1149,7 +1149,7 @@ namespace ValheimDynasty.Villages
             // The same stair test as StairsFor, but measured from the highest ground rather than
             // Base, and allowing up to 6 steps.
             if (s.Ground(s.Plan.DoorX, rear + 0.8f).y >= floor - 0.2f) return true;
-            for (int n = 1; n <= 6; n++)
+            for (int n = 1; n <= MaxStairs; n++)
                 if (s.Ground(s.Plan.DoorX, rear + 2f * n).y >= floor - n - 0.1f) return true;
             return false;
         }
@@ -1180,7 +1180,7 @@ namespace ValheimDynasty.Villages
                 if (!VillageGround.Target(v, out h)) return e.Sites;
                 beds = BedsWanted(v, Recruitment.Wanderer.VillagersIn(v));
             }
-            var sites = Blueprints.Sites(v.Center, h, beds, stage);
+            var sites = Sites(v.Center, h, beds, stage);
             foreach (var s in sites)
             {
                 if (!s.Plan.HasDoor || !s.Started) continue;
@@ -1211,26 +1211,26 @@ namespace ValheimDynasty.Villages
                 // The first such building wins.
                 if (goalIn == meIn) continue;
 
-                var L = s.Local(me);
+                var local = s.Local(me);
                 var doorX = s.Plan.DoorX;
                 var south = s.Plan.Half.y;
                 var length = 2f * s.Plan.Stairs;
                 // The strip in front of the door: within 1.6 of the door line, from 2.3 inside the
                 // door wall to 2.5 past the foot of the stairs. Example: Half.y 4 with 2 steps
                 // runs from z 1.7 to z 10.5.
-                var height = Mathf.Abs(L.x - doorX) < 1.6f && L.z > south - 2.3f && L.z < south + length + 2.5f;
-                // Despite its name, this point is 1.1 inside the door wall, at floor height.
-                var outside = s.Pos + s.Rot * new Vector3(doorX, 0f, south - 1.1f);
-                outside.y = floor;
+                var inStrip = Mathf.Abs(local.x - doorX) < 1.6f && local.z > south - 2.3f && local.z < south + length + 2.5f;
+                // This point is 1.1 inside the door wall, at floor height.
+                var inside = s.Pos + s.Rot * new Vector3(doorX, 0f, south - 1.1f);
+                inside.y = floor;
                 // A point on the ground one unit past the lowest step.
-                var rear = s.Pos + s.Rot * new Vector3(doorX, 0f, south + length + 1f);
-                rear.y = ZoneSystem.instance.GetGroundHeight(rear);
+                var foot = s.Pos + s.Rot * new Vector3(doorX, 0f, south + length + 1f);
+                foot.y = ZoneSystem.instance.GetGroundHeight(foot);
                 // Going in: from the strip, head for the floor just inside the door; from anywhere
                 // else, head for the foot of the stairs first. Going out is the reverse.
                 if (goalIn)
-                    via = height ? outside : rear;
+                    via = inStrip ? inside : foot;
                 else
-                    via = height ? rear : outside;
+                    via = inStrip ? foot : inside;
                 return true;
             }
             return false;

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using ValheimDynasty.Camps;
 using ValheimDynasty.Core;
+using ValheimDynasty.Recruitment;
 using ValheimDynasty.Villagers;
 
 namespace ValheimDynasty.Villages
@@ -65,15 +66,14 @@ namespace ValheimDynasty.Villages
         {
             // Prefer the nearest totem; otherwise the village's fire.
             VillageTotem best = null;
-            // bd is compared with squared distances, so 100 means only totems within 10 m of the
+            // bestSq is compared with squared distances, so 100 means only totems within 10 m of the
             // centre count.
-            float bd = 100f;
-            foreach (Component c in WorldScan.All<VillageTotem>(3f))
+            float bestSq = 100f;
+            foreach (VillageTotem t in WorldScan.All<VillageTotem>(3f))
             {
-                VillageTotem t = c as VillageTotem;
                 if (t == null) continue;
                 Vector3 d = t.transform.position - v.Center; d.y = 0;
-                if (d.sqrMagnitude < bd) { bd = d.sqrMagnitude; best = t; }
+                if (d.sqrMagnitude < bestSq) { bestSq = d.sqrMagnitude; best = t; }
             }
             if (best != null)
             {
@@ -89,13 +89,12 @@ namespace ValheimDynasty.Villages
             // The nearest fuel-burning fire within 14 m of the centre.
             Fireplace best = null;
             // Squared, as the comparison below uses sqrMagnitude.
-            float bd = 14f * 14f;
-            foreach (Component c in WorldScan.All<Fireplace>(3f))
+            float bestSq = 14f * 14f;
+            foreach (Fireplace f in WorldScan.All<Fireplace>(3f))
             {
-                Fireplace f = c as Fireplace;
                 if (f == null || f.m_infiniteFuel) continue;
                 Vector3 d = f.transform.position - v.Center; d.y = 0;
-                if (d.sqrMagnitude < bd) { bd = d.sqrMagnitude; best = f; }
+                if (d.sqrMagnitude < bestSq) { bestSq = d.sqrMagnitude; best = f; }
             }
             return best;
         }
@@ -197,7 +196,7 @@ namespace ValheimDynasty.Villages
             else
             {
                 if (!VillageGround.Target(t.V, out ground)) { Finish(t, w); return; }
-                beds = Blueprints.BedsWanted(t.V, ValheimDynasty.Recruitment.Wanderer.VillagersIn(t.V));
+                beds = Blueprints.BedsWanted(t.V, Wanderer.VillagersIn(t.V));
             }
             List<Container> boxes = Village.Chests(t.V.Center, homeRadius);
             // Tools count as spare when there are two or more chests, or when the only chests have
@@ -210,12 +209,12 @@ namespace ValheimDynasty.Villages
             int cleared = 0;
             int levelled = 0;
             int built = 0;
-            foreach (Blueprints.Site sm in sites)
+            foreach (Blueprints.Site site in sites)
             {
-                if (sm.Plan.Parts.Count == 0) continue;
+                if (site.Plan.Parts.Count == 0) continue;
                 // The list is copied because things are destroyed inside the loop, and OnSite
                 // walks the cached list that In() prunes.
-                foreach (GameObject thing in new List<GameObject>(TownClearing.OnSite(t.V, sm, 1.5f)))
+                foreach (GameObject thing in new List<GameObject>(TownClearing.OnSite(t.V, site, 1.5f)))
                 {
                     // Once the budget or the step cap is reached, each later site also breaks at
                     // once.
@@ -356,7 +355,7 @@ namespace ValheimDynasty.Villages
 
         private static void Place(GameObject prefab, Vector3 at, Quaternion rot, string tag)
         {
-            GameObject go = UnityEngine.Object.Instantiate(prefab, at, rot);
+            GameObject go = Object.Instantiate(prefab, at, rot);
             ZNetView zn = go.GetComponent<ZNetView>();
             // Mark it as built by the village, and which site it belongs to.
             if (zn != null && zn.IsValid())
@@ -364,7 +363,7 @@ namespace ValheimDynasty.Villages
                 ZDO zdo = zn.GetZDO();
                 // The flags are written only when the network view is valid.
                 zdo.Set("vdyn_built", true);
-                if (!string.IsNullOrEmpty(tag)) zdo.Set("vd_site", tag);
+                if (!string.IsNullOrEmpty(tag)) zdo.Set(Blueprints.KSite, tag);
             }
             // The scan caches are updated so the new piece is found without waiting for a rescan.
             WorldScan.Add(go.GetComponent<Container>());
