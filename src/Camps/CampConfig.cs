@@ -21,27 +21,27 @@ namespace ValheimDynasty.Camps
         {
             // Section and key names are what the config file stores. Renaming them drops values
             // users have already set.
-            Enable = config.Bind("13 - Camps", "EnableCamps", true, A("Camps placed around the world that grow, struggle, and can turn to bandits."));
+            Enable = config.Bind("13 - Camps", "EnableCamps", true, AdminOnly("Camps placed around the world that grow, struggle, and can turn to bandits."));
             // Zero is allowed and gives a new world no camps.
-            Count = config.Bind("13 - Camps", "CampCount", 10, A("How many camps a new world gets (Meadows and Black Forest).",
+            Count = config.Bind("13 - Camps", "CampCount", 10, AdminOnly("How many camps a new world gets (Meadows and Black Forest).",
                 new AcceptableValueRange<int>(0, 40)));
-            Spacing = config.Bind("13 - Camps", "CampSpacing", 600f, A("Minimum distance between camps, in meters.",
+            Spacing = config.Bind("13 - Camps", "CampSpacing", 600f, AdminOnly("Minimum distance between camps, in meters.",
                 new AcceptableValueRange<float>(200f, 3000f)));
-            GrowthSpeed = config.Bind("13 - Camps", "GrowthSpeed", 1f, A("How fast camps grow (1 = normal).",
+            GrowthSpeed = config.Bind("13 - Camps", "GrowthSpeed", 1f, AdminOnly("How fast camps grow (1 = normal).",
                 new AcceptableValueRange<float>(0.1f, 5f)));
             // Rolled separately for each bandit camp: at 0.08, ten bandit camps average 0.8 raids
             // a day.
-            RaidChance = config.Bind("13 - Camps", "RaidChancePerDay", 0.08f, A("Daily chance that each bandit camp raids a player village within 1.5 km.",
+            RaidChance = config.Bind("13 - Camps", "RaidChancePerDay", 0.08f, AdminOnly("Daily chance that each bandit camp raids a player village within 1.5 km.",
                 new AcceptableValueRange<float>(0f, 1f)));
-            RecruitRep = config.Bind("13 - Camps", "CampRecruitReputation", 40f, A("Standing a camp needs with you before its people will leave to join your village.",
+            RecruitRep = config.Bind("13 - Camps", "CampRecruitReputation", 40f, AdminOnly("Standing a camp needs with you before its people will leave to join your village.",
                 new AcceptableValueRange<float>(0f, 100f)));
-            AllowAttacks = config.Bind("13 - Camps", "AllowAttackingTowns", true, A("Players can attack a camp (the Attack button, smashing its buildings, or robbing its chests). The whole town fights back; kill them all and it's yours to loot."));
-            RuinDays = config.Bind("13 - Camps", "FallenTownEmptyDays", 5, A("Days a town you wiped out stays empty before new settlers move in.",
+            AllowAttacks = config.Bind("13 - Camps", "AllowAttackingTowns", true, AdminOnly("Players can attack a camp (the Attack button, smashing its buildings, or robbing its chests). The whole town fights back; kill them all and it's yours to loot."));
+            RuinDays = config.Bind("13 - Camps", "FallenTownEmptyDays", 5, AdminOnly("Days a town you wiped out stays empty before new settlers move in.",
                 new AcceptableValueRange<int>(1, 100)));
         }
 
-        private static ConfigDescription A(string t, AcceptableValueBase r = null)
-        { return new ConfigDescription(t, r, new ConfigurationManagerAttributes { IsAdminOnly = true }); }
+        private static ConfigDescription AdminOnly(string text, AcceptableValueBase range = null)
+        { return new ConfigDescription(text, range, new ConfigurationManagerAttributes { IsAdminOnly = true }); }
     }
 
     // A camp person who dies stops counting against the camp's population.
