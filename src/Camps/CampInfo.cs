@@ -39,7 +39,7 @@ namespace ValheimDynasty.Camps
         public string Key { get { return KeyPrefix + Id; } }
 
         // Raided down to nobody, but not yet settled again.
-        public bool Fallen { get { return People <= 0 && !string.IsNullOrEmpty(ModData.Get("vruin." + Id, null)); } }
+        public bool Fallen { get { return People <= 0 && !string.IsNullOrEmpty(ModData.Get(CampWar.RuinKey(Id), null)); } }
         public string StageName { get { return Fallen ? "Ruins" : (Hostile ? "Bandit camp" : StageNames[Mathf.Clamp(Stage, 0, 3)]); } }
         public string Title { get { return Fallen ? Name + " (ruins)" : (Hostile ? Name + " (bandits)" : Name + " (" + StageName + ")"); } }
 

@@ -177,7 +177,7 @@ namespace ValheimDynasty.Camps
             // For 15 seconds after JustLost the camp's people are left as they are.
             if (LostAt.TryGetValue(c.Id, out float lost) && Time.time - lost < 15f) return;   // still changing hands
             // A settlement without a recorded build stage gets one from its current stage.
-            if (!c.Hostile && CampTown.BuiltStage(c) == -2) VillageNet.CampBuilt(c.Id, c.Stage - 1);
+            if (!c.Hostile && CampTown.BuiltStage(c) == CampTown.NeverSeen) VillageNet.CampBuilt(c.Id, c.Stage - 1);
             int n = 0;
             // Ruined settlements go through this branch too, so their villagers are removed.
             if (c.Hostile || CampWar.Ruined(c))

@@ -227,7 +227,7 @@ namespace ValheimDynasty.Camps
             // Only if the place is built up as far as its current stage; -2 means nobody has looked yet,
             // and such a camp grows without that check.
             int built = CampTown.BuiltStage(c);
-            bool looks = built == -2 || built >= c.Stage;
+            bool looks = built == CampTown.NeverSeen || built >= c.Stage;
             // The stage tops out at 3. Going from stage 1 to 2 needs Growth 8 (eight fed days at g
             // = 1), 40 wood and MinPeople[2]. The wood is spent and Growth restarts at zero.
             if (next <= 3 && looks && c.Growth >= 4f * next && c.Wood >= 20f * next && c.People >= CampInfo.MinPeople[next])
