@@ -71,9 +71,8 @@ namespace ValheimDynasty.Camps
 
             // The camp's presence. Keep ONE totem; extras are removed by their owner.
             VillageTotem keep = null;
-            foreach (var t in WorldScan.All<VillageTotem>(2f))
+            foreach (var tc in WorldScan.All<VillageTotem>(2f))
             {
-                var tc = t as VillageTotem;
                 // Totems tagged for other camps, or untagged ones, are left alone.
                 if (tc == null || CampOf(tc) != c.Id) continue;
                 // The first matching totem is kept. A duplicate this peer doesn't own stays until
@@ -127,7 +126,7 @@ namespace ValheimDynasty.Camps
                 if (pre == null || !VillageLayout.NextFree(VillageLayout.Kind.Chest, center, pre, out var slot)) return;
                 var go = UnityEngine.Object.Instantiate(pre, slot.Pos, slot.Rot);
                 go.GetComponent<ZNetView>().GetZDO().Set(KCamp, c.Id);
-                Villagers.WorldScan.Invalidate<Container>();   // it was cached as "not here"
+                WorldScan.Invalidate<Container>();   // it was cached as "not here"
                 chest = go.GetComponent<Container>();
             }
             // Ownership is taken first so this peer may write the chest's contents.
@@ -383,5 +382,5 @@ namespace ValheimDynasty.Camps
     /// <summary>
     /// Drops the height, so distances and directions stay on the ground plane.
     /// </summary>
-    internal static class VecExt2 { public static Vector3 Flat(this Vector3 v) { v.y = 0; return v; } }
+    internal static class CampVecExt { public static Vector3 Flat(this Vector3 v) { v.y = 0; return v; } }
 }
