@@ -286,15 +286,15 @@ namespace ValheimDynasty.Camps
                 if (!ZoneSystem.instance.IsZoneLoaded(cs.Center)) continue;
                 // The stored value's first '|' field is taken as the id of the camp the raid comes
                 // from.
-                string target = ModData.Get("raid.c:" + cs.Id, null);
-                if (string.IsNullOrEmpty(target)) continue;
+                string raid = ModData.Get("raid.c:" + cs.Id, null);
+                if (string.IsNullOrEmpty(raid)) continue;
                 // The raid is cleared before the spawn, so it fires only once.
                 VillageNet.RaidDone("c:" + cs.Id);
-                var ts = CampInfo.ById(target.Split('|')[0]);
+                var fromCamp = CampInfo.ById(raid.Split('|')[0]);
                 // People 5 against a stage-1 camp gives min(5, 3) = 3 bandits. People 0 still
                 // gives 1.
-                int group = Mathf.Clamp(cs.People, 1, 2 + (ts != null ? ts.Stage : 0));
-                Vector3 outwards = ts != null ? (ts.Center - cs.Center).Flat().normalized : UnityEngine.Random.insideUnitSphere.Flat().normalized;
+                int group = Mathf.Clamp(cs.People, 1, 2 + (fromCamp != null ? fromCamp.Stage : 0));
+                Vector3 outwards = fromCamp != null ? (fromCamp.Center - cs.Center).Flat().normalized : UnityEngine.Random.insideUnitSphere.Flat().normalized;
                 Vector3 side = Vector3.Cross(Vector3.up, outwards);
                 for (int i = 0; i < group; i++)
                 {
@@ -303,9 +303,9 @@ namespace ValheimDynasty.Camps
                     // The tag lets OnKilled credit a kill to the settlement being raided.
                     if (bz != null && bz.IsValid()) bz.GetZDO().Set(KRaidCamp, cs.Id);
                 }
-                Player.m_localPlayer.Message(MessageHud.MessageType.Center, "Bandits" + (ts != null ? " from " + ts.Name : "") +
+                Player.m_localPlayer.Message(MessageHud.MessageType.Center, "Bandits" + (fromCamp != null ? " from " + fromCamp.Name : "") +
                     " are attacking " + cs.Name + "! Help them!");
-                DynastyPlugin.Log.LogInfo($"Raid on {cs.Name}: {group} bandits{(ts != null ? " from " + ts.Name : "")}.");
+                DynastyPlugin.Log.LogInfo($"Raid on {cs.Name}: {group} bandits{(fromCamp != null ? " from " + fromCamp.Name : "")}.");
             }
         }
 
@@ -352,19 +352,19 @@ namespace ValheimDynasty.Camps
         {
             CampRaids();
             // Only the settlement the player stands in is checked for a raid due.
-            var p = Player.m_localPlayer; var me = VillageInfo.At(p.transform.position); if (me == null) return;
-            string from = ModData.Get("raid." + me.Id, null);
+            var p = Player.m_localPlayer; var village = VillageInfo.At(p.transform.position); if (village == null) return;
+            string from = ModData.Get("raid." + village.Id, null);
             if (string.IsNullOrEmpty(from)) return;
-            var campHere = CampInfo.ById(from);
-            VillageNet.RaidDone(me.Id);
+            var fromCamp = CampInfo.ById(from);
+            VillageNet.RaidDone(village.Id);
             // Three bandits plus the raiding camp's stage, spawned 40 m out on the side facing
             // that camp.
-            int count = 3 + (campHere != null ? campHere.Stage : 0);
-            Vector3 outwards = campHere != null ? (campHere.Center - me.Center).Flat().normalized : UnityEngine.Random.insideUnitSphere.Flat().normalized;
+            int count = 3 + (fromCamp != null ? fromCamp.Stage : 0);
+            Vector3 outwards = fromCamp != null ? (fromCamp.Center - village.Center).Flat().normalized : UnityEngine.Random.insideUnitSphere.Flat().normalized;
             Vector3 side = Vector3.Cross(Vector3.up, outwards);
-            for (int i = 0; i < count; i++) BanditPrefab.Spawn(Ground(me.Center + outwards * 40f + side * ((i - count / 2f) * 2f)) + Vector3.up * 0.5f);
-            p.Message(MessageHud.MessageType.Center, "Raiders" + (campHere != null ? " from " + campHere.Name : "") + " are attacking " + me.Name + "!");
-            DynastyPlugin.Log.LogInfo($"Raid on {me.Name}: {count} bandits{(campHere != null ? " from " + campHere.Name : "")}.");
+            for (int i = 0; i < count; i++) BanditPrefab.Spawn(Ground(village.Center + outwards * 40f + side * ((i - count / 2f) * 2f)) + Vector3.up * 0.5f);
+            p.Message(MessageHud.MessageType.Center, "Raiders" + (fromCamp != null ? " from " + fromCamp.Name : "") + " are attacking " + village.Name + "!");
+            DynastyPlugin.Log.LogInfo($"Raid on {village.Name}: {count} bandits{(fromCamp != null ? " from " + fromCamp.Name : "")}.");
         }
 
         /// <summary>One of the camp's people calls for help under attack — shown when you're within 120 m, once a minute per camp.</summary>
