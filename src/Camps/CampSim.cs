@@ -206,8 +206,8 @@ namespace ValheimDynasty.Camps
             if (CampWar.RuinDay(c)) return;                              // ruined: nothing happens
             if (c.Hostile) { c.Food = Mathf.Max(c.Food, 3f); return; }   // bandits are supplied from elsewhere
             // Food gathered against food eaten: a hamlet slowly fills or drains its stock.
-            float eat = c.People * (1.35f + 0.25f * c.Stage) * (0.6f + (float)rng.NextDouble() * 0.7f) * g;
-            c.Food += eat - c.People;
+            float gathered = c.People * (1.35f + 0.25f * c.Stage) * (0.6f + (float)rng.NextDouble() * 0.7f) * g;
+            c.Food += gathered - c.People;
             c.Wood += c.People * 2f * g;            // what they chop and scavenge nearby
             c.Stone += c.People * 0.5f * g;
             // Starving clamps food at zero and costs one person. A newcomer needs 3 food and a
