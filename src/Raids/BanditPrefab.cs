@@ -1,4 +1,6 @@
+using System.Collections.Generic;
 using System.Linq;
+using Jotunn.Managers;
 using UnityEngine;
 using ValheimDynasty.Core;
 using ValheimDynasty.Villagers;
@@ -15,23 +17,23 @@ namespace ValheimDynasty.Raids
         {
             // Builds once the vanilla prefabs exist. Create unsubscribes itself, so the build runs
             // once.
-            Jotunn.Managers.PrefabManager.OnVanillaPrefabsAvailable += Create;
+            PrefabManager.OnVanillaPrefabsAvailable += Create;
         }
 
         private static void Create()
         {
-            Jotunn.Managers.PrefabManager.OnVanillaPrefabsAvailable -= Create;
+            PrefabManager.OnVanillaPrefabsAvailable -= Create;
             Safe.Run("BanditPrefab.Build", Build);
         }
 
         private static GameObject P(string name)
         {
-            return Jotunn.Managers.PrefabManager.Instance.GetPrefab(name);
+            return PrefabManager.Instance.GetPrefab(name);
         }
 
         private static void Build()
         {
-            GameObject b = Jotunn.Managers.PrefabManager.Instance.CreateClonedPrefab(Name, "Player");
+            GameObject b = PrefabManager.Instance.CreateClonedPrefab(Name, "Player");
             if (b == null) { DynastyPlugin.Log.LogError("Bandits: could not clone the player prefab."); return; }
 
             Player pv = b.GetComponent<Player>();
@@ -105,14 +107,14 @@ namespace ValheimDynasty.Raids
             ai.m_alertedMessage = "";
 
             CharacterDrop cd = b.AddComponent<CharacterDrop>();
-            cd.m_drops = new System.Collections.Generic.List<CharacterDrop.Drop>();
+            cd.m_drops = new List<CharacterDrop.Drop>();
             // Coins always drop, 5 to 25. Leather scraps drop 60% of the time and cooked meat 25%.
             AddDrop(cd, "Coins", 5, 25, 1f);
             AddDrop(cd, "LeatherScraps", 1, 3, 0.6f);
             AddDrop(cd, "CookedMeat", 1, 1, 0.25f);
 
             b.AddComponent<BanditLook>();
-            Jotunn.Managers.PrefabManager.Instance.AddPrefab(b);
+            PrefabManager.Instance.AddPrefab(b);
             Prefab = b;
             DynastyPlugin.Log.LogInfo("Bandit prefab ready: " + string.Join(", ", b.GetComponents<Component>().Select(c => c.GetType().Name).ToArray()));
         }
@@ -143,7 +145,7 @@ namespace ValheimDynasty.Raids
 
     // Each bandit gets a person's hair, beard, skin and colours. Seeded onto the ZDO, so every
     // client sees the same bandit.
-    public class BanditLook : UnityEngine.MonoBehaviour
+    public class BanditLook : MonoBehaviour
     {
         private const string KInit = "vdyn_bandit_init";
 
