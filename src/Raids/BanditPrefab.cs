@@ -26,7 +26,7 @@ namespace ValheimDynasty.Raids
             Safe.Run("BanditPrefab.Build", Build);
         }
 
-        private static GameObject P(string name)
+        private static GameObject GetPrefab(string name)
         {
             return PrefabManager.Instance.GetPrefab(name);
         }
@@ -60,7 +60,7 @@ namespace ValheimDynasty.Raids
             h.m_health = VillagersConfig.BanditHealth.Value;
             h.m_defaultItems = new GameObject[0];
             // Prefabs that cannot be found are filtered out, so these arrays hold no nulls.
-            h.m_randomWeapon = new[] { P("Club"), P("AxeStone"), P("KnifeFlint"), P("SpearFlint") }.Where(g => g != null).ToArray();
+            h.m_randomWeapon = new[] { GetPrefab("Club"), GetPrefab("AxeStone"), GetPrefab("KnifeFlint"), GetPrefab("SpearFlint") }.Where(g => g != null).ToArray();
             h.m_randomArmor = new GameObject[0];
             h.m_randomShield = new GameObject[0];
             // Rags is listed twice, weighting rags over leather.
@@ -76,7 +76,7 @@ namespace ValheimDynasty.Raids
             if (view != null) { view.m_persistent = true; view.m_type = ZDO.ObjectType.Default; }
 
             MonsterAI ai = b.AddComponent<MonsterAI>();
-            GameObject goblin = P("Goblin");
+            GameObject goblin = GetPrefab("Goblin");
             MonsterAI proto = goblin != null ? goblin.GetComponent<MonsterAI>() : null;
             // Goblin AI values are copied first, so the settings below override them.
             if (proto != null)
@@ -125,12 +125,12 @@ namespace ValheimDynasty.Raids
         private static Humanoid.ItemSet Set(string name, params string[] items)
         {
             // Missing items are dropped from the set, which may leave it empty.
-            return new Humanoid.ItemSet { m_name = name, m_items = items.Select(P).Where(g => g != null).ToArray() };
+            return new Humanoid.ItemSet { m_name = name, m_items = items.Select(GetPrefab).Where(g => g != null).ToArray() };
         }
 
         private static void AddDrop(CharacterDrop drop, string prefab, int min, int max, float chance)
         {
-            GameObject it = P(prefab);
+            GameObject it = GetPrefab(prefab);
             if (it == null) return;
             drop.m_drops.Add(new CharacterDrop.Drop { m_prefab = it, m_amountMin = min, m_amountMax = max, m_chance = chance });
         }
