@@ -206,8 +206,8 @@ namespace ValheimDynasty.Camps
             if (CampWar.RuinDay(c)) return;                              // ruined: nothing happens
             if (c.Hostile) { c.Food = Mathf.Max(c.Food, 3f); return; }   // bandits are supplied from elsewhere
             // Food gathered against food eaten: a hamlet slowly fills or drains its stock.
-            float eat = c.People * (1.35f + 0.25f * c.Stage) * (0.6f + (float)rng.NextDouble() * 0.7f) * g;
-            c.Food += eat - c.People;
+            float gathered = c.People * (1.35f + 0.25f * c.Stage) * (0.6f + (float)rng.NextDouble() * 0.7f) * g;
+            c.Food += gathered - c.People;
             c.Wood += c.People * 2f * g;            // what they chop and scavenge nearby
             c.Stone += c.People * 0.5f * g;
             // Starving clamps food at zero and costs one person. A newcomer needs 3 food and a
@@ -227,7 +227,7 @@ namespace ValheimDynasty.Camps
             // Only if the place is built up as far as its current stage; -2 means nobody has looked yet,
             // and such a camp grows without that check.
             int built = CampTown.BuiltStage(c);
-            bool looks = built == -2 || built >= c.Stage;
+            bool looks = built == CampTown.NeverSeen || built >= c.Stage;
             // The stage tops out at 3. Going from stage 1 to 2 needs Growth 8 (eight fed days at g
             // = 1), 40 wood and MinPeople[2]. The wood is spent and Growth restarts at zero.
             if (next <= 3 && looks && c.Growth >= 4f * next && c.Wood >= 20f * next && c.People >= CampInfo.MinPeople[next])

@@ -1,4 +1,6 @@
+using System.Collections.Generic;
 using System.Linq;
+using Jotunn.Managers;
 using UnityEngine;
 using ValheimDynasty.Core;
 using ValheimDynasty.Villagers;
@@ -15,23 +17,23 @@ namespace ValheimDynasty.Raids
         {
             // Builds once the vanilla prefabs exist. Create unsubscribes itself, so the build runs
             // once.
-            Jotunn.Managers.PrefabManager.OnVanillaPrefabsAvailable += Create;
+            PrefabManager.OnVanillaPrefabsAvailable += Create;
         }
 
         private static void Create()
         {
-            Jotunn.Managers.PrefabManager.OnVanillaPrefabsAvailable -= Create;
+            PrefabManager.OnVanillaPrefabsAvailable -= Create;
             Safe.Run("BanditPrefab.Build", Build);
         }
 
-        private static GameObject P(string name)
+        private static GameObject GetPrefab(string name)
         {
-            return Jotunn.Managers.PrefabManager.Instance.GetPrefab(name);
+            return PrefabManager.Instance.GetPrefab(name);
         }
 
         private static void Build()
         {
-            GameObject b = Jotunn.Managers.PrefabManager.Instance.CreateClonedPrefab(Name, "Player");
+            GameObject b = PrefabManager.Instance.CreateClonedPrefab(Name, "Player");
             if (b == null) { DynastyPlugin.Log.LogError("Bandits: could not clone the player prefab."); return; }
 
             Player pv = b.GetComponent<Player>();
@@ -58,7 +60,7 @@ namespace ValheimDynasty.Raids
             h.m_health = VillagersConfig.BanditHealth.Value;
             h.m_defaultItems = new GameObject[0];
             // Prefabs that cannot be found are filtered out, so these arrays hold no nulls.
-            h.m_randomWeapon = new[] { P("Club"), P("AxeStone"), P("KnifeFlint"), P("SpearFlint") }.Where(g => g != null).ToArray();
+            h.m_randomWeapon = new[] { GetPrefab("Club"), GetPrefab("AxeStone"), GetPrefab("KnifeFlint"), GetPrefab("SpearFlint") }.Where(g => g != null).ToArray();
             h.m_randomArmor = new GameObject[0];
             h.m_randomShield = new GameObject[0];
             // Rags is listed twice, weighting rags over leather.
@@ -74,7 +76,7 @@ namespace ValheimDynasty.Raids
             if (view != null) { view.m_persistent = true; view.m_type = ZDO.ObjectType.Default; }
 
             MonsterAI ai = b.AddComponent<MonsterAI>();
-            GameObject goblin = P("Goblin");
+            GameObject goblin = GetPrefab("Goblin");
             MonsterAI proto = goblin != null ? goblin.GetComponent<MonsterAI>() : null;
             // Goblin AI values are copied first, so the settings below override them.
             if (proto != null)
@@ -105,14 +107,14 @@ namespace ValheimDynasty.Raids
             ai.m_alertedMessage = "";
 
             CharacterDrop cd = b.AddComponent<CharacterDrop>();
-            cd.m_drops = new System.Collections.Generic.List<CharacterDrop.Drop>();
+            cd.m_drops = new List<CharacterDrop.Drop>();
             // Coins always drop, 5 to 25. Leather scraps drop 60% of the time and cooked meat 25%.
             AddDrop(cd, "Coins", 5, 25, 1f);
             AddDrop(cd, "LeatherScraps", 1, 3, 0.6f);
             AddDrop(cd, "CookedMeat", 1, 1, 0.25f);
 
             b.AddComponent<BanditLook>();
-            Jotunn.Managers.PrefabManager.Instance.AddPrefab(b);
+            PrefabManager.Instance.AddPrefab(b);
             Prefab = b;
             DynastyPlugin.Log.LogInfo("Bandit prefab ready: " + string.Join(", ", b.GetComponents<Component>().Select(c => c.GetType().Name).ToArray()));
         }
@@ -123,12 +125,12 @@ namespace ValheimDynasty.Raids
         private static Humanoid.ItemSet Set(string name, params string[] items)
         {
             // Missing items are dropped from the set, which may leave it empty.
-            return new Humanoid.ItemSet { m_name = name, m_items = items.Select(P).Where(g => g != null).ToArray() };
+            return new Humanoid.ItemSet { m_name = name, m_items = items.Select(GetPrefab).Where(g => g != null).ToArray() };
         }
 
         private static void AddDrop(CharacterDrop drop, string prefab, int min, int max, float chance)
         {
-            GameObject it = P(prefab);
+            GameObject it = GetPrefab(prefab);
             if (it == null) return;
             drop.m_drops.Add(new CharacterDrop.Drop { m_prefab = it, m_amountMin = min, m_amountMax = max, m_chance = chance });
         }
@@ -143,7 +145,7 @@ namespace ValheimDynasty.Raids
 
     // Each bandit gets a person's hair, beard, skin and colours. Seeded onto the ZDO, so every
     // client sees the same bandit.
-    public class BanditLook : UnityEngine.MonoBehaviour
+    public class BanditLook : MonoBehaviour
     {
         private const string KInit = "vdyn_bandit_init";
 
