@@ -303,16 +303,16 @@ namespace ValheimDynasty.Villagers
             else if (TryRefuel(nearestFire)) return true;
 
             // Beds already near home.
-            int beds0 = VillagerPlaces.BedsNear(Home, HomeRange).Count;
+            int bedsBuilt = VillagerPlaces.BedsNear(Home, HomeRange).Count;
             int neighbours = Village.Neighbours(_v, Home).Count;
 
             // One bed per neighbour, up to what the place can house.
-            if (stage >= 1 && beds0 < Mathf.Min(neighbours, beds) &&
+            if (stage >= 1 && bedsBuilt < Mathf.Min(neighbours, beds) &&
                 Village.Count(_v, "$item_wood", Home, HomeRange) >= bedCost && TryBuild("bed", "Building a bed"))
                 return true;
 
             // With two beds or more, a shared sleeping hall over them.
-            if ((camp == null || stage >= 1) && beds0 >= 2 && TryBuildShelter(beds0)) return true;
+            if ((camp == null || stage >= 1) && bedsBuilt >= 2 && TryBuildShelter(bedsBuilt)) return true;
 
             // Another chest only when none has room left.
             if (Village.Chests(Home, HomeRange).Count < maxChests &&
@@ -648,10 +648,10 @@ namespace ValheimDynasty.Villagers
                     int left = take;
                     while (left > 0)
                     {
-                        int take2 = Mathf.Min(left, stack);
+                        int chunk = Mathf.Min(left, stack);
                         // When the pockets are full, the rest stays in the chest.
-                        if (!Inv.AddItem(kv.Key.gameObject, take2)) break;
-                        left -= take2;
+                        if (!Inv.AddItem(kv.Key.gameObject, chunk)) break;
+                        left -= chunk;
                     }
                     // Only what actually reached the pockets comes out of the chest.
                     int got = Inv.CountItems(name) - before;
@@ -927,7 +927,7 @@ namespace ValheimDynasty.Villagers
                 if (conv == null || conv.m_from == null || conv.m_to == null) continue;
                 int have = Village.Count(_v, conv.m_from.m_itemData.m_shared.m_name, Home, HomeRange);
                 if (have <= 0) continue;
-                _station2 = station;
+                _cookStation = station;
                 _cookConv = conv;
                 // Up to four at a time.
                 _cookCount = Mathf.Min(have, 4);
@@ -937,15 +937,15 @@ namespace ValheimDynasty.Villagers
             return false;
         }
 
-        private CookingStation _station2;
+        private CookingStation _cookStation;
         private CookingStation.ItemConversion _cookConv;
         private int _cookCount;
 
         private void ActCook(float dt)
         {
-            if (_station2 == null || _cookConv == null) { Done(); return; }
-            if (!Reach(dt, _station2.transform.position, 2.2f)) return;
-            _ai.WLookAt(_station2.transform.position);
+            if (_cookStation == null || _cookConv == null) { Done(); return; }
+            if (!Reach(dt, _cookStation.transform.position, 2.2f)) return;
+            _ai.WLookAt(_cookStation.transform.position);
             _timer += dt;
             // At least 15 s, or the recipe's own cook time if that is longer.
             if (_timer < Mathf.Max(15f, _cookConv.m_cookTime)) return;
@@ -959,7 +959,7 @@ namespace ValheimDynasty.Villagers
                 Village.Take(_v, raw, n, Home, HomeRange);
                 Inv.AddItem(_cookConv.m_to.gameObject, n);
                 Safe.Run("Villager.CookFx", () =>
-                    _station2.m_doneEffect.Create(_station2.transform.position, Quaternion.identity, null, 1f, -1, default));
+                    _cookStation.m_doneEffect.Create(_cookStation.transform.position, Quaternion.identity, null, 1f, -1, default));
                 if (DynastyPlugin.VerboseOn)
                     DynastyPlugin.Log.LogInfo("Villager " + _v.VillagerName + " cooked " + n + " " + Loc(_cookConv.m_to.m_itemData.m_shared.m_name) + ".");
                 _v.AddSkill(0f);
@@ -1204,14 +1204,14 @@ namespace ValheimDynasty.Villagers
                 // each from a random start.
                 float r = 3.5f + (i / 8) * 2f;                         // rings further out, eight directions each
                 Vector3 dir = Quaternion.Euler(0f, start + i * 45f, 0f) * Vector3.forward;
-                Vector3 spot2 = Home + dir * r;
-                if (ZoneSystem.instance != null) spot2.y = ZoneSystem.instance.GetGroundHeight(spot2);
+                Vector3 candidate = Home + dir * r;
+                if (ZoneSystem.instance != null) candidate.y = ZoneSystem.instance.GetGroundHeight(candidate);
                 // No more than 2 m above or below home.
-                if (Mathf.Abs(spot2.y - Home.y) > 2f) continue;
+                if (Mathf.Abs(candidate.y - Home.y) > 2f) continue;
                 // A 1.1 m sphere standing on the spot must be clear.
-                if (Physics.CheckSphere(spot2 + Vector3.up * 1.1f, 1.1f, _blockMask, QueryTriggerInteraction.Ignore))
+                if (Physics.CheckSphere(candidate + Vector3.up * 1.1f, 1.1f, _blockMask, QueryTriggerInteraction.Ignore))
                     continue;
-                spot = spot2;
+                spot = candidate;
                 return true;
             }
             spot = Vector3.zero;
@@ -2338,8 +2338,7 @@ namespace ValheimDynasty.Villagers
             bool bow = weapon != null && weapon.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Bow;
             // A bow keeps 18 m away. Melee uses the weapon's attack range held within 1.5 to 3 m,
             // or 2 m without one.
-            float idealRange = bow ? 18f : Mathf.Clamp(weapon != null && weapon.m_shared.m_aiAttackRange > 0f ? weapon.m_shared.m_aiAttackRange : 2f, 1.5f, 3f);
-            float want = idealRange;
+            float want = bow ? 18f : Mathf.Clamp(weapon != null && weapon.m_shared.m_aiAttackRange > 0f ? weapon.m_shared.m_aiAttackRange : 2f, 1.5f, 3f);
             float dist = Vector3.Distance(_v.transform.position, _prey.transform.position);
 
             if (dist > want)
@@ -2410,13 +2409,13 @@ namespace ValheimDynasty.Villagers
             {
                 // Only recipes more than 5% better than what's held.
                 if (!Usable(r) || Score(r.m_item.m_itemData, _v.Job) <= have * 1.05f) continue;
-                int short_ = 0;
+                int missing = 0;
                 // A missing station counts as 50 items short.
-                if (r.m_craftingStation != null && Village.Station(r.m_craftingStation.m_name, Home, HomeRange) == null) short_ += 50;
+                if (r.m_craftingStation != null && Village.Station(r.m_craftingStation.m_name, Home, HomeRange) == null) missing += 50;
                 foreach (var req in r.m_resources)
                     if (req != null && req.m_resItem != null && !Village.UpgradeOnly(req))
-                        short_ += Mathf.Max(0, req.GetAmount(1) - Village.Count(_v, req.m_resItem.m_itemData.m_shared.m_name, Home, HomeRange));
-                ranked.Add(new KeyValuePair<int, Recipe>(short_, r));
+                        missing += Mathf.Max(0, req.GetAmount(1) - Village.Count(_v, req.m_resItem.m_itemData.m_shared.m_name, Home, HomeRange));
+                ranked.Add(new KeyValuePair<int, Recipe>(missing, r));
             }
             // Fewest missing first.
             ranked.Sort((x, y) => x.Key.CompareTo(y.Key));

@@ -12,7 +12,7 @@ namespace ValheimDynasty.Villagers
         /// <summary>
         /// Cast from -1 so the first duty always differs and gets logged.
         /// </summary>
-        private ValheimDynasty.Villages.Duty _lastDuty = (ValheimDynasty.Villages.Duty)(-1);
+        private Duty _lastDuty = (Duty)(-1);
         /// <summary>
         /// Order is the position the option was added at, used to break ties in the sort.
         /// </summary>

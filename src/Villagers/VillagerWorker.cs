@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using ValheimDynasty.Core;
+using ValheimDynasty.Villages;
 
 namespace ValheimDynasty.Villagers
 {
@@ -33,7 +34,7 @@ namespace ValheimDynasty.Villagers
         /// Set once swings stop landing on _directFor, and cleared whenever the target changes.
         /// </summary>
         bool _directDamage;
-        UnityEngine.GameObject _directFor;
+        GameObject _directFor;
         float _restUntil;
         /// <summary>
         /// -1 while no direct hit is queued. Any later time fires one from ActChop.
@@ -188,9 +189,9 @@ namespace ValheimDynasty.Villagers
                 // the rest.
                 if (DynastyPlugin.VerboseOn)
                 {
-                    var spot = _step == Step.Deposit && _chest != null ? (Vector3?)_chest.transform.position :
-                               _step == Step.Level ? (Vector3?)_levelAt :
-                               _step == Step.Build ? (Vector3?)_buildPos :
+                    var spot = _step == Step.Deposit && _chest != null ? _chest.transform.position :
+                               _step == Step.Level ? _levelAt :
+                               _step == Step.Build ? _buildPos :
                                _target != null ? (Vector3?)_target.transform.position : null;
                     DynastyPlugin.Log.LogInfo("Villager " + _v.VillagerName + ": gave up on " + _step + " (took too long). At " +
                         _v.transform.position.ToString("F1") + (spot.HasValue ? ", going to " + spot.Value.ToString("F1") : "") + ".");
@@ -203,12 +204,12 @@ namespace ValheimDynasty.Villagers
                 if ((p - _stepStartPos).magnitude < 4f && (p - Home).magnitude > 10f)
                 {
                     // Stood still the whole step well away from home: stuck, so the hand is put back in town.
-                    Vector3 onBank = Home + new Vector3(UnityEngine.Random.Range(-3f, 3f), 0f,
+                    Vector3 inTown = Home + new Vector3(UnityEngine.Random.Range(-3f, 3f), 0f,
                         UnityEngine.Random.Range(-3f, 3f));
                     // Placed 0.2 m above the ground, within 3 m of home on each axis.
-                    onBank.y = ZoneSystem.instance.GetGroundHeight(onBank) + 0.2f;
+                    inTown.y = ZoneSystem.instance.GetGroundHeight(inTown) + 0.2f;
                     _ai.WStop();
-                    _v.transform.position = onBank;
+                    _v.transform.position = inTown;
                     if (DynastyPlugin.VerboseOn)
                         DynastyPlugin.Log.LogInfo("Villager " + _v.VillagerName + " was stuck at " + p.ToString("F0") + "; made their way back to town.");
                 }
@@ -401,7 +402,7 @@ namespace ValheimDynasty.Villagers
         {
             // A camp hand knows every recipe and piece.
             if (!string.IsNullOrEmpty(_v.CampId)) return true;
-            return ValheimDynasty.Villages.VillageProgress.Knows(ValheimDynasty.Villages.VillageInfo.At(Home), name);
+            return VillageProgress.Knows(VillageInfo.At(Home), name);
         }
 
         private bool Usable(GameObject go) { return Usable(go, WorkRange); }
