@@ -1,5 +1,10 @@
+using System.Collections.Generic;
 using BepInEx.Configuration;
 using UnityEngine;
+using ValheimDynasty.Camps;
+using ValheimDynasty.Core;
+using ValheimDynasty.Quests;
+using ValheimDynasty.Villages;
 
 namespace ValheimDynasty.Villagers
 {
@@ -8,7 +13,7 @@ namespace ValheimDynasty.Villagers
         /// <summary>
         /// Doors this villager opened, with when. Each closes after 5 s once nobody is within 3 m.
         /// </summary>
-        readonly System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<Door, float>> _openedDoors = new System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<Door, float>>();
+        readonly List<KeyValuePair<Door, float>> _openedDoors = new List<KeyValuePair<Door, float>>();
         string _reason = "";
         string _breakReason = "";
         /// <summary>
@@ -140,10 +145,10 @@ namespace ValheimDynasty.Villagers
                 _nextRoute = Time.time + 0.4f;
                 _routeFor = goal;
                 Vector3 g = goal;
-                var via = ValheimDynasty.Core.Safe.Get("AI.Route", () =>
+                var via = Safe.Get("AI.Route", () =>
                 {
                     Vector3 v;
-                    return ValheimDynasty.Villages.Blueprints.Route(me, g, out v) ? (Vector3?)v : (Vector3?)null;
+                    return Blueprints.Route(me, g, out v) ? (Vector3?)v : null;
                 }, (Vector3?)null);
                 _routed = via != null;
                 if (_routed) _routeVia = via.Value;
@@ -291,7 +296,7 @@ namespace ValheimDynasty.Villagers
             if (_villager == null || m_nview == null || !m_nview.IsOwner()) return false;
             // Disabled villagers stop but the update still counts as handled.
             if (!VillagersConfig.Enable.Value) { StopMoving(); return true; }
-            ValheimDynasty.Core.Safe.Run("VillagerAI.Tick", () => Tick(dt));
+            Safe.Run("VillagerAI.Tick", () => Tick(dt));
             return true;
         }
 
@@ -332,15 +337,15 @@ namespace ValheimDynasty.Villagers
 
         void Tick(float dt)
         {
-            ValheimDynasty.Core.Safe.Run("AI.Needs", () => UpdateNeeds(dt));
+            Safe.Run("AI.Needs", () => UpdateNeeds(dt));
             _packTimer += dt;
-            if (_packTimer > 4f) { _packTimer = 0; ValheimDynasty.Core.Safe.Run("AI.SavePack", () => _villager.SavePack()); }
+            if (_packTimer > 4f) { _packTimer = 0; Safe.Run("AI.SavePack", () => _villager.SavePack()); }
 
             // Setting _nextThink to 0 elsewhere forces a decision next frame.
-            if (Time.time >= _nextThink) { _nextThink = Time.time + 1f; ValheimDynasty.Core.Safe.Run("AI.Decide", Decide); }
+            if (Time.time >= _nextThink) { _nextThink = Time.time + 1f; Safe.Run("AI.Decide", Decide); }
 
-            if (Time.time >= _nextFloorCheck) { _nextFloorCheck = Time.time + 3f; ValheimDynasty.Core.Safe.Run("AI.UnderFloor", OutFromUnderFloor); }
-            ValheimDynasty.Core.Safe.Run("AI.Act", () => Act(dt));
+            if (Time.time >= _nextFloorCheck) { _nextFloorCheck = Time.time + 3f; Safe.Run("AI.UnderFloor", OutFromUnderFloor); }
+            Safe.Run("AI.Act", () => Act(dt));
         }
 
         void UpdateNeeds(float dt)
@@ -349,7 +354,7 @@ namespace ValheimDynasty.Villagers
             if (_needsTimer < 2f) return;
             // Needs change every 2 s of real time, converted to game days. If a day were 1200 s,
             // one step is 1/600 day.
-            double days = _needsTimer / ValheimDynasty.Core.GameApi.DayLengthSeconds;
+            double days = _needsTimer / GameApi.DayLengthSeconds;
             _needsTimer = 0;
 
             ZDO zdo = m_nview.GetZDO();
@@ -357,9 +362,9 @@ namespace ValheimDynasty.Villagers
             // Wanderers: their needs are held steady.
             if (_villager.IsWanderer)
             {
-                zdo.Set("vdyn_hunger", 80f);
-                zdo.Set("vdyn_energy", 80f);
-                zdo.Set("vdyn_happy", 60f);
+                zdo.Set(VillagerCharacter.KHunger, 80f);
+                zdo.Set(VillagerCharacter.KEnergy, 80f);
+                zdo.Set(VillagerCharacter.KHappy, 60f);
                 Heal();
                 return;
             }
@@ -368,8 +373,8 @@ namespace ValheimDynasty.Villagers
             float target = VillagersConfig.Health.Value + _villager.CombatSkill * 0.5f;
             if (Mathf.Abs(_villager.GetMaxHealth() - target) > 0.5f) _villager.SetMaxHealth(target);
 
-            float hunger = zdo.GetFloat("vdyn_hunger", 100f);
-            float energy = zdo.GetFloat("vdyn_energy", 100f);
+            float hunger = zdo.GetFloat(VillagerCharacter.KHunger, 100f);
+            float energy = zdo.GetFloat(VillagerCharacter.KEnergy, 100f);
 
             hunger -= (float)(days * VillagersConfig.HungerPerDay.Value);
             // Sleeping +15, fire +4, shelter +5 energy per game hour. Otherwise −70 per day, so
@@ -379,8 +384,8 @@ namespace ValheimDynasty.Villagers
             else if (_activity == VillagerActivity.Sheltering) energy += (float)(days * 24.0 * 5.0);
             else energy -= (float)(days * 70.0);
 
-            zdo.Set("vdyn_hunger", Mathf.Clamp(hunger, 0f, 100f));
-            zdo.Set("vdyn_energy", Mathf.Clamp(energy, 0f, 100f));
+            zdo.Set(VillagerCharacter.KHunger, Mathf.Clamp(hunger, 0f, 100f));
+            zdo.Set(VillagerCharacter.KEnergy, Mathf.Clamp(energy, 0f, 100f));
 
             UpdateHappiness(zdo, days);
 
@@ -418,28 +423,28 @@ namespace ValheimDynasty.Villagers
             h += _villager.HealthPercent < 50f ? -10f : 0f;
 
             // The village's tax rate and festivities.
-            var site = string.IsNullOrEmpty(_villager.CampId) ? ValheimDynasty.Villages.VillageInfo.At(_villager.Home) : null;
+            var site = string.IsNullOrEmpty(_villager.CampId) ? VillageInfo.At(_villager.Home) : null;
             if (site != null)
             {
-                int rate = ValheimDynasty.Quests.QuestNet.TaxRateOf(site.Id);
+                int rate = QuestNet.TaxRateOf(site.Id);
                 h += rate == 2 ? -12f : rate == 0 ? 5f : 0f;
-                if (ValheimDynasty.Quests.QuestSim.Joyful(site.Id)) h += 15f;   // a feast or a festival
+                if (QuestSim.Joyful(site.Id)) h += 15f;   // a feast or a festival
             }
 
             h = Mathf.Clamp(h, 0f, 100f);
 
-            float cur = zdo.GetFloat("vdyn_happy", 60f);
+            float cur = zdo.GetFloat(VillagerCharacter.KHappy, 60f);
             float step = (float)(days * 24.0 * 8.0);
             cur = Mathf.MoveTowards(cur, h, step);
-            zdo.Set("vdyn_happy", cur);
+            zdo.Set(VillagerCharacter.KHappy, cur);
         }
 
         void EatMeal()
         {
             string food = Village.TakeFood(_villager, _villager.Home, VillagersConfig.HomeRadius.Value);
-            float hunger = m_nview.GetZDO().GetFloat("vdyn_hunger", 100f);
+            float hunger = m_nview.GetZDO().GetFloat(VillagerCharacter.KHunger, 100f);
             // With food from the stores hunger goes back to 100.
-            m_nview.GetZDO().Set("vdyn_hunger", food != null ? 100f : Mathf.Min(100f, hunger + 30f));
+            m_nview.GetZDO().Set(VillagerCharacter.KHunger, food != null ? 100f : Mathf.Min(100f, hunger + 30f));
             if (DynastyPlugin.VerboseOn)
                 DynastyPlugin.Log.LogInfo(food != null
                     ? "Villager " + _villager.VillagerName + " ate " + food + " from the stores."
@@ -467,7 +472,7 @@ namespace ValheimDynasty.Villagers
             float radius = VillagersConfig.HomeRadius.Value;
 
             Character seen = null;
-            ValheimDynasty.Core.Safe.Run("AI.FindEnemy", () => seen = FindEnemy());
+            Safe.Run("AI.FindEnemy", () => seen = FindEnemy());
             // Dead creatures, creatures without a MonsterAI, and the AnimalsVeg faction are never
             // threats.
             if (seen != null && (seen.IsDead() || seen.GetComponent<MonsterAI>() == null || seen.m_faction == Character.Faction.AnimalsVeg))
@@ -477,7 +482,7 @@ namespace ValheimDynasty.Villagers
                 VillageAlarm.Raise(seen, seen.transform.position, _villager.VillagerName);
                 // A camp villager also calls the rest of the camp for help.
                 if (!string.IsNullOrEmpty(_villager.CampId))
-                    ValheimDynasty.Camps.CampMaterializer.AskForHelp(_villager);
+                    CampMaterializer.AskForHelp(_villager);
             }
             Character threat = seen ?? VillageAlarm.Near(home, radius);
             // Threat memory: a fighting or fleeing villager keeps its last enemy for up to 6 s
@@ -547,9 +552,9 @@ namespace ValheimDynasty.Villagers
             // Evening is day fraction 0.66 or more while not yet night.
             bool evening = !night && day >= 0.66f;                 // wind down before sundown
             bool foul = EnvMan.IsWet() || EnvMan.IsFreezing() || EnvMan.IsCold();
-            var beds2 = VillagerPlaces.BedsNear(home, radius);
+            var beds = VillagerPlaces.BedsNear(home, radius);
             var burning = VillagerPlaces.NearestBurningFire(home, radius);
-            _reason = "night " + night + ", evening " + evening + ", weather " + foul + ", beds " + beds2.Count
+            _reason = "night " + night + ", evening " + evening + ", weather " + foul + ", beds " + beds.Count
                 + ", fire " + (burning != null ? "burning" : "none") + ", day " + day.ToString("0.00");
             // Proper rest cycle: tired ones heading to bed stay until rested (otherwise
             // they oscillate between walking and collapsing every few seconds).
@@ -596,7 +601,7 @@ namespace ValheimDynasty.Villagers
                 {
                     SetActivity(VillagerActivity.Working);
                     bool depositOnly = !atWork;
-                    ValheimDynasty.Core.Safe.Run("AI.Think", () => _worker.Think(depositOnly));
+                    Safe.Run("AI.Think", () => _worker.Think(depositOnly));
                     return;
                 }
                 if (supper) EatMeal();
@@ -665,8 +670,8 @@ namespace ValheimDynasty.Villagers
 
             Character enemy = FindEnemy();
             // Minding a lost child: only what comes right up to them counts.
-            Player minded = string.IsNullOrEmpty(ValheimDynasty.Quests.QuestWorld.LostQuest(_villager))
-                ? null : ValheimDynasty.Quests.QuestWorld.FollowTarget(_villager);
+            Player minded = string.IsNullOrEmpty(QuestWorld.LostQuest(_villager))
+                ? null : QuestWorld.FollowTarget(_villager);
             // While minding a child, only enemies within 2.5 m count.
             if (minded != null && enemy != null && Vector3.Distance(enemy.transform.position, transform.position) > 2.5f)
                 enemy = null;
@@ -686,10 +691,10 @@ namespace ValheimDynasty.Villagers
             _enemy = null;
 
             _following = false;
-            if (!string.IsNullOrEmpty(ValheimDynasty.Quests.QuestWorld.LostQuest(_villager)))
+            if (!string.IsNullOrEmpty(QuestWorld.LostQuest(_villager)))
             {
                 // Minding a lost child: stay close, and leave only when the lad does.
-                var lad = ValheimDynasty.Quests.QuestWorld.FollowTarget(_villager);
+                var lad = QuestWorld.FollowTarget(_villager);
                 // Follows when the child is more than 3.5 m away; with no child found, they
                 // shelter.
                 if (lad != null && Vector3.Distance(lad.transform.position, transform.position) > 3.5f)
@@ -732,7 +737,7 @@ namespace ValheimDynasty.Villagers
                     Vector3 cand = transform.position + Quaternion.Euler(0, Random.Range(0f, 360f), 0) * Vector3.forward * Random.Range(60f, 140f);
                     if (!Recruitment.WandererSpawner.GoodSpot(cand)) continue;
                     cand.y = ZoneSystem.instance.GetGroundHeight(cand);
-                    dest = cand; z.Set("vdyn_dest", dest); z.Set("vdyn_home", dest); _destPicked = Time.time;
+                    dest = cand; z.Set("vdyn_dest", dest); z.Set(VillagerCharacter.KHome, dest); _destPicked = Time.time;
                     break;
                 }
             }
@@ -832,7 +837,7 @@ namespace ValheimDynasty.Villagers
             if (a == VillagerActivity.AtFire && prev != VillagerActivity.AtFire && !_onBreak) EatMeal();   // supper, not a break's biscuit
             // Stored as an int, so reordering VillagerActivity changes the meaning of saved
             // values.
-            m_nview.GetZDO().Set("vdyn_activity", (int)a);
+            m_nview.GetZDO().Set(VillagerCharacter.KActivity, (int)a);
             if (prev == VillagerActivity.Working) { _worker.Reset(); _villager.SetTask(""); }
             // The stuck baseline restarts so a new activity isn't judged on the old one's
             // movement.
@@ -938,12 +943,12 @@ namespace ValheimDynasty.Villagers
             // Monster weapons have an absurd aiAttackRange and would attack hugely off. Clamp it
             // to a believable reach so they turn and swing within a few metres.
             range = Mathf.Clamp(range, 1.5f, 3f);
-            Vector3 ehead = _enemy.transform.position;
-            float dist = Vector3.Distance(transform.position, ehead);
+            Vector3 enemyPos = _enemy.transform.position;
+            float dist = Vector3.Distance(transform.position, enemyPos);
 
             // Close to the edge of reach: a step or two in, not a full charge across the island.
             if (dist > range * 0.75f)
-                MoveTo(dt, ehead, range * 0.6f, true);
+                MoveTo(dt, enemyPos, range * 0.6f, true);
             else
                 StopMoving();
 
@@ -951,7 +956,7 @@ namespace ValheimDynasty.Villagers
 
             // Face the enemy, then swing.
             LookAt(_enemy.GetCenterPoint());
-            Vector3 faceDir = ehead - transform.position; faceDir.y = 0;
+            Vector3 faceDir = enemyPos - transform.position; faceDir.y = 0;
             if (faceDir.sqrMagnitude > 0.01f)
                 transform.rotation = Quaternion.RotateTowards(transform.rotation, Quaternion.LookRotation(faceDir), 720f * dt);
 
@@ -1019,9 +1024,9 @@ namespace ValheimDynasty.Villagers
                 // else -1.
                 bool pushIn = Vector3.Dot(door.transform.forward, transform.position - door.transform.position) < 0;
                 nv.GetZDO().Set("state", pushIn ? 1 : -1);
-                ValheimDynasty.Core.Safe.Run("Villager.DoorFx", () =>
+                Safe.Run("Villager.DoorFx", () =>
                     door.m_openEffects.Create(door.transform.position, door.transform.rotation, null, 1f, -1, default(ZDOID)));
-                _openedDoors.Add(new System.Collections.Generic.KeyValuePair<Door, float>(door, Time.time));
+                _openedDoors.Add(new KeyValuePair<Door, float>(door, Time.time));
             }
         }
 
@@ -1041,7 +1046,7 @@ namespace ValheimDynasty.Villagers
                 {
                     nv.ClaimOwnership();
                     nv.GetZDO().Set("state", 0);
-                    ValheimDynasty.Core.Safe.Run("Villager.DoorFx", () =>
+                    Safe.Run("Villager.DoorFx", () =>
                         door.m_closeEffects.Create(door.transform.position, door.transform.rotation, null, 1f, -1, default(ZDOID)));
                 }
                 _openedDoors.RemoveAt(i);
@@ -1050,7 +1055,7 @@ namespace ValheimDynasty.Villagers
 
         static bool SomeoneNear(Vector3 p, float d)
         {
-            foreach (var v in ValheimDynasty.Villagers.VillagerCharacter.All)
+            foreach (var v in VillagerCharacter.All)
                 if (v != null && (v.transform.position - p).sqrMagnitude < d * d) return true;
             foreach (var pl in Player.GetAllPlayers())
                 if (pl != null && (pl.transform.position - p).sqrMagnitude < d * d) return true;

@@ -198,7 +198,7 @@ internal static class VillagerPrefab
         if (nview != null && nview.IsValid())
         {
             // Readers of the home must use this same key.
-            nview.GetZDO().Set("vdyn_home", home);
+            nview.GetZDO().Set(VillagerCharacter.KHome, home);
         }
 
         return go.GetComponent<VillagerCharacter>();
