@@ -98,8 +98,8 @@ public class RecruitTests
             "vd_give Coins 200", "vd_give Wood 20", "vd_give RawMeat 1");
         foreach (VillagerCharacter w in VillagerCharacter.All.Where(Wanderer.Is))
         {
-            w.Zdo2.Set(Wanderer.KFavor, "Wood:20");
-            w.Zdo2.Set(Wanderer.KGoods, "Honey:2:5");
+            w.Zdo.Set(Wanderer.KFavor, "Wood:20");
+            w.Zdo.Set(Wanderer.KGoods, "Honey:2:5");
         }
         Play.Run("vd_talk");
         VillagerCharacter a = TalkingWith();
@@ -111,7 +111,7 @@ public class RecruitTests
         Assert.Equal(197, Count("Coins"));
         Assert.Equal(0, Count("RawMeat"));
         Assert.Equal(1, Count("Honey"));
-        Assert.Equal("Honey:1:5", a.Zdo2.GetString(Wanderer.KGoods, ""));
+        Assert.Equal("Honey:1:5", a.Zdo.GetString(Wanderer.KGoods, ""));
 
         Play.Run(":screen", ":click " + Button("Give 20 [^\\]]+"));
         s = Play.Run(":wait 0.1", ":screen");
@@ -164,7 +164,7 @@ public class RecruitTests
         QuestInfo q = QuestInfo.All().First(x => x.GiverKind == 'c' && x.State == QuestState.Open && x.GiverId != camp.Id);
         Play.Run("vd_wanderer_spawn 1 4");
         VillagerCharacter lost = VillagerCharacter.All.Last(Wanderer.Is);
-        lost.Zdo2.Set(QuestWorld.KLost, q.Id);
+        lost.Zdo.Set(QuestWorld.KLost, q.Id);
         // Beside it, so that vd_talk picks it rather than a camp dweller standing nearer.
         string beside = ":goto " + (lost.transform.position.x + 1f).ToString(Inv) + " " + lost.transform.position.z.ToString(Inv);
         s = Play.Run(beside, "vd_talk", ":screen");
@@ -172,11 +172,11 @@ public class RecruitTests
         Assert.Contains("Take the job at " + q.GiverName + " first", s);
         QuestNet.Accept(q.Id, false);
         Play.Run(":wait 1", ":click \"Follow me home.\"");
-        Assert.Equal(Me, lost.Zdo2.GetLong(QuestWorld.KFollow, 0));
+        Assert.Equal(Me, lost.Zdo.GetLong(QuestWorld.KFollow, 0));
         Assert.False(TalkScreen.IsOpen);
         beside = ":goto " + (lost.transform.position.x + 1f).ToString(Inv) + " " + lost.transform.position.z.ToString(Inv);
         Play.Run(beside, "vd_talk", ":click \"Wait here.\"");
-        Assert.Equal(0L, lost.Zdo2.GetLong(QuestWorld.KFollow, 0));
+        Assert.Equal(0L, lost.Zdo.GetLong(QuestWorld.KFollow, 0));
     }
 
     [Fact]

@@ -48,8 +48,8 @@ namespace ValheimDynasty.Quests
         /// <summary>Id of the rescue job this villager is the lost one of, or "".</summary>
         public static string LostQuest(VillagerCharacter v)
         {
-            if (v == null || v.Zdo2 == null) return "";
-            return v.Zdo2.GetString(KLost, "");
+            if (v == null || v.Zdo == null) return "";
+            return v.Zdo.GetString(KLost, "");
         }
 
         private static void Rescue()
@@ -83,8 +83,8 @@ namespace ValheimDynasty.Quests
                 Wanderer.MakeWanderer(lost);
                 // The job id is set right after spawning so the next pass, 2 s later, sees the
                 // villager as present.
-                lost.Zdo2.Set(KLost, quest.Id);
-                lost.Zdo2.Set("vdyn_goods", "");
+                lost.Zdo.Set(KLost, quest.Id);
+                lost.Zdo.Set("vdyn_goods", "");
                 DynastyPlugin.Log.LogInfo(string.Format("Lost villager {0} is waiting at {1} ({2}).", lost.VillagerName, at, quest.Title));
             }
 
@@ -120,7 +120,7 @@ namespace ValheimDynasty.Quests
                 // The rescue is reported before KLost is cleared. With KLost cleared, later passes
                 // skip this villager.
                 QuestNet.Rescued(questId);
-                ZDO zdo = v.Zdo2;
+                ZDO zdo = v.Zdo;
                 zdo.Set(KLost, "");
                 zdo.Set(KFollow, 0L);
                 zdo.Set("vdyn_wanderer", false);
@@ -133,14 +133,14 @@ namespace ValheimDynasty.Quests
 
         private static void MakeWandererAgain(VillagerCharacter v)
         {
-            v.Zdo2.Set(KLost, "");
-            v.Zdo2.Set(KFollow, 0L);
+            v.Zdo.Set(KLost, "");
+            v.Zdo.Set(KFollow, 0L);
         }
 
         /// <summary>The player this villager is following, or null.</summary>
         public static Player FollowTarget(VillagerCharacter v)
         {
-            long followId = v.Zdo2 != null ? v.Zdo2.GetLong(KFollow, 0L) : 0L;
+            long followId = v.Zdo != null ? v.Zdo.GetLong(KFollow, 0L) : 0L;
             if (followId == 0L) return null;
             foreach (Player p in Player.GetAllPlayers())
             {

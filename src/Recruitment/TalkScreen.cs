@@ -212,7 +212,7 @@ namespace ValheimDynasty.Recruitment
             GUILayout.Label("<b>A favour</b>", _label);
             // "vdyn_favor" holds "prefab:count", or "prefab" alone for a count of 1. An empty
             // string means the favour is already done.
-            string fav = v.Zdo2.GetString("vdyn_favor", "");
+            string fav = v.Zdo.GetString("vdyn_favor", "");
             if (string.IsNullOrEmpty(fav))
                 GUILayout.Label("\"You've already helped me. Thank you.\"", _small);
             else
@@ -234,7 +234,7 @@ namespace ValheimDynasty.Recruitment
                     Wanderer.AddRep(v, me, 30f);
                     // Clearing the entry makes the favour, and its 30 reputation, a one-time
                     // event.
-                    v.Zdo2.Set("vdyn_favor", "");
+                    v.Zdo.Set("vdyn_favor", "");
                     _line = "\"You're a good soul. I won't forget this.\"";
                 }
                 GUI.enabled = true;
@@ -390,7 +390,7 @@ namespace ValheimDynasty.Recruitment
             ZNetView nv = v.GetComponent<ZNetView>();
             // "vdyn_follow" holds the id of the player being followed, and 0 means the villager
             // waits in place.
-            long cur = v.Zdo2.GetLong("vdyn_follow", 0);
+            long cur = v.Zdo.GetLong("vdyn_follow", 0);
             GUILayout.BeginHorizontal();
             if (GUILayout.Button(cur == Player.m_localPlayer.GetPlayerID() ? "Keep following me" : "\"Follow me home.\"",
                     GUILayout.Width(200f), GUILayout.Height(28f)))
@@ -398,7 +398,7 @@ namespace ValheimDynasty.Recruitment
                 // Ownership is claimed before writing, so the follow target is set on this
                 // client's copy of the ZDO.
                 nv.ClaimOwnership();
-                v.Zdo2.Set("vdyn_follow", Player.m_localPlayer.GetPlayerID());
+                v.Zdo.Set("vdyn_follow", Player.m_localPlayer.GetPlayerID());
                 _line = "\"Lead the way. I'll stay close.\"";
                 Close();
                 Player.m_localPlayer.Message(MessageHud.MessageType.Center,
@@ -408,7 +408,7 @@ namespace ValheimDynasty.Recruitment
             if (GUILayout.Button("\"Wait here.\"", GUILayout.Width(140f), GUILayout.Height(28f)))
             {
                 nv.ClaimOwnership();
-                v.Zdo2.Set("vdyn_follow", 0L);
+                v.Zdo.Set("vdyn_follow", 0L);
                 _line = "\"I'll wait. Don't be long.\"";
             }
             GUILayout.EndHorizontal();
@@ -423,7 +423,7 @@ namespace ValheimDynasty.Recruitment
             // per day. The default of -1 lets the first chat on day 0 count.
             string key = "vdyn_campchat_" + me;
             // Writes to the villager the window is open on.
-            ZDO z = _who.Zdo2;
+            ZDO z = _who.Zdo;
             if (z.GetInt(key, -1) == day) return;
             _who.GetComponent<ZNetView>().ClaimOwnership();
             z.Set(key, day);
@@ -435,7 +435,7 @@ namespace ValheimDynasty.Recruitment
             Player player = Player.m_localPlayer;
             if (price > 0 && Coins(player) < price) return;
             v.GetComponent<ZNetView>().ClaimOwnership();
-            ZDO z = v.Zdo2;
+            ZDO z = v.Zdo;
             // After ownership is claimed, the villager must still belong to this camp. Otherwise
             // nothing more is changed, and no coins are taken.
             if (z.GetString("vdyn_camp", "") != camp.Id) return;  // raced
@@ -458,7 +458,7 @@ namespace ValheimDynasty.Recruitment
         {
             int day = (int)(GameApi.NetTime / GameApi.DayLengthSeconds);
             string key = "vdyn_chat_" + me;
-            ZDO z = v.Zdo2;
+            ZDO z = v.Zdo;
             // Reputation from chatting is capped at +3 per player per in-game day.
             if (z.GetInt(key, -1) == day) return;
             v.GetComponent<ZNetView>().ClaimOwnership();
@@ -486,7 +486,7 @@ namespace ValheimDynasty.Recruitment
         {
             // "vdyn_goods" is a ';'-separated list of "prefab:left:price" entries, and empty
             // pieces are dropped.
-            var goods = new List<string>(v.Zdo2.GetString("vdyn_goods", "").Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries));
+            var goods = new List<string>(v.Zdo.GetString("vdyn_goods", "").Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries));
             if (goods.Count == 0)
             {
                 GUILayout.Label("\"I've nothing left to sell.\"", _small);
@@ -521,7 +521,7 @@ namespace ValheimDynasty.Recruitment
                     // compounds. A sold-out entry becomes "" and is filtered out on save.
                     goods[i] = left > 0 ? string.Format("{0}:{1}:{2}", parts[0], left, parts[2]) : "";
                     v.GetComponent<ZNetView>().ClaimOwnership();
-                    v.Zdo2.Set("vdyn_goods", string.Join(";", goods.FindAll(x => x != "").ToArray()));
+                    v.Zdo.Set("vdyn_goods", string.Join(";", goods.FindAll(x => x != "").ToArray()));
                     Wanderer.AddRep(v, me, 1f);
                 }
                 GUI.enabled = true;

@@ -57,7 +57,7 @@ namespace ValheimDynasty.Recruitment
 
         public static bool Is(VillagerCharacter v)
         {
-            return v != null && v.Zdo2 != null && v.Zdo2.GetBool(KWanderer, false);
+            return v != null && v.Zdo != null && v.Zdo.GetBool(KWanderer, false);
         }
 
         /// <summary>
@@ -66,7 +66,7 @@ namespace ValheimDynasty.Recruitment
         /// </summary>
         public static void MakeWanderer(VillagerCharacter v)
         {
-            ZDO z = v.Zdo2;
+            ZDO z = v.Zdo;
             if (z == null) return;
             // The ZDO id is mixed with Unity's random, so two wanderers made in the same frame
             // still differ and the same object never repeats a roll.
@@ -102,7 +102,7 @@ namespace ValheimDynasty.Recruitment
 
         public static VillagerJob PreferredJob(VillagerCharacter v)
         {
-            ZDO z = v.Zdo2;
+            ZDO z = v.Zdo;
             // Without a ZDO this returns Gatherer. With a ZDO but no stored key, it returns
             // whatever job has the value 0.
             return z == null ? VillagerJob.Gatherer : (VillagerJob)z.GetInt(KPrefJob, 0);
@@ -110,7 +110,7 @@ namespace ValheimDynasty.Recruitment
 
         public static string Story(VillagerCharacter v)
         {
-            int i = v.Zdo2 == null ? 0 : v.Zdo2.GetInt(KStory, 0);
+            int i = v.Zdo == null ? 0 : v.Zdo.GetInt(KStory, 0);
             // A stored index outside the story list is clamped instead of throwing.
             return Stories[Mathf.Clamp(i, 0, Stories.Length - 1)];
         }
@@ -126,12 +126,12 @@ namespace ValheimDynasty.Recruitment
 
         public static float Rep(VillagerCharacter v, long pid)
         {
-            return v.Zdo2 == null ? 0f : v.Zdo2.GetFloat(RepKey(pid), 0f);
+            return v.Zdo == null ? 0f : v.Zdo.GetFloat(RepKey(pid), 0f);
         }
 
         public static void AddRep(VillagerCharacter v, long pid, float amount)
         {
-            ZDO z = v.Zdo2;
+            ZDO z = v.Zdo;
             // A pid of 0 means nobody, the same meaning TalkingTo gives it, so it never gets a
             // reputation.
             if (z == null || pid == 0) return;
@@ -160,7 +160,7 @@ namespace ValheimDynasty.Recruitment
 
         public static long TalkingTo(VillagerCharacter v)
         {
-            ZDO z = v.Zdo2;
+            ZDO z = v.Zdo;
             if (z == null) return 0;
             long pid = z.GetLong(KTalkPid, 0);
             if (pid == 0) return 0;
@@ -179,8 +179,8 @@ namespace ValheimDynasty.Recruitment
             long cur = TalkingTo(v);
             if (cur != 0 && cur != pid) return false;
             v.GetComponent<ZNetView>().ClaimOwnership();
-            v.Zdo2.Set(KTalkPid, pid);
-            v.Zdo2.Set(KTalkTime, (float)GameApi.NetTime);
+            v.Zdo.Set(KTalkPid, pid);
+            v.Zdo.Set(KTalkTime, (float)GameApi.NetTime);
             return true;
         }
 
@@ -188,9 +188,9 @@ namespace ValheimDynasty.Recruitment
         {
             // Only the player holding the lock can release it. A lock held by someone else is left
             // alone.
-            if (v == null || v.Zdo2 == null || v.Zdo2.GetLong(KTalkPid, 0) != pid) return;
+            if (v == null || v.Zdo == null || v.Zdo.GetLong(KTalkPid, 0) != pid) return;
             v.GetComponent<ZNetView>().ClaimOwnership();
-            v.Zdo2.Set(KTalkPid, 0L);
+            v.Zdo.Set(KTalkPid, 0L);
         }
 
         /// <summary>
@@ -303,7 +303,7 @@ namespace ValheimDynasty.Recruitment
         {
             v.GetComponent<ZNetView>().ClaimOwnership();
             if (!Is(v)) return false;
-            ZDO z = v.Zdo2;
+            ZDO z = v.Zdo;
             z.Set(KWanderer, false);
             z.Set(KDest, Vector3.zero);
             // insideUnitSphere is shorter than 1, and Flat drops its height, so home lies within 3

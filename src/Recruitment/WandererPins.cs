@@ -48,7 +48,7 @@ namespace ValheimDynasty.Recruitment
             {
                 if (wv == null || wv.IsDead() || !wv.IsWanderer) continue;
                 // One spawned this frame has no name until its Start; the notice is never repeated.
-                if (!wv.Zdo2.GetBool(VillagerCharacter.KInit, false)) continue;
+                if (!wv.Zdo.GetBool(VillagerCharacter.KInit, false)) continue;
                 // Wanderers that have a lost-villager quest get no trader pin.
                 if (!string.IsNullOrEmpty(QuestWorld.LostQuest(wv))) continue;
                 float d = Vector3.Distance(wv.transform.position, p.transform.position);

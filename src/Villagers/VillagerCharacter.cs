@@ -178,7 +178,7 @@ namespace ValheimDynasty.Villagers
             }
             Character killer = hit.GetAttacker();
             HitData.DamageTypes d = hit.m_damage;
-            System.Text.StringBuilder sb = new System.Text.StringBuilder(" (last hit");
+            StringBuilder sb = new StringBuilder(" (last hit");
             sb.Append(killer != null ? " by " + Utils.GetPrefabName(killer.gameObject) : " by nobody");
             sb.Append($": {hit.GetTotalDamage():0} total, type {hit.m_hitType}");
             // Only damage types above zero are listed, each rounded to a whole number.
@@ -551,8 +551,8 @@ namespace ValheimDynasty.Villagers
             GetInventory().AddItem(worn);
             EquipItem(worn, true);
             SaveGear();
-            string worn_name = Localization.instance != null ? Localization.instance.Localize(worn.m_shared.m_name) : worn.m_shared.m_name;
-            player.Message(MessageHud.MessageType.Center, VillagerName + " takes the " + worn_name + ".");
+            string wornName = Localization.instance != null ? Localization.instance.Localize(worn.m_shared.m_name) : worn.m_shared.m_name;
+            player.Message(MessageHud.MessageType.Center, VillagerName + " takes the " + wornName + ".");
             return true;
         }
 
@@ -628,7 +628,7 @@ namespace ValheimDynasty.Villagers
             base.OnDestroy();
         }
 
-        private ZDO Zdo
+        internal ZDO Zdo
         {
             get
             {
@@ -638,7 +638,6 @@ namespace ValheimDynasty.Villagers
             }
         }
 
-        internal ZDO Zdo2 => Zdo;
         public bool IsWanderer => Zdo != null && Zdo.GetBool("vdyn_wanderer", false);
         public string CampId => Zdo == null ? "" : Zdo.GetString("vdyn_camp", "");
 
@@ -725,11 +724,11 @@ namespace ValheimDynasty.Villagers
             return a.UserID == b.UserID ? a.ID < b.ID : a.UserID < b.UserID;
         }
 
-        private System.Collections.Generic.HashSet<string> NamesInUse()
+        private HashSet<string> NamesInUse()
         {
             // Names of all other loaded villagers with a valid ZDO, including those of wanderers
             // and camp folk.
-            var set = new System.Collections.Generic.HashSet<string>();
+            var set = new HashSet<string>();
             foreach (VillagerCharacter other in All)
             {
                 if (other != null && other != this && other.Zdo != null)
