@@ -201,7 +201,7 @@ namespace ValheimDynasty.Villagers
         }
 
         // Where a village with this home concentrates: saplings and fields in the same spot.
-        public static UnityEngine.Vector3 FieldCenter(UnityEngine.Vector3 home)
+        public static Vector3 FieldCenter(Vector3 home)
         {
             return VillageLayout.FieldCenter(home);
         }

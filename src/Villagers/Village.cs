@@ -46,11 +46,11 @@ namespace ValheimDynasty.Villagers
 
         // The builder himself first, then the living, settled villagers whose home is
         // close to this one - roaming guests excluded.
-        public static List<Villagers.VillagerCharacter> Neighbours(Villagers.VillagerCharacter v, Vector3 home)
+        public static List<VillagerCharacter> Neighbours(VillagerCharacter v, Vector3 home)
         {
             // The builder is always first, so his own pack is spent before anyone else's.
-            var list = new List<Villagers.VillagerCharacter> { v };
-            foreach (var n in Villagers.VillagerCharacter.All)
+            var list = new List<VillagerCharacter> { v };
+            foreach (var n in VillagerCharacter.All)
             {
                 if (n == null || n == v || n.IsDead()) continue;
                 if (n.IsWanderer) continue;   // roaming guests forage for themselves - their belts aren't the village's stock
@@ -66,7 +66,7 @@ namespace ValheimDynasty.Villagers
         /// The total across all packs and every chest not currently open. Take and CanAfford rely
         /// on this covering the same sources Take draws from.
         /// </summary>
-        public static int Count(Villagers.VillagerCharacter v, string itemName, Vector3 home, float range)
+        public static int Count(VillagerCharacter v, string itemName, Vector3 home, float range)
         {
             int n = 0;
             foreach (var nb in Neighbours(v, home))
@@ -78,7 +78,7 @@ namespace ValheimDynasty.Villagers
 
         // take up to `amount` of an item: the packs first (the builder's own, then the
         // neighbours'), then the village chests
-        public static void Take(Villagers.VillagerCharacter v, string itemName, int amount, Vector3 home, float range)
+        public static void Take(VillagerCharacter v, string itemName, int amount, Vector3 home, float range)
         {
             foreach (var nb in Neighbours(v, home))
             {
@@ -110,7 +110,7 @@ namespace ValheimDynasty.Villagers
         }
 
         // take one of the most nourishing food items, own pack first, then the village chests
-        public static string TakeFood(Villagers.VillagerCharacter v, Vector3 home, float range)
+        public static string TakeFood(VillagerCharacter v, Vector3 home, float range)
         {
             ItemDrop.ItemData best = null;
             Inventory bestInv = null;
@@ -179,7 +179,7 @@ namespace ValheimDynasty.Villagers
         }
 
         // Do we have the requirement materials here? (upgrade artifacts are ignored)
-        public static bool CanAfford(Villagers.VillagerCharacter v, Piece.Requirement[] reqs, Vector3 home, float range)
+        public static bool CanAfford(VillagerCharacter v, Piece.Requirement[] reqs, Vector3 home, float range)
         {
             if (reqs == null) return true;
             foreach (var r in reqs)
@@ -194,7 +194,7 @@ namespace ValheimDynasty.Villagers
         }
 
         // Spend the same (artifacts excepted)
-        public static void Pay(Villagers.VillagerCharacter v, Piece.Requirement[] reqs, Vector3 home, float range)
+        public static void Pay(VillagerCharacter v, Piece.Requirement[] reqs, Vector3 home, float range)
         {
             // Pay does not check stock itself, so callers should run CanAfford first with the same
             // arguments.

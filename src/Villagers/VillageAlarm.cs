@@ -1,5 +1,4 @@
 using UnityEngine;
-using ValheimDynasty;
 
 namespace ValheimDynasty.Villagers
 {

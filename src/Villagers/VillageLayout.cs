@@ -428,7 +428,7 @@ namespace ValheimDynasty.Villagers
         private static readonly Collider[] Hits = new Collider[32];
         public static string LastBlocker = "";
 
-        public static bool Free(Slot s, GameObject prefab, System.Collections.Generic.HashSet<Piece> ignore = null)
+        public static bool Free(Slot s, GameObject prefab, HashSet<Piece> ignore = null)
         {
             // -1 marks the layer mask as not yet built.
             if (_mask == -1)
@@ -536,7 +536,7 @@ namespace ValheimDynasty.Villagers
             {
                 List<Piece> list = pair.Value;
                 // The nearest pieces get the earliest slots and are the ones kept.
-                list.Sort((a, b) => { var da = a.transform.position - center; float opA = da.sqrMagnitude; var db = b.transform.position - center; float opB = db.sqrMagnitude; return opA.CompareTo(opB); });
+                list.Sort((a, b) => (a.transform.position - center).sqrMagnitude.CompareTo((b.transform.position - center).sqrMagnitude));
                 int keepAtMost = pair.Key == Kind.Bed ? Mathf.Max(1, beds) : pair.Key == Kind.Chest || pair.Key == Kind.Wall ? int.MaxValue : 1; // beds match villagers, chests are not owned and walls fill the ring
                 List<Slot> grid = Slots(pair.Key, center);
                 // Shared by every piece of this kind, so each piece takes a later slot than the

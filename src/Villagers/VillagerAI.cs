@@ -496,7 +496,7 @@ namespace ValheimDynasty.Villagers
             if (threat != null && _villager.Job != VillagerJob.Guard)
             {
                 MonsterAI mon = threat.GetComponent<MonsterAI>();
-                bool targetingMe = mon != null && mon.GetTargetCreature() == (Humanoid)_villager;
+                bool targetingMe = mon != null && mon.GetTargetCreature() == _villager;
                 bool recentlyHurt = Time.time - _lastHurt < 8f;
                 bool atHand = Vector3.Distance(threat.transform.position, transform.position) < 4f;
                 bool engaged = _activity == VillagerActivity.Fighting && _enemy == threat;
