@@ -1,5 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Reflection;
+using System.Text;
+using HarmonyLib;
 using Jotunn.Managers;
 using UnityEngine;
 using ValheimDynasty.Camps;
@@ -14,12 +17,12 @@ namespace ValheimDynasty.Villagers
         /// <summary>
         /// Ask reads 0 for any of these that isn't found.
         /// </summary>
-        private static readonly System.Reflection.MethodInfo SmelterQueue =
-            HarmonyLib.AccessTools.Method(typeof(Smelter), "GetQueueSize");
-        private static readonly System.Reflection.MethodInfo SmelterFuel =
-            HarmonyLib.AccessTools.Method(typeof(Smelter), "GetFuel");
-        private static readonly System.Reflection.MethodInfo SmelterProcessed =
-            HarmonyLib.AccessTools.Method(typeof(Smelter), "GetProcessedQueueSize");
+        private static readonly MethodInfo SmelterQueue =
+            AccessTools.Method(typeof(Smelter), "GetQueueSize");
+        private static readonly MethodInfo SmelterFuel =
+            AccessTools.Method(typeof(Smelter), "GetFuel");
+        private static readonly MethodInfo SmelterProcessed =
+            AccessTools.Method(typeof(Smelter), "GetProcessedQueueSize");
 
         /// <summary>
         /// What any hand may pick when nothing better is left, seeds included.
@@ -670,7 +673,7 @@ namespace ValheimDynasty.Villagers
                 _noWithdrawUntil = Time.time + 45f;     // nothing there: don't keep coming back to it
             if (DynastyPlugin.VerboseOn)
             {
-                var asked = new System.Text.StringBuilder();
+                var asked = new StringBuilder();
                 foreach (var kv in _withdraw) asked.Append(' ').Append(kv.Key.name).Append('x').Append(kv.Value);
                 DynastyPlugin.Log.LogInfo("Villager " + _v.VillagerName + " took " + moved + " item(s) from the stores to build with (wanted" + asked.ToString() +
                     "; pockets " + Inv.GetAllItems().Count + "/" + Inv.GetWidth() * Inv.GetHeight() + " slots).");
@@ -2384,7 +2387,7 @@ namespace ValheimDynasty.Villagers
                 if (!Knows(itemName)) return "no one in the village knows how";
                 if (r.m_craftingStation != null && Village.Station(r.m_craftingStation.m_name, Home, HomeRange) == null) return "no " + Loc(r.m_craftingStation.m_name);
                 // What the village has of each, against what the recipe takes.
-                var sb = new System.Text.StringBuilder("needs");
+                var sb = new StringBuilder("needs");
                 foreach (var req in r.m_resources)
                 {
                     if (req == null || req.m_resItem == null || Village.UpgradeOnly(req)) continue;
@@ -2422,7 +2425,7 @@ namespace ValheimDynasty.Villagers
             foreach (var kv in ranked)
             {
                 var r = kv.Value;
-                var sb = new System.Text.StringBuilder(Loc(r.m_item.m_itemData.m_shared.m_name));
+                var sb = new StringBuilder(Loc(r.m_item.m_itemData.m_shared.m_name));
                 if (r.m_craftingStation != null)
                 {
                     var st = Village.Station(r.m_craftingStation.m_name, Home, HomeRange);

@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Reflection;
+using System.Text;
 using HarmonyLib;
 using UnityEngine;
 using ValheimDynasty.Camps;
@@ -37,7 +39,7 @@ namespace ValheimDynasty.Villagers
         // ------------------------------------------------------------------ smelting
 
         /// <summary>One of the smelter's own counters, or 0 where it can't be read.</summary>
-        private static int Ask(System.Reflection.MethodInfo m, Smelter s)
+        private static int Ask(MethodInfo m, Smelter s)
         {
             // A counter the lookup didn't find, or one that throws, reads as 0.
             if (m == null) return 0;
@@ -363,7 +365,7 @@ namespace ValheimDynasty.Villagers
         {
             // Lists up to six pieces better than what's worn, each with what stops it. Unknown
             // pieces are only counted.
-            var sb = new System.Text.StringBuilder();
+            var sb = new StringBuilder();
             int shown = 0;
             int unknown = 0;
             foreach (var r in ObjectDB.instance.m_recipes)

@@ -19,10 +19,10 @@ namespace ValheimDynasty.Villagers
         /// list and is cleared when the next pass starts, so callers shouldn't keep one across
         /// frames.
         /// </summary>
-        private static readonly Dictionary<Type, List<UnityEngine.Component>> Cache
-            = new Dictionary<Type, List<UnityEngine.Component>>();
-        private static readonly Dictionary<Type, List<UnityEngine.Component>> Building
-            = new Dictionary<Type, List<UnityEngine.Component>>();
+        private static readonly Dictionary<Type, List<Component>> Cache
+            = new Dictionary<Type, List<Component>>();
+        private static readonly Dictionary<Type, List<Component>> Building
+            = new Dictionary<Type, List<Component>>();
         private static readonly List<Type> Types = new List<Type>();
         private static readonly List<Type> PassTypes = new List<Type>();
         private static readonly List<ZNetView> Snapshot = new List<ZNetView>();
@@ -40,23 +40,23 @@ namespace ValheimDynasty.Villagers
         /// </summary>
         public static int PiecesVersion;
         private static float _piecesAt = -1f;
-        private static readonly List<UnityEngine.Component> PieceList = new List<UnityEngine.Component>();
+        private static readonly List<Component> PieceList = new List<Component>();
 
         /// <summary>
         /// maxAge only matters for Piece. Other types get the cached list, found once with
         /// FindObjectsOfType on the first request and then kept up to date by Tick.
         /// </summary>
-        public static IEnumerable<T> All<T>(float maxAge) where T : UnityEngine.Component
+        public static IEnumerable<T> All<T>(float maxAge) where T : Component
         {
             if (typeof(T) == typeof(Piece))
             {
                 return Pieces(maxAge).Cast<T>();
             }
             Type t = typeof(T);
-            List<UnityEngine.Component> list;
+            List<Component> list;
             if (!Cache.TryGetValue(t, out list))
             {
-                list = new List<UnityEngine.Component>();
+                list = new List<Component>();
                 T[] found = UnityEngine.Object.FindObjectsOfType<T>();
                 for (int i = 0; i < found.Length; i++)
                 {
@@ -68,7 +68,7 @@ namespace ValheimDynasty.Villagers
             return list.Cast<T>();
         }
 
-        private static List<UnityEngine.Component> Pieces(float maxAge)
+        private static List<Component> Pieces(float maxAge)
         {
             // The age is capped at 1 s, so maxAge 3 still re-reads after 1 s. A negative _piecesAt
             // forces a re-read.
@@ -116,7 +116,7 @@ namespace ValheimDynasty.Villagers
                 return;
             }
 
-            int budget;
+            int end;
             if (_cursor < 0)
             {
                 if (Time.time < _nextPass || InstancesField == null)
@@ -139,10 +139,10 @@ namespace ValheimDynasty.Villagers
                 PassTypes.AddRange(Types);
                 foreach (Type t in PassTypes)
                 {
-                    List<UnityEngine.Component> b;
+                    List<Component> b;
                     if (!Building.TryGetValue(t, out b))
                     {
-                        b = new List<UnityEngine.Component>();
+                        b = new List<Component>();
                         Building[t] = b;
                     }
                     b.Clear();
@@ -151,8 +151,8 @@ namespace ValheimDynasty.Villagers
             }
 
             // With 1000 instances the pass takes four frames of 250.
-            budget = Mathf.Min(_cursor + PerFrame, Snapshot.Count);
-            for (int n = _cursor; n < budget; n++)
+            end = Mathf.Min(_cursor + PerFrame, Snapshot.Count);
+            for (int n = _cursor; n < end; n++)
             {
                 ZNetView z = Snapshot[n];
                 if (z == null)
@@ -162,14 +162,14 @@ namespace ValheimDynasty.Villagers
                 for (int i = 0; i < PassTypes.Count; i++)
                 {
                     // Only the ZNetView's own GameObject is checked, not its children.
-                    UnityEngine.Component c = z.GetComponent(PassTypes[i]);
+                    Component c = z.GetComponent(PassTypes[i]);
                     if (c != null)
                     {
                         Building[PassTypes[i]].Add(c);
                     }
                 }
             }
-            _cursor = budget;
+            _cursor = end;
 
             if (_cursor < Snapshot.Count)
             {
@@ -181,7 +181,7 @@ namespace ValheimDynasty.Villagers
             {
                 // The lists are swapped rather than copied. Anything Add put in the cache during
                 // the pass survives only if the snapshot also held it.
-                List<UnityEngine.Component> built = Building[t];
+                List<Component> built = Building[t];
                 Building[t] = Cache[t];
                 Cache[t] = built;
             }
@@ -193,13 +193,13 @@ namespace ValheimDynasty.Villagers
 
         // Incorporate right away what we create (a Plant when planting, for instance) so as not to
         // wait for the next pass. If it already exists, no duplicate is added.
-        public static void Add(UnityEngine.Component c)
+        public static void Add(Component c)
         {
             if (c == null)
             {
                 return;
             }
-            List<UnityEngine.Component> list;
+            List<Component> list;
             // Keyed by the exact runtime type, and only for types already cached. Contains is a
             // linear search.
             if (Cache.TryGetValue(c.GetType(), out list) && !list.Contains(c))
