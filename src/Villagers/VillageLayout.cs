@@ -260,10 +260,10 @@ namespace ValheimDynasty.Villagers
                 {
                     Vector3 at = center + face * new Vector3(x + side * 2f, 0f, row);
                     var standOn = at; standOn.y = topY - wood.y;                // the upper post reaches up to the deck
-                    var ground2 = at; ground2.y = topY - span - wood.y;            // the lower post carries the upper one
-                    lower.Add(new Part { Prefab = "wood_pole2", Slot = new Slot { Pos = ground2, Rot = face }, Lower = true });
+                    var lowerAt = at; lowerAt.y = topY - span - wood.y;            // the lower post carries the upper one
+                    lower.Add(new Part { Prefab = "wood_pole2", Slot = new Slot { Pos = lowerAt, Rot = face }, Lower = true });
                     // Below is the spot of the lower post this one stands on.
-                    upper.Add(new Part { Prefab = "wood_pole2", Slot = new Slot { Pos = standOn, Rot = face }, Upper = true, Below = ground2 });
+                    upper.Add(new Part { Prefab = "wood_pole2", Slot = new Slot { Pos = standOn, Rot = face }, Upper = true, Below = lowerAt });
                 }
             }
             // Every lower post comes before any upper post in the list.

@@ -256,7 +256,7 @@ namespace ValheimDynasty.Villagers
             VillageInfo village = Town(out stage);
             if (village == null || !VillageInfo.VillagersBuild(village)) return false;
             // The core is the inner 20 m, or the whole town if it is smaller.
-            float radius = coreOnly ? Mathf.Min(20f, village.Radius) : village.Radius;
+            float radius = coreOnly ? Mathf.Min(VillageGround.Core, village.Radius) : village.Radius;
             Vector3 me = _v.transform.position;
             GameObject nearest = null;
             float bestD = float.MaxValue;
