@@ -504,7 +504,7 @@ namespace ValheimDynasty.Villagers
 
             var byKind = new Dictionary<Kind, List<Piece>>();
             var cooking = new List<Piece>();
-            var walls = new List<Piece>();
+            var hallPieces = new List<Piece>();
             foreach (Piece p in UnityEngine.Object.FindObjectsOfType<Piece>())
             {
                 // Only pieces with no creator are touched.
@@ -513,7 +513,7 @@ namespace ValheimDynasty.Villagers
                 if (zv == null || !zv.IsValid() || (p.transform.position - center).sqrMagnitude > radius * radius) continue;
                 string name = Utils.GetPrefabName(p.gameObject);
                 if (name == "piece_cookingstation") { cooking.Add(p); continue; }
-                if (name == "wood_pole2" || name == "wood_floor") { walls.Add(p); continue; }
+                if (name == "wood_pole2" || name == "wood_floor") { hallPieces.Add(p); continue; }
                 Kind? kind = KindOf(name);
                 if (kind == null) continue;
                 if (!byKind.TryGetValue(kind.Value, out var list)) byKind[kind.Value] = list = new List<Piece>();
@@ -597,20 +597,20 @@ namespace ValheimDynasty.Villagers
                 Remove(cooking[i]);
                 removed++;
             }
-            for (int i = 0; i < walls.Count; i++) // poles and floors doubled on the same spot: the later copies go
+            for (int i = 0; i < hallPieces.Count; i++) // poles and floors doubled on the same spot: the later copies go
             {
                 // Null marks a copy already taken down.
-                if (walls[i] == null) continue;
-                string name = Utils.GetPrefabName(walls[i].gameObject);
-                for (int j = i + 1; j < walls.Count; j++)
+                if (hallPieces[i] == null) continue;
+                string name = Utils.GetPrefabName(hallPieces[i].gameObject);
+                for (int j = i + 1; j < hallPieces.Count; j++)
                 {
-                    if (walls[j] == null || Utils.GetPrefabName(walls[j].gameObject) != name) continue;
+                    if (hallPieces[j] == null || Utils.GetPrefabName(hallPieces[j].gameObject) != name) continue;
                     // The same prefab within 0.35 m counts as a copy.
-                    if ((walls[i].transform.position - walls[j].transform.position).sqrMagnitude > 0.35f * 0.35f)  // not a copy
+                    if ((hallPieces[i].transform.position - hallPieces[j].transform.position).sqrMagnitude > 0.35f * 0.35f)  // not a copy
                         continue;
-                    Refund(walls[j], refunds);
-                    Remove(walls[j]);
-                    walls[j] = null;
+                    Refund(hallPieces[j], refunds);
+                    Remove(hallPieces[j]);
+                    hallPieces[j] = null;
                     removed++;
                 }
             }

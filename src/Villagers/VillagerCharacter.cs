@@ -856,10 +856,10 @@ namespace ValheimDynasty.Villagers
                 // This relies on the values running 0, 1, 2 … with no gaps.
                 VillagerJob next = (VillagerJob)(((int)Job + 1) % System.Enum.GetValues(typeof(VillagerJob)).Length);
                 SetJob(next);
-                Player p2 = user as Player;
-                if (p2 != null)
+                Player player = user as Player;
+                if (player != null)
                 {
-                    p2.Message(MessageHud.MessageType.Center, VillagerName + " is now a " + JobName(next) + ".");
+                    player.Message(MessageHud.MessageType.Center, VillagerName + " is now a " + JobName(next) + ".");
                 }
                 DynastyPlugin.Log.LogInfo($"Villager {VillagerName}: job set to {next}.");
                 return true;
