@@ -269,11 +269,6 @@ namespace ValheimDynasty.Villagers
                 || t == ItemDrop.ItemData.ItemType.Tool || t == ItemDrop.ItemData.ItemType.Torch;
         }
 
-        internal void SaveGearPublic()
-        {
-            SaveGear();
-        }
-
         internal void SavePack()
         {
             if (Zdo == null || !m_nview.IsOwner())
@@ -556,7 +551,7 @@ namespace ValheimDynasty.Villagers
             return true;
         }
 
-        private void SaveGear()
+        internal void SaveGear()
         {
             List<string> worn = new List<string>();
             foreach (ItemDrop.ItemData it in GetInventory().GetAllItems())

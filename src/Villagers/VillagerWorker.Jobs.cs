@@ -1368,7 +1368,7 @@ namespace ValheimDynasty.Villagers
             var best = BestOwned();
             if (best == null || best.m_equipped) return false;
             _v.EquipItem(best, true);
-            _v.SaveGearPublic();
+            _v.SaveGear();
             if (DynastyPlugin.VerboseOn)
                 DynastyPlugin.Log.LogInfo("Villager " + _v.VillagerName + ": equipped " + best.m_shared.m_name + ".");
             // Always false, so the turn goes on to the next choice.
@@ -1490,7 +1490,7 @@ namespace ValheimDynasty.Villagers
                 st.m_repairItemDoneEffects.Create(st.transform.position, Quaternion.identity, null, 1f, -1, default));
             if (DynastyPlugin.VerboseOn)
                 DynastyPlugin.Log.LogInfo("Villager " + _v.VillagerName + " repaired their " + Loc(_repairItem.m_shared.m_name) + " at the " + Loc(st.m_name) + ".");
-            _v.SaveGearPublic();
+            _v.SaveGear();
             Done();
             // Runs after Done, so the mended tool can go back in hand.
             TryEquipBest();
@@ -1528,7 +1528,7 @@ namespace ValheimDynasty.Villagers
             if (_v.GetCurrentWeapon() != tool)
             {
                 _v.EquipItem(tool, true);
-                _v.SaveGearPublic();
+                _v.SaveGear();
             }
             // Keeps it in hand for 10 s; TryEquipBest leaves it alone until then.
             _toolUntil = Time.time + 10f;

@@ -460,7 +460,7 @@ namespace ValheimDynasty.Villagers
             if (changed)
             {
                 // Saved only when something changed.
-                _v.SaveGearPublic();
+                _v.SaveGear();
                 if (DynastyPlugin.VerboseOn)
                     DynastyPlugin.Log.LogInfo("Villager " + _v.VillagerName + ": put on better gear (armor " + _v.GetBodyArmor().ToString("0") + ").");
             }
