@@ -260,10 +260,10 @@ namespace ValheimDynasty.Villagers
                 {
                     Vector3 at = center + face * new Vector3(x + side * 2f, 0f, row);
                     var standOn = at; standOn.y = topY - wood.y;                // the upper post reaches up to the deck
-                    var ground2 = at; ground2.y = topY - span - wood.y;            // the lower post carries the upper one
-                    lower.Add(new Part { Prefab = "wood_pole2", Slot = new Slot { Pos = ground2, Rot = face }, Lower = true });
+                    var lowerAt = at; lowerAt.y = topY - span - wood.y;            // the lower post carries the upper one
+                    lower.Add(new Part { Prefab = "wood_pole2", Slot = new Slot { Pos = lowerAt, Rot = face }, Lower = true });
                     // Below is the spot of the lower post this one stands on.
-                    upper.Add(new Part { Prefab = "wood_pole2", Slot = new Slot { Pos = standOn, Rot = face }, Upper = true, Below = ground2 });
+                    upper.Add(new Part { Prefab = "wood_pole2", Slot = new Slot { Pos = standOn, Rot = face }, Upper = true, Below = lowerAt });
                 }
             }
             // Every lower post comes before any upper post in the list.
@@ -428,7 +428,7 @@ namespace ValheimDynasty.Villagers
         private static readonly Collider[] Hits = new Collider[32];
         public static string LastBlocker = "";
 
-        public static bool Free(Slot s, GameObject prefab, System.Collections.Generic.HashSet<Piece> ignore = null)
+        public static bool Free(Slot s, GameObject prefab, HashSet<Piece> ignore = null)
         {
             // -1 marks the layer mask as not yet built.
             if (_mask == -1)
@@ -504,7 +504,7 @@ namespace ValheimDynasty.Villagers
 
             var byKind = new Dictionary<Kind, List<Piece>>();
             var cooking = new List<Piece>();
-            var walls = new List<Piece>();
+            var hallPieces = new List<Piece>();
             foreach (Piece p in UnityEngine.Object.FindObjectsOfType<Piece>())
             {
                 // Only pieces with no creator are touched.
@@ -513,7 +513,7 @@ namespace ValheimDynasty.Villagers
                 if (zv == null || !zv.IsValid() || (p.transform.position - center).sqrMagnitude > radius * radius) continue;
                 string name = Utils.GetPrefabName(p.gameObject);
                 if (name == "piece_cookingstation") { cooking.Add(p); continue; }
-                if (name == "wood_pole2" || name == "wood_floor") { walls.Add(p); continue; }
+                if (name == "wood_pole2" || name == "wood_floor") { hallPieces.Add(p); continue; }
                 Kind? kind = KindOf(name);
                 if (kind == null) continue;
                 if (!byKind.TryGetValue(kind.Value, out var list)) byKind[kind.Value] = list = new List<Piece>();
@@ -536,7 +536,7 @@ namespace ValheimDynasty.Villagers
             {
                 List<Piece> list = pair.Value;
                 // The nearest pieces get the earliest slots and are the ones kept.
-                list.Sort((a, b) => { var da = a.transform.position - center; float opA = da.sqrMagnitude; var db = b.transform.position - center; float opB = db.sqrMagnitude; return opA.CompareTo(opB); });
+                list.Sort((a, b) => (a.transform.position - center).sqrMagnitude.CompareTo((b.transform.position - center).sqrMagnitude));
                 int keepAtMost = pair.Key == Kind.Bed ? Mathf.Max(1, beds) : pair.Key == Kind.Chest || pair.Key == Kind.Wall ? int.MaxValue : 1; // beds match villagers, chests are not owned and walls fill the ring
                 List<Slot> grid = Slots(pair.Key, center);
                 // Shared by every piece of this kind, so each piece takes a later slot than the
@@ -597,20 +597,20 @@ namespace ValheimDynasty.Villagers
                 Remove(cooking[i]);
                 removed++;
             }
-            for (int i = 0; i < walls.Count; i++) // poles and floors doubled on the same spot: the later copies go
+            for (int i = 0; i < hallPieces.Count; i++) // poles and floors doubled on the same spot: the later copies go
             {
                 // Null marks a copy already taken down.
-                if (walls[i] == null) continue;
-                string name = Utils.GetPrefabName(walls[i].gameObject);
-                for (int j = i + 1; j < walls.Count; j++)
+                if (hallPieces[i] == null) continue;
+                string name = Utils.GetPrefabName(hallPieces[i].gameObject);
+                for (int j = i + 1; j < hallPieces.Count; j++)
                 {
-                    if (walls[j] == null || Utils.GetPrefabName(walls[j].gameObject) != name) continue;
+                    if (hallPieces[j] == null || Utils.GetPrefabName(hallPieces[j].gameObject) != name) continue;
                     // The same prefab within 0.35 m counts as a copy.
-                    if ((walls[i].transform.position - walls[j].transform.position).sqrMagnitude > 0.35f * 0.35f)  // not a copy
+                    if ((hallPieces[i].transform.position - hallPieces[j].transform.position).sqrMagnitude > 0.35f * 0.35f)  // not a copy
                         continue;
-                    Refund(walls[j], refunds);
-                    Remove(walls[j]);
-                    walls[j] = null;
+                    Refund(hallPieces[j], refunds);
+                    Remove(hallPieces[j]);
+                    hallPieces[j] = null;
                     removed++;
                 }
             }
