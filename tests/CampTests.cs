@@ -124,6 +124,8 @@ public class CampTests
         Assert.Contains(camp.Name + " is grateful (+4 standing)", stray);
 
         // A bandit camp keeps its bandits and a fire; bandit camps raid a village in range.
+        // A player the raiders killed respawns first, so the respawn does not carry them off mid-watch.
+        for (int i = 0; i < 24 && Player.m_localPlayer.IsDead(); i++) Play.Run(":wait 0.5");
         Play.Run(string.Format(CultureInfo.InvariantCulture, ":goto {0:0} {1:0}", camp.Center.x + 150f, camp.Center.z));
         Play.Run("vd_village_found Raidby", "vd_camp_war", ":wait 3");
         Assert.True(Camp(camp.Name).Hostile);
