@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Text;
 using UnityEngine;
 using Jotunn.Entities;
@@ -161,9 +162,9 @@ namespace ValheimDynasty.DebugTools
                 // present but doesn't parse sets its value to 0 instead, because TryParse writes 0
                 // on failure.
                 float fwd = 3f, right = 0f, yaw = 0f;
-                if (args.Length > 1) float.TryParse(args[1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out fwd);
-                if (args.Length > 2) float.TryParse(args[2], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out right);
-                if (args.Length > 3) float.TryParse(args[3], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out yaw);
+                if (args.Length > 1) float.TryParse(args[1], NumberStyles.Float, CultureInfo.InvariantCulture, out fwd);
+                if (args.Length > 2) float.TryParse(args[2], NumberStyles.Float, CultureInfo.InvariantCulture, out right);
+                if (args.Length > 3) float.TryParse(args[3], NumberStyles.Float, CultureInfo.InvariantCulture, out yaw);
                 // The y part of forward is dropped and the vector normalised, so looking up or
                 // down doesn't shorten the forward and right offsets.
                 Vector3 fwdV = p.transform.forward; fwdV.y = 0f; fwdV.Normalize();
@@ -371,7 +372,7 @@ namespace ValheimDynasty.DebugTools
                 int count = 4;
                 float distance = 35f;
                 if (args.Length > 0) int.TryParse(args[0], out count);
-                if (args.Length > 1) float.TryParse(args[1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out distance);
+                if (args.Length > 1) float.TryParse(args[1], NumberStyles.Float, CultureInfo.InvariantCulture, out distance);
                 // A count that doesn't parse becomes 0 and is lifted to 1. The maximum is 20.
                 count = Mathf.Clamp(count, 1, 20);
                 Vector3 home = Player.m_localPlayer.transform.position;
@@ -410,7 +411,7 @@ namespace ValheimDynasty.DebugTools
                 catch { GameApi.Print("Living World: unknown job. Gatherer, Woodcutter, Miner, Hunter, Guard or Farmer."); return; }
                 string target = args.Length > 1 ? args[1] : "all";
                 float radius = 40f;
-                if (args.Length > 2) float.TryParse(args[2], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out radius);
+                if (args.Length > 2) float.TryParse(args[2], NumberStyles.Float, CultureInfo.InvariantCulture, out radius);
                 int changed = 0;
                 foreach (var v in VillagerCharacter.All)
                 {
@@ -868,10 +869,10 @@ namespace ValheimDynasty.DebugTools
                 if (village == null) { GameApi.Print("Living World: stand in the village you want to move."); return; }
                 Vector3 to;
                 float x, z;
-                var inv = System.Globalization.CultureInfo.InvariantCulture;
+                var inv = CultureInfo.InvariantCulture;
                 // Both numbers must parse in invariant culture, or the command falls back to
                 // finding a spot.
-                if (args.Length >= 2 && float.TryParse(args[0], System.Globalization.NumberStyles.Float, inv, out x) && float.TryParse(args[1], System.Globalization.NumberStyles.Float, inv, out z))
+                if (args.Length >= 2 && float.TryParse(args[0], NumberStyles.Float, inv, out x) && float.TryParse(args[1], NumberStyles.Float, inv, out z))
                     to = new Vector3(x, 0f, z);
                 else if (!VillageMover.FindSpot(village, out to)) { GameApi.Print("Living World: no flat, clear spot within 110 m. Give x z."); return; }
                 GameApi.Print("Living World: " + VillageMover.Move(village, to));
@@ -943,7 +944,7 @@ namespace ValheimDynasty.DebugTools
                 if (!RequireWorld() || Player.m_localPlayer == null) return;
                 float delta = 10f;
                 // The default change is +10. A value that doesn't parse gives 0.
-                if (args.Length > 0) float.TryParse(args[0], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out delta);
+                if (args.Length > 0) float.TryParse(args[0], NumberStyles.Float, CultureInfo.InvariantCulture, out delta);
                 Vector3 me = Player.m_localPlayer.transform.position;
                 CampInfo target = null;
                 foreach (var c in CampInfo.All())
@@ -1016,7 +1017,7 @@ namespace ValheimDynasty.DebugTools
                 int count = 1;
                 float dist = 8f;
                 if (args.Length > 0) int.TryParse(args[0], out count);
-                if (args.Length > 1) float.TryParse(args[1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out dist);
+                if (args.Length > 1) float.TryParse(args[1], NumberStyles.Float, CultureInfo.InvariantCulture, out dist);
                 int spawned = 0;
                 // The clamp to 1..10 applies to the loop bound, so a count that doesn't parse
                 // still spawns one.
@@ -1048,7 +1049,7 @@ namespace ValheimDynasty.DebugTools
                 Vector3 c = v != null ? v.Center : now;
                 // Outside a village, the map covers 40 m around the player.
                 float r = v != null ? v.Radius : 40f;
-                var inv = System.Globalization.CultureInfo.InvariantCulture;
+                var inv = CultureInfo.InvariantCulture;
                 DynastyPlugin.Log.LogInfo("MAP center " + c.x.ToString("0.00", inv) + " " + c.z.ToString("0.00", inv) + " " + r.ToString("0", inv) + " facing " + VillageLayout.Facing(c).eulerAngles.y.ToString("0", inv));
                 int n = 0;
                 // FindObjectsOfType sees only pieces currently loaded in the scene.
@@ -1105,7 +1106,7 @@ namespace ValheimDynasty.DebugTools
             {
                 if (!RequireWorld() || Player.m_localPlayer == null) return;
                 float pct = 10f;
-                if (args.Length > 0) float.TryParse(args[0], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out pct);
+                if (args.Length > 0) float.TryParse(args[0], NumberStyles.Float, CultureInfo.InvariantCulture, out pct);
                 int n = 0;
                 foreach (var v in VillagerCharacter.All)
                 {
@@ -1177,7 +1178,7 @@ namespace ValheimDynasty.DebugTools
                 if (!RequireWorld() || Player.m_localPlayer == null) return;
                 string prefab = args.Length > 0 ? args[0] : "AxeStone";
                 float range = 30f;
-                if (args.Length > 1) float.TryParse(args[1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out range);
+                if (args.Length > 1) float.TryParse(args[1], NumberStyles.Float, CultureInfo.InvariantCulture, out range);
                 int given = 0;
                 foreach (var v in VillagerCharacter.All)
                 {
@@ -1311,8 +1312,8 @@ namespace ValheimDynasty.DebugTools
                 float fwd = 0f, right = 0f;
                 // An offset that doesn't parse stays at 0, so the object lands under the player on
                 // that axis.
-                float.TryParse(args[1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out fwd);
-                float.TryParse(args[2], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out right);
+                float.TryParse(args[1], NumberStyles.Float, CultureInfo.InvariantCulture, out fwd);
+                float.TryParse(args[2], NumberStyles.Float, CultureInfo.InvariantCulture, out right);
                 Vector3 look = p.transform.forward; look.y = 0f; look.Normalize();
                 // (z, 0, -x) is the flattened forward turned 90 degrees clockwise, which is the
                 // player's right. Forward (0, 0, 1) gives right (1, 0, 0).
@@ -1360,9 +1361,9 @@ namespace ValheimDynasty.DebugTools
                 float h, t, e;
                 // All three values must parse in invariant culture, or the usage is printed.
                 if (args.Length < 3
-                    || !float.TryParse(args[0], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out h)
-                    || !float.TryParse(args[1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out t)
-                    || !float.TryParse(args[2], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out e))
+                    || !float.TryParse(args[0], NumberStyles.Float, CultureInfo.InvariantCulture, out h)
+                    || !float.TryParse(args[1], NumberStyles.Float, CultureInfo.InvariantCulture, out t)
+                    || !float.TryParse(args[2], NumberStyles.Float, CultureInfo.InvariantCulture, out e))
                 {
                     GameApi.Print(Help);
                     return;
