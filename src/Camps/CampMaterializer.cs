@@ -83,7 +83,7 @@ namespace ValheimDynasty.Camps
             if (keep == null)
             {
                 // No totem yet: place one in front of the camp centre.
-                var pre = ZNetScene.instance.GetPrefab("VD_VillageTotem"); if (pre == null) return;
+                var pre = ZNetScene.instance.GetPrefab(VillageTotemPiece.Name); if (pre == null) return;
                 // The facing rotation turns the (0,0,3.5) offset into a point 3.5 m in front of
                 // the centre.
                 Vector3 pos = center + VillageLayout.Facing(center) * new Vector3(0, 0, 3.5f);
