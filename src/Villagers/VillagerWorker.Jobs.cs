@@ -1279,7 +1279,7 @@ namespace ValheimDynasty.Villagers
                 // Marks the piece as built by the village.
                 zn.GetZDO().Set("vdyn_built", true);
                 if (_buildSite != null && !string.IsNullOrEmpty(_buildSite.Tag))
-                    zn.GetZDO().Set("vd_site", _buildSite.Tag);
+                    zn.GetZDO().Set(KSite, _buildSite.Tag);
             }
 
             if (placed != null) Safe.Run("Villager.PlaceFx", () => placed.m_placeEffect.Create(_buildPos, rot, go.transform, 1f, -1, default));
