@@ -125,12 +125,12 @@ namespace ValheimDynasty.Villages
         {
             Safe.Run("VillageScreen.Patch", () =>
             {
-                MethodInfo take = AccessTools.Method(typeof(Player), "TakeInput");
-                if (take != null)
-                    harmony.Patch(take, postfix: new HarmonyMethod(typeof(VillageScreen), nameof(TakeInput_Postfix)));
-                MethodInfo take2 = AccessTools.Method(typeof(PlayerController), "TakeInput");
-                if (take2 != null)
-                    harmony.Patch(take2, postfix: new HarmonyMethod(typeof(VillageScreen), nameof(TakeInput_Postfix)));
+                MethodInfo playerTakeInput = AccessTools.Method(typeof(Player), "TakeInput");
+                if (playerTakeInput != null)
+                    harmony.Patch(playerTakeInput, postfix: new HarmonyMethod(typeof(VillageScreen), nameof(TakeInput_Postfix)));
+                MethodInfo controllerTakeInput = AccessTools.Method(typeof(PlayerController), "TakeInput");
+                if (controllerTakeInput != null)
+                    harmony.Patch(controllerTakeInput, postfix: new HarmonyMethod(typeof(VillageScreen), nameof(TakeInput_Postfix)));
                 else DynastyPlugin.Log.LogWarning("PlayerController.TakeInput not found: clicks in menus may swing your weapon.");
 
                 MethodInfo menu = AccessTools.Method(typeof(Menu), "Update");
